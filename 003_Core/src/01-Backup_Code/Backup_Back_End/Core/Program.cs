@@ -1,0 +1,154 @@
+#region USING DIRECTIVES:
+using System;
+using System.IO;
+using System.Collections.Generic;
+
+using Dalvonia.CommonTypes;
+using Dalvonia.BackupManager;
+using JalteTra;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Security.Policy;
+using System.Threading;
+using Microsoft.Win32;
+using Dalvonia.Scheduler;
+using Dalvonia.FirstRunHandler;
+#pragma warning disable 219
+#endregion
+
+namespace Dalvonia
+{
+    static class Program
+    {
+        #region Data members...
+
+        #region Vars related with Socket Comm.
+
+        static System.Threading.AutoResetEvent SocketMessageRecieved;
+
+        private static Queue<ActionType> qIncommingUIEvents;
+
+        #endregion
+
+        public static JalteTra.Logger ologger;
+        public static GlobalSettings oSettings;
+        private static BackupScheduler oScheduler;
+        public static Dalvonia.Versioning.VersioningManager oVersioningManager;
+        #endregion
+
+        static void Main(string[] args)
+        {
+            if (args.Length < 2 || String.IsNullOrEmpty(args[0]) || String.IsNullOrEmpty(args[1]))
+            {
+                return;
+            }
+
+            string settingspath = args[1];
+
+            oSettings = new GlobalSettings();
+            if (oSettings.nLoadGlobalSettings("MainLog.txt") == -99)
+            {
+                throw new Exception("Error While Reading Settings Ex Message ::: " + oSettings.ErrorMessage);
+            }
+
+            ologger = new Logger("DalvoniaCore", oSettings.logSettings);
+            ologger.LogToFile("Log Init");
+            ologger.LogToFile("OS Version: " + Environment.OSVersion.VersionString);
+            ologger.LogToFile("Machine Name: " + Environment.MachineName);
+            ologger.LogToFile("Processor Count: " + Environment.ProcessorCount);
+            ologger.LogToFile("Processor Architecture: " + Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE"));
+            ologger.LogToFile("Processor Type: " + Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER"));
+
+            qIncommingUIEvents = new Queue<ActionType>();
+            SocketMessageRecieved = new System.Threading.AutoResetEvent(false);
+
+            string conFileonline = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "onlinesetup.xml");
+            CPUModesHandler oCPUModesHandler = new CPUModesHandler();
+            oCPUModesHandler.vIntializeWindowsEventsListiners();
+
+                Dalvonia.FirstRunHandler.FirstRunHandler oFirstRunHandler = new Dalvonia.FirstRunHandler.FirstRunHandler(conFileonline);
+                oFirstRunHandler.ologger = ologger;
+                oFirstRunHandler.sSettingsFilePath = settingspath;
+                oFirstRunHandler.SendMessageEvent += delegate(string sMessage)
+                {
+                    ologger.LogToFile("DalvoniaMAC Main --- Trying to send Message to Socket Client ::: " + sMessage, LogActionStatus.Neutral);
+                    ologger.LogToFile("DalvoniaMAC Main --- Success Sending Message to Socket Client ::: " + sMessage, LogActionStatus.OK);
+                };
+
+                bool isFirstRun = oFirstRunHandler.bActivateUserMachine();
+                if (isFirstRun)
+                {
+                    oFirstRunHandler.bGetGroupPolicy();
+                    oFirstRunHandler.bGetUserInfo();
+                }
+
+            oScheduler = new BackupScheduler();
+            oScheduler.SendMessageEvent += delegate(string sMessage)
+            {
+            };
+
+            while (!Debugger.IsAttached)
+            {
+                Thread.Sleep(1000);
+            }
+            oScheduler.InitializeAndStartBackup(ScanType.Reset);
+            
+            while (true)
+            {
+                // block here waiting for UI events ...
+                SocketMessageRecieved.WaitOne();
+                ActionType enumActionType;
+                lock (qIncommingUIEvents)
+                {
+                    enumActionType = qIncommingUIEvents.Dequeue();
+                }
+                switch (enumActionType)
+                {
+                    case ActionType.Start:
+                        continue;
+                    case ActionType.Pause:
+                        oScheduler.PauseCurrentBackup();
+                        continue;
+                    case ActionType.Resume:
+                        oScheduler.ResumeCurrentBackup(false);
+                        continue;
+                    case ActionType.Abort:
+                        oScheduler.StopCurrentBackup(false, false);
+                        continue;
+                    default:
+                        continue;
+                }                        
+            }
+
+
+        }
+
+        /// <summary>
+        /// this is for when the socket communication is closed and we want to exit the process and quit triying to backup  
+        /// </summary>
+        static void oSocketClient_ServerDisconectedEvent()
+        {
+            CoreStaticMembers.ologger.LogToFile("Socket Server is proberly Disconnected ..... ", LogActionStatus.Fail, LogActionType.Socket);
+            if (oScheduler != null)
+            {
+                oScheduler.StopCurrentBackup(false, false);//Pause->false
+            }
+            Environment.Exit(0);
+        }
+
+        static void oSocketClient_ServerMessageRecievedEvent(string sMessage)
+        {
+            XMLProtocolHandler oXMLProtocolHandling = new XMLProtocolHandler();
+            if (oXMLProtocolHandling.bParseXMLProtocolRequestMessage(sMessage))
+            {
+                lock (qIncommingUIEvents)
+                {
+                    qIncommingUIEvents.Enqueue(oXMLProtocolHandling.enumReturnedActionType);
+                }
+                SocketMessageRecieved.Set();
+            }
+        }
+
+    }
+}

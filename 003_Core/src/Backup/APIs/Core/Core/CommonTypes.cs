@@ -1,0 +1,9 @@
+namespace Dalvonia
+{
+    public enum DalvoniaComparingCodes
+    {
+        Same = 0,
+        DataUpdated,
+        ConfigUpdate
+    }
+}

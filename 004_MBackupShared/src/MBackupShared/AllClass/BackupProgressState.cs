@@ -1,0 +1,15 @@
+namespace LanreNor
+{
+    public enum BackupProgressState
+    {
+        Preparing,
+        Copying,
+        Uploading,
+        Verifying,
+        Downloading,
+        WaitingForNextScheduleToRun,
+        PreparingBackup,
+        Scanning,
+        Hybrid
+    }
+}

@@ -1,0 +1,11 @@
+namespace LanreNor
+{
+    public enum EventChangeType
+    {
+		CREATING = 0,
+        CREATED,
+		DELETED,
+		MODIFIED,
+		RENAMED,
+    }
+}

@@ -1,0 +1,9 @@
+namespace LanreNor
+{
+    public enum FileSystemType
+    {
+        FILE=0,
+        FOLDER,
+        UNKNOWN
+    }
+}

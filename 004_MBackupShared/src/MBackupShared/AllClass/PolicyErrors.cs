@@ -1,0 +1,10 @@
+namespace LanreNor
+{
+    public enum PolicyErrors
+    {
+        Same = 0,
+        ConfigUpdated = 1,
+        DataUpdated = 2,
+        BackupConfigUpdated = 3
+    }
+}

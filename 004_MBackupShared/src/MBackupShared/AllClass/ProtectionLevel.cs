@@ -1,0 +1,9 @@
+namespace LanreNor
+{
+    public enum ProtectionLevel
+    {
+        NotProtected,
+        SemiProtected,
+        Protected
+    }
+}

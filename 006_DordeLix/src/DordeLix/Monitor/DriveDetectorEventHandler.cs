@@ -1,0 +1,4 @@
+namespace DordeLix.Monitor
+{
+    public delegate void DriveDetectorEventHandler(object sender, DriveDetectorEventArgs e);
+}

@@ -1,0 +1,8 @@
+namespace DordeLix.TormeVel
+{
+    public enum FilterMode
+    { 
+        Include =0,
+        Ecxlude
+    }
+}

@@ -1,0 +1,8 @@
+namespace DordeLix.TormeVel
+{
+    public enum ItemType
+    { 
+        File =0,
+        Folder
+    }
+}

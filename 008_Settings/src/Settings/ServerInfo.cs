@@ -1,0 +1,8 @@
+namespace Dalvonia
+{
+    public class ServerInfo
+    {
+        public string ServerURL;
+        public string SourceID;
+    }
+}

@@ -10,6 +10,16 @@ namespace LanreNor
         WaitingForNextScheduleToRun,
         PreparingBackup,
         Scanning,
-        Hybrid
+        Hybrid,
+        Uploaded,
+        IN_PROGRESS,
+        Backup,
+        Initilaized = Preparing,
+        CreatingList = Scanning,
+        TransferFile = Copying,
+        HybridBackup = Hybrid,
+        UploadFile = Uploading,
+        UPLOADING = Uploading,
+        BackingUp = Uploading
     }
 }

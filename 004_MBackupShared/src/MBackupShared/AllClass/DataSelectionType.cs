@@ -15,6 +15,8 @@ namespace LanreNor
         Mail,
         FilesFolders,
         ColdStorage,
-        ColdStorageSS
+        ColdStorageSS,
+        None = INVALID,
+        CSS_SS = ColdStorageSS
     }
 }

@@ -7,5 +7,8 @@ namespace LanreNor
 		DELETED,
 		MODIFIED,
 		RENAMED,
+        Renamed = RENAMED,
+        NewItemCreated = CREATED,
+        ItemAttribChanged = MODIFIED
     }
 }

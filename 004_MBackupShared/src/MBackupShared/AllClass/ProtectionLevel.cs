@@ -4,6 +4,9 @@ namespace LanreNor
     {
         NotProtected,
         SemiProtected,
-        Protected
+        Protected,
+        Normal = Protected,
+        Partial = SemiProtected,
+        Unprotected = NotProtected
     }
 }

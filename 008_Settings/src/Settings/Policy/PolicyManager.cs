@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Security.Permissions;
 using System.Xml.XPath;
 using Ionic.Zip;
-using LogManager;
 
 
 namespace Dalvonia

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Win32;
 using System.IO;
 using Microsoft.Win32.SafeHandles;
-using LogManager;
 
 namespace Dalvonia
 {

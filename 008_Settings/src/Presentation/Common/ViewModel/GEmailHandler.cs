@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LogManager;
 using Microsoft.Win32;
 using System.Linq.Expressions;
 using System.Runtime.Remoting.Contexts;

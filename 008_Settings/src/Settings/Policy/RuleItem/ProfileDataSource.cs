@@ -4,7 +4,6 @@ using System.Text;
 using System.IO;
 using System.Xml;
 using System.Xml.XPath;
-using LogManager;
 using Ionic.Zip;
 using System.Net.NetworkInformation;
 

@@ -5,7 +5,6 @@ namespace Dalvonia
     using System.IO;
     using System.Text;
     using System.Xml;
-    using DalvoniaServices;
 
     /// <summary>
     /// Data Object class for easy usage of Dalvonia data objects

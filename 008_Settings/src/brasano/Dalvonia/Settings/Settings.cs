@@ -22,6 +22,7 @@ namespace Dalvonia
         public const string RPK = "rpk.enc";
 
         public const string FeaturesName = "Features.xml";
+        public const string DEFAULT_TEMP_CRED_PWD = "";
         public const string MachineInfoFileName = "MachineInfo.xml";
         public const string TempMachineInfoFileName = "TempMachineInfo.xml";
         public const string UserInfoFileName = "UserInfo.xml";
@@ -95,7 +96,16 @@ namespace Dalvonia
             StateError = 0x04,
             PendingDataSelectionEx=0x05,
             PendingSettingsEx=0x06,
-            PendingMigration=0x07
+            PendingMigration=0x07,
+            PreActivated=0x08,
+            Deactivated=0x09,
+            Not_Activated=NotActivated,
+            Not=NotActivated,
+            Suspended=NotActivated,
+            Status=PendingDataSelection,
+            TextPass=PendingDataSelectionEx,
+            PolicyFetched=PendingSettings,
+            OnlineDetailsVerified=FullyActivated
         }
         public ActivationState _State = ActivationState.NotActivated;        
         public enum ActivationOptionsExitCodes
@@ -109,7 +119,22 @@ namespace Dalvonia
         {
             OnlineSetup = 1,
             FeaturesSetting = 2,
-            ConfigSettings = 3
+            ConfigSettings = 3,
+            // Names callers use: Section:Key lookups in Features, or the onlinesetup keys
+            AppConfig = FeaturesSetting,
+            PolicySettings = FeaturesSetting,
+            Registry = FeaturesSetting,
+            Default = FeaturesSetting,
+            DalvoniaIConfig = FeaturesSetting,
+            Config = FeaturesSetting,
+            Xml = FeaturesSetting,
+            XML = FeaturesSetting,
+            User_Setting = FeaturesSetting,
+            String = FeaturesSetting,
+            Settings = FeaturesSetting,
+            PRESET_SETTINGS = FeaturesSetting,
+            LOCAL_ACTIVATION = FeaturesSetting,
+            Local = OnlineSetup
         }
         private string OSSepChar = System.IO.Path.DirectorySeparatorChar.ToString();
         #endregion
@@ -3279,7 +3304,7 @@ namespace Dalvonia
             }
             return res;
         }
-        public object GetValue(string Key, Settings.SettingsType settingType)
+        public string GetValue(string Key, Settings.SettingsType settingType = SettingsType.FeaturesSetting)
         {
             switch (settingType)
             {
@@ -3298,7 +3323,7 @@ namespace Dalvonia
                     {
                         try
                         {
-                            return _FeaturesSetting[Key];
+                            return _FeaturesSetting[Key].ToString();
                         }
                         catch
                         {

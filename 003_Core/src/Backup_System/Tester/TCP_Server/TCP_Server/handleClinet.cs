@@ -37,7 +37,7 @@ namespace ZenneFen
                 {
                     requestCount = requestCount + 1;
                     NetworkStream networkStream = clientSocket.GetStream();
-                    int bytesRead = networkStream.Read(bytesFrom, 0, (int)clientSocket.ReceiveBufferSize);
+                    int bytesRead = networkStream.Read(bytesFrom, 0, bytesFrom.Length);
                     if (bytesRead == 0)
                         break;
                     dataFromClient = System.Text.Encoding.ASCII.GetString(bytesFrom);

@@ -22,7 +22,7 @@ namespace Dalvonia
                     {
                         Settings st = Settings.GetInstance();
                         st.LoadFeaturesXML();
-                        string filePath = st._DalvoniaPaths.RootDirectory + "Rescources.dll";
+                        string filePath = GHelper.AddBS(st._DalvoniaPaths.RootDirectory) + "Rescources.dll";
                         if (File.Exists(filePath))
                         {
                             Assembly asm = Assembly.LoadFile(filePath);

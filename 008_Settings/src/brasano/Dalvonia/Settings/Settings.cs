@@ -234,7 +234,7 @@ namespace Dalvonia
             MainExecName = "Dalvonia.exe";
             QuavaNixAppName = "QuavaNix.exe";
             DalvoniaLauncherAppName = "DalvoniaLauncher.exe";
-            DalvoniaPWCheckAppName = "MelmeRex.exe";
+            DalvoniaPWCheckAppName = "ZPasswordCheck.exe";
             DalvoniaServiceExeName = "DalvoniaService.exe";
             DalvoniaCacheDirName = "_DalvoniaCache";
             HybridFolderName = "_DalvoniaHybrid";
@@ -1135,7 +1135,7 @@ namespace Dalvonia
                 }
                 catch (Exception eGen)
                 {
-                    DalvoniaPWCheckAppName = "MelmeRex.exe";
+                    DalvoniaPWCheckAppName = "ZPasswordCheck.exe";
                 }
 
                 try

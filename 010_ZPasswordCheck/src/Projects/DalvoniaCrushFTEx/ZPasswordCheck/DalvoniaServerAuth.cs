@@ -39,47 +39,6 @@ namespace MelmeRex
             NameDnsDomain = 0x0C
         }
         #endregion
-        #region Resorces functions
-        //function to use dalvonia resource manager
-        public string GetResourceString(string sStringName)
-        {
-            System.Resources.ResourceManager resManager = null;
-
-            // Load the resource manager
-            if (!DalvoniaResource.GetResInstance(ref resManager))
-                throw new Exception("Failed to load resource file");
-
-            return resManager.GetString(sStringName);
-        }
-
-        //function to get an object from the resource file
-        public object GetResourceObject(string sObjectName)
-        {
-            System.Resources.ResourceManager objResImgs = null;
-
-            // Load the resource manager
-            if (!DalvoniaResource.GetResInstance(ref objResImgs))
-                throw new Exception("Failed to load resource file");
-
-            return objResImgs.GetObject(sObjectName);
-        }
-
-        //returns the  appropriate font string depending on the operating system
-        public string GetFont()
-        {
-        try
-        {
-            if (Environment.OSVersion.Version.Major >= 6)
-                return GHelper.GetResourceString("SEVEN_FONT", true);
-            else
-                return GHelper.GetResourceString("XP_FONT", true);
-        }
-        catch
-        {
-            return GHelper.GetResourceString("XP_FONT", true);
-        }
-        }
-        #endregion
 
         private const int WaitTimeout = 120000;
 
@@ -115,7 +74,11 @@ namespace MelmeRex
             InitMainPanel();
             FitPanelToView();
             if (System.Environment.OSVersion.Platform != System.PlatformID.Win32NT)
+            {
+                oLogger.LogToFile("Not on Windows (" + System.Environment.OSVersion.Platform + "): the password check and the service restart need Windows, closing");
                 Close();
+                ExitApp();
+            }
             
             StringBuilder username = new StringBuilder(1024);
             uint len = (uint)username.Capacity;
@@ -177,7 +140,7 @@ namespace MelmeRex
 
         private void InitFormFonts()
         {
-            string theme_font = GetFont();
+            string theme_font = GHelper.GetFont();
             btnVerify.Font = new Font(theme_font, 14, FontStyle.Regular, GraphicsUnit.Pixel);
             btnLater.Font = new Font(theme_font, 14, FontStyle.Regular, GraphicsUnit.Pixel);
             txtPassword.Font = new Font(theme_font, 14, FontStyle.Regular, GraphicsUnit.Pixel);
@@ -304,7 +267,7 @@ namespace MelmeRex
                     StopService(serviceName, WaitTimeout);
                     oLogger.LogToFile("service stopped (presumably)");
                     oLogger.LogToFile("Applying new credentials in service");
-                    string dalvoniaServicePath = AddBS(_settings._DalvoniaPaths.RootDirectory) + Settings.GetInstance().DalvoniaServiceExeName;
+                    string dalvoniaServicePath = GHelper.AddBS(_settings._DalvoniaPaths.RootDirectory) + Settings.GetInstance().DalvoniaServiceExeName;
                     string serviceParams = String.Empty;
                     string userAndDomain = username;
                     if (!String.IsNullOrEmpty(authenticationDomain))
@@ -578,14 +541,6 @@ namespace MelmeRex
                 }
             }
         }
-        public string AddBS(string stPath)
-        {
-            if (String.IsNullOrEmpty(stPath))
-                return stPath;
-            if (!stPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                stPath = stPath + Path.DirectorySeparatorChar;
-            return stPath;
-        }
 
         //escapes a value to be placed inside a double-quoted command line argument
         private static string EscapeArgument(string value)
@@ -821,7 +776,6 @@ namespace MelmeRex
             // imgLoader
             // 
             this.imgLoader.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
-            this.imgLoader.Image = ((System.Drawing.Image)(resources.GetObject("imgLoader.Image")));
             this.imgLoader.Location = new System.Drawing.Point(64, 8);
             this.imgLoader.Name = "imgLoader";
             this.imgLoader.Size = new System.Drawing.Size(64, 64);
@@ -848,7 +802,6 @@ namespace MelmeRex
             this.Controls.Add(this.pnlLoader);
             this.Controls.Add(this.pnlMain);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "DalvoniaServerAuth";

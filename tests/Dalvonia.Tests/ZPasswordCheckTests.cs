@@ -1,0 +1,33 @@
+using System.Drawing;
+using System.IO;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    public class ZPasswordCheckTests
+    {
+        [Fact]
+        public void TheStartCreatesTheFormWhichClosesOffWindowsAndEnds()
+        {
+            string home = Programs.NewHome();
+            try
+            {
+                Assert.Equal(0, Programs.RunWithDisplay("ZPasswordCheck.exe", home));
+                string log = File.ReadAllText(Path.Combine(Programs.JobFolder(home), "Logs", "ServerAuthLog.txt"));
+                Assert.Contains("Not on Windows (Unix): the password check and the service restart need Windows, closing", log);
+            }
+            finally
+            {
+                Directory.Delete(home, true);
+            }
+        }
+
+        [Fact]
+        public void TheResourceLookupReadsFormatsImagesAndIconsFromRescourcesDll()
+        {
+            Assert.Equal("12 files", string.Format(GHelper.GetResourceString("IDS_FILES_COUNT", true), 12));
+            Assert.Equal(new Size(64, 64), Assert.IsType<Bitmap>(GHelper.GetResourceObject("RESTORE_LOADER")).Size);
+            Assert.Equal(new Size(32, 32), Assert.IsType<Icon>(GHelper.GetResourceObject("CLOUD_MAIN")).Size);
+        }
+    }
+}

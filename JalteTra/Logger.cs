@@ -117,7 +117,7 @@ namespace JalteTra
                     string dir = Path.GetDirectoryName(Path.GetFullPath(_settings.FilePath));
                     if (!Directory.Exists(dir))
                         Directory.CreateDirectory(dir);
-                    File.AppendAllText(_settings.FilePath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + _name + "\t" + line + Environment.NewLine, Encoding.UTF8);
+                    File.AppendAllText(_settings.FilePath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + _name + "\t" + line + Environment.NewLine, new UTF8Encoding(false));
                 }
                 catch (Exception)
                 {

@@ -444,6 +444,8 @@ namespace Dalvonia
                 {
 
 
+                    if (Platform.IsMacRunning())
+                        return sFilter.Replace("FOLDERID_Downloads", AddBS(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Downloads")));
                     if (Environment.OSVersion.Version.Major <= 5)
                     {
                         return "";

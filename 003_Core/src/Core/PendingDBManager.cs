@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Threading;
 using Dalvonia.CommonTypes;
-using Dalvonia.Settings;
 using System.IO;
 using System.Diagnostics;
 using JalteTra;
@@ -372,7 +371,7 @@ namespace Dalvonia.BackupManager
                     _filesManager = new PendingFilesManager(_connection);
 
                 var key = path.ToLower();
-                var hashValue = HashGenerator.uComputeHashForString(key);
+                var hashValue = HashGenerator.sComputeHashForString(key);
 
                 bret = _filesManager.InsertFile(hashValue, path, reason);
             }
@@ -633,7 +632,7 @@ namespace Dalvonia.BackupManager
                     try
                     {
                         var key = path.ToLower();
-                        var hashValue = HashGenerator.uComputeHashForString(key);
+                        var hashValue = HashGenerator.sComputeHashForString(key);
 
                         _delfileidParam.Value = (long)hashValue;
                         _deleteCommand.ExecuteNonQuery();

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using DordeLix.TormeVel;
 using DordeLix.Monitor;
+using DordeLix.Sub_Processes;
 using System.Windows.Forms;
 
 using LanreNor;
+using Dalvonia.CommonTypes;
 
 using System.IO;
 using Dalvonia;
@@ -27,11 +29,11 @@ namespace DordeLix
         public void vStartWatcher(string sDataXMLPath,string sAutoExludePath ,bool bForceAddDrives = false)
         {
 
-            StaticMembers.ologger.LogToFile("Start Program ", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
+            CoreStaticMembers.ologger.LogToFile("Start Program ", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
 
             oFiltersManager = new TormeVelManager();
 
-            StaticMembers.ologger.LogToFile("Load Drive List", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
+            CoreStaticMembers.ologger.LogToFile("Load Drive List", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
 
             if (!oFiltersManager.bLoadDriveList())
             {
@@ -40,14 +42,14 @@ namespace DordeLix
 
             List<string> lstErrorFilters = new List<string>();
 
-            StaticMembers.ologger.LogToFile("Load filters from Data.xml located on Run Directory of the exe ", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
+            CoreStaticMembers.ologger.LogToFile("Load filters from Data.xml located on Run Directory of the exe ", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
 
             if (!oFiltersManager.bLoadFilters(sDataXMLPath,out lstErrorFilters))
             {
                 return;
             }
 
-            StaticMembers.ologger.LogToFile("Load Drive List with GUIDz", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
+            CoreStaticMembers.ologger.LogToFile("Load Drive List with GUIDz", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
 
             if (!oFiltersManager.bLoadSelectedDrivesWithGUIDz(bForceAddDrives))
             {
@@ -59,7 +61,7 @@ namespace DordeLix
             List<string> lstAutoExcludeFilters = new List<string>();
             if (oSetting._Configurations.EnableAutoExclude)
             {
-                StaticMembers.ologger.LogToFile("Load filters from AutoExclude.xml located on Run Directory of the exe ", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
+                CoreStaticMembers.ologger.LogToFile("Load filters from AutoExclude.xml located on Run Directory of the exe ", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
 
                 if (!oFiltersManager.bLoadFilters(sAutoExludePath, out lstAutoExcludeFilters))
                 {
@@ -69,7 +71,7 @@ namespace DordeLix
 
             if (File.Exists(oSetting._DalvoniaPaths.AutoExcludeXMLPathEx))
             {
-                StaticMembers.ologger.LogToFile("Load filters from AutoExcludeEx.xml located on Run Directory of the exe ", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
+                CoreStaticMembers.ologger.LogToFile("Load filters from AutoExcludeEx.xml located on Run Directory of the exe ", JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Start);
 
                 if (!oFiltersManager.bLoadFilters(oSetting._DalvoniaPaths.AutoExcludeXMLPathEx, out lstAutoExcludeFilters))
                 {

@@ -237,7 +237,7 @@ namespace Dalvonia.DataXMlHandler
                 XmlNodeList oItemsList = oDataXML.GetElementsByTagName("Item");
                 RuleItem myRuleItem = null;
                 ProfileDataSource myProfileDataSource =
-                 new XmlProfileDataSource(CoreStaticMembers.oSettings.PolicyXMLFilePath, CoreStaticMembers.oSettings.SmartSelectionsFilePath);
+                 new XmlProfileDataSource(CoreStaticMembers.oSettings.SmartSelectionsFilePath, m_policyXML);
                 Profile.s_DataSource = myProfileDataSource;
 
                 zDataobjs = new List<DalvoniaDataManager.ZDataObj>();
@@ -255,7 +255,7 @@ namespace Dalvonia.DataXMlHandler
                         else
                             isExcluded = oItem.Attributes["exclude"].Value == "1" ? true : false;
                         string sPath1 = oItem.Attributes["path"].Value;
-                        myRuleItem = new SignleDirRuleItem(sPath1, isExcluded);
+                        myRuleItem = new SingleRuleItem(sPath1, isExcluded);
 
                         int iMaskType = 0;
                         if (oItem.Attributes["masktype"] != null)
@@ -517,7 +517,7 @@ namespace Dalvonia.DataXMlHandler
             {
                 if (Directory.Exists(xNode.InnerText) || File.Exists(xNode.InnerText))
                 {
-                    myRuleItem = new SignleDirRuleItem(xNode.InnerText, bExcludeRule);
+                    myRuleItem = new SingleRuleItem(xNode.InnerText, bExcludeRule);
                     foreach (string sExtension in m_globallyExcludedExt)
                         myRuleItem.AddExcludedExtension(sExtension);
                     m_rules.Add(myRuleItem);

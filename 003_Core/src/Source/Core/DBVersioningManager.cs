@@ -456,7 +456,7 @@ namespace Dalvonia.Versioning
             m_evtProcessingCompleted.Set();
         }
 
-        public int GetBlockLevelFiles(out Dictionary<ulong, VersioningInfo> result)
+        public override int GetBlockLevelFiles(out Dictionary<ulong, VersioningInfo> result)
         {
             
             result = new Dictionary<ulong, VersioningInfo>();
@@ -511,7 +511,7 @@ namespace Dalvonia.Versioning
                 {
                     case ProcessingType.PROCESS_SERIALIZE:
                         {
-                            using (SQLiteTransaction transaction = con.BeginTransaction())
+                            using (SQLiteTransaction transaction = m_dbConn.BeginTransaction())
                             {
                                 using (SQLiteCommand command = new SQLiteCommand(m_dbConn))
                                 {
@@ -527,6 +527,7 @@ namespace Dalvonia.Versioning
                                     command.Parameters.Add(hash);
                                     command.Parameters.Add(moddate);
                                     command.Parameters.Add(size);
+                                    command.Parameters.Add(path);
                                     command.Parameters.Add(flags);
 
                                     VersioningInfo vi;

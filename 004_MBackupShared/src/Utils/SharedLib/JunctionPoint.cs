@@ -11,7 +11,13 @@ namespace Dalvonia
         [DllImport("libc", SetLastError = true)]
         private static extern int readlink(string path, byte[] buffer, int size);
 
+        // A directory or file, a link or not, that can be reached (a link whose target is gone cannot).
         public static bool IsReparsePointAccessible(string path)
+        {
+            return Directory.Exists(path) || File.Exists(path);
+        }
+
+        private static bool IsReparsePoint(string path)
         {
             try
             {
@@ -28,7 +34,7 @@ namespace Dalvonia
         {
             try
             {
-                if (!IsReparsePointAccessible(path))
+                if (!IsReparsePoint(path))
                     return string.Empty;
                 byte[] buffer = new byte[4096];
                 int length = readlink(path.TrimEnd(Path.DirectorySeparatorChar), buffer, buffer.Length);
@@ -47,7 +53,7 @@ namespace Dalvonia
 
         public static bool IsJunctionTarget(string path, ref string target)
         {
-            if (!IsReparsePointAccessible(path))
+            if (!IsReparsePoint(path))
                 return false;
             target = GetTarget(path, false);
             return true;

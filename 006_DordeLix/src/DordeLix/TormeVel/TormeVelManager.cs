@@ -8,13 +8,13 @@ using DordeLix.Monitor;
 using DordeLix.Sub_Processes;
 using JalteTra;
 using LanreNor;
+using Dalvonia.CommonTypes;
 using Microsoft.Win32;
 using System.Security.Principal;
 using System.Reflection;
 using System.Drawing;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using Dalvonia.Scanner;
 using System.Collections.Concurrent;
 using System.Windows.Forms;
 
@@ -139,7 +139,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile("GsFilterOperations --- bLoadDriveList ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
+                CoreStaticMembers.ologger.LogToFile("GsFilterOperations --- bLoadDriveList ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
                 return false;
             }
         }
@@ -147,7 +147,7 @@ namespace DordeLix.TormeVel
         public bool bLoadSelectedDrivesWithGUIDz(bool bForceAddDrive = false)
         {
             vDeserializeDriveInfoList();     
-            LanreNor.AttachedDrives.sOSDriveLetter = Path.GetPathRoot(Environment.SystemDirectory).ToLower();
+            LanreNor.AttachedDrives.sOSDriveLetter = Path.GetPathRoot(Dalvonia.Platform.IsMacRunning() ? Path.DirectorySeparatorChar.ToString() : Environment.SystemDirectory).ToLower();
             LanreNor.AttachedDrives.lstMappedDrives = lstGetMappedNetworkDrivesFromRegistry();
          
             try
@@ -156,7 +156,7 @@ namespace DordeLix.TormeVel
                 {
                     string sVolumeID = string.Empty;
                     sVolumeID = sGetVloumeGUID(sDriveLetter.ToLower());
-                    StaticMembers.ologger.LogToFile("GsFilterOperations --- bLoadSelectedDrivesWithGUIDz --- Removable Media ... DriveLetter ::: " + sDriveLetter + " VolumeID ::: " + sVolumeID, LogActionStatus.Success, LogActionType.StateChange);
+                    CoreStaticMembers.ologger.LogToFile("GsFilterOperations --- bLoadSelectedDrivesWithGUIDz --- Removable Media ... DriveLetter ::: " + sDriveLetter + " VolumeID ::: " + sVolumeID, LogActionStatus.Success, LogActionType.StateChange);
                     if (sVolumeID != string.Empty)
                     {
                         if (!(DicSerializedDrivesInfo.ContainsKey(sVolumeID)))
@@ -209,7 +209,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile("GsFilterOperations --- bLoadSelectedDrivesWithGUIDz ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
+                CoreStaticMembers.ologger.LogToFile("GsFilterOperations --- bLoadSelectedDrivesWithGUIDz ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
                 return false;
             }
             finally
@@ -280,7 +280,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile("GsFilterOperations --- sGetVloumeGUID ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
+                CoreStaticMembers.ologger.LogToFile("GsFilterOperations --- sGetVloumeGUID ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
                 return string.Empty;
             }
         }
@@ -323,7 +323,7 @@ namespace DordeLix.TormeVel
                     attachedDrive.bShouldDeletedOrScanFromUSB(sDriveLetter.ToLower(),out shouldDelete,out shouldScan);
                     if (!shouldScan)
                     {
-                        StaticMembers.ologger.LogToFile("DordeLix  ... vMonitorDrives ..... Should not Watch the Disk  :::  " + sDriveLetter.ToLower(), LogActionStatus.Failure, LogActionType.BackupRestore);
+                        CoreStaticMembers.ologger.LogToFile("DordeLix  ... vMonitorDrives ..... Should not Watch the Disk  :::  " + sDriveLetter.ToLower(), LogActionStatus.Failure, LogActionType.BackupRestore);
                         continue;
                     }
                     else
@@ -415,7 +415,7 @@ namespace DordeLix.TormeVel
                         sDriveLetter = Key.Name.Replace(oNetworkKeys.Name + "\\", "").ToLower() + @":\";
                         lstMappedDrivesList.Add(sDriveLetter.ToLower());
                         
-                        StaticMembers.ologger.LogToFile("GsFilterOperations --- lstGetMappedNetworkDrivesFromRegistry ... Drive Letter ::: " + sDriveLetter, LogActionStatus.Success, LogActionType.StateChange);
+                        CoreStaticMembers.ologger.LogToFile("GsFilterOperations --- lstGetMappedNetworkDrivesFromRegistry ... Drive Letter ::: " + sDriveLetter, LogActionStatus.Success, LogActionType.StateChange);
                     }
                 }
 
@@ -424,7 +424,7 @@ namespace DordeLix.TormeVel
                     if (item.StartsWith(@"\\") && !lstMappedDrivesList.Contains(item))
                     {
                         lstMappedDrivesList.Add(item);
-                        StaticMembers.ologger.LogToFile("GsFilterOperations --- lstGetMappedNetworkDrivesFromRegistry ... Drive Letter ::: " + item, LogActionStatus.Success, LogActionType.StateChange);
+                        CoreStaticMembers.ologger.LogToFile("GsFilterOperations --- lstGetMappedNetworkDrivesFromRegistry ... Drive Letter ::: " + item, LogActionStatus.Success, LogActionType.StateChange);
                     }
                 }
 
@@ -432,7 +432,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile("GsFilterOperations --- lstGetMappedNetworkDrivesFromRegistry ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
+                CoreStaticMembers.ologger.LogToFile("GsFilterOperations --- lstGetMappedNetworkDrivesFromRegistry ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
                 return lstMappedDrivesList;
             }            
         }
@@ -474,7 +474,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile("GsFilterOperations --- bUpdateFilterListWithNewDriveName ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
+                CoreStaticMembers.ologger.LogToFile("GsFilterOperations --- bUpdateFilterListWithNewDriveName ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
                 return false;
             }
             finally
@@ -497,7 +497,7 @@ namespace DordeLix.TormeVel
                 }
                 catch (Exception oException)
                 {
-                    StaticMembers.ologger.LogToFile("GsFilterOperations --- bLoadFilters ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
+                    CoreStaticMembers.ologger.LogToFile("GsFilterOperations --- bLoadFilters ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
                     lstSelectedDrives = null;
                     return false;
                 }
@@ -570,9 +570,9 @@ namespace DordeLix.TormeVel
                     }
                     oFilter.enumItemType = (ItemType)Convert.ToInt32(oCurrentFilter.Attributes["type"].Value);
 
-                    if (oFilter.enumItemType == ItemType.Folder && oFilter.sItemPath.EndsWith(@"\"))
+                    if (oFilter.enumItemType == ItemType.Folder && oFilter.sItemPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
-                        oFilter.sItemPath = oFilter.sItemPath.TrimEnd(@"\".ToCharArray());
+                        oFilter.sItemPath = oFilter.sItemPath.TrimEnd(Path.DirectorySeparatorChar);
                     }
                     XmlAttribute oMaskType = oCurrentFilter.Attributes["masktype"];
                     if (oMaskType != null)
@@ -685,7 +685,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile("GsFilterOperations --- bLoadFilters ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
+                CoreStaticMembers.ologger.LogToFile("GsFilterOperations --- bLoadFilters ...Exception" + oException.Message, LogActionStatus.Success, LogActionType.StateChange);
                 lstSelectedDrives = null;
                 return false;
             }
@@ -704,7 +704,7 @@ namespace DordeLix.TormeVel
                 string sTarget = Dalvonia.JunctionPoint.GetTarget(sPath, true);
                 if (sTarget != string.Empty)
                 {
-                    StaticMembers.ologger.LogToFile("Junction Point target Path  : " + sTarget, LogActionStatus.Success, LogActionType.StateChange);
+                    CoreStaticMembers.ologger.LogToFile("Junction Point target Path  : " + sTarget, LogActionStatus.Success, LogActionType.StateChange);
                     sJunctionPath = sTarget;
                     sPath = sTarget.ToLower();
                 }
@@ -749,7 +749,7 @@ namespace DordeLix.TormeVel
                         {
                             sSlashChar = sPath[oCurrentFilter.sItemPath.Length];
 
-                            if (oCurrentFilter.enumItemType == ItemType.Folder && !bFolder && sSlashChar != '\\')
+                            if (oCurrentFilter.enumItemType == ItemType.Folder && !bFolder && sSlashChar != Path.DirectorySeparatorChar)
                                 continue;
                         }
 
@@ -950,7 +950,7 @@ namespace DordeLix.TormeVel
                     }
                     catch (Exception ex)
                     {
-                        StaticMembers.ologger.LogException("Failed to check file attributes: " + sPath, ex);
+                        CoreStaticMembers.ologger.LogException("Failed to check file attributes: " + sPath, ex);
                     }
 
                     sOriginalunctionPath = sJunctionPath;
@@ -964,7 +964,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile("Failed Check for Inclusion  Ex message : " + oException.Message);
+                CoreStaticMembers.ologger.LogToFile("Failed Check for Inclusion  Ex message : " + oException.Message);
                 lstMatchesFilters = new List<GsFilter>();
                 sOriginalunctionPath = string.Empty;
                 return InclusionType.AutoExcluded;
@@ -1125,7 +1125,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile(" sGetVolumeID Exception ::: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
+                CoreStaticMembers.ologger.LogToFile(" sGetVolumeID Exception ::: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
                 return string.Empty;
             }
         }
@@ -1141,7 +1141,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile(" Error Occured while Serializing DriveInfo ::: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
+                CoreStaticMembers.ologger.LogToFile(" Error Occured while Serializing DriveInfo ::: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
             }
             finally
             {
@@ -1170,7 +1170,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile(" Error Occured while Serializing DriveGUID ::: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
+                CoreStaticMembers.ologger.LogToFile(" Error Occured while Serializing DriveGUID ::: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
                 return false;
             }
             finally
@@ -1210,7 +1210,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile("Error on vFixOldGUIDFileName  Ex :: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
+                CoreStaticMembers.ologger.LogToFile("Error on vFixOldGUIDFileName  Ex :: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
             }
 
         }
@@ -1230,7 +1230,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile("Error on Deserialize  DicDrivesInfo  Ex :: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
+                CoreStaticMembers.ologger.LogToFile("Error on Deserialize  DicDrivesInfo  Ex :: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
             }
             finally
             {
@@ -1276,7 +1276,7 @@ namespace DordeLix.TormeVel
             }
             catch (Exception oException)
             {
-                StaticMembers.ologger.LogToFile("Error on Deserialize  DriveDriveGUID  Ex :: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
+                CoreStaticMembers.ologger.LogToFile("Error on Deserialize  DriveDriveGUID  Ex :: " + oException.Message, LogActionStatus.Failure, LogActionType.BackupRestore);
                 return false;
             }
             finally

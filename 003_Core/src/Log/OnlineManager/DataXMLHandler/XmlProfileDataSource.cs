@@ -5,7 +5,6 @@ using System.Xml;
 using System.IO;
 using Dalvonia.CommonTypes;
 using JalteTra;
-using ManagedNatives;
 
 namespace Dalvonia.DataXMlHandler
 {

@@ -23,12 +23,13 @@ namespace Dalvonia
         public XmlProfileDataSource(string smartSelectionsDefFile, XmlDocument xDocPolicy)
         {
             m_SmartSelectionsXML = new XmlDocument();
-            m_SmartSelectionsXML.Load(smartSelectionsDefFile);
+            if (File.Exists(smartSelectionsDefFile))
+                m_SmartSelectionsXML.Load(smartSelectionsDefFile);
             m_policyXML = xDocPolicy;
             InitLocationValues();
         }
 
-        private static string GetAllUsersFolder(int FolderID)
+        public static string GetAllUsersFolder(int FolderID)
         {
             if (!Platform.IsMacRunning())
             {

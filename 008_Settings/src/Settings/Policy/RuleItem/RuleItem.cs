@@ -24,6 +24,7 @@ namespace Dalvonia
         protected bool m_isColdStorage;
         protected int m_type;
         public bool bSkipWatch = false;
+        public bool bIncludeAllExtensions;
 
         public abstract void WriteToXML(ref XmlElement items, bool bManualExcludeRule = false);
         public abstract void QueryLocations(ref List<string> locations);

@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using LanreNor;
 using Dalvonia.DataXMlHandler;
-using OnlineManager;
 using Microsoft.Win32.TaskScheduler;
 
 namespace Dalvonia.Scheduler

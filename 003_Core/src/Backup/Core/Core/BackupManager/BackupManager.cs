@@ -1,11 +1,7 @@
 using System.Net.NetworkInformation;
 using Microsoft.Win32.TaskScheduler;
-using SharedLib;
 using Dalvonia.CommonTypes;
 using Dalvonia.DataXMlHandler;
-using Dalvonia.FilePluginAES;
-using Dalvonia.Settings;
-using Dalvonia.VSSManager;
 using DordeLix;
 using LanreNor;
 using System.Resources;

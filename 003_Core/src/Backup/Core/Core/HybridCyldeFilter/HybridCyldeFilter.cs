@@ -4,8 +4,6 @@ using IconOverlyComm;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using Dalvonia.DataXMlHandler;
-using Dalvonia.FileEventsHandler;
-using Dalvonia.Settings;
 using LanreNor;
 
 namespace Dalvonia

@@ -53,7 +53,7 @@ namespace Dalvonia.xDeltaManager
 
         public static string GetBaseFilePath(string sFileLocation)
         {
-            Settings.Settings settings = Settings.Settings.GetInstance();
+            Settings settings = Settings.GetInstance();
             string fileName = HashGenerator.sComputeHashForString(sFileLocation).ToString();
             fileName += Path.GetExtension(sFileLocation);
             return AddBS(settings._DalvoniaPaths.xDeltaTempFolder) + fileName;
@@ -61,7 +61,7 @@ namespace Dalvonia.xDeltaManager
 
         public string GetBlockFilePath(string sFileLocation)
         {
-            Settings.Settings settings = Settings.Settings.GetInstance();
+            Settings settings = Settings.GetInstance();
             string fileName = HashGenerator.sComputeHashForString(sFileLocation).ToString();
             fileName += Path.GetExtension(sFileLocation);
             return settings._DalvoniaPaths.xDeltaBlocksTemp + fileName;
@@ -208,7 +208,7 @@ namespace Dalvonia.xDeltaManager
                     ("-e {0} -s \"{1}\" \"{2}\" \"{3}\"", strCommandLineCPUMode, strBaseFile, sVolumePath, strNewBlockFile);
             }
 
-            Settings.Settings settings = Settings.Settings.GetInstance();
+            Settings settings = Settings.GetInstance();
             try
             {
                 ProcessStartInfo pInfo = new ProcessStartInfo();
@@ -289,7 +289,7 @@ namespace Dalvonia.xDeltaManager
             strCommandline = String.Format
                 ("-d -s \"{0}\" \"{1}\" \"{2}\"", SourceFile, DeltaFile, DestinationFile);
 
-            Settings.Settings settings = Settings.Settings.GetInstance();
+            Settings settings = Settings.GetInstance();
             try
             {
                 ProcessStartInfo pInfo = new ProcessStartInfo();

@@ -3,7 +3,6 @@ using System.IO;
 using System.Xml.Serialization;
 using System.Security.Principal;
 
-using MiscFunc;
 using JalteTra;
 
 namespace Dalvonia.CommonTypes

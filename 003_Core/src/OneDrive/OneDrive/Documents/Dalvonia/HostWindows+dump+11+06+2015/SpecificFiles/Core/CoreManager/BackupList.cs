@@ -6,8 +6,6 @@ using System.Linq;
 using Dalvonia.CommonTypes;
 using System.Threading;
 using System.Configuration;
-using SharedLib;
-using Settings;
 
 namespace Dalvonia.BackupManager
 {
@@ -45,7 +43,7 @@ namespace Dalvonia.BackupManager
             m_dicItemPathToInfo = new Dictionary<string, BackupItem>(InitialCapacity);
 			m_nCurrentIndex = 0;
 
-			Settings.Settings settings = Settings.Settings.GetInstance();
+			Settings settings = Settings.GetInstance();
 			_pendingDBPath = Path.Combine(settings._DalvoniaPaths.DataFolderPath, pendingDBname);
 		}
 

@@ -576,7 +576,7 @@ namespace Dalvonia
 
             if (bIsFolder) // validate that the path is in correct folder format
             {
-                stPath = EmailPathInfo.AddBS(stPath); 
+                stPath = AddBS(stPath); 
             }
 
             curRuleItem = new SingleRuleItem(stPath, false, bIsFolder ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile, isColdStorage);

@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Dalvonia.BackupManager;
+using Dalvonia.CommonTypes;
+using Dalvonia.DataXMlHandler;
+using Dalvonia.Versioning;
+using LanreNor;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    // What gets backed up: a policy turned into Data.xml, the scan into the pending list, the versioning database, the watcher.
+    // The job folder's files are put under a temp folder; the engine's classes are joined as BackupScheduler/BackupManager join them.
+    public class SelectionTests : IDisposable
+    {
+        private readonly string m_root, m_dirA, m_dirB, m_other, m_guidFile;
+        private readonly bool m_guidFileExisted;
+
+        public SelectionTests()
+        {
+            m_root = Programs.NewHome();
+            string job = Path.Combine(m_root, "job");
+            Directory.CreateDirectory(Path.Combine(job, "Data"));
+            Settings oSettings = Settings.GetInstance();
+            if (oSettings._DalvoniaPaths.DriveGUIDFileName == null)
+                Assert.True(oSettings.LoadFeaturesXML());
+            oSettings._DalvoniaPaths.JobFolder = job;
+            oSettings._DalvoniaPaths.DataXMLPath = Path.Combine(job, "Data.xml");
+            oSettings._DalvoniaPaths.PolicyXMLPath = Path.Combine(job, "Policy.xml");
+            oSettings._DalvoniaPaths.SmartSelectionXMLPath = Path.Combine(job, "SmartSelection.xml");
+            oSettings._DalvoniaPaths.RulesXMLPath = Path.Combine(job, "Rules.xml");
+            oSettings._DalvoniaPaths.AutoExcludeXMLPath = Path.Combine(job, "AutoExclude.xml");
+            oSettings._DalvoniaPaths.AutoExcludeXMLPathEx = Path.Combine(job, "AutoExcludeEx.xml");
+            oSettings._DalvoniaPaths.FiltersPath = Path.Combine(job, "Filters.xml");
+            oSettings._DalvoniaPaths.DataFolderPath = Path.Combine(job, "Data");
+            oSettings._DalvoniaPaths.DBPath = Path.Combine(job, "Data", "Snapshots.db");
+            oSettings._DalvoniaPaths.DrivesInfoFilePath = Path.Combine(job, "DriveInfo.dat");
+            oSettings._DalvoniaPaths.LogsFolder = Path.Combine(job, "Logs");
+            CoreStaticMembers.oSettings = new GlobalSettings();
+            CoreStaticMembers.oSettings.nLoadGlobalSettings();
+            CoreStaticMembers.ologger = new JalteTra.Logger("SelectionTests", CoreStaticMembers.oSettings.logSettings);
+            m_guidFile = Path.Combine("/", string.Format(oSettings._DalvoniaPaths.DriveGUIDFileName, "Dalvonia"));
+            m_guidFileExisted = File.Exists(m_guidFile);
+
+            m_dirA = Path.Combine(m_root, "docs");
+            m_dirB = Path.Combine(m_root, "photos");
+            m_other = Path.Combine(m_root, "other");
+            Put(Path.Combine(m_dirA, "a.txt"), "a");
+            Put(Path.Combine(m_dirA, "sub", "b.doc"), "bb");
+            Put(Path.Combine(m_dirA, "c.tmp"), "ccc");
+            Put(Path.Combine(m_dirB, "d.txt"), "dddd");
+            Put(Path.Combine(m_dirB, "e.tmp"), "eeeee");
+            Put(Path.Combine(m_other, "f.txt"), "ffffff");
+            // docs is a custom item (it gets the global exclude mask), photos a policy filter (no mask)
+            File.WriteAllText(oSettings._DalvoniaPaths.PolicyXMLPath,
+                "<Policy><Data><GlobalExclude>.tmp</GlobalExclude><CustomItems><item>" + m_dirA + "</item></CustomItems></Data>" +
+                "<Filters><Filter Path=\"" + m_dirB + "\" Type=\"1\"/></Filters></Policy>");
+            DataXMLGenerator oGenerator = new DataXMLGenerator(true);
+            oGenerator.vParsePolicy();
+            Assert.True(oGenerator.vGenerateDataXML(oSettings._DalvoniaPaths.DataXMLPath));
+        }
+
+        public void Dispose()
+        {
+            global::DordeLix.Sub_Processes.MonitorLayer.Instance.Terminate();
+            if (CoreStaticMembers.oVersioningManager != null)
+                CoreStaticMembers.oVersioningManager.vTerminateDBVersioningManager();
+            CoreStaticMembers.oVersioningManager = null;
+            if (!m_guidFileExisted && File.Exists(m_guidFile))
+                File.Delete(m_guidFile);
+            Directory.Delete(m_root, true);
+        }
+
+        private static void Put(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        // BackupScheduler.InitializeAndStartBackup, then BackupManager.Start(ScanType.Reset) as far as the populator
+        private BackupList Scan()
+        {
+            if (CoreStaticMembers.oVersioningManager != null)
+                CoreStaticMembers.oVersioningManager.vTerminateDBVersioningManager();
+            bool bDBCreated = File.Exists(CoreStaticMembers.oSettings.DataBasePath);
+            CoreStaticMembers.oVersioningManager = new DBVersioningManager(CoreStaticMembers.oSettings.DataBasePath, bDBCreated);
+            CoreStaticMembers.oVersioningManager.DeserializeFrom(CoreStaticMembers.oSettings.DataBasePath);
+            CoreStaticMembers.oVersioningManager.WaitTillProcessingFinish();
+
+            BackupList oBackupList = new BackupList();
+            DataXMLHandler oIncludeHandler = new DataXMLHandler(CoreStaticMembers.oSettings.PolicyXMLFilePath, oBackupList);
+            oIncludeHandler.vGenerateRulesFromDataXMl();
+            oIncludeHandler.vReadAutoExcludeAndFiltersXMLz();
+            oIncludeHandler.MergeRules();
+            oBackupList.DeleteDumpData();
+
+            FilesPopulator oPopulator = new FilesPopulator(oIncludeHandler, oBackupList);
+            ManualResetEvent evtDone = new ManualResetEvent(false);
+            oPopulator.PopulatorCompletedEvent += nCount => evtDone.Set();
+            oPopulator.Start();
+            Assert.True(evtDone.WaitOne(60000));
+            Assert.True(oPopulator.MrePopulaterStart.WaitOne(0));
+            Assert.Equal(oBackupList.GetCount(), oPopulator.nPopulatedCount);
+            return oBackupList;
+        }
+
+        private string[] Pending(BackupList oBackupList)
+        {
+            return oBackupList.lstGetCopyOfList().Select(p => p.Substring(m_root.Length + 1)).OrderBy(p => p).ToArray();
+        }
+
+        [Fact]
+        public void PolicyGivesDataXmlWhoseRulesTheScannerFollows()
+        {
+            BackupList oBackupList = Scan();
+            Assert.Equal(new[] { "docs/a.txt", "docs/sub/b.doc", "photos/d.txt", "photos/e.tmp" }, Pending(oBackupList));
+            oBackupList.Terminate();
+        }
+
+        [Fact]
+        public void VersioningTellsUnchangedChangedNewRenamedAndDeletedFiles()
+        {
+            // the engine starts the watcher with the scan; it loads the drives the deletion check waits for
+            new global::DordeLix.DordeLix().vStartWatcher(Settings.GetInstance()._DalvoniaPaths.DataXMLPath, Settings.GetInstance()._DalvoniaPaths.AutoExcludeXMLPath);
+            BackupList oBackupList = Scan();
+            foreach (string sPath in oBackupList.lstGetCopyOfList())
+            {
+                FileInfo fi = new FileInfo(sPath);
+                Assert.True(CoreStaticMembers.oVersioningManager.AddItem(fi.FullName, fi.LastWriteTimeUtc, fi.Length, 0));
+            }
+            oBackupList.Terminate();
+
+            oBackupList = Scan();
+            Assert.Empty(Pending(oBackupList));
+            Assert.Empty(CoreStaticMembers.oVersioningManager.GetDeletedItems());
+            oBackupList.Terminate();
+
+            File.AppendAllText(Path.Combine(m_dirA, "a.txt"), " changed");
+            Put(Path.Combine(m_dirB, "new.txt"), "new file");
+            File.Move(Path.Combine(m_dirA, "sub", "b.doc"), Path.Combine(m_dirA, "sub", "b2.doc"));
+            File.Delete(Path.Combine(m_dirB, "d.txt"));
+
+            oBackupList = Scan();
+            VersioningManager oVersioning = CoreStaticMembers.oVersioningManager;
+            Assert.Equal(new[] { "docs/a.txt", "docs/sub/b2.doc", "photos/new.txt" }, Pending(oBackupList));
+            Assert.Equal(1, oVersioning.nModifedFilesCount);
+            List<RenamedPath> lstRenamed = new RenamedFilesDetector().lstGetRenamedFilesList(oVersioning.GetDeletedItems(), oBackupList);
+            Assert.Equal(Path.Combine(m_dirA, "sub", "b.doc") + " -> " + Path.Combine(m_dirA, "sub", "b2.doc"),
+                         string.Join(";", lstRenamed.Select(r => r.sOldFilePath + " -> " + r.sNewFilePath)));
+            Assert.Equal(new[] { "docs/a.txt", "photos/new.txt" }, Pending(oBackupList));
+            oVersioning.HandleRenamedItems(lstRenamed);
+            Assert.Equal(new[] { Path.Combine(m_dirB, "d.txt") }, oVersioning.HandleDeletedItems().Select(d => d.sFilePath));
+            oBackupList.Terminate();
+        }
+
+        [Fact]
+        public void WatcherReportsOnlyFilesTheSelectionIncludes()
+        {
+            List<string> lstReported = new List<string>();
+            global::DordeLix.DordeLix oWatcher = new global::DordeLix.DordeLix();
+            oWatcher.eventFileChanged += e => { lock (lstReported) lstReported.Add(e.OldPath.FullName); };
+            oWatcher.vStartWatcher(Settings.GetInstance()._DalvoniaPaths.DataXMLPath, Settings.GetInstance()._DalvoniaPaths.AutoExcludeXMLPath);
+
+            Put(Path.Combine(m_dirA, "x.tmp"), "masked out");
+            Put(Path.Combine(m_other, "y.txt"), "not selected");
+            Put(Path.Combine(m_dirA, "sub", "new.txt"), "selected");
+            for (int i = 0; i < 100 && !lstReported.Contains(Path.Combine(m_dirA, "sub", "new.txt")); i++)
+                Thread.Sleep(100);
+            Thread.Sleep(500);
+            oWatcher.vStopWatcher();
+            lock (lstReported)
+                Assert.Equal(new[] { Path.Combine(m_dirA, "sub", "new.txt") }, lstReported.Distinct());
+        }
+    }
+}

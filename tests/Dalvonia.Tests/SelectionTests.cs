@@ -174,5 +174,27 @@ namespace Dalvonia.Tests
             lock (lstReported)
                 Assert.Equal(new[] { Path.Combine(m_dirA, "sub", "new.txt") }, lstReported.Distinct());
         }
+        [Fact]
+        public void ManualExclusionIsNeitherScannedNorWatched()
+        {
+            string sSub = Path.Combine(m_dirA, "sub");
+            new DataXMLGenerator(false).vAddExcludeFile(new List<string> { sSub + Path.DirectorySeparatorChar });
+            BackupList oBackupList = Scan();
+            Assert.Equal(new[] { "docs/a.txt", "photos/d.txt", "photos/e.tmp" }, Pending(oBackupList));
+            oBackupList.Terminate();
+
+            List<string> lstReported = new List<string>();
+            global::DordeLix.DordeLix oWatcher = new global::DordeLix.DordeLix();
+            oWatcher.eventFileChanged += e => { lock (lstReported) lstReported.Add(e.OldPath.FullName); };
+            oWatcher.vStartWatcher(Settings.GetInstance()._DalvoniaPaths.DataXMLPath, Settings.GetInstance()._DalvoniaPaths.AutoExcludeXMLPath);
+            Put(Path.Combine(sSub, "excluded.txt"), "excluded");
+            Put(Path.Combine(m_dirA, "kept.txt"), "kept");
+            for (int i = 0; i < 100 && !lstReported.Contains(Path.Combine(m_dirA, "kept.txt")); i++)
+                Thread.Sleep(100);
+            Thread.Sleep(500);
+            oWatcher.vStopWatcher();
+            lock (lstReported)
+                Assert.Equal(new[] { Path.Combine(m_dirA, "kept.txt") }, lstReported.Distinct());
+        }
     }
 }

@@ -4,7 +4,6 @@ using Dalvonia.DataXMlHandler;
 using LanreNor;
 using Dalvonia.CommonTypes;
 using System.Xml;
-using Dalvonia.VSSManager;
 
 namespace Dalvonia.BackupManager
 {

@@ -156,24 +156,30 @@ namespace Dalvonia.Tests
             oBackupList.Terminate();
         }
 
-        [Fact]
-        public void WatcherReportsOnlyFilesTheSelectionIncludes()
+        // Starts the watcher as BackupManager.Start does, writes the files and returns what it reported once the last one is seen
+        private string[] Watch(params string[] arrPaths)
         {
             List<string> lstReported = new List<string>();
             global::DordeLix.DordeLix oWatcher = new global::DordeLix.DordeLix();
             oWatcher.eventFileChanged += e => { lock (lstReported) lstReported.Add(e.OldPath.FullName); };
             oWatcher.vStartWatcher(Settings.GetInstance()._DalvoniaPaths.DataXMLPath, Settings.GetInstance()._DalvoniaPaths.AutoExcludeXMLPath);
-
-            Put(Path.Combine(m_dirA, "x.tmp"), "masked out");
-            Put(Path.Combine(m_other, "y.txt"), "not selected");
-            Put(Path.Combine(m_dirA, "sub", "new.txt"), "selected");
-            for (int i = 0; i < 100 && !lstReported.Contains(Path.Combine(m_dirA, "sub", "new.txt")); i++)
+            foreach (string sPath in arrPaths)
+                Put(sPath, Path.GetFileName(sPath));
+            for (int i = 0; i < 100 && !lstReported.Contains(arrPaths.Last()); i++)
                 Thread.Sleep(100);
             Thread.Sleep(500);
             oWatcher.vStopWatcher();
             lock (lstReported)
-                Assert.Equal(new[] { Path.Combine(m_dirA, "sub", "new.txt") }, lstReported.Distinct());
+                return lstReported.Distinct().ToArray();
         }
+
+        [Fact]
+        public void WatcherReportsOnlyFilesTheSelectionIncludes()
+        {
+            string sSelected = Path.Combine(m_dirA, "sub", "new.txt");
+            Assert.Equal(new[] { sSelected }, Watch(Path.Combine(m_dirA, "x.tmp"), Path.Combine(m_other, "y.txt"), sSelected));
+        }
+
         [Fact]
         public void ManualExclusionIsNeitherScannedNorWatched()
         {
@@ -183,18 +189,8 @@ namespace Dalvonia.Tests
             Assert.Equal(new[] { "docs/a.txt", "photos/d.txt", "photos/e.tmp" }, Pending(oBackupList));
             oBackupList.Terminate();
 
-            List<string> lstReported = new List<string>();
-            global::DordeLix.DordeLix oWatcher = new global::DordeLix.DordeLix();
-            oWatcher.eventFileChanged += e => { lock (lstReported) lstReported.Add(e.OldPath.FullName); };
-            oWatcher.vStartWatcher(Settings.GetInstance()._DalvoniaPaths.DataXMLPath, Settings.GetInstance()._DalvoniaPaths.AutoExcludeXMLPath);
-            Put(Path.Combine(sSub, "excluded.txt"), "excluded");
-            Put(Path.Combine(m_dirA, "kept.txt"), "kept");
-            for (int i = 0; i < 100 && !lstReported.Contains(Path.Combine(m_dirA, "kept.txt")); i++)
-                Thread.Sleep(100);
-            Thread.Sleep(500);
-            oWatcher.vStopWatcher();
-            lock (lstReported)
-                Assert.Equal(new[] { Path.Combine(m_dirA, "kept.txt") }, lstReported.Distinct());
+            string sKept = Path.Combine(m_dirA, "kept.txt");
+            Assert.Equal(new[] { sKept }, Watch(Path.Combine(sSub, "excluded.txt"), sKept));
         }
     }
 }

@@ -51,12 +51,13 @@ namespace Dalvonia.Tests
             Put(Path.Combine(m_dirA, "a.txt"), "a");
             Put(Path.Combine(m_dirA, "sub", "b.doc"), "bb");
             Put(Path.Combine(m_dirA, "c.tmp"), "ccc");
+            Put(Path.Combine(m_dirA, "sub", "g.bak"), "ggggggg");
             Put(Path.Combine(m_dirB, "d.txt"), "dddd");
             Put(Path.Combine(m_dirB, "e.tmp"), "eeeee");
             Put(Path.Combine(m_other, "f.txt"), "ffffff");
             // docs is a custom item (it gets the global exclude mask), photos a policy filter (no mask)
             File.WriteAllText(oSettings._DalvoniaPaths.PolicyXMLPath,
-                "<Policy><Data><GlobalExclude>.tmp</GlobalExclude><CustomItems><item>" + m_dirA + "</item></CustomItems></Data>" +
+                "<Policy><Data><GlobalExclude>.tmp;.bak</GlobalExclude><CustomItems><item>" + m_dirA + "</item></CustomItems></Data>" +
                 "<Filters><Filter Path=\"" + m_dirB + "\" Type=\"1\"/></Filters></Policy>");
             DataXMLGenerator oGenerator = new DataXMLGenerator(true);
             oGenerator.vParsePolicy();

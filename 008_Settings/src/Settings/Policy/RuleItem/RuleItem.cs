@@ -129,12 +129,12 @@ namespace Dalvonia
                 if (m_excludedExtensions.Count > 0)
                 {
                     item.SetAttribute("masktype", "2");
-                    item.SetAttribute("mask", string.Join(",", m_excludedExtensions.ToArray()));
+                    item.SetAttribute("mask", string.Join(";", m_excludedExtensions.ToArray()));
                 }
                 if (m_IncludeExtensions.Count > 0)
                 {
                     item.SetAttribute("masktype", "0");
-                    item.SetAttribute("mask", string.Join(",", m_IncludeExtensions.ToArray()));                    
+                    item.SetAttribute("mask", string.Join(";", m_IncludeExtensions.ToArray()));                    
                 }
                 if (bSkipWatch)
                     item.SetAttribute("skipwatch", "1");                

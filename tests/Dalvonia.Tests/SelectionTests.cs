@@ -14,10 +14,16 @@ namespace Dalvonia.Tests
 {
     // What gets backed up: a policy turned into Data.xml, the scan into the pending list, the versioning database, the watcher.
     // The job folder's files are put under a temp folder; the engine's classes are joined as BackupScheduler/BackupManager join them.
+    // They point the Settings singleton's paths elsewhere for a while: no other test runs meanwhile.
+    [CollectionDefinition("Settings paths", DisableParallelization = true)]
+    public class SettingsPathsCollection { }
+
+    [Collection("Settings paths")]
     public class SelectionTests : IDisposable
     {
         private readonly string m_root, m_dirA, m_dirB, m_other, m_guidFile;
         private readonly bool m_guidFileExisted;
+        private readonly DalvoniaPaths m_savedPaths;
 
         public SelectionTests()
         {
@@ -27,6 +33,7 @@ namespace Dalvonia.Tests
             Settings oSettings = Settings.GetInstance();
             if (oSettings._DalvoniaPaths.DriveGUIDFileName == null)
                 Assert.True(oSettings.LoadFeaturesXML());
+            m_savedPaths = oSettings._DalvoniaPaths;
             oSettings._DalvoniaPaths.JobFolder = job;
             oSettings._DalvoniaPaths.DataXMLPath = Path.Combine(job, "Data.xml");
             oSettings._DalvoniaPaths.PolicyXMLPath = Path.Combine(job, "Policy.xml");
@@ -73,6 +80,7 @@ namespace Dalvonia.Tests
             if (!m_guidFileExisted && File.Exists(m_guidFile))
                 File.Delete(m_guidFile);
             Directory.Delete(m_root, true);
+            Settings.GetInstance()._DalvoniaPaths = m_savedPaths;
         }
 
         private static void Put(string path, string text)

@@ -444,6 +444,8 @@ namespace Dalvonia
                 {
 
 
+                    if (Platform.IsMacRunning())
+                        return sFilter.Replace("FOLDERID_Downloads", AddBS(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Downloads")));
                     if (Environment.OSVersion.Version.Major <= 5)
                     {
                         return "";
@@ -574,7 +576,7 @@ namespace Dalvonia
 
             if (bIsFolder) // validate that the path is in correct folder format
             {
-                stPath = EmailPathInfo.AddBS(stPath); 
+                stPath = AddBS(stPath); 
             }
 
             curRuleItem = new SingleRuleItem(stPath, false, bIsFolder ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile, isColdStorage);

@@ -24,6 +24,7 @@ namespace Dalvonia
         protected bool m_isColdStorage;
         protected int m_type;
         public bool bSkipWatch = false;
+        public bool bIncludeAllExtensions;
 
         public abstract void WriteToXML(ref XmlElement items, bool bManualExcludeRule = false);
         public abstract void QueryLocations(ref List<string> locations);
@@ -128,12 +129,12 @@ namespace Dalvonia
                 if (m_excludedExtensions.Count > 0)
                 {
                     item.SetAttribute("masktype", "2");
-                    item.SetAttribute("mask", string.Join(",", m_excludedExtensions.ToArray()));
+                    item.SetAttribute("mask", string.Join(";", m_excludedExtensions.ToArray()));
                 }
                 if (m_IncludeExtensions.Count > 0)
                 {
                     item.SetAttribute("masktype", "0");
-                    item.SetAttribute("mask", string.Join(",", m_IncludeExtensions.ToArray()));                    
+                    item.SetAttribute("mask", string.Join(";", m_IncludeExtensions.ToArray()));                    
                 }
                 if (bSkipWatch)
                     item.SetAttribute("skipwatch", "1");                

@@ -342,7 +342,7 @@ namespace VSSManager
 		// the drive of the requested sFileName, it will also possibly create snapshots for more drives than the already existing drives in the snapshot set,
 		// further volume path requests don't require a re-creation of the snapshot set if the requested drives fall within the ones already
 		// created..
-		public bool GetVssVolumePath(string sFileName, out string sVolumePath)
+		public bool GetVssVolumePath(string sFileName, ref string sVolumePath)
 		{
 			if (CreateVSSSnapshot())
 			{

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using LanreNor;
-using OnlineHandlerBase;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using VSSManager;
 using JalteTra;
-using Settings;
 
 namespace BririRo
 {
@@ -42,7 +41,7 @@ namespace BririRo
 
                     lock (oLockObject)
                     {
-                        this.k(sDestination, Suceess, erroCode, nFileId);
+                        this.ProgressDownloadSingleComplete(sDestination, Suceess, erroCode, nFileId);
                     }
                 }
             }

@@ -121,7 +121,7 @@ namespace BririRo
                                                      ex);
                         }
 
-                        if (enumError == VssChecker.VSSError.DefaultValue)
+                        if (enumError == VssChecker.VSSError.DoNotUseVSS)
                         {
                             gsFile.sBackupFileSource = originalFilePath;
                             if (!string.IsNullOrEmpty(oGSFile.VSSPath))

@@ -11,7 +11,7 @@ using System.Xml.Serialization;
 using System.Threading;
 using System.Xml;
 using JalteTra;
-using OnlineHandlerBase;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using Dalvonia;
 using LanreNor;
 
@@ -36,85 +36,85 @@ namespace Timeline.Online
                                 fsSource.Close();
                         }
                         catch (Exception) { }
-                        u(fsFile.fileSource, true, LanreNor.DalvoniaErrorCodes.CI_OK);
+                        UploadCompleteInner(fsFile.fileSource, true, LanreNor.DalvoniaErrorCodes.CI_OK);
                         OntheflyZipStream.vDeleteStateFilesOnComplete(fsFile.fileSource);
                         return false;
                     }
                       return true;
                 case LanreNor.DalvoniaErrorCodes.XSP_IO_ERROR_SERVER_SIDE:
                       _logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      u(fsFile.fileSource, false, LanreNor.DalvoniaErrorCodes.XSP_IO_ERROR_SERVER_SIDE);
+                      UploadCompleteInner(fsFile.fileSource, false, LanreNor.DalvoniaErrorCodes.XSP_IO_ERROR_SERVER_SIDE);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_AUTHENTICATION_FAILURE:
                       _logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(LanreNor.DalvoniaErrorCodes.XSP_AUTHENTICATION_FAILURE, errorMessage);
+                      ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_AUTHENTICATION_FAILURE, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_INVALID_PASSWORD:
                       _logger.LogToFile("     XspManager ploadChunks InvalidPassword (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(LanreNor.DalvoniaErrorCodes.XSP_INVALID_PASSWORD, errorMessage);
+                      ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INVALID_PASSWORD, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_ACCESS_DENIED_SERVER_SIDE:
                       _logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      u(fsFile.fileSource, false, LanreNor.DalvoniaErrorCodes.XSP_ACCESS_DENIED_SERVER_SIDE);
+                      UploadCompleteInner(fsFile.fileSource, false, LanreNor.DalvoniaErrorCodes.XSP_ACCESS_DENIED_SERVER_SIDE);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION:
                       _logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION, errorMessage);
+                      ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_MACHINE_SUSPENDED:
                       _logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(LanreNor.DalvoniaErrorCodes.XSP_MACHINE_SUSPENDED, errorMessage);
+                      ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_MACHINE_SUSPENDED, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_SUSPENDED:
                       _logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_SUSPENDED, errorMessage);
+                      ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_SUSPENDED, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_USER_SUSPENDED:
                       _logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(LanreNor.DalvoniaErrorCodes.XSP_USER_SUSPENDED, errorMessage);
+                      ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_USER_SUSPENDED, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_EXPIRED:
                       _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_EXPIRED, errorMessage);
+                      ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_EXPIRED, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_MACHINE_QUOTA_EXCEEDED:
                       _logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(LanreNor.DalvoniaErrorCodes.XSP_MACHINE_QUOTA_EXCEEDED, errorMessage);
+                      ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_MACHINE_QUOTA_EXCEEDED, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_DELETED_MACHINE:
                       _logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(LanreNor.DalvoniaErrorCodes.XSP_DELETED_MACHINE, errorMessage);
+                      ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_DELETED_MACHINE, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_USER_QUOTA_EXCEEDED:
                       _logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(enumErrorCode, errorMessage);
+                      ErrorOccurredInner(enumErrorCode, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_QUOTA_EXCEEDED:
                       _logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      af(enumErrorCode, errorMessage);
+                      ErrorOccurredInner(enumErrorCode, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.DEDUP_FILE_EXISTS:
                       _logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      u(fsFile.fileSource, true, LanreNor.DalvoniaErrorCodes.CI_OK);
+                      UploadCompleteInner(fsFile.fileSource, true, LanreNor.DalvoniaErrorCodes.CI_OK);
                       OntheflyZipStream.vDeleteStateFilesOnComplete(fsFile.fileSource);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.CI_FILE_ABORTED:
-                      u(fsFile.fileSource, false, LanreNor.DalvoniaErrorCodes.CI_FILE_ABORTED);
+                      UploadCompleteInner(fsFile.fileSource, false, LanreNor.DalvoniaErrorCodes.CI_FILE_ABORTED);
                       _logger.LogToFile("     XspManager UploadChunks FileAborted ... ", LogActionStatus.Error, LogActionType.Error);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_TRYING_TO_UPLOAD_WITH_UPLOAD_ID_FIRST_TIME:
                       _logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                      u(fsFile.fileSource, false, LanreNor.DalvoniaErrorCodes.XSP_TRYING_TO_UPLOAD_WITH_UPLOAD_ID_FIRST_TIME);
+                      UploadCompleteInner(fsFile.fileSource, false, LanreNor.DalvoniaErrorCodes.XSP_TRYING_TO_UPLOAD_WITH_UPLOAD_ID_FIRST_TIME);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.XSP_INVALID_CHECKSUM_ERROR:
-                      af(enumErrorCode, errorMessage);
+                      ErrorOccurredInner(enumErrorCode, errorMessage);
                       return false;
                 case LanreNor.DalvoniaErrorCodes.CI_FILE_PAUSED:
                       _logger.LogToFile("     XspManager UploadChunks FilePaused ... ", LogActionStatus.Error, LogActionType.Error);
                     return false;
                 default:
                       _logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                    af(enumErrorCode, errorMessage);
+                    ErrorOccurredInner(enumErrorCode, errorMessage);
                     return false;
             }
         }
@@ -260,11 +260,11 @@ namespace Timeline.Online
 
                             if (bytesRead > 0)
                             {
-                                t.Invoke(filenameToUpload, bytecounter, totalCount, gsFiles.Length, bytesRead, false);
+                                UploadProgressInner.Invoke(filenameToUpload, bytecounter, totalCount, gsFiles.Length, bytesRead, false);
                             }
 
                             //throttlecounter
-                            ak.Invoke();
+                            ThrottleInner.Invoke();
 
                             if (_abortSignal)
                             {
@@ -335,7 +335,7 @@ namespace Timeline.Online
                         if (headers["UserFlags"] != null)
                         {
                             _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + headers["UserFlags"].ToString(), LogActionStatus.Error, LogActionType.Error);
-                            aj.BeginInvoke(int.Parse(headers["UserFlags"].ToString()), null, null);
+                            UserFlagsEventInner.BeginInvoke(int.Parse(headers["UserFlags"].ToString()), null, null);
                         }
                         else
                             _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", LogActionStatus.Error, LogActionType.Error);
@@ -369,7 +369,7 @@ namespace Timeline.Online
                     else
                     {
                         _logger.LogToFile("     XspManager Upload Full Files Missing ErrorCode From XSP Server.", LogActionStatus.Error, LogActionType.Debug);
-                        af(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION, "Missing ErrorCode From XSP Server.");
+                        ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION, "Missing ErrorCode From XSP Server.");
                     }
 
                     if (Convert.ToInt32(errorCode) == 0)
@@ -387,64 +387,64 @@ namespace Timeline.Online
                             }
                             errorCodes[i] = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(FilesWNErrors.GetElementsByTagName("File")[i].InnerText.Trim());
                         }
-                        z(fileErrors, completeList, errorCodes, checksumList);
+                        UploadMultiFilesCompleteInner(fileErrors, completeList, errorCodes, checksumList);
                         return;
                     }
                     switch ((LanreNor.DalvoniaErrorCodes)Convert.ToInt32(errorCode))
                     {
                         case LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION:
                             _logger.LogToFile("     XspManager Upload Full Files Internal Exeption (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                            af(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_AUTHENTICATION_FAILURE:
                             _logger.LogToFile("     XspManager Upload Full Files AuthenticationError (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                            af(LanreNor.DalvoniaErrorCodes.XSP_AUTHENTICATION_FAILURE, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_AUTHENTICATION_FAILURE, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_INVALID_PASSWORD:
                             _logger.LogToFile("     XspManager Upload Full Files InvalidPassword (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                            af(LanreNor.DalvoniaErrorCodes.XSP_INVALID_PASSWORD, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INVALID_PASSWORD, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_MACHINE_QUOTA_EXCEEDED:
                             _logger.LogToFile("     XspManager Upload Full Files MachineQuotaExceeded (Server Side)", LogActionStatus.Error, LogActionType.Error);                
-                            af(LanreNor.DalvoniaErrorCodes.XSP_MACHINE_QUOTA_EXCEEDED, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_MACHINE_QUOTA_EXCEEDED, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_MACHINE_SUSPENDED:
                             _logger.LogToFile("     XspManager Upload Full Files MachineSuspended (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                            af(LanreNor.DalvoniaErrorCodes.XSP_MACHINE_SUSPENDED, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_MACHINE_SUSPENDED, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_SUSPENDED:
                             _logger.LogToFile("     XspManager Upload Full Files AccountSuspended (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                            af(LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_SUSPENDED, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_SUSPENDED, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_USER_SUSPENDED:
                             _logger.LogToFile("     XspManager Upload Full Files UserSuspended (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                            af(LanreNor.DalvoniaErrorCodes.XSP_USER_SUSPENDED, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_USER_SUSPENDED, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_EXPIRED:
                             _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                            af(LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_EXPIRED, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_EXPIRED, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_USER_QUOTA_EXCEEDED:
                             _logger.LogToFile("     XspManager Upload Full Files UserQuotaExceeded (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                            af(LanreNor.DalvoniaErrorCodes.XSP_USER_QUOTA_EXCEEDED, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_USER_QUOTA_EXCEEDED, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_QUOTA_EXCEEDED:
                             _logger.LogToFile("     XspManager Upload Full Files AccountQuotaExceeded (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                            af(LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_QUOTA_EXCEEDED, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_ACCOUNT_QUOTA_EXCEEDED, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_DELETED_MACHINE:
                             _logger.LogToFile("     XspManager Upload Full Files DeletedMachine (Server Side)", LogActionStatus.Error, LogActionType.Error);
-                            af(LanreNor.DalvoniaErrorCodes.XSP_DELETED_MACHINE, errorMessage);
+                            ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_DELETED_MACHINE, errorMessage);
                             break;
 
                         case LanreNor.DalvoniaErrorCodes.XSP_INVALID_TIMESTAMP:
@@ -455,7 +455,7 @@ namespace Timeline.Online
 
                         default:
                             _logger.LogToFile("     XspManager Upload Full Files Default Case (Server Side): " + errorCode.ToString(), LogActionStatus.Error, LogActionType.Error);
-                            af((LanreNor.DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
+                            ErrorOccurredInner((LanreNor.DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessage);
                             break;
                     }
                 }
@@ -464,7 +464,7 @@ namespace Timeline.Online
                     if (myHttpWebRequest != null)
                         myHttpWebRequest.Abort();
                     _logger.LogToFile("     XspManager Upload Full Files:" + e.Message, LogActionStatus.Error, LogActionType.Exception);
-                    af(LanreNor.DalvoniaErrorCodes.XSP_IO_ERROR_SERVER_SIDE, e.Message.ToString());
+                    ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_IO_ERROR_SERVER_SIDE, e.Message.ToString());
                 }
                 catch (WebException e)
                 {
@@ -493,7 +493,7 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        af(LanreNor.DalvoniaErrorCodes.XSP_CANNOT_CONNECT_TO_HOST, e.Message.ToString());
+                        ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_CANNOT_CONNECT_TO_HOST, e.Message.ToString());
                     }
                     #endregion
                 }
@@ -501,13 +501,13 @@ namespace Timeline.Online
                 {
                     myHttpWebRequest.Abort();
                     _logger.LogToFile("     XspManager Upload Full Files:" + e.Message, LogActionStatus.Error, LogActionType.Exception);
-                    af(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION, e.Message.ToString());
+                    ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION, e.Message.ToString());
                 }
             }
             catch (System.IO.IOException e)
             {
                 _logger.LogToFile("     XspManager Upload Full Files:" + e.Message, LogActionStatus.Error, LogActionType.Exception);
-                af(LanreNor.DalvoniaErrorCodes.XSP_IO_ERROR_SERVER_SIDE, e.Message.ToString());
+                ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_IO_ERROR_SERVER_SIDE, e.Message.ToString());
             }
             catch (WebException e)
             {
@@ -534,14 +534,14 @@ namespace Timeline.Online
                 }
                 else
                 {
-                    af(LanreNor.DalvoniaErrorCodes.XSP_CANNOT_CONNECT_TO_HOST, e.Message.ToString());
+                    ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_CANNOT_CONNECT_TO_HOST, e.Message.ToString());
                 }
                 #endregion
             }
             catch (Exception e)
             {
                 _logger.LogToFile("     XspManager Upload Full Files:" + e.Message, LogActionStatus.Error, LogActionType.Exception);
-                af(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION, e.Message.ToString());
+                ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_WEB_EXCEPTION, e.Message.ToString());
             }
             finally
             {

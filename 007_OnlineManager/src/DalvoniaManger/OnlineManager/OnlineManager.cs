@@ -5,7 +5,6 @@ using System.Timers;
 using System.Drawing;
 using System.Net.Mime;
 using System.Threading;
-using Settings.Classes;
 using LanreNor;
 using System.Net.Sockets;
 using System.Net.Security;
@@ -930,7 +929,7 @@ namespace BririRo
                 {
                     onlineObject.GetMachineInfoEvent += new OnlineHandlerBase.MachineStatusInfoDelegate(onlineObject_GetMachineInfoEvent);
 
-                    this.ologger.LogToFile("BEGIN Recieving Create User Result from XSPHandler", JalteTra.LogActionStatus.Start, JalteTra.LogActionType.Method);
+                    ologger.LogToFile("BEGIN Recieving Create User Result from XSPHandler", JalteTra.LogActionStatus.Start, JalteTra.LogActionType.Method);
                     String sretResult = String.Empty;
                     DalvoniaErrorCodes enCreateUserErrorCode;
                     onlineObject.CreateUser(sCreateUserClientXML, out enCreateUserErrorCode, out sretResult);
@@ -950,7 +949,7 @@ namespace BririRo
                     ologger.LogToFile("BEGIN Sending Create User to Service using PipeClient MessaGE ::: " + oOPXml.OuterXml, JalteTra.LogActionStatus.Start, JalteTra.LogActionType.Method);
                     vSendPipeMessage(oOPXml.OuterXml, true);
                     ologger.LogToFile("END Sending Create User to Service using PipeClient ", JalteTra.LogActionStatus.End, JalteTra.LogActionType.Method);
-                    this.ologger.LogToFile("END Recieving Create User Result from XSPHandler", JalteTra.LogActionStatus.End, JalteTra.LogActionType.Method);
+                    ologger.LogToFile("END Recieving Create User Result from XSPHandler", JalteTra.LogActionStatus.End, JalteTra.LogActionType.Method);
 
                 }
 

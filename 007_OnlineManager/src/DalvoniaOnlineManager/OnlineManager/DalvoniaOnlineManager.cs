@@ -14,7 +14,7 @@ using ChunkSizeCalculator;
 using JalteTra;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using OnlineHandlerBase;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 
 namespace BririRo
 {

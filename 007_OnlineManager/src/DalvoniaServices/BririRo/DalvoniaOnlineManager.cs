@@ -6,6 +6,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Timers;
 using Dalvonia;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using JalteTra;
 using Timeline.Online;
 using ICSharpCode.SharpZipLib.Zip;

@@ -6,9 +6,7 @@ using System.Xml;
 using System.Threading;
 using LanreNor;
 using ChunkSizeCalculator;
-using OnlineLib;
 using JalteTra;
-using DalvoniaCommonLib;
 using BririRo;
 using System.Diagnostics;
 

@@ -89,22 +89,22 @@ namespace Timeline.Online
                                 {
                                     if (headers["MachineStatus"] != null)
                                     {
-                                        ai(new MachineStatusInfo());
+                                        MachineStatusInfoInner(new MachineStatusInfo());
                                     }
 
                                     _logger.LogToFile("     XspManager Remove ErrorCode: " + errorCodeStr, LogActionStatus.LOG_INFO, LogActionType.LOG_NONE);
                                     switch ((DalvoniaErrorCodes)Convert.ToInt32(errorCodeStr))
                                     {
                                         case DalvoniaErrorCodes.ERR_RESPONSE_SUCCESS:
-                                            ab(DalvoniaErrorCodes.ERR_RESPONSE_SUCCESS, message, fileName);
+                                            RemoveMultiFilesCompleteInner(DalvoniaErrorCodes.ERR_RESPONSE_SUCCESS, message, fileName);
                                             break;
                                         case DalvoniaErrorCodes.ERR_NO_VALID_USER:
                                             _logger.LogToFile("     XspManager Remove Authentication Error (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            af(DalvoniaErrorCodes.ERR_NO_VALID_USER, message);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ERR_NO_VALID_USER, message);
                                             break;
                                         case DalvoniaErrorCodes.ERR_IO_EXCEPTION:
                                             _logger.LogToFile("     XspManager Remove IO Error (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            af(DalvoniaErrorCodes.ERR_IO_EXCEPTION, message);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ERR_IO_EXCEPTION, message);
                                             break;
                                         case DalvoniaErrorCodes.ERR_INVALID_TIMESTAMP:
                                             _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
@@ -118,15 +118,15 @@ namespace Timeline.Online
                                             break;
                                         case DalvoniaErrorCodes.ERR_SETTING_FAILED:
                                             _logger.LogToFile("     XspManager Remove Settings Error (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            af(DalvoniaErrorCodes.ERR_SETTING_FAILED, message);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ERR_SETTING_FAILED, message);
                                             break;
                                         case DalvoniaErrorCodes.ERR_INTERNAL_EXCEPTION:
                                             _logger.LogToFile("     XspManager Remove Internal Exception (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            af(DalvoniaErrorCodes.ERR_INTERNAL_EXCEPTION, message);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ERR_INTERNAL_EXCEPTION, message);
                                             break;
                                         default:
                                             _logger.LogToFile("     XspManager Remove (Server Side) : " + errorCodeStr, LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            af((DalvoniaErrorCodes)Convert.ToInt32(errorCodeStr), message);
+                                            ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(errorCodeStr), message);
                                             break;
                                     }
                                 }
@@ -141,7 +141,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        af(DalvoniaErrorCodes.ERR_WEB_EXCEPTION, message);
+                                        ErrorOccurredInner(DalvoniaErrorCodes.ERR_WEB_EXCEPTION, message);
                                     }
                                 }
                             }
@@ -156,18 +156,18 @@ namespace Timeline.Online
             catch (IOException ioEx)
             {
                 _logger.LogToFile("     XspManager Remove: " + ioEx.Message, LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                af(DalvoniaErrorCodes.ERR_IO_EXCEPTION, ioEx.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.ERR_IO_EXCEPTION, ioEx.Message);
             }
             catch (WebException webEx)
             {
                 _logger.LogToFile("     XspManager Remove Web Exception", LogActionStatus.LOG_FINE, LogActionType.LOG_NONE);
                 _logger.LogToFile("     XspManager Remove WebException ", LogActionStatus.LOG_INFO, LogActionType.LOG_WARNING);
-                af(DalvoniaErrorCodes.ERR_WEB_EXCEPTION, webEx.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.ERR_WEB_EXCEPTION, webEx.Message);
             }
             catch (Exception ex)
             {
                 _logger.LogToFile("     XspManager Remove: " + ex.Message, LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                af(DalvoniaErrorCodes.ERR_INTERNAL_EXCEPTION, ex.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.ERR_INTERNAL_EXCEPTION, ex.Message);
             }
 
         }
@@ -251,22 +251,22 @@ namespace Timeline.Online
                                 {
                                     if (headers["MachineStatus"] != null)
                                     {
-                                        ai(new MachineStatusInfo());
+                                        MachineStatusInfoInner(new MachineStatusInfo());
                                     }
 
                                     _logger.LogToFile("     XspManager Rename ErrorCode: " + errorCodeStr, LogActionStatus.LOG_INFO, LogActionType.LOG_NONE);
                                     switch ((DalvoniaErrorCodes)Convert.ToInt32(errorCodeStr))
                                     {
                                         case DalvoniaErrorCodes.ERR_RESPONSE_SUCCESS:
-                                            ac(DalvoniaErrorCodes.ERR_RESPONSE_SUCCESS, message, FileNames);
+                                            RenameMultiFilesCompleteInner(DalvoniaErrorCodes.ERR_RESPONSE_SUCCESS, message, FileNames);
                                             break;
                                         case DalvoniaErrorCodes.ERR_NO_VALID_USER:
                                             _logger.LogToFile("     XspManager Rename Authentication Error (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            af(DalvoniaErrorCodes.ERR_NO_VALID_USER, message);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ERR_NO_VALID_USER, message);
                                             break;
                                         case DalvoniaErrorCodes.ERR_IO_EXCEPTION:
                                             _logger.LogToFile("     XspManager Rename IO Error (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            af(DalvoniaErrorCodes.ERR_IO_EXCEPTION, message);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ERR_IO_EXCEPTION, message);
                                             break;
                                         case DalvoniaErrorCodes.ERR_INVALID_TIMESTAMP:
                                             _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
@@ -280,15 +280,15 @@ namespace Timeline.Online
                                             break;
                                         case DalvoniaErrorCodes.ERR_SETTING_FAILED:
                                             _logger.LogToFile("     XspManager Rename Settings Error (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            af(DalvoniaErrorCodes.ERR_SETTING_FAILED, message);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ERR_SETTING_FAILED, message);
                                             break;
                                         case DalvoniaErrorCodes.ERR_INTERNAL_EXCEPTION:
                                             _logger.LogToFile("     XspManager Rename Internal Exception (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            af(DalvoniaErrorCodes.ERR_INTERNAL_EXCEPTION, message);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ERR_INTERNAL_EXCEPTION, message);
                                             break;
                                         default:
                                             _logger.LogToFile("     XspManager Rename (Server Side) : " + errorCodeStr, LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            af((DalvoniaErrorCodes)Convert.ToInt32(errorCodeStr), message);
+                                            ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(errorCodeStr), message);
                                             break;
                                     }
                                 }
@@ -303,7 +303,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        af(DalvoniaErrorCodes.ERR_WEB_EXCEPTION, message);
+                                        ErrorOccurredInner(DalvoniaErrorCodes.ERR_WEB_EXCEPTION, message);
                                     }
                                 }
                             }
@@ -317,7 +317,7 @@ namespace Timeline.Online
             catch (IOException ioEx)
             {
                 _logger.LogToFile("     XspManager Rename: " + ioEx.Message, LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                af(DalvoniaErrorCodes.ERR_IO_EXCEPTION, ioEx.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.ERR_IO_EXCEPTION, ioEx.Message);
             }
             catch (WebException webEx)
             {
@@ -330,13 +330,13 @@ namespace Timeline.Online
                 }
                 else
                 {
-                    af(DalvoniaErrorCodes.ERR_WEB_EXCEPTION, webEx.Message);
+                    ErrorOccurredInner(DalvoniaErrorCodes.ERR_WEB_EXCEPTION, webEx.Message);
                 }
             }
             catch (Exception ex)
             {
                 _logger.LogToFile("     XspManager Rename: " + ex.Message, LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                af(DalvoniaErrorCodes.ERR_INTERNAL_EXCEPTION, ex.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.ERR_INTERNAL_EXCEPTION, ex.Message);
             }
 
 

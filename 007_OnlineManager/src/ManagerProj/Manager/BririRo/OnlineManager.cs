@@ -13,7 +13,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography.X509Certificates;
 using Timeline.Online;
 using JalteTra;
-using Timeline.OnlineRestV2;
 using LanreNor;
 
 namespace BririRo

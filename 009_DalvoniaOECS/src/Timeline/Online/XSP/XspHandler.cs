@@ -716,7 +716,7 @@ namespace Timeline.Online
 
         #region Helper Functions
 
-        private string LinuxToWindows(string Path)
+        protected string LinuxToWindows(string Path)
         {
             string path = Path.Replace("/", "\\");
             return path;

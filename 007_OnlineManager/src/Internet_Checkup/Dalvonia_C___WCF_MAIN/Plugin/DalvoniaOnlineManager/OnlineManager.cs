@@ -15,8 +15,8 @@ using LanreNor;
 using System.Timers;
 using JalteTra;
 using Timeline.Online;
-using lzip;
 using Dalvonia;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using System.Net.NetworkInformation; 
 
 namespace BririRo
@@ -678,15 +678,15 @@ namespace BririRo
 
                                                 Interlocked.Add(ref actualDownloaded, rSize);
 
-                                                if (h != null)
-                                                    lock (h)
+                                                if (DownloadProgress != null)
+                                                    lock (DownloadProgress)
                                                     {
                                                         DateTime now = DateTime.Now;
                                                         TimeSpan ts = new TimeSpan(0, 0, 0, 0, 1000);
 
                                                         if (now >= updateTime.Add(ts))
                                                         {
-                                                            h.BeginInvoke(sDestination, file.Length, fileSize, 1, 0, lFileID, false, null, null);
+                                                            DownloadProgress.BeginInvoke(sDestination, file.Length, fileSize, 1, 0, lFileID, false, null, null);
                                                             updateTime = now;
                                                         }
                                                     }

@@ -12,7 +12,7 @@ using LanreNor;
 using JalteTra;
 using System.Text;
 using System.Runtime.InteropServices;
-using OnlineHandlerBase;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using System.Threading;
 
 
@@ -31,7 +31,7 @@ namespace Timeline.Online
             bool bAllowCompressed = Convert.ToBoolean(gsFile.nFileFlags & 2u);
 
 
-            if (!gsFile.isDalvoniaDataArchive && bAllowCompressed)
+            if (!gsFile.isDalvoniaDataArchive && bAllowCompressed && !_bCompressedUpload)
             {
                 UploadCompressdOntheFlyChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID);
                 return;                
@@ -47,8 +47,9 @@ namespace Timeline.Online
             try
             {
                 System.Runtime.InteropServices.ComTypes.IStream cNativeStream = null;
-                SharedWin32.SHCreateStreamOnFile(gsFile.sBackupFileSource, 32u, ref cNativeStream);
-                using( nnFileStreamFix = new ComStreamWrapper(cNativeStream))
+                if (!Platform.IsMacRunning())
+                    SharedWin32.SHCreateStreamOnFile(gsFile.sBackupFileSource, 32u, ref cNativeStream);
+                using( nnFileStreamFix = Platform.IsMacRunning() ? new ComStreamWrapper(gsFile.sBackupFileSource) : new ComStreamWrapper(cNativeStream))
                 {
                     bool totalFile = false;
                     bool isLast = false;
@@ -124,8 +125,8 @@ namespace Timeline.Online
                             request.Headers.Add("passWord", SH1(userName, password, sTimestamp));
                             request.Headers.Add("machineName", machineName);
                             request.Headers.Add("MachineGUID", GUID);
-                            request.Headers.Add("SmallThumbHash", gsFile.smallThumbHash.ToString());
-                            request.Headers.Add("LargeThumbHash", gsFile.largeThumbHash.ToString());
+                            request.Headers.Add("SmallThumbHash", gsFile.smallThumbHash);
+                            request.Headers.Add("LargeThumbHash", gsFile.largeThumbHash);
                             request.Headers.Add("Exif", gsFile.exifDataAsXML);
                             request.Headers.Add("fileCost", gsFile.fileCost.ToString());
                             request.Headers.Add("fileGUID", thumbName.ToString());
@@ -158,7 +159,7 @@ namespace Timeline.Online
                             request.Headers.Add("chunkOffset", lChunkPos.ToString());
                             request.Headers.Add("isLast", isLast.ToString());
                             request.Headers.Add("FileFlags", gsFile.nFileFlags.ToString());
-                            request.Headers.Add("FileHash", gsFile.fileHash.ToString());
+                            request.Headers.Add("FileHash", gsFile.fileHash);
                             request.Headers.Add("IsThumbnail", gsFile.IsThumbnail.ToString());
                             request.Headers.Add("isAbort", "False");
                             request.Headers.Add("SOAPAction", "DorteDor/PutChunkedFile");
@@ -177,7 +178,7 @@ namespace Timeline.Online
                                 nnFileStreamFix.Close();
                             
                             _logger.LogToFile("     XspManager UploadChunks Filling headers Exception  " + ex.Message, LogActionStatus.Success, LogActionType.On);
-                            u(gsFile.fileSource, false, DalvoniaErrorCodes.NeedToRequest);
+                            UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.NeedToRequest);
                             return;
                         }
 
@@ -229,7 +230,7 @@ namespace Timeline.Online
                                     if (request != null)
                                         request.Abort();
                                     if (!_bPause)
-                                        u(gsFile.fileSource, false, DalvoniaErrorCodes.UserAbort);
+                                        UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.UserAbort);
                                     _logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.End, LogActionType.Ignore);
                                     return;
                                 }
@@ -257,7 +258,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        af(DalvoniaErrorCodes.ConnectionError, _ex.Message.ToString());
+                                        ErrorOccurredInner(DalvoniaErrorCodes.ConnectionError, _ex.Message.ToString());
                                     }
                                     return;
                                 }
@@ -286,12 +287,12 @@ namespace Timeline.Online
 
                                 if (TimeSpan250Ms > staticTimeSpan || lMemoryStreamCount==0)
                                 {
-                                    t.BeginInvoke(gsFile.fileSource, progress, totalByteSent,1, readbyte2sent, false,null,null);
+                                    UploadProgressInner.BeginInvoke(gsFile.fileSource, progress, totalByteSent,1, readbyte2sent, false,null,null);
                                     lastProgressReport = DateTime.Now;
                                     readbyte2sent = 0;
                                 }
 
-                                ak.Invoke();
+                                ThrottleInner.Invoke();
                                 if (_abortSignal == true)
                                 {
                                     _logger.LogToFile("     XspManager UploadChunks ABORT = TRUE ", LogActionStatus.Success, LogActionType.Off);
@@ -300,7 +301,7 @@ namespace Timeline.Online
                                     if (request != null)
                                         request.Abort();
                                     if (!_bPause)
-                                        u(gsFile.fileSource, false, DalvoniaErrorCodes.UserAbort);
+                                        UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.UserAbort);
                                     _logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.End, LogActionType.Ignore);
                                     return;
                                 }
@@ -317,7 +318,7 @@ namespace Timeline.Online
                                 if (request != null)
                                     request.Abort();
                                 if (!_bPause)
-                                    u(gsFile.fileSource, false, DalvoniaErrorCodes.UserAbort);
+                                    UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.UserAbort);
                                 _logger.LogToFile("     XspManager UploadChunks ", LogActionStatus.End, LogActionType.Ignore);
 
                                 return;
@@ -341,7 +342,7 @@ namespace Timeline.Online
                                         if (headers["UserFlags"] != null)
                                         {
                                             _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + headers["UserFlags"].ToString(), LogActionStatus.Success, LogActionType.On);
-                                            aj.BeginInvoke(int.Parse(headers["UserFlags"].ToString()), null, null);
+                                            UserFlagsEventInner.BeginInvoke(int.Parse(headers["UserFlags"].ToString()), null, null);
                                         }
                                         else
                                             _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", LogActionStatus.Success, LogActionType.On);
@@ -380,7 +381,7 @@ namespace Timeline.Online
                                     {
                                         _logger.LogToFile("     XspManager UploadChunks / Missing ErrorCode from Server", LogActionStatus.Success, LogActionType.On);
                                         nnFileStreamFix.Close();
-                                        af(DalvoniaErrorCodes.InternalError, "Missing ErrorCode From XSP Server.");
+                                        ErrorOccurredInner(DalvoniaErrorCodes.InternalError, "Missing ErrorCode From XSP Server.");
                                     }
                                 }
                                 
@@ -436,7 +437,7 @@ namespace Timeline.Online
                             }
                             else
                             {
-                                af(DalvoniaErrorCodes.ConnectionError, webEx.Message.ToString());
+                                ErrorOccurredInner(DalvoniaErrorCodes.ConnectionError, webEx.Message.ToString());
                             }
                             return;
                         }
@@ -444,7 +445,7 @@ namespace Timeline.Online
                         {
                             nnFileStreamFix.Close();
                             _logger.LogToFile("     XspManager UploadChunks IOException " + _ex.Message, LogActionStatus.Success, LogActionType.On);
-                            u(gsFile.fileSource, false, DalvoniaErrorCodes.NeedToRequest);
+                            UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.NeedToRequest);
                             return;
                         }
                         catch (Exception _ex)
@@ -453,10 +454,10 @@ namespace Timeline.Online
                             nnFileStreamFix.Close();
                             if (_ex.Message == "Unable to connect to the remote server")
                             {
-                                af(DalvoniaErrorCodes.ConnectionError, _ex.Message.ToString());
+                                ErrorOccurredInner(DalvoniaErrorCodes.ConnectionError, _ex.Message.ToString());
                                 return;
                             }
-                            af(DalvoniaErrorCodes.InternalError, _ex.Message.ToString());
+                            ErrorOccurredInner(DalvoniaErrorCodes.InternalError, _ex.Message.ToString());
                             return;
                         }
                         finally
@@ -510,105 +511,105 @@ namespace Timeline.Online
                                 case (int)DalvoniaErrorCodes.IOError:
                                     nnFileStreamFix.Close();
                                     _logger.LogToFile("     XspManager UploadChunks IO Error (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    u(gsFile.fileSource, false, DalvoniaErrorCodes.NeedToRequest);
+                                    UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.NeedToRequest);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.AuthenticationError:
                                     nnFileStreamFix.Close();
                                     _logger.LogToFile("     XspManager UploadChunks AuthenticationError (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af(DalvoniaErrorCodes.AuthenticationError, ErrorMsg);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.AuthenticationError, ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.InvalidPassword:
                                     _logger.LogToFile("     XspManager UploadChunks InvalidPassword (Server Side)", LogActionStatus.Success, LogActionType.On);
                                     
-                                    af(DalvoniaErrorCodes.InvalidPassword, ErrorMsg);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.InvalidPassword, ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.AccessDenied:
                                     nnFileStreamFix.Close();
                                     
                                     _logger.LogToFile("     XspManager UploadChunks Access Denied (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    u(gsFile.fileSource, false, DalvoniaErrorCodes.AccessDenied);
+                                    UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.AccessDenied);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.InternalError:
                                     nnFileStreamFix.Close();
                                     
                                     _logger.LogToFile("     XspManager UploadChunks Internal Exception (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af(DalvoniaErrorCodes.InternalError, ErrorMsg);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.InternalError, ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.MachineSuspended:
                                     
                                     _logger.LogToFile("     XspManager UploadChunks MachineSuspended (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af(DalvoniaErrorCodes.MachineSuspended, ErrorMsg);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.MachineSuspended, ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.Suspended:
                                     
                                     _logger.LogToFile("     XspManager UploadChunks AccountSuspended (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af(DalvoniaErrorCodes.Suspended, ErrorMsg);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.Suspended, ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.UserSuspended:
                                     
                                     _logger.LogToFile("     XspManager UploadChunks UserSuspended (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af(DalvoniaErrorCodes.UserSuspended, ErrorMsg);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.UserSuspended, ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.AccountExpired:
                                     
                                     _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af(DalvoniaErrorCodes.AccountExpired, ErrorMsg);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.AccountExpired, ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.MachineQuotaExceeded:
                                     nnFileStreamFix.Close();
                                     
                                     _logger.LogToFile("     XspManager UploadChunks MachineQuotaExceeded (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af(DalvoniaErrorCodes.MachineQuotaExceeded, ErrorMsg);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.MachineQuotaExceeded, ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.DeletedMachine:
                                     nnFileStreamFix.Close();
                                     
                                     _logger.LogToFile("     XspManager UploadChunks DeletedMachine (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af(DalvoniaErrorCodes.DeletedMachine, ErrorMsg);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.DeletedMachine, ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.UserQuotaExceeded:
                                     nnFileStreamFix.Close();
                                     
                                     _logger.LogToFile("     XspManager UploadChunks UserQuotaExceeded (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af((DalvoniaErrorCodes)Convert.ToInt32(ErrorCode), ErrorMsg);
+                                    ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(ErrorCode), ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.AccountQuotaExceeded:
                                     nnFileStreamFix.Close();
                                     
                                     _logger.LogToFile("     XspManager UploadChunks AccountQuotaExceeded (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af((DalvoniaErrorCodes)Convert.ToInt32(ErrorCode), ErrorMsg);
+                                    ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(ErrorCode), ErrorMsg);
                                     return;
 
                                 case (int)DalvoniaErrorCodes.DedupExist:
                                     nnFileStreamFix.Close();
                                     
                                     _logger.LogToFile("     XspManager UploadChunks DedupExist (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    u(gsFile.fileSource, true, DalvoniaErrorCodes.NoError);
+                                    UploadCompleteInner(gsFile.fileSource, true, DalvoniaErrorCodes.NoError);
                                     return;
                                 case 2022: //(UploadIDNotExists)
                                     nnFileStreamFix.Close();
                                     _logger.LogToFile("     XspManager UploadChunks UploadIDNotExists (Server Side)", LogActionStatus.Success, LogActionType.On);
                                     
-                                    u(gsFile.fileSource, false, DalvoniaErrorCodes.UploadIDNotExists);
+                                    UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.UploadIDNotExists);
                                     return;
 
                                 default:
                                     nnFileStreamFix.Close();
                                     
                                     _logger.LogToFile("     XspManager UploadChunks InternalException-Default case (Server Side)", LogActionStatus.Success, LogActionType.On);
-                                    af((DalvoniaErrorCodes)Convert.ToInt32(ErrorCode), ErrorMsg);
+                                    ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(ErrorCode), ErrorMsg);
 
                                     return;
                             }
@@ -619,16 +620,16 @@ namespace Timeline.Online
                             nnFileStreamFix.Close();
                             
                             if (totalFile == true)
-                                u(gsFile.fileSource, true, DalvoniaErrorCodes.NoError);
+                                UploadCompleteInner(gsFile.fileSource, true, DalvoniaErrorCodes.NoError);
                             else if (!_bPause)
-                                u(gsFile.fileSource, false, DalvoniaErrorCodes.UserAbort);
+                                UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.UserAbort);
                             return;
                         }
                     }
                     nnFileStreamFix.Close();
                     
                     _logger.LogToFile("     XspManager UploadChunks", LogActionStatus.End, LogActionType.Ignore);
-                    u(gsFile.fileSource, true, DalvoniaErrorCodes.NoError);
+                    UploadCompleteInner(gsFile.fileSource, true, DalvoniaErrorCodes.NoError);
                     return;
                 }
                 
@@ -655,20 +656,20 @@ namespace Timeline.Online
                 }
                 else
                 {
-                    af(DalvoniaErrorCodes.ConnectionError, webEx.Message);
+                    ErrorOccurredInner(DalvoniaErrorCodes.ConnectionError, webEx.Message);
                 }
             }
             catch (System.IO.IOException _ex)
             {
                 _logger.LogToFile("     XspManager UploadChunks IO Error " + _ex.Message, LogActionStatus.Success, LogActionType.Warning);
-                u(gsFile.fileSource, false, DalvoniaErrorCodes.NeedToRequest);
+                UploadCompleteInner(gsFile.fileSource, false, DalvoniaErrorCodes.NeedToRequest);
                 return;
             }
             catch (Exception _ex)
             {
                 _logger.LogToFile("     XspManager UploadChunks : " + _ex.Message, LogActionStatus.Success, LogActionType.Warning);
 
-                af(DalvoniaErrorCodes.InternalError, _ex.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.InternalError, _ex.Message);
                 return;
             }
         }

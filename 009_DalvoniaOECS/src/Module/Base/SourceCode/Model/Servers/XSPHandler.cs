@@ -3,8 +3,7 @@ using System.Threading;
 using System.Web;
 using ChunkSizeCalculator;
 using JalteTra;
-using OnlineHandlerBase;
-using SharedLib;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using Dalvonia;
 
 namespace Timeline.Online

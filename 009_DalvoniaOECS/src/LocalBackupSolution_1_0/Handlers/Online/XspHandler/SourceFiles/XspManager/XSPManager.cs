@@ -5,9 +5,8 @@ using System.Xml;
 using System.Text;
 using System.Threading;
 using LanreNor;
-using Settings;
 using System.Web.Services;
-using OnlineHandlerBase;
+using OnlineHandlerBase = Timeline.Online.OnlineHandlerBase;
 using JalteTra;
 using System.Linq;
 
@@ -153,7 +152,7 @@ namespace Timeline.Online
                                     else
                                     {
                                         //about (System.Net.WebException) or (Error Sending/Receiving)
-                                        af(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WEB_EXCEPTION, ioex.Message);
+                                        ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WEB_EXCEPTION, ioex.Message);
                                     }
                                     //=======================================================
                                     return;
@@ -172,19 +171,19 @@ namespace Timeline.Online
                                 #endregion ========================================
 
                                 #region ---- Announce Progress Bar and Stop Point
-                                v(
+                                DownloadProgressInner(
                                             destination,
                                             time1,
                                             (Int64)Convert.ToInt32(strResponseContentLength),
                                             fileSource.Length,
                                             bytesSize,
                                             false);
-                                ak();
+                                ThrottleInner();
                                 if (XSPManager._abortSignal)
                                 {
                                     responseStream.Close();
                                     _logger.LogToFile("     XspManager DownloadFullFiles User Abort", LogActionStatus.Complete, LogActionType.Debug);
-                                    ae(destination);
+                                    DownloadAbortedInner(destination);
                                     return;
                                 }
                                 #endregion ---- Announce Progress Bar and Stop Point
@@ -204,7 +203,7 @@ namespace Timeline.Online
                         string timeDifference = string.Empty;
                         if (myResponseHeader["errorCode"] == null)
                         {
-                            af(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, "Missing ErrorCode From XSP Server.");
+                            ErrorOccurredInner(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, "Missing ErrorCode From XSP Server.");
                             return;
                         }
                         else
@@ -224,7 +223,7 @@ namespace Timeline.Online
 
                         if (myResponseHeader["MachineStatus"] != null)
                         {
-                            ai(default(MachineStatusInfo));
+                            MachineStatusInfoInner(default(MachineStatusInfo));
                         }
 
                         switch ((DalvoniaErrorCodes)Convert.ToInt32(returnedCode))
@@ -261,7 +260,7 @@ namespace Timeline.Online
                                     if (xmlEndPosition == 0)
                                     {
                                         _logger.LogToFile("     XspManager DownloadFullFiles (\n\n) is Missing " + Encoding.UTF8.GetString(ByteData), LogActionStatus.Info, LogActionType.Process);
-                                        af(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, string.Empty);
+                                        ErrorOccurredInner(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, string.Empty);
                                         return;
                                     }
 
@@ -335,7 +334,7 @@ namespace Timeline.Online
 
                                             #region---- show 100% progress
                                             // notify the UI
-                                            ak();
+                                            ThrottleInner();
                                             #endregion---- show 100% progress
                                         }
                                         else
@@ -352,19 +351,19 @@ namespace Timeline.Online
 
                                     }
                                     _logger.LogToFile("     XspManager DownloadFullFiles END Writing on HD", LogActionStatus.Info, LogActionType.Debug);
-                                    y(ret, retBool, retErrorCodes, retBytes);
+                                    MultiFilesCompleteInner(ret, retBool, retErrorCodes, retBytes);
                                     return;
                                 }
                                 catch (IOException ioEx)
                                 {
                                     _logger.LogToFile("     XspManager Download Full Files : " + ioEx.Message, LogActionStatus.Complete, LogActionType.Exception);
-                                    af(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WRITE_ACCESS_DENIED__IO, string.Empty);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WRITE_ACCESS_DENIED__IO, string.Empty);
                                     return;
                                 }
                                 catch (Exception ex)
                                 {
                                     _logger.LogToFile("     XspManager Download Full Files : " + ex.Message, LogActionStatus.Complete, LogActionType.Exception);
-                                    af(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, string.Empty);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, string.Empty);
                                     return;
                                 }
                                 #endregion ===========================Start Reading Files on a file============================
@@ -375,27 +374,27 @@ namespace Timeline.Online
                                 break;
                             case DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR:
                                 _logger.LogToFile("     XspManager Download Full Files Internal Exception (Server Side)", LogActionStatus.Complete, LogActionType.Error);
-                                af(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, errorMessage);
+                                ErrorOccurredInner(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, errorMessage);
                                 break;
                             case DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_MACHINE_SUSPENDED:
                                 _logger.LogToFile("     XspManager Download Full Files Machine Suspended (Server Side)", LogActionStatus.Complete, LogActionType.Error);
-                                af(DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_MACHINE_SUSPENDED, errorMessage);
+                                ErrorOccurredInner(DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_MACHINE_SUSPENDED, errorMessage);
                                 break;
                             case DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_ACCOUNT_SUSPENDED:
                                 _logger.LogToFile("     XspManager Download Full Files AccountSuspended (Server Side)", LogActionStatus.Complete, LogActionType.Error);
-                                af(DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_ACCOUNT_SUSPENDED, errorMessage);
+                                ErrorOccurredInner(DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_ACCOUNT_SUSPENDED, errorMessage);
                                 break;
                             case DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_USER_SUSPENDED:
                                 _logger.LogToFile("     XspManager Download Full Files UserSuspended (Server Side)", LogActionStatus.Complete, LogActionType.Error);
-                                af(DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_USER_SUSPENDED, errorMessage);
+                                ErrorOccurredInner(DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_USER_SUSPENDED, errorMessage);
                                 break;
                             case DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_ACCOUNT_EXPIRED:
                                 _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.Complete, LogActionType.Error);
-                                af(DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_ACCOUNT_EXPIRED, errorMessage);
+                                ErrorOccurredInner(DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_ACCOUNT_EXPIRED, errorMessage);
                                 break;
                             default:
                                 _logger.LogToFile("     XspManager Download Full Files Default Case (Server Side) : " + returnedCode.ToString(), LogActionStatus.Complete, LogActionType.Error);
-                                af((DalvoniaErrorCodes)Convert.ToInt32(returnedCode), errorMessage);
+                                ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(returnedCode), errorMessage);
                                 response.Close();
                                 break;
                         }
@@ -419,7 +418,7 @@ namespace Timeline.Online
                     else
                     {
                         //about (System.Net.WebException) or (Error Sending/Receiving)
-                        af(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WEB_EXCEPTION, ioex.Message);
+                        ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WEB_EXCEPTION, ioex.Message);
                     }
                     //=======================================================
                     return;
@@ -445,7 +444,7 @@ namespace Timeline.Online
                 else
                 {
                     //about (System.Net.WebException) or (Error Sending/Receiving)
-                    af(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WEB_EXCEPTION, we.Message);
+                    ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WEB_EXCEPTION, we.Message);
                 }
                 //=======================================================
                 #endregion============  NEW  ===================
@@ -453,12 +452,12 @@ namespace Timeline.Online
             catch (IOException ioEx)
             {
                 _logger.LogToFile("     XspManager Download Full Files IO Error", LogActionStatus.Complete, LogActionType.Exception);
-                af(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WRITE_ACCESS_DENIED__IO, ioEx.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WRITE_ACCESS_DENIED__IO, ioEx.Message);
             }
             catch (Exception ex)
             {
                 _logger.LogToFile("     XspManager Download Full Files : " + ex.Message, LogActionStatus.Complete, LogActionType.Exception);
-                af(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, ex.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, ex.Message);
             }
             #endregion====Catch===
         }
@@ -544,22 +543,22 @@ namespace Timeline.Online
                                 {
                                     if (myWebHeaderCollection["MachineStatus"] != null)
                                     {
-                                        ai(new MachineStatusInfo());
+                                        MachineStatusInfoInner(new MachineStatusInfo());
                                     }
 
                                     _logger.LogToFile("     XspManager Delete ErrorCode: " + returnedCode, LogActionStatus.Complete, LogActionType.Process);
                                     switch ((DalvoniaErrorCodes)Convert.ToInt32(returnedCode))
                                     {
                                         case DalvoniaErrorCodes.ZL_ERROR_NO_ERROR:
-                                            aa(DalvoniaErrorCodes.ZL_ERROR_NO_ERROR, errorMessage, fileName);
+                                            DeleteMultiFilesCompleteInner(DalvoniaErrorCodes.ZL_ERROR_NO_ERROR, errorMessage, fileName);
                                             break;
                                         case DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_CLIENT_AUTHENTICATION:
                                             _logger.LogToFile("     XspManager Delete Authentication Error (Server Side)", LogActionStatus.Complete, LogActionType.Debug);
-                                            af(DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_CLIENT_AUTHENTICATION, errorMessage);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ZL_AUTHENTICATION_ERROR_CLIENT_AUTHENTICATION, errorMessage);
                                             break;
                                         case DalvoniaErrorCodes.ZL_ERROR_SERVER_WRITE_ACCESS_DENIED__IO:
                                             _logger.LogToFile("     XspManager Delete IO Error (Server Side)", LogActionStatus.Complete, LogActionType.Debug);
-                                            af(DalvoniaErrorCodes.ZL_ERROR_SERVER_WRITE_ACCESS_DENIED__IO, errorMessage);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_SERVER_WRITE_ACCESS_DENIED__IO, errorMessage);
                                             break;
                                         case DalvoniaErrorCodes.ZL_ERROR_SERVER_TIMESTAMP_OUT_OF_RANGE:
                                             _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side)", LogActionStatus.Complete, LogActionType.Debug);
@@ -573,15 +572,15 @@ namespace Timeline.Online
                                             break;
                                         case DalvoniaErrorCodes.ZL_ERROR_INVALID_SETTINGS:
                                             _logger.LogToFile("     XspManager Delete Settings Error (Server Side)", LogActionStatus.Complete, LogActionType.Debug);
-                                            af(DalvoniaErrorCodes.ZL_ERROR_INVALID_SETTINGS, errorMessage);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_INVALID_SETTINGS, errorMessage);
                                             break;
                                         case DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR:
                                             _logger.LogToFile("     XspManager Delete Internal Exception (Server Side)", LogActionStatus.Complete, LogActionType.Debug);
-                                            af(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, errorMessage);
+                                            ErrorOccurredInner(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, errorMessage);
                                             break;
                                         default:
                                             _logger.LogToFile("     XspManager Delete (Server Side) : " + returnedCode, LogActionStatus.Complete, LogActionType.Debug);
-                                            af((DalvoniaErrorCodes)Convert.ToInt32(returnedCode), errorMessage);
+                                            ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(returnedCode), errorMessage);
                                             break;
 
                                     }
@@ -601,7 +600,7 @@ namespace Timeline.Online
                                     else
                                     {
                                         //about (System.Net.WebException) or (Error Sending/Receiving)
-                                        af(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WEB_EXCEPTION, errorMessage);
+                                        ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WEB_EXCEPTION, errorMessage);
                                     }
                                     //=======================================================
                                     #endregion=============  NEW  ===================
@@ -617,19 +616,19 @@ namespace Timeline.Online
             catch (IOException ioEx)
             {
                 _logger.LogToFile("     XspManager Delete: " + ioEx.Message, LogActionStatus.Complete, LogActionType.Debug);
-                af(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WRITE_ACCESS_DENIED__IO, ioEx.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WRITE_ACCESS_DENIED__IO, ioEx.Message);
             }
             catch (WebException we)
             {
                 _logger.LogToFile("     XspManager Delete Web Exception", LogActionStatus.Info, LogActionType.Process);
 
                 _logger.LogToFile("     XspManager Delete WebException ", LogActionStatus.Complete, LogActionType.Exception);
-                af(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WEB_EXCEPTION, we.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_CLIENT_WEB_EXCEPTION, we.Message);
             }
             catch (Exception ex)
             {
                 _logger.LogToFile("     XspManager Delete: " + ex.Message, LogActionStatus.Complete, LogActionType.Debug);
-                af(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, ex.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR, ex.Message);
             }
         }
         #endregion  --------  Deleting  ----------

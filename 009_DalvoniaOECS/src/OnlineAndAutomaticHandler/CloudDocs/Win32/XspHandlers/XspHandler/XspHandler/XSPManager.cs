@@ -10,9 +10,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Services;
 using LanreNor;
-using Settings;
 using Ionic.Zip;
-using JalteTraManager;
 using Timeline.Online;
 
 namespace Timeline.Online
@@ -112,7 +110,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        af((LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.InternalError, "Missing ErrorCode From XSP Server.");
+                                        ErrorOccurredInner((LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.InternalError, "Missing ErrorCode From XSP Server.");
                                         return;
                                     }
 
@@ -120,7 +118,7 @@ namespace Timeline.Online
 
                                     if (respHeader["MachineStatus"] != null)
                                     {
-                                        ai(new OnlineHandlerBase.MachineStatusInfo());
+                                        MachineStatusInfoInner(new OnlineHandlerBase.MachineStatusInfo());
                                     }
 
                                     if (Convert.ToInt32(respHeader["errorCode"].ToString()) == (int)DalvoniaErrorCodes.Success)
@@ -133,7 +131,7 @@ namespace Timeline.Online
                                             {
                                                 fs.Close();
                                                 _logger.LogToFile("     XspManager Download Chunks Invalid fileSize From Server", JalteTra.LogActionStatus.Faild, JalteTra.LogActionType.DataRetrieval);
-                                                af((LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.InternalError, "Invalid fileSize From XSP Server.");
+                                                ErrorOccurredInner((LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.InternalError, "Invalid fileSize From XSP Server.");
                                                 return;
                                             }
                                             chunksTotal = parsedFileSize;
@@ -172,7 +170,7 @@ namespace Timeline.Online
                                                 if (webReq != null)
                                                     webReq.Abort();
                                                 _logger.LogToFile("     XspManager Download Chunks IOException: " + ioEx.Message, JalteTra.LogActionStatus.Faild, JalteTra.LogActionType.DataRetrieval);
-                                                af((LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.WebServiceConnection, ioEx.Message);
+                                                ErrorOccurredInner((LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.WebServiceConnection, ioEx.Message);
                                                 return;
                                             }
                                             if (bytesReceived <= 0)
@@ -181,7 +179,7 @@ namespace Timeline.Online
                                                 if (webReq != null)
                                                     webReq.Abort();
                                                 _logger.LogToFile("     XspManager Download Chunks response ended before the chunk was complete", JalteTra.LogActionStatus.Faild, JalteTra.LogActionType.DataRetrieval);
-                                                af((LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.WebServiceConnection, "Response ended before the chunk was complete.");
+                                                ErrorOccurredInner((LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.WebServiceConnection, "Response ended before the chunk was complete.");
                                                 return;
                                             }
                                             totalBytesReceived += bytesReceived;
@@ -195,11 +193,11 @@ namespace Timeline.Online
                                             //every interval we want to notify the download progress
                                             if (DateTime.Now - lastDateTime > (new TimeSpan(0, 0, 0, 0, 250)) || (chunksRemaining == 0))
                                             {
-                                                v(oneFile.Value.ToString(), globalReceivedSize, chunksTotal, 1, totalBytesReadUntilNow, false);
+                                                DownloadProgressInner(oneFile.Value.ToString(), globalReceivedSize, chunksTotal, 1, totalBytesReadUntilNow, false);
                                                 lastDateTime = DateTime.Now;
                                                 totalBytesReadUntilNow = 0;
                                             }
-                                            ak();// Manage Bandwitdh
+                                            ThrottleInner();// Manage Bandwitdh
                                             if (_abortSignal == true)
                                             {
                                                 fs.Close();
@@ -207,7 +205,7 @@ namespace Timeline.Online
                                                     webReq.Abort();
 
                                                 _logger.LogToFile("     XspManager Download Chunks User Abort", JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.Other);
-                                                ae(oneFile.Value);
+                                                DownloadAbortedInner(oneFile.Value);
                                                 return;
                                             }
                                         }
@@ -236,42 +234,42 @@ namespace Timeline.Online
                                             case DalvoniaErrorCodes.GeneralReadError:
                                                 File.Delete(oneFile.Value);
                                                 _logger.LogToFile("     XspManager Download Chunks IoError (Server Side)", JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.Error);
-                                                w.BeginInvoke(oneFile.Value.ToString(), false, (DalvoniaErrorCodes)DalvoniaErrorCodes.GeneralReadError, 0, null, null);
+                                                ProgressDownloadSingleCompleteInner.BeginInvoke(oneFile.Value.ToString(), false, (DalvoniaErrorCodes)DalvoniaErrorCodes.GeneralReadError, 0, null, null);
                                                 return;
 
                                             case DalvoniaErrorCodes.InternalError:
                                                 File.Delete(oneFile.Value);
                                                 _logger.LogToFile("     XspManager Download Chunks Internal Exception (Server Side)", JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.Error);
-                                                af(DalvoniaErrorCodes.InternalError, respHeader["errorMessage"].ToString());
+                                                ErrorOccurredInner(DalvoniaErrorCodes.InternalError, respHeader["errorMessage"].ToString());
                                                 return;
 
                                             case DalvoniaErrorCodes.MachineSuspended: // Machine
                                                 File.Delete(oneFile.Value);
                                                 _logger.LogToFile("     XspManager Download Chunks MachineSuspended (Server Side)", JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.Error);
-                                                af((DalvoniaErrorCodes)DalvoniaErrorCodes.MachineSuspended, respHeader["errorMessage"].ToString());
+                                                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.MachineSuspended, respHeader["errorMessage"].ToString());
                                                 return;
 
                                             case DalvoniaErrorCodes.AccountSuspended: // Acc Suspended
                                                 File.Delete(oneFile.Value);
                                                 _logger.LogToFile("     XspManager Download Chunks AccountSuspended (Server Side)", JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.Error);
-                                                af((DalvoniaErrorCodes)DalvoniaErrorCodes.AccountSuspended, respHeader["errorMessage"].ToString());
+                                                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.AccountSuspended, respHeader["errorMessage"].ToString());
                                                 return;
 
                                             case DalvoniaErrorCodes.UserSuspended: // User Suspended
                                                 File.Delete(oneFile.Value);
                                                 _logger.LogToFile("     XspManager Download Chunks UserSuspended (Server Side)", JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.Error);
-                                                af((DalvoniaErrorCodes)DalvoniaErrorCodes.UserSuspended, respHeader["errorMessage"].ToString());
+                                                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.UserSuspended, respHeader["errorMessage"].ToString());
                                                 return;
                                     
                                             case DalvoniaErrorCodes.AccountExpired: // Account Expired
                                                 _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.Error);
-                                                af((DalvoniaErrorCodes)DalvoniaErrorCodes.AccountExpired, respHeader["errorMessage"].ToString());
+                                                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.AccountExpired, respHeader["errorMessage"].ToString());
                                                 return;
 
                                             default:
                                                 File.Delete(oneFile.Value);
                                                 _logger.LogToFile("     XspManager Download Chunks Default Case (Server Side): " + respHeader["errorCode"].ToString(), JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.Error);
-                                                af((DalvoniaErrorCodes)Convert.ToInt32(respHeader["errorCode"].ToString()), respHeader["errorMessage"].ToString());
+                                                ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(respHeader["errorCode"].ToString()), respHeader["errorMessage"].ToString());
                                                 return;
                                         }
                                     }
@@ -289,7 +287,7 @@ namespace Timeline.Online
                             catch (System.IO.IOException wrEx)
                             {
                                 _logger.LogToFile("     XspManager Download Chunks :: " + wrEx.Message, JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.DataRetrieval);
-                                af((LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.GeneralReadError, wrEx.Message);
+                                ErrorOccurredInner((LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.GeneralReadError, wrEx.Message);
                                 return;
                             }
                             catch (System.Net.WebException wEx)
@@ -308,7 +306,7 @@ namespace Timeline.Online
                                 }
                                 else
                                 {
-                                    af((DalvoniaErrorCodes)DalvoniaErrorCodes.WebServiceConnection, wEx.Message);
+                                    ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.WebServiceConnection, wEx.Message);
                                 }
 
                                 return;
@@ -316,21 +314,21 @@ namespace Timeline.Online
                             catch (Exception Ex)
                             {
                                 _logger.LogToFile("     XspManager Download Chunks :: " + Ex.Message, JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.DataRetrieval);
-                                af((DalvoniaErrorCodes)DalvoniaErrorCodes.InternalError, Ex.Message);
+                                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.InternalError, Ex.Message);
                                 return;
                             }
 
                             if (_abortSignal == true)
                             {
                                 fs.Close();
-                                ae(oneFile.Value);
+                                DownloadAbortedInner(oneFile.Value);
                                 return;
                             }
                         }
 
                         fs.Close();
 
-                        w(oneFile.Value.ToString(), true, (LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.Success, chunksTotal);
+                        ProgressDownloadSingleCompleteInner(oneFile.Value.ToString(), true, (LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.Success, chunksTotal);
                         
                         
                         return;
@@ -349,7 +347,7 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        af((DalvoniaErrorCodes)DalvoniaErrorCodes.WebServiceConnection, wEx.Message);
+                        ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.WebServiceConnection, wEx.Message);
                     }
 
                     return;
@@ -357,13 +355,13 @@ namespace Timeline.Online
                 catch (IOException ioEx)
                 {
                     _logger.LogToFile("     XspManager Download Chunks IoError: " + ioEx.Message, JalteTra.LogActionStatus.Faild, JalteTra.LogActionType.DataRetrieval);
-                    af((DalvoniaErrorCodes)DalvoniaErrorCodes.GeneralReadError, ioEx.Message);
+                    ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.GeneralReadError, ioEx.Message);
                     return;
                 }
                 catch (Exception Ex) // Other Errors
                 {
                     _logger.LogToFile("     XspManager Download Chunks Exception: " + Ex.Message, JalteTra.LogActionStatus.Faild, JalteTra.LogActionType.DataRetrieval);
-                    af((DalvoniaErrorCodes)DalvoniaErrorCodes.InternalError, Ex.Message);
+                    ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.InternalError, Ex.Message);
                     return;
                 }
             }

@@ -164,7 +164,7 @@ namespace Timeline.Online
                         filenameToUpload = gsf.fileSource;
                         firstTime = false;
                     }
-                    FileStream fs = new FileStream(LinuxToWindows(gsf.fileSource), FileMode.Open, FileAccess.Read);
+                    FileStream fs = new FileStream(gsf.fileSource, FileMode.Open, FileAccess.Read);
                     byte[] fileBack = new byte[0];
                     GSFile gsFile = new GSFile(gsf.fileSource, LinuxToWindows(gsf.fileDestination), fs.Length, fileBack,
                                                 gsf.isSystemFile, totalLength, 0, gsf.fileHash, gsf.fileCost, gsf.fileUnCompressedSize, gsf.fileCompressedSize,
@@ -189,7 +189,7 @@ namespace Timeline.Online
                 ft_stream.Write(bytes, 0, bytes.Length);
                 foreach (GSFile gsf in gsFiles)
                 {
-                    byte[] file2Byte = ConvFileToByte(LinuxToWindows(gsf.fileSource));
+                    byte[] file2Byte = ConvFileToByte(gsf.fileSource);
                     ft_stream.Write(file2Byte, 0, file2Byte.Length);
                 }
                 

@@ -1,0 +1,329 @@
+// Stand-in for the backup storage and account server that XspHandler/XSPManager (009) and the engine's meta functions talk to.
+// One URL, POST, the operation in the Action header; always HTTP 200 with errorCode and errorMessage headers.
+// Stored files live under <data>/store/<destination>; they are served as download links at /files/<destination>.
+// Accounts, machines and the policy come from <data>/accounts.xml, machines.xml and policy.xml.
+//   mono StorageServer.exe <port> <data folder>
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml;
+
+static class StorageServer
+{
+    static string _data, _store, _baseUrl;
+
+    static void Main(string[] args)
+    {
+        _data = Path.GetFullPath(args[1]);
+        _store = Path.Combine(_data, "store");
+        Directory.CreateDirectory(_store);
+        _baseUrl = "http://127.0.0.1:" + args[0] + "/";
+        HttpListener listener = new HttpListener();
+        listener.Prefixes.Add(_baseUrl);
+        listener.Start();
+        Console.WriteLine("listening on " + _baseUrl);
+        while (true)
+        {
+            HttpListenerContext ctx = listener.GetContext();
+            new System.Threading.Thread(() =>
+            {
+                try { Handle(ctx); }
+                catch (Exception ex)
+                {
+                    try { Reply(ctx, 2017, ex.Message, ""); } catch (Exception) { }
+                }
+            }) { IsBackground = true }.Start();
+        }
+    }
+
+    static void Reply(HttpListenerContext ctx, int code, string message, string body)
+    {
+        ctx.Response.StatusCode = 200;
+        ctx.Response.Headers["errorCode"] = code.ToString();
+        ctx.Response.Headers["errorMessage"] = message;
+        byte[] data = Encoding.UTF8.GetBytes(body);
+        ctx.Response.ContentLength64 = data.Length;
+        ctx.Response.OutputStream.Write(data, 0, data.Length);
+        ctx.Response.Close();
+    }
+
+    // Destinations arrive with / or \ and may carry a drive colon; stored relative to the store folder.
+    static string Rel(string path) { return path.Replace('\\', '/').Replace(":", "").TrimStart('/'); }
+    static string Stored(string path) { return Path.Combine(_store, Rel(path)); }
+
+    static XmlElement Account(string email)
+    {
+        XmlDocument doc = new XmlDocument();
+        doc.Load(Path.Combine(_data, "accounts.xml"));
+        return doc.SelectNodes("Accounts/Account").Cast<XmlElement>().FirstOrDefault(a => a.GetAttribute("Email") == email);
+    }
+
+    static string SH1(string user, string password, string timeStamp)
+    {
+        using (SHA1 sha = SHA1.Create())
+            return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(user + password + timeStamp))).Replace("-", "").ToLowerInvariant();
+    }
+
+    // 0, 2001 (no such user) or 2007 (wrong password).
+    static int Check(string email, Func<string, bool> passwordMatches)
+    {
+        XmlElement account = Account(email);
+        if (account == null) return 2001;
+        return passwordMatches(account.GetAttribute("Password")) ? 0 : 2007;
+    }
+
+    static void Handle(HttpListenerContext ctx)
+    {
+        HttpListenerRequest req = ctx.Request;
+        if (req.HttpMethod == "GET" || req.HttpMethod == "HEAD")
+        {
+            ServeFile(ctx);
+            return;
+        }
+        string action = req.Headers["Action"] ?? "";
+        byte[] body;
+        using (MemoryStream ms = new MemoryStream())
+        {
+            req.InputStream.CopyTo(ms);
+            body = ms.ToArray();
+        }
+        if (req.Headers["Email"] != null)
+        {
+            string email = req.Headers["Email"], ts = req.Headers["TimeStamp"];
+            int auth = Check(email, pw => SH1(email, pw, ts) == req.Headers["passWord"]);
+            if (auth != 0) { Reply(ctx, auth, "Authentication failed", ""); return; }
+        }
+        switch (action)
+        {
+            case "PutChunkedFile": case "PutCSEFile": case "PutData":
+                {
+                    string dest = Stored(Encoding.UTF8.GetString(Convert.FromBase64String(req.Headers["fileName"])));
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                    using (FileStream fs = new FileStream(dest + ".part", FileMode.OpenOrCreate, FileAccess.Write))
+                    {
+                        fs.Seek(long.Parse(req.Headers["chunkOffset"]), SeekOrigin.Begin);
+                        fs.Write(body, 0, body.Length);
+                    }
+                    if (req.Headers["isLast"] == "True")
+                    {
+                        File.Delete(dest);
+                        File.Move(dest + ".part", dest);
+                    }
+                    Reply(ctx, 0, "", "");
+                    return;
+                }
+            case "PutFullFiles": case "UploadThumbs":
+                {
+                    int xmlLength = int.Parse(req.Headers["FilesXMLLength"]);
+                    XmlDocument doc = new XmlDocument();
+                    doc.LoadXml(Encoding.UTF8.GetString(body, 0, xmlLength));
+                    StringBuilder result = new StringBuilder("<Files>");
+                    foreach (XmlNode file in doc.SelectNodes("Files/File"))
+                    {
+                        string dest = Stored(file["fileDestination"].InnerText);
+                        Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                        using (FileStream fs = new FileStream(dest, FileMode.Create))
+                            fs.Write(body, xmlLength + int.Parse(file["offset"].InnerText), int.Parse(file["fileSize"].InnerText));
+                        result.Append("<File>0</File>");
+                    }
+                    Reply(ctx, 0, "", result.Append("</Files>").ToString());
+                    return;
+                }
+            case "Delete": case "Remove": case "Rename":
+                {
+                    XmlDocument doc = new XmlDocument();
+                    doc.LoadXml(Encoding.UTF8.GetString(body));
+                    foreach (XmlElement file in doc.SelectNodes("Files/File"))
+                    {
+                        if (action == "Rename")
+                        {
+                            string to = Stored(file.GetAttribute("NewPath"));
+                            Directory.CreateDirectory(Path.GetDirectoryName(to));
+                            File.Move(Stored(file.GetAttribute("Path")), to);
+                        }
+                        else
+                            File.Delete(Stored(file.InnerText));
+                    }
+                    Reply(ctx, 0, "", "");
+                    return;
+                }
+            case "DeDuplicationCheck":
+                {
+                    XmlDocument doc = new XmlDocument();
+                    doc.LoadXml(Encoding.UTF8.GetString(body));
+                    Dictionary<string, string> held = StoredFiles().GroupBy(f => Sha256(f)).ToDictionary(g => g.Key, g => Rel(g.First().Substring(_store.Length)));
+                    StringBuilder result = new StringBuilder("<Files>");
+                    foreach (XmlNode file in doc.SelectNodes("Files/File"))
+                    {
+                        string hash = file["fileHash"].InnerText.ToLowerInvariant(), id;
+                        bool found = hash.Length > 0 && held.TryGetValue(hash, out id);
+                        result.Append("<File ID=\"" + SecurityElement.Escape(found ? held[hash] : "") + "\">" + (found ? 2020 : 2021) + "</File>");
+                    }
+                    Reply(ctx, 0, "", result.Append("</Files>").ToString());
+                    return;
+                }
+            case "GetUserListOfFiles":
+                {
+                    StringBuilder result = new StringBuilder("<Files>");
+                    foreach (string f in StoredFiles())
+                        result.Append("<File><fileDestination>" + SecurityElement.Escape(Rel(f.Substring(_store.Length))) + "</fileDestination><fileSize>" + new FileInfo(f).Length + "</fileSize></File>");
+                    Reply(ctx, 0, "", result.Append("</Files>").ToString());
+                    return;
+                }
+        }
+        Meta(ctx, action, Encoding.UTF8.GetString(body));
+    }
+
+    static IEnumerable<string> StoredFiles()
+    {
+        return Directory.GetFiles(_store, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".part"));
+    }
+
+    static string Sha256(string path)
+    {
+        using (SHA256 sha = SHA256.Create())
+        using (FileStream fs = File.OpenRead(path))
+            return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
+    }
+
+    // The 64-bit id the client's HashGenerator gives a path: the first 8 bytes of its MD5 (UTF-8).
+    static string PathHash(string path)
+    {
+        using (MD5 md5 = MD5.Create())
+            return BitConverter.ToUInt64(md5.ComputeHash(Encoding.UTF8.GetBytes(path)), 0).ToString();
+    }
+
+    static string Field(XmlDocument doc, string name)
+    {
+        XmlNode node = doc.SelectSingleNode("Root/Settings/" + name);
+        return node == null ? null : node.InnerText;
+    }
+
+    // The meta functions: the body is the client's <Root><Settings>…</Settings></Root>; the reply body is the fragment the
+    // client puts in Response/Message.
+    static void Meta(HttpListenerContext ctx, string action, string xml)
+    {
+        XmlDocument doc = new XmlDocument();
+        doc.LoadXml(xml);
+        string email = Field(doc, "AccountEmail") ?? Field(doc, "Email");
+        if (email != null)
+        {
+            string password = Field(doc, "AccountPassWord") ?? Field(doc, "Password");
+            int auth = Check(email, pw => pw == password);
+            if (auth != 0) { Reply(ctx, auth, "Authentication failed", ""); return; }
+        }
+        long used = StoredFiles().Sum(f => new FileInfo(f).Length);
+        XmlElement account = email == null ? null : Account(email);
+        string capacity = account == null ? "0" : account.GetAttribute("Capacity");
+        string body = "";
+        switch (action)
+        {
+            case "Activate": case "SignupAndActivate": case "SignupAndActivateByToken": case "GetUserInfo":
+                body = "<root><User><UsedSpace>" + used + "</UsedSpace><Capacity>" + capacity + "</Capacity><ColdUsedSpace>0</ColdUsedSpace><ColdCapacity>-1</ColdCapacity>"
+                    + "<IsAdmin>true</IsAdmin><AllowNonLocalDrives>true</AllowNonLocalDrives><AllowCustomEncryption>true</AllowCustomEncryption></User>"
+                    + "<Plan><SubFreq>0</SubFreq><Type>0</Type><Capacity>" + capacity + "</Capacity><ColdCapacity>-1</ColdCapacity><IsPremium>false</IsPremium></Plan>"
+                    + "<Account><UsedSpace>" + used + "</UsedSpace><ColdUsedSpace>0</ColdUsedSpace><RegEndDate>" + DateTime.UtcNow.AddDays(30).ToFileTimeUtc() + "</RegEndDate></Account>"
+                    + "<Machines><Machine><UsedSpace>" + used + "</UsedSpace><ColdUsedSpace>0</ColdUsedSpace><Capacity>" + capacity + "</Capacity><ColdCapacity>-1</ColdCapacity></Machine></Machines></root>";
+                break;
+            case "ListMachines": case "ListMachinesWithToken":
+                body = DataFile("machines.xml");
+                break;
+            case "GetMachinePolicy":
+                body = DataFile("policy.xml");
+                break;
+            case "GetUserFlags":
+                body = "<Flags>0</Flags><root><BuildNo/><URL/></root>";
+                break;
+            case "ListFiles": case "LMF":
+                {
+                    string folder = Rel(Field(doc, "Path") ?? "");
+                    string dir = Path.Combine(_store, folder);
+                    StringBuilder sb = new StringBuilder("<Files IsThereMore=\"false\">");
+                    if (Directory.Exists(dir))
+                    {
+                        foreach (string d in Directory.GetDirectories(dir))
+                            sb.Append("<File Path=\"" + SecurityElement.Escape(Path.GetFileName(d)) + "\" Size=\"0\" M_Date=\"0\" Flag=\"1\"/>");
+                        foreach (string f in Directory.GetFiles(dir).Where(f => !f.EndsWith(".part")))
+                            sb.Append("<File Path=\"" + SecurityElement.Escape(Path.GetFileName(f)) + "\" Size=\"" + new FileInfo(f).Length + "\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"0\"/>");
+                    }
+                    body = sb.Append("</Files>").ToString();
+                    break;
+                }
+            case "ListFileVersions":
+                {
+                    string hash = Field(doc, "FILE_HASH");
+                    string f = StoredFiles().FirstOrDefault(s => PathHash(Rel(s.Substring(_store.Length))) == hash);
+                    body = "<Versions>" + (f == null ? "" : "<Version Size=\"" + new FileInfo(f).Length + "\" V_Number=\"1\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\"/>") + "</Versions>";
+                    break;
+                }
+            case "Download": case "DownloadRange": case "DownloadCold": case "DownloadRangeCold":
+                {
+                    HashSet<string> hashes = new HashSet<string>(doc.SelectNodes("Root/Settings/Files/File").Cast<XmlNode>().Select(n => n.InnerText.Trim()));
+                    StringBuilder sb = new StringBuilder("<Files IsThereMore=\"false\">");
+                    foreach (string f in StoredFiles())
+                    {
+                        string rel = Rel(f.Substring(_store.Length));
+                        string[] parts = rel.Split('/');
+                        if (!Enumerable.Range(1, parts.Length).Any(n => hashes.Contains(PathHash(string.Join("/", parts, 0, n)))))
+                            continue;
+                        long size = new FileInfo(f).Length;
+                        sb.Append("<File Path=\"" + SecurityElement.Escape(rel) + "\" URL=\"" + SecurityElement.Escape(_baseUrl + "files/" + Uri.EscapeUriString(rel)) + "\" M_date=\""
+                            + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"0\" Att=\"0\" C_Size=\"" + size + "\" O_Size=\"" + size + "\"/>");
+                    }
+                    body = sb.Append("</Files>").ToString();
+                    break;
+                }
+        }
+        Reply(ctx, 0, "", body);
+    }
+
+    static string DataFile(string name)
+    {
+        string path = Path.Combine(_data, name);
+        return File.Exists(path) ? File.ReadAllText(path) : "";
+    }
+
+    // A stored file at /files/<destination>, with Content-Length, Accept-Ranges and Range: bytes=a-b.
+    static void ServeFile(HttpListenerContext ctx)
+    {
+        string rel = Uri.UnescapeDataString(ctx.Request.Url.AbsolutePath);
+        string path = rel.StartsWith("/files/") ? Stored(rel.Substring("/files/".Length)) : null;
+        if (path == null || !File.Exists(path))
+        {
+            ctx.Response.StatusCode = 404;
+            ctx.Response.Close();
+            return;
+        }
+        long length = new FileInfo(path).Length, from = 0, to = length - 1;
+        string range = ctx.Request.Headers["Range"];
+        ctx.Response.AddHeader("Accept-Ranges", "bytes");
+        if (range != null && range.StartsWith("bytes="))
+        {
+            string[] ab = range.Substring(6).Split('-');
+            from = long.Parse(ab[0]);
+            if (ab[1].Length > 0) to = Math.Min(long.Parse(ab[1]), length - 1);
+            ctx.Response.StatusCode = 206;
+            ctx.Response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + length);
+        }
+        ctx.Response.ContentLength64 = to - from + 1;
+        if (ctx.Request.HttpMethod == "GET")
+            using (FileStream fs = File.OpenRead(path))
+            {
+                fs.Seek(from, SeekOrigin.Begin);
+                byte[] buffer = new byte[81920];
+                long left = to - from + 1;
+                int read;
+                while (left > 0 && (read = fs.Read(buffer, 0, (int)Math.Min(buffer.Length, left))) > 0)
+                {
+                    ctx.Response.OutputStream.Write(buffer, 0, read);
+                    left -= read;
+                }
+            }
+        ctx.Response.Close();
+    }
+}

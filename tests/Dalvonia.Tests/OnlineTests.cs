@@ -134,6 +134,21 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void DeleteRemovesTheStoredFileAndRaisesDeleteFilesComplete()
+        {
+            string stored = Path.Combine(_server.Data, "store", "0", "d.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(stored));
+            File.WriteAllText(stored, "x");
+            var om = new BririRo.DalvoniaOnlineManager();
+            Dictionary<string, bool> deleted = null;
+            om.DeleteFilesComplete += files => deleted = files;
+            om.vPrepareActions(new[] { Settings("secret", _server.Folder()), Doc("<OnlineApi><GUID/><Action type='delete' id='1'><Path FileHash='' FileCost='1' UncompressedSize='1' CompressedSize='1'>0/d.txt</Path></Action></OnlineApi>") }, false);
+
+            Assert.True(deleted["0/d.txt"]);
+            Assert.False(File.Exists(stored));
+        }
+
+        [Fact]
         public void AWrongPasswordEndsInErrorOccurred()
         {
             string cache = _server.Folder();

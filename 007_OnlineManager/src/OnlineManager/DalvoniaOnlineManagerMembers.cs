@@ -315,6 +315,8 @@ namespace BririRo
         {
             if (lstFilesToBeDeleted == null)
                 lstFilesToBeDeleted = new List<OnlineFile>();
+            if (lstDeletedFilesNames == null)
+                lstDeletedFilesNames = new List<string>();
             foreach (XmlElement path in xdoc.SelectNodes("//Path"))
             {
                 OnlineFile oFile = new OnlineFile();
@@ -331,6 +333,7 @@ namespace BririRo
                     lstActionFiles.Add(oFile.FileSource, oFile);
                 }
                 lstFilesToBeDeleted.Add(oFile);
+                lstDeletedFilesNames.Add(oFile.FileSource);
             }
         }
 

@@ -77,13 +77,13 @@ namespace Dalvonia.Tests
         }
 
         // Writes data files and their .GSxml descriptions (as 003's FilesCopier does) into a cache folder.
-        private static void Cache(string folder, string name, byte[] data)
+        private static void Cache(string folder, string name, byte[] data, string hash = "")
         {
             string path = Path.Combine(folder, name);
             File.WriteAllBytes(path, data);
             File.WriteAllText(path + ".GSxml", "<?xml version='1.0' encoding='utf-8'?><OnlineApi><GSXml><SourcePath>" + path + "</SourcePath><DestinationPath>0/" + name
                 + "</DestinationPath><IsSystemFile>False</IsSystemFile><IsThumbnail>False</IsThumbnail><UploadSize>" + data.Length + "</UploadSize><FileCost>" + data.Length
-                + "</FileCost><FileHash></FileHash><FileModificationDate>0</FileModificationDate><Flags>0</Flags><CallbackPath>" + path + "</CallbackPath></GSXml></OnlineApi>");
+                + "</FileCost><FileHash>" + hash + "</FileHash><FileModificationDate>0</FileModificationDate><Flags>0</Flags><CallbackPath>" + path + "</CallbackPath></GSXml></OnlineApi>");
         }
 
         [Fact]
@@ -146,6 +146,32 @@ namespace Dalvonia.Tests
 
             Assert.True(deleted["0/d.txt"]);
             Assert.False(File.Exists(stored));
+        }
+
+        [Fact]
+        public void CheckDeDuplicationCompletesTheFilesTheServerHolds()
+        {
+            byte[] held = Encoding.UTF8.GetBytes("held content");
+            string stored = Path.Combine(_server.Data, "store", "0", "held.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(stored));
+            File.WriteAllBytes(stored, held);
+            string dedup = _server.Folder();
+            string hash;
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                hash = BitConverter.ToString(sha.ComputeHash(held)).Replace("-", "").ToLowerInvariant();
+            Cache(dedup, "copy.txt", held, hash);
+            Cache(dedup, "new.txt", new byte[] { 1, 2 }, "0123");
+
+            var om = new BririRo.DalvoniaOnlineManager();
+            var completed = new List<string>();
+            bool queueComplete = false;
+            om.UploadMultiFilesComplete += (infos, codes) => completed.AddRange(infos.Select(x => Path.GetFileName(Encoding.UTF8.GetString(Convert.FromBase64String(x.sFileName)))));
+            om.CheckDeDupQueCompleteEvent += () => queueComplete = true;
+            om.vPrepareActions(new[] { Settings("secret", _server.Folder()), Doc("<OnlineApi><GUID/><Action type='CheckDeDuplication' id='1'><DeDupTempDirDirectory>" + dedup + "</DeDupTempDirDirectory></Action></OnlineApi>") }, false);
+
+            Assert.Equal(new[] { "copy.txt" }, completed);
+            Assert.True(queueComplete);
+            Assert.True(File.Exists(Path.Combine(dedup, "new.txt.GSxml")));
         }
 
         [Fact]

@@ -126,11 +126,15 @@ namespace Dalvonia.Tests
             var allDone = new ManualResetEvent(false);
             downloader.DownloadProgress += (n, a, b, c, d, e, v) => { };
             downloader.ProgressDownloadSingleComplete += (name, ok, code, id) => { if (ok && Interlocked.Increment(ref done) == files.Count) allDone.Set(); };
-            new Thread(() => downloader.vPrepareActions(new[] { Settings("secret", _server.Folder()), Doc(download.Append("</Action></OnlineApi>").ToString()) }, true)) { IsBackground = true }.Start();
+            var downloading = new Thread(() => downloader.vPrepareActions(new[] { Settings("secret", _server.Folder()), Doc(download.Append("</Action></OnlineApi>").ToString()) }, true)) { IsBackground = true };
+            downloading.Start();
 
             Assert.True(allDone.WaitOne(60000));
             foreach (var f in files)
                 Assert.Equal(f.Value, File.ReadAllBytes(Path.Combine(restore, f.Key)));
+            // The download loop waits for more files until the engine aborts it.
+            downloader.vPrepareActions(new[] { Doc("<OnlineApi><GUID/><Action type='Abort' id='1'/></OnlineApi>") }, false);
+            Assert.True(downloading.Join(10000));
         }
 
         [Fact]

@@ -67,6 +67,8 @@ namespace BririRo
                 }
 
                 oDownloadFromLinkComplete.Set();
+                if (lstFilesToBeDownloiadedFromLink.Count == 0 || bDownloadAppended) // all files done: the scheduler goes on
+                    DownloadOperationCompletedSignal.Set();
             }
         }
 

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Collections;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using SharedLib; 
 using Dalvonia;
 using System.Windows.Forms;
 using System.Xml.Xsl;

@@ -11,7 +11,6 @@ using System.Net.Sockets;
 using Dalvonia;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using LanreNor.BasicTypes;
 using Dalvonia.DataXMlHandler;
 using System.Security.Cryptography;
 

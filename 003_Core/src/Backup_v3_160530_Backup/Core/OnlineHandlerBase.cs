@@ -4,15 +4,11 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Xml;
 using LanreNor;
-using LogManager;
 using JalteTra;
-using DalvoniaInShell.Enums;
 using Dalvonia.CommonTypes;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Net;
-using DalvoniaInShell;
-using DalvoniaInShell.CrossProcessCommunication;
 using System.Threading;
 using System.Timers;
 
@@ -104,7 +100,7 @@ namespace Dalvonia
         /// <param name="oMachineInfo">the MachineInfo object.</param>
         public abstract void vSendOnlineHandlerRequest(MachineInfo oMachineInfo);
 
-        public abstract bool bComparePolicy(XmlNode xNodeData);
+        public virtual bool bComparePolicy(XmlNode xNodeData) { return true; }
         #endregion Abstract Methods
         public OnlineHandlerBase()
         {

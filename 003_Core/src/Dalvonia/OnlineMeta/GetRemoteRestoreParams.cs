@@ -10,7 +10,7 @@ namespace Dalvonia
     using Dalvonia;
     using Dalvonia.CommonTypes;
 
-    using RestoreOptions;
+    using static RestoreOptions;
 
     #endregion
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Dalvonia.OnlineHandlers;
 using Dalvonia.CommonTypes;
 using LanreNor;
 using System.Threading;
@@ -307,7 +306,7 @@ namespace Dalvonia
                 string sMachineInfo = string.Empty;
                 lock (Settings._machineInfoLock)
                 {
-                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.MachineInfoPath, CoreStaticMembers.MK, out sMachineInfo);
+                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.MachineInfoPath, _settingsObj._MK, ref sMachineInfo);
                 }
 
                 if (string.IsNullOrEmpty(sMachineInfo))
@@ -322,7 +321,7 @@ namespace Dalvonia
                 string sTempCredentials = string.Empty;
                 lock (Settings._machineInfoLock)
                 {
-                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, CoreStaticMembers.MK, out sTempCredentials);
+                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, ref sTempCredentials);
                 }
 
                 if (string.IsNullOrEmpty(sTempCredentials))

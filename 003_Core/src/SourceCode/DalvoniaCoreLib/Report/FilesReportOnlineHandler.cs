@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using ELBuildAgent;
 using LanreNor;
 using Dalvonia.CommonTypes;
 using System.Text;

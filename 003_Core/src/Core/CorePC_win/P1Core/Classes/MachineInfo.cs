@@ -129,7 +129,7 @@ namespace Dalvonia.CommonTypes
                     string sFilePath = File.Exists(oSettings._DalvoniaPaths.MachineInfoPath) ? oSettings._DalvoniaPaths.MachineInfoPath : oSettings._DalvoniaPaths.TempCredentialsPath;
                     lock (Settings._machineInfoLock)
                     {
-                        Settings.LoadSecureFile(sFilePath, oSettings._MK, out mCredentialsXml);
+                        Settings.LoadSecureFile(sFilePath, oSettings._MK, ref mCredentialsXml);
                     }
                     if (string.IsNullOrEmpty(mCredentialsXml))
                     {
@@ -232,7 +232,7 @@ namespace Dalvonia.CommonTypes
                     string mCredentialsXml = string.Empty;
                     lock (Settings._machineInfoLock)
                     {
-                        Settings.LoadSecureFile(sMachineInfoDiskFileName, oSettings._MK, out mCredentialsXml);
+                        Settings.LoadSecureFile(sMachineInfoDiskFileName, oSettings._MK, ref mCredentialsXml);
                     }
                     if (string.IsNullOrEmpty(mCredentialsXml))
                     {
@@ -245,7 +245,7 @@ namespace Dalvonia.CommonTypes
                     string mCredentialsXml = string.Empty;
                     lock (Settings._machineInfoLock)
                     {
-                        Settings.LoadSecureFile(oSettings._DalvoniaPaths.TempCredentialsPath, oSettings._MK, out mCredentialsXml);
+                        Settings.LoadSecureFile(oSettings._DalvoniaPaths.TempCredentialsPath, oSettings._MK, ref mCredentialsXml);
                     }
                     if (string.IsNullOrEmpty(mCredentialsXml))
                     {

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using LanreNor;
-using LanreNor.SharedEvents;
+using static LanreNor.SharedEvents;
 using Dalvonia.CommonTypes;
 
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using LanreNor.SharedEvents;
+using static LanreNor.SharedEvents;
 using LanreNor;
 using Dalvonia.CommonTypes;
 

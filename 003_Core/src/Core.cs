@@ -2239,7 +2239,7 @@ namespace Dalvonia
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Videos selection");
                                 var num = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Music, null);
+                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Data_Videos, null);
 
                                 foreach (var zd in zdata)
                                 {

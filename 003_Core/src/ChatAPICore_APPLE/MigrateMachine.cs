@@ -125,7 +125,7 @@ namespace Dalvonia
                     String sVideo = String.Empty;
                     try {
                         StringBuilder sb = new StringBuilder(259);
-                        int nFolder = DataXMlHandler.XmlProfileDataSource.CSIDL_VIDS;
+                        int nFolder = XmlProfileDataSource.CSIDL_VIDS;
                         Settings.SHGetFolderPath(IntPtr.Zero, nFolder, IntPtr.Zero, 0, sb);
                         sVideo = sb.ToString();
                     } catch (Exception) { }
@@ -136,7 +136,7 @@ namespace Dalvonia
                     sbActivateSetting.Append("<ProgramFilesX64Path><![CDATA[" + Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "]]></ProgramFilesX64Path>");
                     sbActivateSetting.Append("<WindowsPath><![CDATA[" + Environment.GetFolderPath(Environment.SpecialFolder.System) + "]]></WindowsPath>");
 
-                    string sPublicMusic = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_MUSIC);
+                    string sPublicMusic = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_MUSIC);
                     try
                     {
                         if (Directory.Exists(sPublicMusic))
@@ -144,7 +144,7 @@ namespace Dalvonia
                     }
                     catch (Exception ex) { CoreStaticMembers.ologger.LogException("Invalid public music path: " + sPublicMusic, ex); }
 
-                    string sPublicPicture = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_PICTURES);
+                    string sPublicPicture = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_PICTURES);
                     try
                     {
                         if (Directory.Exists(sPublicPicture))
@@ -152,7 +152,7 @@ namespace Dalvonia
                     }
                     catch (Exception ex) { CoreStaticMembers.ologger.LogException("Invalid public pictures path: " + sPublicPicture, ex); }
 
-                    string sPublicVideo = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_VIDEO);
+                    string sPublicVideo = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_VIDEO);
                     try
                     {
                         if (Directory.Exists(sPublicVideo))

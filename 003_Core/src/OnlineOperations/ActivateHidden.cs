@@ -184,7 +184,7 @@ namespace Dalvonia
                     sbClientDataXML.Append("<WindowsPath><![CDATA[" + sWindowspath + "]]></WindowsPath>");
                                         
                     //-------------------------public music path-----------------------------
-                    string sPublicMusicPath = Dalvonia.DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(Dalvonia.DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_MUSIC);
+                    string sPublicMusicPath = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_MUSIC);
                     try
                     {
                         if (System.IO.Directory.Exists(sPublicMusicPath))
@@ -195,7 +195,7 @@ namespace Dalvonia
                         CoreStaticMembers.ologger.LogException("Invalid public music path: " + sPublicMusicPath, ex);
                     }
                     //-------------------------public picture path-----------------------------
-                    string sPublicPicturesPath = Dalvonia.DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(Dalvonia.DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_PICTURES);
+                    string sPublicPicturesPath = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_PICTURES);
                     try
                     {
                         if (System.IO.Directory.Exists(sPublicPicturesPath))
@@ -206,7 +206,7 @@ namespace Dalvonia
                         CoreStaticMembers.ologger.LogException("Invalid public pictures path: " + sPublicPicturesPath, ex);
                     }
                     //-------------------------public video path-----------------------------
-                    string sPublicVideosPath = Dalvonia.DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(Dalvonia.DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_VIDEO);
+                    string sPublicVideosPath = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_VIDEO);
                     try
                     {
                         if (System.IO.Directory.Exists(sPublicVideosPath))

@@ -11,12 +11,12 @@ namespace Dalvonia
 {
     class XmlProfileDataSource : ProfileDataSource
     {
-        const int CSIDL_COMMON_PICTURES = 0x0036;
-        const int CSIDL_COMMON_MUSIC = 0x0035;
-        const int CSIDL_COMMON_VIDEO = 0x0037;
+        public const int CSIDL_COMMON_PICTURES = 0x0036;
+        public const int CSIDL_COMMON_MUSIC = 0x0035;
+        public const int CSIDL_COMMON_VIDEO = 0x0037;
         const int CSIDL_COMMON_DOCUMENTS = 0x002e;
 
-        const int CSIDL_VIDS = 0x000e;
+        public const int CSIDL_VIDS = 0x000e;
         XmlDocument m_SmartSelectionsXML;
         public static Dictionary<string, string> m_mapLocAliasToActual;
 

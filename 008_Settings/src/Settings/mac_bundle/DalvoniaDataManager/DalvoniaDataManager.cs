@@ -64,7 +64,10 @@ namespace Dalvonia
             /// </summary>
             Data_Books = 0x0800,
 
-            Data_FilesFolders = 0x1000
+            Data_FilesFolders = 0x1000,
+            // Names Core.cs uses
+            Desktopitems = Data_Desktop, Docs = Data_Documents, Emails = Data_Email, Photos = Data_Photos, Music = Data_Music,
+            Office = Data_Office, Bookmarks = Data_Bookmarks, Financial = Data_Financial, Misc = Data_Misc, Books = Data_Books
 
         }
         /// <summary>
@@ -84,7 +87,8 @@ namespace Dalvonia
                 public enum MaskType
                 {
                     MaskInclude, 
-                    MaskExclude
+                    MaskExclude,
+                    Includes = MaskInclude
                 };
                 /// <summary>
                 /// Consturctor
@@ -113,7 +117,8 @@ namespace Dalvonia
                 public enum PathType
                 {
                     TypeFile,
-                    TypeFolder
+                    TypeFolder,
+                    Folder = TypeFolder
                 };
                 /// <summary>
                 /// Constructor 

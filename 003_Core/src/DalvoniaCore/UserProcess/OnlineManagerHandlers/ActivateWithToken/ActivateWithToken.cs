@@ -146,7 +146,7 @@ namespace Dalvonia
                     try
                     {
                         StringBuilder pszPath = new StringBuilder(259);
-                        int myVideosKind = DataXMlHandler.XmlProfileDataSource.CSIDL_VIDS;
+                        int myVideosKind = XmlProfileDataSource.CSIDL_VIDS;
                         Settings.SHGetFolderPath(IntPtr.Zero, myVideosKind, IntPtr.Zero, 0, pszPath);
                         sVideosPath = pszPath.ToString();
                     }
@@ -163,7 +163,7 @@ namespace Dalvonia
                     xClientXml.Append("<WindowsPath><![CDATA[" + Environment.GetFolderPath(Environment.SpecialFolder.System) + "]]></WindowsPath>");
 
                     //Public folders
-                    String pubPath = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_MUSIC);
+                    String pubPath = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_MUSIC);
                     try
                     {
                         if (Directory.Exists(pubPath))
@@ -174,7 +174,7 @@ namespace Dalvonia
                         CoreStaticMembers.ologger.LogException("Invalid public music path: " + pubPath, ex);
                     }
 
-                    pubPath = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_PICTURES);
+                    pubPath = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_PICTURES);
                     try
                     {
                         if (Directory.Exists(pubPath))
@@ -185,7 +185,7 @@ namespace Dalvonia
                         CoreStaticMembers.ologger.LogException("Invalid public pictures path: " + pubPath, ex);
                     }
 
-                    pubPath = DataXMlHandler.XmlProfileDataSource.GetAllUsersFolder(DataXMlHandler.XmlProfileDataSource.CSIDL_COMMON_VIDEO);
+                    pubPath = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_VIDEO);
                     try
                     {
                         if (Directory.Exists(pubPath))

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Xml;
 
 using Dalvonia.CommonTypes;
-using Dalvonia.Copy;
 using Dalvonia.BackupManager;
 using Dalvonia.RestoreManager;
 
@@ -1600,7 +1599,7 @@ namespace Dalvonia
                 ulong ndiff_comp = (ulong)(item.BLockItem.FileSizeCompressed > (item.BlockSourceItem.FileSizeCompressed) ?
                     item.BLockItem.FileSizeCompressed - item.BlockSourceItem.FileSizeCompressed : item.BlockSourceItem.FileSizeCompressed - item.BLockItem.FileSizeCompressed);
 
-                ulong deltaKey = HashGenerator.uComputeHashForString(key.ToString());
+                ulong deltaKey = CommonTypes.HashGenerator.uComputeHashForString(key.ToString());
                 RestoreFileInfoItem itemEx = GetItemInRestoreListByID(deltaKey);
                 if (itemEx != null && !String.IsNullOrEmpty(itemEx.FilePath))
                 {
@@ -1652,7 +1651,7 @@ namespace Dalvonia
                     }
                     catch { }
 
-                    ulong deltaKey = HashGenerator.uComputeHashForString(key.ToString());
+                    ulong deltaKey = CommonTypes.HashGenerator.uComputeHashForString(key.ToString());
                     try
                     {
                         _RestoreList.Remove(deltaKey);
@@ -1701,7 +1700,7 @@ namespace Dalvonia
                         {
                             //remove both delta and block source flags
                             noDeltaItem.Flags &= ~FileFlags.FlagsNumbers.RSyncDelta; //deprecte the changes
-                            noDeltaItem.Flags &= ~FileFlags.FlagsNumbers.BlockFileList;
+                            noDeltaItem.Flags &= ~FileFlags.FlagsNumbers.BlockSource;
 
                             // commit changes
                             AddOrUpdateItemInRestoreList(key, noDeltaItem);
@@ -1725,7 +1724,7 @@ namespace Dalvonia
                                 }
                                 catch { }
 
-                                ulong deltaKey = HashGenerator.uComputeHashForString(key.ToString());
+                                ulong deltaKey = CommonTypes.HashGenerator.uComputeHashForString(key.ToString());
                                 try
                                 {
                                     _RestoreList.Remove(deltaKey);
@@ -1760,7 +1759,18 @@ namespace Dalvonia
             Success,
             AccessDenied,
             ItemCorrupted,
-            NoNeedToDownload
+            NoNeedToDownload,
+            FILE_UNAVAILABLE,
+            Download_Verify_Unsupported,
+            PositionMarkerFailure,
+            SUCCESS = Success,
+            NoError = Success,
+            Download_Verify_Ok = Success,
+            Download_Verify_Access_Denied = AccessDenied,
+            DestPermissionDenied = AccessDenied,
+            FILE_CORRUPT = ItemCorrupted,
+            FileCorrupted = ItemCorrupted,
+            Download_Verify_Already_Exist = NoNeedToDownload
         }
 
         public class NonRestorableItems

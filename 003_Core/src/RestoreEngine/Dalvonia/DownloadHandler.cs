@@ -4,8 +4,7 @@ using System.Text;
 using System.Xml;
 using LanreNor;
 using Dalvonia.CommonTypes;
-using ZOL_VERIFY;
-using RestoreWorkers;
+using static Dalvonia.RestoreWorkers;
 
 namespace Dalvonia
 {

@@ -8,8 +8,7 @@ using JalteTra;
 
 using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
-using Dalvonia.Common;
-using RestoreWorkers;
+using static Dalvonia.RestoreWorkers;
 
 using LanreNor;
 

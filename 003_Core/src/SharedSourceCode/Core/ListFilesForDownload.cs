@@ -387,7 +387,7 @@ namespace Dalvonia
             item.FilePath = sFilePath;
             item.DownloadURL = sDownloadURL;
             // check if this item exists already in the list (if yes, replace)
-            ulong id = HashGenerator.uComputeHashForString(item.FilePath);
+            ulong id = CommonTypes.HashGenerator.uComputeHashForString(item.FilePath);
             long nFileDate = Convert.ToInt64(oFileInfo.Attributes.GetNamedItem("M_date").Value);
             if (nFileDate > 0) // most used filtering, thus done first
             {
@@ -433,21 +433,21 @@ namespace Dalvonia
                     continue; // the file already exists with a better flag and it would conflict to override it
 
                   _RestoreWorker.AddOrUpdateItemInRestoreList(bTreeID, item, true);
-                  if(_RestoreWorker.VerifyFileDownload(ref item, false) != LanreNor.DalvoniaErrorCodes.NoError)
+                  if(_RestoreWorker.VerifyFileDownload(ref item, false) != RestoreWorkers.DownloadVerificationError.Success)
                     AddToAbortList(csID);
-                  else if (_RestoreWorker.VerifyHybridLocation(ref item) != LanreNor.DalvoniaErrorCodes.NoError)
+                  else if (_RestoreWorker.VerifyHybridLocation(ref item) != RestoreWorkers.DownloadVerificationError.Success)
                     AddToAbortList(csID);
                 }
                 else
                 {
-                  bTreeID = HashGenerator.uComputeHashForString(bTreeID.ToString());
+                  bTreeID = CommonTypes.HashGenerator.uComputeHashForString(bTreeID.ToString());
                   if (!string.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(bTreeID).FilePath))
                     continue; // the file already exists with a better flag and it would conflict to override it
 
                   _RestoreWorker.AddOrUpdateItemInRestoreList(bTreeID, item, true);
-                  if (_RestoreWorker.VerifyFileDownload(ref item, false) != LanreNor.DalvoniaErrorCodes.NoError)
+                  if (_RestoreWorker.VerifyFileDownload(ref item, false) != RestoreWorkers.DownloadVerificationError.Success)
                     AddToAbortList(csID);
-                  else if (_RestoreWorker.VerifyHybridLocation(ref item) != LanreNor.DalvoniaErrorCodes.NoError)
+                  else if (_RestoreWorker.VerifyHybridLocation(ref item) != RestoreWorkers.DownloadVerificationError.Success)
                     AddToAbortList(csID);
                 }
 
@@ -475,9 +475,9 @@ namespace Dalvonia
                 continue; // the file already exists with a better flag and it would conflict to override it
 
               _RestoreWorker.AddOrUpdateItemInRestoreList(id, item, true);
-              if(_RestoreWorker.VerifyFileDownload(ref item, false) != LanreNor.DalvoniaErrorCodes.NoError)
+              if(_RestoreWorker.VerifyFileDownload(ref item, false) != RestoreWorkers.DownloadVerificationError.Success)
                 AddToAbortList(csID);
-              else if (_RestoreWorker.VerifyHybridLocation(ref item) != LanreNor.DalvoniaErrorCodes.NoError)
+              else if (_RestoreWorker.VerifyHybridLocation(ref item) != RestoreWorkers.DownloadVerificationError.Success)
                 AddToAbortList(csID);
             }
             _RestoreWorker.nTotalCopySize += item.FileSizeFlat;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Threading;
-using DalvoniaMiscTools;
 using LanreNor;
 
 using Dalvonia.CommonTypes;
@@ -419,7 +418,7 @@ namespace Dalvonia
                         sFilePath = sFilePath.Replace("//", "/");
                         fileItem.FilePath = sFilePath;
                         fileItem.DownloadURL = sDownloadURL;
-                        UInt64 uFileId = HashGenerator.uComputeHashForString(fileItem.FilePath);
+                        UInt64 uFileId = CommonTypes.HashGenerator.uComputeHashForString(fileItem.FilePath);
                         long fileDate = Convert.ToInt64(xDownloadFileInfo.Attributes.GetNamedItem("M_date").Value);
 
                         if (fileDate > 0)
@@ -474,27 +473,27 @@ namespace Dalvonia
                                         continue;
 
                                     _RestoreWorker.AddOrUpdateItemInRestoreList(uFileId, fileItem, true);
-                                    if (_RestoreWorker.VerifyFileDownload(ref fileItem, false) != DalvoniaErrorCodes.Success)
+                                    if (_RestoreWorker.VerifyFileDownload(ref fileItem, false) != RestoreWorkers.DownloadVerificationError.Success)
                                         AddToAbortList(sFileID);
                                     else
                                     {
-                                        if (_RestoreWorker.VerifyHybridLocation(ref fileItem) != DalvoniaErrorCodes.Success)
+                                        if (_RestoreWorker.VerifyHybridLocation(ref fileItem) != RestoreWorkers.DownloadVerificationError.Success)
                                             AddToAbortList(sFileID);
                                     }
                                 }
                                 else
                                 {
-                                    UInt64 uBlockFileId = HashGenerator.uComputeHashForString(uFileId.ToString());
+                                    UInt64 uBlockFileId = CommonTypes.HashGenerator.uComputeHashForString(uFileId.ToString());
                                     RestoreFileInfoItem fileitm = _RestoreWorker.GetItemInRestoreListByID(uBlockFileId);
                                     if (!String.IsNullOrEmpty(fileitm.FilePath))
                                         continue;
 
                                     _RestoreWorker.AddOrUpdateItemInRestoreList(uBlockFileId, fileItem, true);
-                                    if (_RestoreWorker.VerifyFileDownload(ref fileItem, false) != DalvoniaErrorCodes.Success)
+                                    if (_RestoreWorker.VerifyFileDownload(ref fileItem, false) != RestoreWorkers.DownloadVerificationError.Success)
                                         AddToAbortList(sFileID);
                                     else
                                     {
-                                        if (_RestoreWorker.VerifyHybridLocation(ref fileItem) != DalvoniaErrorCodes.Success)
+                                        if (_RestoreWorker.VerifyHybridLocation(ref fileItem) != RestoreWorkers.DownloadVerificationError.Success)
                                             AddToAbortList(sFileID);
                                     }
                                 }
@@ -528,11 +527,11 @@ namespace Dalvonia
                             }
                             _RestoreWorker.AddOrUpdateItemInRestoreList(uFileId, fileItem, true);
 
-                            if (_RestoreWorker.VerifyFileDownload(ref fileItem, false) != DalvoniaErrorCodes.Success)
+                            if (_RestoreWorker.VerifyFileDownload(ref fileItem, false) != RestoreWorkers.DownloadVerificationError.Success)
                                 AddToAbortList(sFileID);
                             else
                             {
-                                if (_RestoreWorker.VerifyHybridLocation(ref fileItem) != DalvoniaErrorCodes.Success)
+                                if (_RestoreWorker.VerifyHybridLocation(ref fileItem) != RestoreWorkers.DownloadVerificationError.Success)
                                     AddToAbortList(sFileID);
                             }
                         }

@@ -37,6 +37,16 @@ namespace LanreNor
         RESTORE_ERR_ABORT = FileAborted,
         RESTORE_ERR_USER_ABORT = FileAborted,
         FileSkipped = SuccessSkip,
-        AlreadyExist = SuccessSkip
+        AlreadyExist = SuccessSkip,
+        Error_Restore_COPY_VERIFICATION = 14,
+        Error_Restore_DESTINATION_ACCESS = DestinationInaccessible,
+        Error_Restore_DESTINATION_TOO_LONG = DestinationPathTooLong,
+        Error_Restore_DELTA_OBJECT = FailedBlockMerge,
+        Error_Restore_COPY = FailedCopy,
+        Error_Restore_DOWNLOAD = FailedDownload,
+        Error_Restore_Aborted = FileAborted,
+        Error_Restore_File_Corrupted = FileCorrupted,
+        Error_Restore_File_Not_Found = FileNotFoundRemotely,
+        Error_Restore_Missing_NFO = MissingFileInfo
     }
 }

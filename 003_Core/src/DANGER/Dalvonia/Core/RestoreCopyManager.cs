@@ -125,12 +125,12 @@ namespace Dalvonia
                 string finalDestination = fileItem.RestoreLocation;
                 try
                 {
-                    ulong fileSrcID = HashGenerator.uComputeHashForString(fileItem.FilePath);
+                    ulong fileSrcID = CommonTypes.HashGenerator.uComputeHashForString(fileItem.FilePath);
                     if (fileItem.IsBlockFile || fileItem.IsBlockSource)
                     {
                         if (fileItem.IsBlockSource == false)
                         {
-                            fileSrcID = HashGenerator.uComputeHashForString(fileSrcID.ToString());
+                            fileSrcID = CommonTypes.HashGenerator.uComputeHashForString(fileSrcID.ToString());
                         }
                         finalDestination = fileItem.TempDeltaRepository;
                     }
@@ -160,7 +160,7 @@ namespace Dalvonia
                         if (bFileItemChanged == true && string.IsNullOrEmpty(TempLocation) == false)
                         {
                             fileItem.RestoreLocation = TempLocation;
-                            ulong id = HashGenerator.uComputeHashForString(fileItem.FilePath);
+                            ulong id = CommonTypes.HashGenerator.uComputeHashForString(fileItem.FilePath);
                             // dont mark the files as changed for scheduled restore
                             _restoreWorker.AddOrUpdateItemInRestoreList(id, fileItem, true);
                         }
@@ -185,8 +185,8 @@ namespace Dalvonia
                     if (copyInformation.IsRanged == false)
                     {
                         FileInfo tempFile = new FileInfo(fileInfo.FileSource);
-                        if (fileItem.IsFileCompressed == false && fileItem.FileSizeFlat != tempFile.Length
-                            && fileItem.FileSizeCompressed != tempFile.Length)
+                        if (fileItem.IsFileCompressed == false && fileItem.FileSizeFlat != (ulong)tempFile.Length
+                            && fileItem.FileSizeCompressed != (ulong)tempFile.Length)
                         {
                                 CoreStaticMembers.ologger.LogError("Expected File Size (Flat): " + fileItem.FileSizeFlat);
                                 CoreStaticMembers.ologger.LogError("Expected File Size (Compressed): " + fileItem.FileSizeCompressed);
@@ -419,7 +419,7 @@ namespace Dalvonia
                 string fileBlockSource = fileBlockSourceItem.TempDeltaRepository;
                 string fileBlockChanged = fileBLockItem.TempDeltaRepository;
 
-                ulong fileSrcID = HashGenerator.uComputeHashForString(fileBlockSourceItem.FilePath);
+                ulong fileSrcID = CommonTypes.HashGenerator.uComputeHashForString(fileBlockSourceItem.FilePath);
                 if (String.IsNullOrEmpty(fileBlockSource))
                 {
                     fileBlockSource = _restoreWorker.Options.sDownloadCacheFolder;
@@ -471,7 +471,7 @@ namespace Dalvonia
                         if (bFileItemChanged == true && String.IsNullOrEmpty(TempDest) == false)
                         {
                             fileBlockSourceItem.RestoreLocation = TempDest;
-                            ulong id = HashGenerator.uComputeHashForString(fileBlockSourceItem.FilePath);
+                            ulong id = CommonTypes.HashGenerator.uComputeHashForString(fileBlockSourceItem.FilePath);
                             // dont mark the files as changed for scheduled restore
                             _restoreWorker.AddOrUpdateItemInRestoreList(id, fileBlockSourceItem, true);
                         }

@@ -7,7 +7,15 @@ namespace Dalvonia
             ProgressNone = -1,
             ProgressDownload = 0,
             ProgrssCopy = 1,
-            ProgressDelta = 2
+            ProgressDelta = 2,
+            download = ProgressDownload,
+            Download = ProgressDownload,
+            PROGRESS_DOWNLOADED = ProgressDownload,
+            copyData = ProgrssCopy,
+            PROGRESS_COPIED = ProgrssCopy,
+            localXdelta = ProgressDelta,
+            PROGRESS_DATRESTORED = ProgressDelta,
+            PROGRESS_NONE = ProgressNone
         };  
 
         public string fileName = string.Empty;

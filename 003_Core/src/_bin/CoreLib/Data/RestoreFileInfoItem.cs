@@ -11,6 +11,8 @@ namespace Dalvonia
 
     public class RestoreFileInfoItem
     {
+        public const string ColdStoragePath = "Cold Storage", StoragePath = "Storage";
+
         public string FilePath;
         public string DownloadURL;
         public string RestoreLocation;

@@ -8,6 +8,7 @@ namespace Dalvonia
     using Dalvonia.CommonTypes;
     using Dalvonia.Scheduler;
     using LanreNor;
+    using Dalvonia.RestoreManager;
 
     public class LMF : OnlineHandlerBase
     {

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Collections;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using SharedLib; 
 using Dalvonia;
 using System.Windows.Forms;
 using System.Xml.Xsl;
@@ -2240,7 +2239,7 @@ namespace Dalvonia
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Videos selection");
                                 var num = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Music, null);
+                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Data_Videos, null);
 
                                 foreach (var zd in zdata)
                                 {

@@ -101,7 +101,7 @@ namespace Dalvonia.BackupManager
 
         private void _ICompressorBackupPlugin_BakupPluginErrorOcurredEvent(LanreNor.DalvoniaErrorCodes enumErrorCode, string sErrorMessage)
         {
-            z(enumErrorCode, sErrorMessage);
+            BackupManagerErrorOcurredEvent(enumErrorCode, sErrorMessage);
         }
 
         private void _IHashGeneratorPlugin_ReportedSpeedEvent(double dSpeed)
@@ -117,7 +117,7 @@ namespace Dalvonia.BackupManager
             oInfo.enumProgressState = BackupProgressState.Backup;
             oInfo.dFileProgressPercentage = dPercentage;
             oInfo.nFilesCount = 1;
-            v(oInfo);
+            BackupManagerProgressEvent(oInfo);
         }
 
         /// <summary>
@@ -431,11 +431,11 @@ namespace Dalvonia.BackupManager
                         mrePauseEvent.WaitOne();
 
                         CoreStaticMembers.ologger.LogToFile("File Not Found Remotely :" + filesName[i] + "   ErrorCode : " + errorCode[i], JalteTra.LogActionStatus.Success, JalteTra.LogActionType.UploadReport);
-                        if (errorCode[i] == DalvoniaErrorCodes.FileNotFoundOnline)
+                        if (errorCode[i] == DalvoniaErrorCodes.DEDUPLICATION_FAILED)
                         {
-                            string sOriginalFilePath = sDecodeFrom64(filesName[i]);
-                            string sNewFileName = sDecodeFrom64(sArrFilesGUIDz[i]);
-                            sGSXml = sDecodeFrom64(sArrFilesGUIDz[i]) + "._GSxml";
+                            string sOriginalFilePath = Upload.sDecodeFrom64(filesName[i]);
+                            string sNewFileName = Upload.sDecodeFrom64(sArrFilesGUIDz[i]);
+                            sGSXml = Upload.sDecodeFrom64(sArrFilesGUIDz[i]) + "._GSxml";
                             string sFinalDest = Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, Path.GetFileNameWithoutExtension(sGSXml) + ".gsxml");
 
                             bIsFile = false;
@@ -683,10 +683,10 @@ namespace Dalvonia.BackupManager
                                 // show backupam has to restart backup resulting in a hang
                                 if (bShouldBreak)
                                 {
-                                    if (u != null)
+                                    if (CheckCache != null)
                                     {
                                         // call backupmanager to restart
-                                        u();
+                                        CheckCache();
                                     }
                                     // throw Exception to the onlinehandler that will raise ex to the BM - to be caugth in backupmanager outer layer
                                     throw new Exception("Backup Hang detected. Cache limit reached with no files to upload");
@@ -728,7 +728,7 @@ namespace Dalvonia.BackupManager
 
         void __IHashGeneratorPlugin_BakupPluginErrorOcurredEvent(LanreNor.DalvoniaErrorCodes enumErrorCode, string sErrorMessage)
         {
-            z(enumErrorCode, sErrorMessage);
+            BackupManagerErrorOcurredEvent(enumErrorCode, sErrorMessage);
         }
 
         void oUploadOnlineHandler_OnlineHandlerActionComplete(string sXMLResponse)

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LanreNor;
-using Dalvonia.Online;
-using Dalvonia.MetaData;
 using Dalvonia.CommonTypes;
 
 using System.IO;
@@ -14,7 +12,6 @@ using System.Net.NetworkInformation;
 
 using System.Security.Cryptography;
 using System.Runtime;
-using Dalvonia.SharedLib;
 
 
 namespace Dalvonia.BackupManager

@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using LanreNor;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
-using Dalvonia.FilterAndScheduleManager;
 
 namespace Dalvonia.ContinueBackupManager
 {
@@ -236,7 +235,7 @@ namespace Dalvonia.ContinueBackupManager
             List<RestoreWorkers.DownloadFileInfo> files = new List<RestoreWorkers.DownloadFileInfo>();
             RestoreWorkers.DownloadFileInfo fileInfo = new RestoreWorkers.DownloadFileInfo();
 
-            fileInfo.fileID = HashGenerator.uComputeHashForString(sourceURL);
+            fileInfo.fileID = HashGenerator.sComputeHashForString(sourceURL);
             fileInfo.sDownloadDestination = destination;
             fileInfo.size = size;
             fileInfo.sURL = sourceURL;
@@ -491,7 +490,7 @@ namespace Dalvonia.ContinueBackupManager
 
             string MachineKey_Str = Environment.UserName + machineGUID + InstallDate + ProductId;
 
-            ulong MachineKey = HashGenerator.uComputeHashForString(MachineKey_Str);
+            ulong MachineKey = HashGenerator.sComputeHashForString(MachineKey_Str);
 
             return MachineKey;
         }

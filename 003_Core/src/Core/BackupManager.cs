@@ -17,7 +17,6 @@ using Microsoft.Win32.TaskScheduler;
 
 using JalteTra;
 
-using ManagedWifi;
 using Dalvonia.CommonTypes;
 using LanreNor;
 using Dalvonia.Versioning;
@@ -127,7 +126,7 @@ namespace Dalvonia.BackupManager
             CoreStaticMembers.ologger.LogToFile("OnlineHandler_WebDeletedFilesCompleteEvent .... BEGIN REMOVE FILES ", LogActionStatus.Sucess, LogActionType.TracingEvent);
             bAddtoQueGUIXML(lstWebDeletedFiles);
             AddToQueueXML(lstWebDeletedFiles);
-            ac(lstWebDeletedFiles);
+            WebDeletedfilesRecievedEvent(lstWebDeletedFiles);
             CoreStaticMembers.ologger.LogToFile("OnlineHandler_WebDeletedFilesCompleteEvent .... END REMOVE FILES ", LogActionStatus.Sucess, LogActionType.TracingEvent);
         }
         #endregion
@@ -546,8 +545,8 @@ namespace Dalvonia.BackupManager
 
         void oCheckDeDupOnlineHandler_UserFlagsUpdateEvent(int nFlags)
         {
-            if (ab != null)
-                ab(nFlags);
+            if (BackupManagerBackupManagerUserFlagsUpdatedEvent != null)
+                BackupManagerBackupManagerUserFlagsUpdatedEvent(nFlags);
         }
 
         void oCheckDeDupOnlineHandler_UploadFilesCompleteEvent(UploadedFileInfo[] filesName, DalvoniaErrorCodes[] errorCode)
@@ -558,13 +557,13 @@ namespace Dalvonia.BackupManager
                 if (bBackupManagerAborted)
                     return;
 
-                String srcFilePath = sDecodeFrom64(filesName[i].sFileName);
+                String srcFilePath = Upload.sDecodeFrom64(filesName[i].sFileName);
 
                 m_backupList.eventWaitForBulkProcessing.WaitOne();
                 m_backupList.RemoveEntry(new System.IO.FileInfo(srcFilePath));
                 //Version Manager add item and remove item
                 if (Path.GetExtension(filesName[i].sFileGUID) == ".sgsthumb")
-                    File.Delete(Path.Combine(CoreStaticMembers.oSettings.TempFolderPath, Path.GetFileName(sDecodeFrom64(filesName[i].sFileGUID))));
+                    File.Delete(Path.Combine(CoreStaticMembers.oSettings.TempFolderPath, Path.GetFileName(Upload.sDecodeFrom64(filesName[i].sFileGUID))));
                 else
                     if (CoreStaticMembers.oVersioningManager != null)
                     {
@@ -630,7 +629,7 @@ namespace Dalvonia.BackupManager
             oBkPrInfo.enumProgressState = BackupProgressState.UPLOADING;
             oBkPrInfo.dFileProgressPercentage = dPercentage;
             oBkPrInfo.nFilesCount = 1;
-            v(oBkPrInfo);
+            BackupManagerProgressEvent(oBkPrInfo);
 
         }
         private void _ICompressorBackupPlugin_ReportedProgressEvent(string sFileName, double dPercentage, double dWholePercentage)
@@ -641,7 +640,7 @@ namespace Dalvonia.BackupManager
             oBkPrInfo.enumProgressState = BackupProgressState.IN_PROGRESS;
             oBkPrInfo.dFileProgressPercentage = dPercentage;
             oBkPrInfo.nFilesCount = 1;
-            v(oBkPrInfo);
+            BackupManagerProgressEvent(oBkPrInfo);
 
         }
         #endregion

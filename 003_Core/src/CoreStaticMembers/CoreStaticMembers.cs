@@ -14,7 +14,7 @@ namespace Dalvonia.CommonTypes
         public static VersioningManager oVersioningManager;
         public static IconOverlyHandler oIconOverlayhandler;
         public static ShellNotifyHandler oShellNotifyHandler;
-        //public static Dalvonia.BackupManager.CSEHandler oCSHandler; (back with CSEHandler.cs, which needs the online side)
+        public static Dalvonia.BackupManager.CSEHandler oCSHandler;
 
         public static int MAX_PATH
         {

@@ -3,19 +3,11 @@ using System.IO;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Dalvonia.CommonTypes;
-using Dalvonia.BackupQueue;
 using DordeLix;
-using Dalvonia.ContainerLib;
-using Dalvonia.PathScanners;
-using DPreferences;
 using LanreNor;
-using Dalvonia.VSSSnapshot;
-using Dalvonia.Util;
-using Dalvonia.ConflictResolver;
 using JalteTra;
 using Dalvonia.DeltaManagers;
 using Dalvonia.xDeltaManager;
-using Dalvonia.BackupManagerEntities;
 
 namespace Dalvonia.BackupManager
 {
@@ -26,7 +18,7 @@ namespace Dalvonia.BackupManager
             if (e.Error != null)
             {
                 CoreStaticMembers.ologger.LogException("Error running backup: " + e.Error.Message + "\n" + e.Error.StackTrace, e.Error.InnerException ?? new Exception("No Exception found"));
-                z(DalvoniaErrorCodes.eBackupAgent_Terminated, e.Error.Message);
+                BackupManagerErrorOcurredEvent(DalvoniaErrorCodes.eBackupAgent_Terminated, e.Error.Message);
             }
             bBackupManagerCompleted = true;
             CoreStaticMembers.ologger.LogToFile("**************** Consumed   **************** ::: " + nConsumedFilesCount, LogActionStatus.eApplicationUpdate, LogActionType.eInformation);
@@ -51,13 +43,13 @@ namespace Dalvonia.BackupManager
 
         public void VerifyBlockLevelSingleFileStorage(VersioningInfo info, ColdStorageValidator coldVal)
         {
-            bool binColdStorage = (info.m_flags & ChangeFlags.IS_COLD_STORAGE) == ChangeFlags.IS_COLD_STORAGE;
+            bool binColdStorage = (info.m_flags & (long)FileFlags.FlagsNumbers.ColdStorage) == (long)FileFlags.FlagsNumbers.ColdStorage;
             bool bcoldStorageNow = coldVal.IsColdStorageFile(info.m_sItemFullPath);
             bool bshouldCold = Settings.ValidateColdStorageitem(bcoldStorageNow);
 
             if (binColdStorage != bshouldCold)
             {
-                string sFileToDelete = (info.m_flags & ChangeFlags.IS_VSS) == ChangeFlags.IS_VSS ? Dalvonia.DeltaManagers.RSyncManager.GetSignatureFilePath(info.m_sItemFullPath) : xdeltaManager.GetBaseFilePath(info.m_sItemFullPath);
+                string sFileToDelete = (info.m_flags & (long)FileFlags.FlagsNumbers.RSyncDelta) == (long)FileFlags.FlagsNumbers.RSyncDelta ? Dalvonia.DeltaManagers.RSyncManager.GetSignatureFilePath(info.m_sItemFullPath) : xdeltaManager.GetBaseFilePath(info.m_sItemFullPath);
                 File.Delete(sFileToDelete);
             }
         }

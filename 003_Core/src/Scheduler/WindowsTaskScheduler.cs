@@ -62,6 +62,29 @@ namespace Dalvonia.Scheduler
             vRegisterTask(bStart ? config.ThrottleStartTime : config.ThrottleEndTime, DaysOfTheWeek.AllDays);
         }
 
+        public DateTime dtiGetWindowsSchedulerNextRun() { return dtiGetTaskTime(true); }
+
+        public DateTime dtiGetWindowsSchedulerLastRun() { return dtiGetTaskTime(false); }
+
+        // The task's next or last run; DateTime.MinValue where there is no such task or no Task Scheduler.
+        private DateTime dtiGetTaskTime(bool bNextRun)
+        {
+            try
+            {
+                using (TaskService ts = new TaskService())
+                {
+                    Task task = ts.GetTask(TaskName);
+                    if (task != null)
+                        return bNextRun ? task.NextRunTime : task.LastRunTime;
+                }
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogException("WindowsTaskScheduler --- dtiGetTaskTime " + _taskNameKey, ex);
+            }
+            return DateTime.MinValue;
+        }
+
         // nMinutes: minutes after midnight, as the Config.xml schedule times are kept.
         private void vRegisterTask(int nMinutes, DaysOfTheWeek days)
         {

@@ -2,36 +2,23 @@ namespace Dalvonia.BackupManager
 {
     using System;
     using VSSManager;
-    using Settings;
     using DataXMlHandler;
     using CommonTypes;
-    using StreamManager;
     using System.IO;
     using System.Threading;
-    using UpdateManager;
-    using HashManager;
     using LanreNor;
     using System.Windows.Forms;
     using Dalvonia.Scheduler;
 
-    using ManagedWifi;
-    using ThumbnailsManager;
-    using CompressorManager;
-    using VersioningManager;
-    using EXIFextractor;
-    using ExtensionsCacheManager;
-    using Dalvonia.SQLiteDBManger;
 
     using System.Security.Cryptography;
     using System.Xml.Serialization;
     using Dalvonia.DeltaManagers;
     using Dalvonia.xDeltaManager;
     using Ionic.Zip;
-    using Dalvonia.PipelineManager;
     using System.Data.SQLite;
     using Microsoft.Win32.TaskScheduler;
 
-    using NetworkManager;
 
     /// <summary>
     /// The class BackupManager.
@@ -341,7 +328,7 @@ namespace Dalvonia.BackupManager
 
                                                     string deltaFile = string.Empty;
                                                     RSyncManager.ErrorCodes erroCode = _rsManager.DoRsync(fsiObject.FullName, out deltaFile, VssVolumePath);
-                                                    if (erroCode != RSyncManager.ErrorCodes.SuccessDeltaCreated || string.IsNullOrEmpty(deltaFile) || !File.Exists(deltaFile))
+                                                    if (erroCode != RSyncManager.ErrorCodes.Success || string.IsNullOrEmpty(deltaFile) || !File.Exists(deltaFile))
                                                     {
                                                         _rsManager.RemoveDeltaResidues(fsiObject.FullName, true);
                                                         throw new Exception(string.Format("creating delta for file: \"{0}\" failed with error: {1}", fsiObject.FullName, erroCode.ToString()));
@@ -404,7 +391,7 @@ namespace Dalvonia.BackupManager
                                                 string sDeltaOutputPath = string.Empty;
                                                 #region Add changeMarker if newVersion started
                                                 xdeltaManager.ErrorCodes oErrorCode = xdeltaManager.ErrorCodes.ErrFailedxDelta;
-                                                if (_BlManager.IsUseXdeltaOnFile(fsiObject.FullName) == xdeltaManager.ErrorCodes.ErrSuccessful)
+                                                if (_BlManager.IsUseXdeltaOnFile(fsiObject.FullName) == xdeltaManager.ErrorCodes.ErrSuccess)
                                                 {
                                                     vSendXDeltaOPorogress(fsiObject.FullName);
                                                     oErrorCode = _BlManager.DoxDelta(fsiObject.FullName, out sDeltaOutputPath, VssVolumePath);
@@ -413,7 +400,7 @@ namespace Dalvonia.BackupManager
                                                 {
                                                     oErrorCode = xdeltaManager.ErrorCodes.ErrStartNewVersion;
                                                 }
-                                                if (oErrorCode == xdeltaManager.ErrorCodes.ErrSuccessful)
+                                                if (oErrorCode == xdeltaManager.ErrorCodes.ErrSuccess)
                                                 {
                                                     string sDeltaDeDupPath = System.IO.Path.Combine(oSettings._DalvoniaPaths.BackupCacheDirectory, HashGenerator.sComputeHashForString(sDeltaOutputPath)
                                                         + System.IO.Path.GetExtension(fsiObject.FullName));
@@ -568,7 +555,7 @@ namespace Dalvonia.BackupManager
 
                                                     string deltaFile = string.Empty;
                                                     RSyncManager.ErrorCodes erroCode = _rsManager.DoRsync(fsiObject.FullName, out deltaFile, null);
-                                                    if (erroCode != RSyncManager.ErrorCodes.SuccessDeltaCreated || string.IsNullOrEmpty(deltaFile) || !File.Exists(deltaFile))
+                                                    if (erroCode != RSyncManager.ErrorCodes.Success || string.IsNullOrEmpty(deltaFile) || !File.Exists(deltaFile))
                                                     {
                                                         _rsManager.RemoveDeltaResidues(fsiObject.FullName, true);
                                                         throw new Exception(string.Format("creating delta for file: \"{0}\" failed with error: {1}", fsiObject.FullName, erroCode.ToString()));
@@ -630,7 +617,7 @@ namespace Dalvonia.BackupManager
                                                 #region Add changeMarker if newVersion started
                                                 vSendXDeltaOPorogress(fsiObject.FullName);
                                                 xdeltaManager.ErrorCodes oErrorCode = _BlManager.DoxDelta(fsiObject.FullName, out sDeltaOutputPath, null);
-                                                if (oErrorCode == xdeltaManager.ErrorCodes.ErrSuccessful)
+                                                if (oErrorCode == xdeltaManager.ErrorCodes.ErrSuccess)
                                                 {
                                                     string sDeltaDeDupPath = System.IO.Path.Combine(oSettings._DalvoniaPaths.BackupCacheDirectory, HashGenerator.sComputeHashForString(sDeltaOutputPath)
                                                         + System.IO.Path.GetExtension(fsiObject.FullName));
@@ -873,7 +860,7 @@ namespace Dalvonia.BackupManager
             catch (System.Exception ex)
             {
                 CoreStaticMembers.ologger.LogToFile("BackpManager --- DoBackup Exception :: " + ex.Message, JalteTra.LogActionStatus.Failed, JalteTra.LogActionType.BackupFile);
-                z.Invoke(DalvoniaErrorCodes.PipeBufferCorruption, ex.Message);
+                BackupManagerErrorOcurredEvent.Invoke(DalvoniaErrorCodes.PipeBufferCorruption, ex.Message);
             }
 
             CoreStaticMembers.ologger.LogToFile("BackpManager --- DoBackup END :: " , JalteTra.LogActionStatus.Failed, JalteTra.LogActionType.Message);

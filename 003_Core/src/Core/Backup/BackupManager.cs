@@ -5,22 +5,14 @@ using System.IO;
 using System.Threading;
 using System.Timers;
 using JalteTra;
-using ManagedWifi;
-using EXIFextractor;
-using LogManager;
 using Dalvonia.Versioning;
 using System.Linq;
 using VSSManager;
-using Scanner;
-using OnlineManager.Cloud;
-using OnlineManager.Cloud.AmazonCloud;
-using OnlineManager.Cloud.PgrCloud;
+using static Dalvonia.Scanner;
 using LanreNor;
-using Dalvonia.MemoryManager;
 using System.Xml;
 using Dalvonia.ContinueBackupManager;
 using Dalvonia.xDeltaManager;
-using Dalvonia.Log;
 using DordeLix;
 using IconOverlyComm;
 using Dalvonia.CommonTypes;
@@ -72,8 +64,6 @@ namespace Dalvonia.BackupManager
         PreviousJobRecovery oRecoveryObject = null;
 
         public FilesPopulator oFilesPopulator = null;
-
-        public delegate void CheckCacheDelegate(bool isCompleted);
 
         public event CheckCacheDelegate CheckCache;
 

@@ -4,7 +4,6 @@ namespace Dalvonia.BackupManager
     using System.Collections.Generic;
     using System.IO;
     using System.Threading;
-    using Dalvonia.BackupPluginInterface;
     using Dalvonia.CommonTypes;
     using Dalvonia.DataXMlHandler;
     using Dalvonia.Versioning;
@@ -12,7 +11,7 @@ namespace Dalvonia.BackupManager
     using LanreNor;
     using DordeLix;
     using JalteTra;
-    using Scanner;
+    using static Dalvonia.Scanner;
     using System.Timers;
     using System.Net.NetworkInformation;
     using System.Windows.Forms;
@@ -157,7 +156,7 @@ namespace Dalvonia.BackupManager
                             this.oFilesPopulator.MrePopulaterStart.Set();
 							this.bScanningStarted = false;
 							this.bPopulationFinished = true;
-							ad.Invoke();
+							MainScannerCompletedEvent.Invoke();
 						}
 					}
 

@@ -15,8 +15,6 @@ using System.IO.Compression;
 using System.Globalization;
 using Dalvonia.HybridBackup;
 using System.Collections;
-using Action = LanreNor.Action;
-using SettingsEntities;
 using JalteTra;
 
 namespace Dalvonia.Scheduler
@@ -169,7 +167,7 @@ namespace Dalvonia.Scheduler
         }
 
         //Called from Worker Thread.
-        public void AddQueueItems(Dictionary<string, ItemType> AddedItems)
+        public void AddQueueItems(Dictionary<string, Dalvonia.BackupManager.ItemType> AddedItems)
         {
             m_currentBM.AddQueueItems(AddedItems);
         }
@@ -380,7 +378,7 @@ namespace Dalvonia.Scheduler
 
                 foreach (string sPath in Items.Keys)
                 {
-                    if (Items[sPath] == ItemType.File)
+                    if (Items[sPath] == ItemType.TypeFile)
                     {
                         lstPath.Add(sPath);
                         lstFiles.Add(sPath);

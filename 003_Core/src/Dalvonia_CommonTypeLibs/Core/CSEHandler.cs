@@ -6,16 +6,12 @@ using JalteTra;
 using Ionic.Zip;
 using Ionic.Zlib;
 using System.Xml;
-using OnlineAPIs;
-using OnlineAPIs.Upload;
-using BackupManager;
 using Dalvonia.CommonTypes;
 using BririRo;
 using LanreNor;
 using System.Data.SQLite;
 using System.Threading;
 using System.Globalization;
-using OnlineAPIs.Download;
 
 namespace Dalvonia.BackupManager
 {

@@ -11,8 +11,6 @@ using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
 using Dalvonia.Scheduler;
 using LanreNor;
-using LanreNor.SharedEvents;
-using Dalvonia.Compressor.CSE;
 
 namespace Dalvonia
 {
@@ -428,7 +426,7 @@ namespace Dalvonia
                 {
                     if (oScheduler != null)
                     {
-                        oScheduler.InitializeAndStartBackup();
+                        oScheduler.InitializeAndStartBackup(ScanType.Continue);
                     }
                     if (Settings.GetInstance()._Configurations.EnableBackupInterval)
                     {
@@ -628,28 +626,28 @@ namespace Dalvonia
                 var dayConditionPassed = false;
                 switch (dayOfWeek)
                 {
-                    case DaysOfWeek.enumDaysOfTheWeek.enumFrinday:
+                    case DaysOfWeek.enumDaysOfTheWeek.Friday:
                         dayConditionPassed = dtTodaysDate.DayOfWeek == DayOfWeek.Friday;
                         break;
-                    case DaysOfWeek.enumDaysOfTheWeek.enumSaturday:
+                    case DaysOfWeek.enumDaysOfTheWeek.Saturday:
                         dayConditionPassed = dtTodaysDate.DayOfWeek == DayOfWeek.Saturday;
                         break;
-                    case DaysOfWeek.enumDaysOfTheWeek.enumSun:
+                    case DaysOfWeek.enumDaysOfTheWeek.Sunday:
                         dayConditionPassed = dtTodaysDate.DayOfWeek == DayOfWeek.Sunday;
                         break;
-                    case DaysOfWeek.enumDaysOfTheWeek.enumMonday:
+                    case DaysOfWeek.enumDaysOfTheWeek.Monday:
                         dayConditionPassed = dtTodaysDate.DayOfWeek == DayOfWeek.Monday;
                         break;
-                    case DaysOfWeek.enumDaysOfTheWeek.enumTUesDay:
+                    case DaysOfWeek.enumDaysOfTheWeek.Tuesday:
                         dayConditionPassed = dtTodaysDate.DayOfWeek == DayOfWeek.Tuesday;
                         break;
-                    case DaysOfWeek.enumDaysOfTheWeek.enumWenDay:
+                    case DaysOfWeek.enumDaysOfTheWeek.Wednesday:
                         dayConditionPassed = dtTodaysDate.DayOfWeek == DayOfWeek.Wednesday;
                         break;
-                    case DaysOfWeek.enumDaysOfTheWeek.enumThursday:
+                    case DaysOfWeek.enumDaysOfTheWeek.Thursday:
                         dayConditionPassed = dtTodaysDate.DayOfWeek == DayOfWeek.Thursday;
                         break;
-                    case DaysOfWeek.enumDaysOfTheWeek.enumAllDays:
+                    case DaysOfWeek.enumDaysOfTheWeek.AllDays:
                         dayConditionPassed = true;
                         break;
                 }

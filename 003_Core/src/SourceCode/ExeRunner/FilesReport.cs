@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Timers;
 using Dalvonia.BackupManager;
 using System.Threading;
-using ELBuildAgent;
 using LanreNor;
 using Dalvonia.CommonTypes;
 using Timer = System.Timers.Timer;

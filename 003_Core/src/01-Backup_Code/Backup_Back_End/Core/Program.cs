@@ -53,6 +53,8 @@ namespace Dalvonia
             }
 
             ologger = new Logger("DalvoniaCore", oSettings.logSettings);
+            CoreStaticMembers.oSettings = oSettings;
+            CoreStaticMembers.ologger = ologger;
             ologger.LogToFile("Log Init");
             ologger.LogToFile("OS Version: " + Environment.OSVersion.VersionString);
             ologger.LogToFile("Machine Name: " + Environment.MachineName);
@@ -87,11 +89,16 @@ namespace Dalvonia
             oScheduler.SendMessageEvent += delegate(string sMessage)
             {
             };
+            // The scheduler's events for the UI, handed on like the messages (the socket to the UI is not there yet).
+            oScheduler._SendBackupProgress += delegate(LanreNor.BackupProgressInfo oInfo) { vSendUIMessage("Progress " + oInfo.enumProgressState + " " + oInfo.sFullFileName); };
+            oScheduler._SendUIStatus += delegate(LanreNor.BackupStatus oStatus) { };
+            oScheduler._actionProgress += delegate(LanreNor.DalvoniaErrorCodes code, Dictionary<string, string> param) { vSendUIMessage("ActionProgress " + code); };
+            oScheduler._actionComplete += delegate(LanreNor.DalvoniaErrorCodes code, Dictionary<string, string> param) { vSendUIMessage("ActionComplete " + code); };
+            oScheduler._actionError += delegate(LanreNor.DalvoniaErrorCodes code, Dictionary<string, string> param) { vSendUIMessage("ActionError " + code); };
+            oScheduler._UserFlagsUpdated += delegate(int nFlags) { vSendUIMessage("UserFlags " + nFlags); };
+            oScheduler._DeletedFilesFromWebRecievedEvent += delegate(List<string> lstFiles) { vSendUIMessage("DeletedFilesFromWeb " + lstFiles.Count); };
+            oScheduler.CheckCache += delegate() { vSendUIMessage("CheckCache"); };
 
-            while (!Debugger.IsAttached)
-            {
-                Thread.Sleep(1000);
-            }
             oScheduler.InitializeAndStartBackup(ScanType.Reset);
             
             while (true)
@@ -122,6 +129,11 @@ namespace Dalvonia
             }
 
 
+        }
+
+        static void vSendUIMessage(string sMessage)
+        {
+            ologger.LogToFile("DalvoniaMAC Main --- Trying to send Message to Socket Client ::: " + sMessage, LogActionStatus.Neutral);
         }
 
         /// <summary>

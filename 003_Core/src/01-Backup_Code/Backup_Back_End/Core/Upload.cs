@@ -6,7 +6,6 @@ using System.Xml;
 using System.IO;
 using LanreNor;
 using Dalvonia.CommonTypes;
-using Dalvonia.ZUtility;
 
 using System.Security.Policy;
 using System.Security.Cryptography;
@@ -106,7 +105,7 @@ namespace Dalvonia
         void oBririRo_UploadComplete(string fileName, bool succeded, DalvoniaErrorCodes errorCode)
         {
         }
-        string sDecodeFrom64(string encodedData)
+        internal static string sDecodeFrom64(string encodedData)
         {
             byte[] encodedDataAsBytes
                 = System.Convert.FromBase64String(encodedData);

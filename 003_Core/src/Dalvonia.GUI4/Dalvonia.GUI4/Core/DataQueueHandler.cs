@@ -126,7 +126,7 @@ namespace Dalvonia
                                 bool removedItem = false;
                                 foreach (GsFilter filter in paths)
                                 {
-                                    if (filter.enumFilterMode == FilterMode.Add)
+                                    if (filter.enumFilterMode == FilterMode.Include)
                                     {
                                         match = true;
                                         excludedItems.Add(filter.sItemPath);
@@ -223,7 +223,7 @@ namespace Dalvonia
                             {
                                 foreach (GsFilter filter in QueueFilters[path])
                                 {
-                                    if (filter.enumFilterMode == FilterMode.Remove)
+                                    if (filter.enumFilterMode == FilterMode.Ecxlude)
                                     {
                                         RemoveEntries.Add(filter.sItemPath, filter.enumItemType == DordeLix.TormeVel.ItemType.File ? Dalvonia.Scheduler.ItemType.TypeFile : Dalvonia.Scheduler.ItemType.TypeFolder);
                                     }
@@ -368,7 +368,7 @@ namespace Dalvonia
                     {
                         continue;
                     }
-                    if (Filter.enumFilterMode == FilterMode.Add && bAddFilter != false)//check if finalizing filter compensate removal of excluded filter
+                    if (Filter.enumFilterMode == FilterMode.Include && bAddFilter != false)//check if finalizing filter compensate removal of excluded filter
                     {
                         bool bFinalizing = true; //check is finalization or acompensation before adding to target filter
 
@@ -912,13 +912,13 @@ namespace Dalvonia
                     {
                         if (System.Convert.ToInt32(ExcludeAttrib.Value) == 1)
                         {
-                            Filter.enumFilterMode = FilterMode.Remove;
+                            Filter.enumFilterMode = FilterMode.Ecxlude;
                             Filter.bManualExclude = true;
                             itemExcluded = true;
                         }
-                        else Filter.enumFilterMode = FilterMode.Add;
+                        else Filter.enumFilterMode = FilterMode.Include;
                     }
-                    else Filter.enumFilterMode = FilterMode.Add;
+                    else Filter.enumFilterMode = FilterMode.Include;
 
 
                     Filter.enumItemType = (DordeLix.TormeVel.ItemType)System.Convert.ToInt32(Node.Attributes["type"].Value);
@@ -981,11 +981,11 @@ namespace Dalvonia
                         filterEx.lSizeMask = Filter.lSizeMask;
                         filterEx.lMDateMask = Filter.lMDateMask;
 
-                        Filter.enumFilterMode = FilterMode.Remove;
+                        Filter.enumFilterMode = FilterMode.Ecxlude;
                         Filter.bManualExclude = true;
                         filterEx.sMasks = new List<string>();
 
-                        filterEx.enumFilterMode = FilterMode.Add;
+                        filterEx.enumFilterMode = FilterMode.Include;
 
                         AddSingleFilter(filterEx, ref filtersList);
                     }
@@ -1014,7 +1014,7 @@ namespace Dalvonia
             {
                 foreach (List<GsFilter> Filters in DicFilters.Values)
                 {
-                    Filters.Sort(new DepthComparer());
+                    Filters.Sort(new DordeLix.TormeVel.DepthComparer());
                 }
             }
         }

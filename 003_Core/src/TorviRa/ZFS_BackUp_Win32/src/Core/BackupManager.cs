@@ -15,11 +15,9 @@ using LanreNor;
 
 using Dalvonia.CommonTypes;
 using Dalvonia.DataXMlHandler;
-using Dalvonia.GISHandler;
 using Microsoft.Win32;
 using JalteTra;
 //Upload Part
-using Dalvonia.OnlineManager;
 
 namespace Dalvonia.BackupManager
 {

@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using LanreNor;
+using Dalvonia.CommonTypes;
+using JalteTra;
+using Dalvonia.HybridBackup;
+
+namespace Dalvonia.BackupManager
+{
+    // The BackupManager members its eight parts call and none of them declares.
+    internal partial class BackupManager
+    {
+        // out target of the plugins' vProcessFile in DoBackup: the file was not processed.
+        private bool bErrorOccurred = false;
+
+        private void vSendGenericUIProgress(BackupProgressState enumState)
+        {
+            BackupProgressInfo oInfo = new BackupProgressInfo();
+            oInfo.sFullFileName = string.Empty;
+            oInfo.sFileName = string.Empty;
+            oInfo.enumProgressState = enumState;
+            if (BackupManagerProgressEvent != null)
+                BackupManagerProgressEvent(oInfo);
+        }
+
+        private void vSendXDeltaOPorogress(string sFileName)
+        {
+            BackupProgressInfo oInfo = new BackupProgressInfo(sFileName, Path.GetFileName(sFileName), 0, BackupProgressState.Copying, 1);
+            oInfo.bIsXDeltaProgress = true;
+            if (BackupManagerProgressEvent != null)
+                BackupManagerProgressEvent(oInfo);
+        }
+
+        private void _VSSManager_CreatingVssSnapshtEvent()
+        {
+            BackupProgressInfo oInfo = new BackupProgressInfo(string.Empty, string.Empty, 0, BackupProgressState.Preparing, 0);
+            oInfo.bIsVssProgress = true;
+            if (BackupManagerProgressEvent != null)
+                BackupManagerProgressEvent(oInfo);
+        }
+
+        // True when the current connection is not one the settings allow: the backup stays paused.
+        private bool bHandleNetworkConnection(bool bPause = true)
+        {
+            if (new ConnectionsType().bIsConnectionTypeAllowed())
+                return false;
+
+            CoreStaticMembers.ologger.LogToFile("BackupManager --- the current connection type is not allowed, backup paused", LogActionStatus.Warning, LogActionType.Information);
+            if (bPause && !bBackupManagerPaused)
+                Pause();
+            return true;
+        }
+
+        private void NetworkAvailabilityChanged(object sender, EventArgs e)
+        {
+            if (bBackupManagerPaused && new ConnectionsType().bIsConnectionTypeAllowed())
+                Resume(false);
+            else
+                bHandleNetworkConnection();
+        }
+
+        private void vUploadThumbs()
+        {
+            if (oThumbsUploadOnlineHandler == null)
+                oThumbsUploadOnlineHandler = new Upload(true);
+            oThumbsUploadOnlineHandler.vSendOnlineHandlerRequest(new MachineInfo());
+        }
+
+        private void vSaveLastBackupDate()
+        {
+            try
+            {
+                File.WriteAllText(Path.Combine(oSettings._DalvoniaPaths.JobFolder, "LastBackupDate"), dtiBackupFinishTime.ToFileTimeUtc().ToString());
+            }
+            catch (Exception ex)
+            {
+                CoreStaticMembers.ologger.LogException("BackupManager --- vSaveLastBackupDate", ex);
+            }
+        }
+
+        // The files skipped in this run go back into the pending list for the next one.
+        private void vAddSkippedFilesToMainBackupList()
+        {
+            lock (DicSkippedFiles)
+            {
+                foreach (SkippedItems oItem in DicSkippedFiles.Values)
+                {
+                    if (File.Exists(oItem.Item.fsiFile.FullName))
+                        m_backupList.AddEntry(oItem.Item.fsiFile, true, oItem.Reason);
+                }
+                DicSkippedFiles.Clear();
+            }
+        }
+
+        private void vLoadBackupSettings()
+        {
+            ReloadExtensionsList();
+        }
+
+        private void CheckCommitHybridTransactions()
+        {
+            if (_hybridDB != null)
+                _hybridDB.ForceCommitTransactions(true);
+        }
+
+        // The local (hybrid) copy of a backed-up file: copied under the hybrid folder and recorded in the hybrid DB.
+        private void ApplyHybridBackup(UploadedFileInfo oFileInfo, string sSourcePath, bool bIsBlockLevel, bool bIsBlockSource, bool bPurge, string sCachePath)
+        {
+            if (!_hybridFiltersManager.IsFileIncludedInHybrid(sSourcePath))
+                return;
+            FileInfo fi = new FileInfo(sSourcePath);
+            if (bPurge && !PurgeHybridBackup((ulong)fi.Length))
+                return;
+            int nFlags = (int)oFileInfo.nFileFlags & ~2;
+            string sHybridPath = GetHybridPath(sSourcePath, nFlags);
+            Directory.CreateDirectory(Path.GetDirectoryName(sHybridPath));
+            File.Copy(String.IsNullOrEmpty(sCachePath) ? sSourcePath : sCachePath, sHybridPath, true);
+            if (_hybridDB == null)
+                _hybridDB = new HybridDBManager(oSettings._DalvoniaPaths.HybridDBPath);
+            _hybridDB.ConnectDB();
+            _hybridDB.CheckInitWriters();
+            _hybridDB.InsertFile(HashGenerator.sComputeHashForString(sSourcePath), sSourcePath, (ulong)fi.Length, nFlags);
+        }
+
+        // Copies every backed-up file the hybrid folder lacks, reporting progress.
+        public void StartHybridReIndex()
+        {
+            AbortHybridReIndexEvent = new System.Threading.ManualResetEvent(false);
+            _bHybridReIndexStarted = true;
+            List<VersioningInfo> lstItems;
+            lock (CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords)
+                lstItems = new List<VersioningInfo>(CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.Values);
+            _totalReIndexCount = lstItems.Count;
+            _totalReindexCountProcessed = 0;
+            try
+            {
+                foreach (VersioningInfo oInfo in lstItems)
+                {
+                    if (IsHybridReindexingAborted())
+                        break;
+                    if (File.Exists(oInfo.m_sItemFullPath) && !File.Exists(GetHybridPath(oInfo.m_sItemFullPath, (int)oInfo.m_flags & ~2)))
+                        ApplyHybridBackup(new UploadedFileInfo { nFileFlags = oInfo.m_flags }, oInfo.m_sItemFullPath, false, false, false, "");
+                    ++_totalReindexCountProcessed;
+                    if (HybridReindexProgressEvent != null)
+                        HybridReindexProgressEvent((int)(_totalReindexCountProcessed * 100 / _totalReIndexCount), _totalReIndexCount, _totalReindexSize);
+                }
+            }
+            finally
+            {
+                CheckCommitHybridTransactions();
+                _bHybridReIndexStarted = false;
+            }
+        }
+
+        public void AbortHybridReIndexing()
+        {
+            if (AbortHybridReIndexEvent != null)
+                AbortHybridReIndexEvent.Set();
+        }
+
+        private bool IsHybridReindexingAborted()
+        {
+            return AbortHybridReIndexEvent != null && AbortHybridReIndexEvent.WaitOne(0);
+        }
+
+        private bool bCompareFilesHashes(string sGSXmlPath, string sHash)
+        {
+            XmlDocument xDoc = new XmlDocument();
+            xDoc.Load(sGSXmlPath);
+            XmlNode xHash = xDoc.SelectSingleNode("OnlineApi/GSXml/FileHash");
+            return xHash != null && xHash.InnerText == sHash;
+        }
+
+        private string sGetFilePathFromGSXMl(string sGSXmlPath)
+        {
+            try
+            {
+                XmlDocument xDoc = new XmlDocument();
+                xDoc.Load(sGSXmlPath);
+                return xDoc.SelectSingleNode("OnlineApi/GSXml/SourcePath").InnerText;
+            }
+            catch (Exception)
+            {
+                return string.Empty;
+            }
+        }
+
+        private void oUploadOnlineHandler_OnlineHandlerError(DalvoniaErrorCodes enumErrorCode, string sXMLResponse)
+        {
+            CoreStaticMembers.ologger.LogToFile("oUploadOnlineHandler_OnlineHandlerError --- ErrorCode : " + enumErrorCode + " Error Message : " + sXMLResponse, LogActionStatus.Failed, LogActionType.UploadReport);
+            bShouldStartOMForUpload = true;
+        }
+
+        private void oUploadOnlineHandler_OnlineHandlerActionProgress(BackupProgressInfo oProgressInfo)
+        {
+            if (BackupManagerProgressEvent != null)
+                BackupManagerProgressEvent(oProgressInfo);
+        }
+
+        // Uploaded files leave the cache: recorded as the dedup answer records them, and the cache count goes down.
+        private void oUploadOnlineHandler_UploadFilesCompleteEvent(UploadedFileInfo[] filesName, DalvoniaErrorCodes[] errorCode)
+        {
+            oCheckDeDupOnlineHandler_UploadFilesCompleteEvent(filesName, errorCode);
+            for (int i = 0; i < filesName.Length; i++)
+            {
+                if (nBackupCacheFilesCount > 0)
+                    System.Threading.Interlocked.Decrement(ref nBackupCacheFilesCount);
+            }
+            eventCahcelimitReached.Set();
+        }
+
+        private void oCheckDeDupOnlineHandler_OnlineHandlerActionComplete(string sXMLResponse)
+        {
+            bDedupQueCompleteRecieved = true;
+        }
+
+        private void oCheckDeDupOnlineHandler_OnlineHandlerError(DalvoniaErrorCodes enumErrorCode, string sXMLResponse)
+        {
+            CoreStaticMembers.ologger.LogToFile("oCheckDeDupOnlineHandler_OnlineHandlerError --- ErrorCode : " + enumErrorCode + " Error Message : " + sXMLResponse, LogActionStatus.Failed, LogActionType.CheckDedupe);
+            bDedupQueCompleteRecieved = true;
+        }
+    }
+
+    // The path helpers the hybrid purge calls, over System.IO.
+    internal static class Win32
+    {
+        public static bool PathIsUNC(string sPath)
+        {
+            return sPath.StartsWith(@"\\") || sPath.StartsWith("//");
+        }
+
+        public static UInt64 GetFreeSpaceFromPath(string sPath)
+        {
+            return (UInt64)new DriveInfo(Path.GetPathRoot(Path.GetFullPath(sPath))).AvailableFreeSpace;
+        }
+    }
+}

@@ -2912,7 +2912,7 @@ namespace Dalvonia
         public static string MyPathCanonicalize(string path)
         {
             StringBuilder sb = new StringBuilder(260);
-            if (!PathCanonicalize(sb, path))
+            if (Platform.IsMacRunning() || !PathCanonicalize(sb, path))
             {
                 return path;
             }

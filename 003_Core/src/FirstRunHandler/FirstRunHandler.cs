@@ -78,7 +78,8 @@ namespace Dalvonia.FirstRunHandler
             }
         }
 
-        // Fetches the machine's policy and applies it (Config.xml, Policy.xml, Data.xml); the machine is then fully activated.
+        // Fetches the machine's policy and applies it as ActivationManager does (Config.xml, Policy.xml, Data.xml); the machine
+        // is then fully activated.
         public bool bGetGroupPolicy()
         {
             try
@@ -92,18 +93,9 @@ namespace Dalvonia.FirstRunHandler
                 XmlDocument policyDoc = new XmlDocument();
                 policyDoc.XmlResolver = null;
                 policyDoc.LoadXml(policyNode.OuterXml);
-                // as Policy.ApplyPolicy (Core.cs) does: its settings into Config.xml, Policy.xml, and Data.xml from it
-                XmlNode settingsNode = policyDoc.SelectSingleNode("Policy/Settings");
-                if (settingsNode != null)
+                if (!new Policy().ApplyPolicy(policyDoc))
                 {
-                    _settingsObj.LoadConfigXML(settingsNode.OuterXml, true, false);
-                }
-                Settings.SaveXml(policyDoc, _settingsObj._DalvoniaPaths.PolicyXMLPath);
-                DataXMLGenerator dataXml = new DataXMLGenerator(true);
-                dataXml.vParsePolicy();
-                if (!dataXml.vGenerateDataXML(_settingsObj._DalvoniaPaths.DataXMLPath))
-                {
-                    ologger.LogError("FirstRunHandler --- Data.xml could not be generated from the policy");
+                    ologger.LogError("FirstRunHandler --- the policy could not be applied");
                     return false;
                 }
                 _machineInfo.bIsHasPolicy = true;

@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using Dalvonia.CommonTypes;
+using JalteTra;
+using LanreNor;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    // A client installed in a folder of its own (Dalvonia.dll, its Features.xml pointing at the storage stand-in,
+    // onlinesetup.xml) and run in an AppDomain of its own: Settings is one per domain, and the job folder
+    // (~/.config/Zenmevio/Dalvonia/Jobs/<PathsGUID>) gets a PathsGUID of its own.
+    public sealed class ClientInstall : IDisposable
+    {
+        public readonly string Root, JobFolder;
+        public readonly Client Client;
+        private readonly AppDomain _domain;
+
+        public ClientInstall(string serverUrl, string password)
+        {
+            Root = Programs.NewHome();
+            foreach (string dll in Directory.GetFiles(Programs.Dir, "*.dll"))
+                File.Copy(dll, Path.Combine(Root, Path.GetFileName(dll)));
+            // The engine's exe beside the dll: its file version is the BuildNumber the requests carry.
+            File.Copy(Path.Combine(Programs.Dir, "FreeCache.exe"), Path.Combine(Root, "Dalvonia.exe"));
+            string guid = "{" + Guid.NewGuid() + "}";
+            var features = new XmlDocument();
+            features.Load(Path.Combine(Programs.Dir, "Features.xml"));
+            features.SelectSingleNode("Features/Option/Item[@name='PathsGUID']/@value").Value = guid;
+            features.SelectSingleNode("Features/Option/Item[@name='ServerPageName']/@value").Value = serverUrl;
+            features.Save(Path.Combine(Root, "Features.xml"));
+            File.WriteAllText(Path.Combine(Root, "onlinesetup.xml"), "<root><Email>user@example.com</Email><Password>" + password + "</Password><Name>Test</Name></root>");
+            // The installed templates the activation copies into the job folder.
+            File.WriteAllText(Path.Combine(Root, "SmartSelection.xml"), "<smartdata/>");
+            File.WriteAllText(Path.Combine(Root, "AutoExclude.xml"), "<AutoExclude><Item><Path>$$P_LOCAL_APPDATA$$</Path><Desc>Local</Desc></Item></AutoExclude>");
+            File.WriteAllText(Path.Combine(Root, "Rules.xml"), "<Rules/>");
+            JobFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Zenmevio", "Dalvonia", "Jobs", guid);
+            _domain = AppDomain.CreateDomain("client", null, new AppDomainSetup { ApplicationBase = Root + Path.DirectorySeparatorChar });
+            Client = (Client)_domain.CreateInstanceAndUnwrap(typeof(Client).Assembly.FullName, typeof(Client).FullName);
+        }
+
+        public void Dispose()
+        {
+            try { AppDomain.Unload(_domain); } catch (CannotUnloadAppDomainException) { }
+            Directory.Delete(Root, true);
+            if (Directory.Exists(JobFolder))
+                Directory.Delete(JobFolder, true);
+        }
+    }
+
+    // Runs inside the client's domain, as the engine joins the classes.
+    public class Client : MarshalByRefObject
+    {
+        private Logger _log;
+
+        public string LogPath => _log._settings.FilePath;
+
+        // 003 Program.cs: FirstRunHandler on onlinesetup.xml; then the policy and the user info when it activated.
+        public bool[] FirstRun()
+        {
+            var first = new FirstRunHandler.FirstRunHandler(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "onlinesetup.xml"));
+            _log = new Logger("DalvoniaCore", new LogSettings(true, LogActionType.Info, Path.Combine(Settings.GetInstance()._DalvoniaPaths.LogsFolder, "MainLog.txt"), true, true, true));
+            first.ologger = _log;
+            bool activated = first.bActivateUserMachine();
+            return activated ? new[] { true, first.bGetGroupPolicy(), first.bGetUserInfo() } : new[] { false };
+        }
+
+        // ActivationManager as the setup window drives it: the account's machines, then activation as a new machine.
+        public int[] ListMachinesThenActivate(string password)
+        {
+            Settings settings = Settings.GetInstance();
+            settings.LoadFeaturesXML();
+            settings.LoadConfigXML(null);
+            CoreStaticMembers.ologger = _log = new Logger("DalvoniaCore", new LogSettings(true, LogActionType.Info, Path.Combine(settings._DalvoniaPaths.LogsFolder, "MainLog.txt"), true, true, true));
+            var codes = new List<int>();
+            var manager = new ActivationManager();
+            manager._actionComplete += (code, values) => codes.Add((int)code);
+            manager._actionError += (code, values) => codes.Add(-(int)code);
+            manager.ListMachines("user@example.com", password);
+            manager.Activate(new Dictionary<string, string> { { "Email", "user@example.com" }, { "Password", password }, { "ActCode", "" } });
+            return codes.ToArray();
+        }
+
+        public string MachineGUID()
+        {
+            var info = new MachineInfo();
+            return info.bloadMachineInfoFromDisk() ? info.MachineGUID : null;
+        }
+
+        // The machine's capacity as UserInfo.xml keeps it.
+        public ulong SavedMachineCapacity()
+        {
+            Settings saved = Settings.CreateNewInstance();
+            saved.LoadFeaturesXML();
+            saved.LoadUserInfo();
+            return saved._OnlineSettings.TotalSpaceMachine;
+        }
+
+        public Settings.ActivationState State()
+        {
+            Settings.GetInstance().LoadState();
+            return Settings.GetInstance()._State;
+        }
+
+        public Dictionary<string, string> UserFlags()
+        {
+            var account = new AccountManager();
+            Dictionary<string, string> result = null;
+            account._actionComplete += (code, values) => result = values;
+            account.GetUserFlags(true, false);
+            return result;
+        }
+
+        // One round of the is-alive loop, then the loop is stopped; whether the server answered it.
+        public bool IsAlive()
+        {
+            var account = new AccountManager();
+            var loop = new Thread(account.IsAlive);
+            loop.Start();
+            var answered = typeof(AccountManager).GetField("_isLastIsAliveSuccess", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            for (int i = 0; i < 300 && !(bool)answered.GetValue(account); i++)
+                Thread.Sleep(100);
+            account.AbortFlags();
+            loop.Join();
+            return (bool)answered.GetValue(account);
+        }
+    }
+
+    public class ActivationTests : IClassFixture<StorageServerFixture>
+    {
+        private readonly StorageServerFixture _server;
+
+        public ActivationTests(StorageServerFixture server)
+        {
+            _server = server;
+            File.WriteAllText(Path.Combine(_server.Data, "policy.xml"), "<Policy><Settings><Compression>1</Compression><GameMode>0</GameMode><AllowPause>1</AllowPause>"
+                + "<AllowHiddenFiles>0</AllowHiddenFiles><AllowBackupMarkers>0</AllowBackupMarkers><AllowBatteryMode>1</AllowBatteryMode><EnableCMInclude>0</EnableCMInclude>"
+                + "<EnableCMExclude>0</EnableCMExclude><RunBackupNow>0</RunBackupNow><ThrottleEnabled>0</ThrottleEnabled><EnableTimedThrottling>0</EnableTimedThrottling>"
+                + "<ThrottleSpeedBytes>0</ThrottleSpeedBytes><ThrottleStartTime>0</ThrottleStartTime><ThrottleEndTime>0</ThrottleEndTime><BlockLevelExt>.pst</BlockLevelExt>"
+                + "<EnableBackupInterval>1</EnableBackupInterval><BackupInterval>240</BackupInterval><EnableContextMenu>0</EnableContextMenu></Settings>"
+                + "<Data><desktop>1</desktop><documents>0</documents></Data></Policy>");
+        }
+
+        [Fact]
+        public void FirstRunActivatesTheMachineAppliesItsPolicyAndSavesTheUserInfo()
+        {
+            using (var install = new ClientInstall(_server.Url, "secret"))
+            {
+                Assert.Equal(new[] { true, true, true }, install.Client.FirstRun());
+
+                string guid = install.Client.MachineGUID();
+                Assert.False(string.IsNullOrEmpty(guid));
+                Assert.Equal(Settings.ActivationState.FullyActivated, install.Client.State());
+                Assert.False(File.Exists(Path.Combine(install.JobFolder, "TempMachineInfo.xml")));
+
+                var policy = new XmlDocument();
+                policy.Load(Path.Combine(install.JobFolder, "Policy.xml"));
+                Assert.Equal("1", policy.SelectSingleNode("Policy/Data/desktop").InnerText);
+                var data = new XmlDocument();
+                data.Load(Path.Combine(install.JobFolder, "Data.xml"));
+                Assert.Contains(data.SelectNodes("Data/Item/@path").Cast<XmlNode>(), n => n.Value.TrimEnd('/').EndsWith("Desktop"));
+                Assert.Contains("<BackupInterval>240</BackupInterval>", File.ReadAllText(Path.Combine(install.JobFolder, "Config.xml")));
+
+                Assert.Equal(5368709120UL, install.Client.SavedMachineCapacity());
+            }
+        }
+
+        [Fact]
+        public void FirstRunWithAWrongPasswordActivatesNothingAndLogsTheRefusal()
+        {
+            using (var install = new ClientInstall(_server.Url, "wrong"))
+            {
+                Assert.Equal(new[] { false }, install.Client.FirstRun());
+
+                Assert.False(File.Exists(Path.Combine(install.JobFolder, "MachineInfo.xml")));
+                Assert.False(File.Exists(Path.Combine(install.JobFolder, "TempMachineInfo.xml")));
+                Assert.Contains("Activate refused by the server: InvalidPassword", File.ReadAllText(install.Client.LogPath));
+            }
+        }
+
+        [Fact]
+        public void ActivationManagerListsTheAccountsMachinesAndActivatesANewOne()
+        {
+            using (var install = new ClientInstall(_server.Url, "secret"))
+            {
+                // The listed machine's key is never this machine's off Windows, so it activates as a new machine; the
+                // stand-in's activation carries no policy, so data selection comes next.
+                Assert.Equal(new[] { (int)DalvoniaErrorCodes.Online_NewMachine, (int)DalvoniaErrorCodes.Online_PendingDataSelection },
+                    install.Client.ListMachinesThenActivate("secret"));
+                Assert.False(string.IsNullOrEmpty(install.Client.MachineGUID()));
+                Assert.Equal(Settings.ActivationState.PendingDataSelection, install.Client.State());
+                // No policy from the server: Policy.xml holds the default settings only.
+                var policy = new XmlDocument();
+                policy.Load(Path.Combine(install.JobFolder, "Policy.xml"));
+                Assert.NotNull(policy.SelectSingleNode("Policy/Settings/Compression"));
+                Assert.Null(policy.SelectSingleNode("Policy/Data"));
+                Assert.True(File.Exists(Path.Combine(install.JobFolder, "AutoExclude.xml")));
+            }
+        }
+
+        [Fact]
+        public void AccountManagerGetsTheUserFlagsAndTheIsAliveAnswerOfTheActivatedMachine()
+        {
+            using (var install = new ClientInstall(_server.Url, "secret"))
+            {
+                Assert.True(install.Client.FirstRun()[0]);
+
+                Dictionary<string, string> flags = install.Client.UserFlags();
+                Assert.Equal("0", flags["Flags"]);
+                Assert.Equal("True", flags["IsOnce"]);
+                Assert.True(install.Client.IsAlive());
+            }
+        }
+    }
+}

@@ -141,7 +141,7 @@ namespace Dalvonia
                 oBririRo.MetaFunctionCompleteEvent += OnReportSent;
                 oBririRo.ErrorOccurred += OnReportError;
 
-                CreateFilesReportRequest(oMachineInfo);
+                oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(_thisSettings, false, false), CreateFilesReportRequest(oMachineInfo) }, true);
 
             }
             catch(Exception ex)

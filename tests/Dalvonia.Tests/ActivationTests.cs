@@ -63,7 +63,7 @@ namespace Dalvonia.Tests
         public bool[] FirstRun()
         {
             var first = new FirstRunHandler.FirstRunHandler(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "onlinesetup.xml"));
-            _log = new Logger("DalvoniaCore", new LogSettings(true, LogActionType.Info, Path.Combine(Settings.GetInstance()._DalvoniaPaths.LogsFolder, "MainLog.txt"), true, true, true));
+            CoreStaticMembers.ologger = _log = new Logger("DalvoniaCore", new LogSettings(true, LogActionType.Info, Path.Combine(Settings.GetInstance()._DalvoniaPaths.LogsFolder, "MainLog.txt"), true, true, true));
             first.ologger = _log;
             bool activated = first.bActivateUserMachine();
             return activated ? new[] { true, first.bGetGroupPolicy(), first.bGetUserInfo() } : new[] { false };

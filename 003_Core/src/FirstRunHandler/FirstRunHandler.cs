@@ -36,10 +36,6 @@ namespace Dalvonia.FirstRunHandler
         // True when this run activated the machine; false when it was activated before, or activation failed.
         public bool bActivateUserMachine()
         {
-            if (CoreStaticMembers.ologger == null)
-            {
-                CoreStaticMembers.ologger = ologger;
-            }
             if (File.Exists(_settingsObj._DalvoniaPaths.MachineInfoPath))
             {
                 ologger.LogToFile("FirstRunHandler --- machine already activated");

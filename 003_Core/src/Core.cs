@@ -8,7 +8,6 @@ using System.Threading;
 using System.Collections;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using SharedLib; 
 using Dalvonia;
 using System.Windows.Forms;
 using System.Xml.Xsl;
@@ -2240,7 +2239,7 @@ namespace Dalvonia
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Videos selection");
                                 var num = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Music, null);
+                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Data_Videos, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2913,7 +2912,7 @@ namespace Dalvonia
         public static string MyPathCanonicalize(string path)
         {
             StringBuilder sb = new StringBuilder(260);
-            if (!PathCanonicalize(sb, path))
+            if (Platform.IsMacRunning() || !PathCanonicalize(sb, path))
             {
                 return path;
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using ELBuildAgent;
 using LanreNor;
 using Dalvonia.CommonTypes;
 using System.Text;
@@ -142,7 +141,7 @@ namespace Dalvonia
                 oBririRo.MetaFunctionCompleteEvent += OnReportSent;
                 oBririRo.ErrorOccurred += OnReportError;
 
-                CreateFilesReportRequest(oMachineInfo);
+                oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(_thisSettings, false, false), CreateFilesReportRequest(oMachineInfo) }, true);
 
             }
             catch(Exception ex)

@@ -67,6 +67,8 @@ namespace BririRo
                 }
 
                 oDownloadFromLinkComplete.Set();
+                if (lstFilesToBeDownloiadedFromLink.Count == 0) // all files downloaded: signal the waiting thread
+                    DownloadOperationCompletedSignal.Set();
             }
         }
 

@@ -243,8 +243,21 @@ namespace Dalvonia
     LanreNor.DalvoniaErrorCodes _lastErrorCode = LanreNor.DalvoniaErrorCodes.NoError;
     void oBririRo_ErrorOccurred(LanreNor.DalvoniaErrorCodes errorCode, string errorMessage)
     {
-      if (_info != null)
+      RetryRequest(errorCode);
+    }
+    int _nRetries = 0;
+    // a failed request is sent again a few times, then the batch ends with the error
+    void RetryRequest(LanreNor.DalvoniaErrorCodes code)
+    {
+      if (_info != null && ++_nRetries <= 3)
+      {
         _delSendReq.BeginInvoke(_info, _isFolder, null, null); // retry
+        return;
+      }
+      _nRetries = 0;
+      _lastErrorCode = code;
+      _bLastResultSuccess = false;
+      _batchCompleteEvent.Set();
     }
     void oBririRo_CSStartSuccess(string sMetaActionResult)
     {
@@ -259,8 +272,7 @@ namespace Dalvonia
           LanreNor.DalvoniaErrorCodes code = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(oErrorNode.InnerText);
           if (code != LanreNor.DalvoniaErrorCodes.NoError)
           {
-            if (_info != null)
-              _delSendReq.BeginInvoke(_info, _isFolder, null, null); // retry
+            RetryRequest(code);
             return;
           }
         }
@@ -270,13 +282,12 @@ namespace Dalvonia
         CoreStaticMembers.ologger.LogToFile("Exception while parsing result, possible xml malformation", LogActionStatus.ERROR, LogActionType.CSStart);
         CoreStaticMembers.ologger.LogToFile("Resturned xml: " + sMetaActionResult, LogActionStatus.ERROR, LogActionType.CSStart);
         CoreStaticMembers.ologger.LogToFile("Exception message: " + ex.Message);
-        _delSendReq.BeginInvoke(_info, _isFolder, null, null); // retry
+        RetryRequest(LanreNor.DalvoniaErrorCodes.XmlParsingError);
       }
     }
     void oBririRo_CSStrartError(LanreNor.DalvoniaErrorCodes errorCode, string errorMessage)
     {
-      if (_info != null)
-        _delSendReq.BeginInvoke(_info, _isFolder, null, null); // retry
+      RetryRequest(errorCode);
     }
     void AddToAbortList(string id)
     {
@@ -305,8 +316,7 @@ namespace Dalvonia
           LanreNor.DalvoniaErrorCodes code = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(oErrorNode.InnerText);
           if (code != LanreNor.DalvoniaErrorCodes.NoError)
           {
-            if (_info != null)
-              _delSendReq.BeginInvoke(_info, _isFolder, null, null); // retry
+            RetryRequest(code);
             return;
           }
         }
@@ -318,8 +328,7 @@ namespace Dalvonia
           if (oJobIDNode == null || string.IsNullOrEmpty(oJobIDNode.InnerText))
           {
             CoreStaticMembers.ologger.LogError("Failed to get JobID for cold storage restore, the ID was not found in the response");
-            if (_info != null)
-              _delSendReq.BeginInvoke(_info, _isFolder, null, null); // retry
+            RetryRequest(LanreNor.DalvoniaErrorCodes.InvalidServerResponse);
             return;
           }
           _RestoreWorker.sColdStorageJobID = oJobIDNode.InnerText;
@@ -329,8 +338,7 @@ namespace Dalvonia
         if (oFilesNode == null || oFilesNode.Attributes == null)
         {
           CoreStaticMembers.ologger.LogError("Malformed incomplete Files xml node in response");
-          if (_info != null)
-            _delSendReq.BeginInvoke(_info, _isFolder, null, null); // retry
+          RetryRequest(LanreNor.DalvoniaErrorCodes.InvalidServerResponse);
           return;
         }
 
@@ -341,8 +349,7 @@ namespace Dalvonia
         if (oFileList == null)
         {
           CoreStaticMembers.ologger.LogError("Failed getting files node list, possible xml malformation");
-          if (_info != null)
-            _delSendReq.BeginInvoke(_info, _isFolder, null, null); // retry
+          RetryRequest(LanreNor.DalvoniaErrorCodes.InvalidServerResponse);
           return;
         }
 
@@ -513,6 +520,7 @@ namespace Dalvonia
 
         _lastErrorCode = LanreNor.DalvoniaErrorCodes.NoError;
         _bLastResultSuccess = true;
+        _nRetries = 0;
         _batchCompleteEvent.Set();
       }
       catch (Exception ex)
@@ -520,7 +528,7 @@ namespace Dalvonia
         CoreStaticMembers.ologger.LogToFile("Exception while parsing result, possible xml malformation", LogActionStatus.ERROR, LogActionType.CSStart);
         CoreStaticMembers.ologger.LogToFile("Resturned xml: " + sMetaActionResult, LogActionStatus.ERROR, LogActionType.CSStart);
         CoreStaticMembers.ologger.LogToFile("Exception message: " + ex.Message);
-        _delSendReq.BeginInvoke(_info, _isFolder, null, null); // retry
+        RetryRequest(LanreNor.DalvoniaErrorCodes.XmlParsingError);
       }
     }
 

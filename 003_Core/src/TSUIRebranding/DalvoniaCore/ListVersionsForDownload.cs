@@ -266,8 +266,22 @@ namespace Dalvonia
 
         void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorcode, string errorMessage)
         {
-            if (_info != null)
+            RetryRequest(errorcode);
+        }
+
+        private int _nRetries = 0;
+        // a failed request is sent again a few times, then the batch ends with the error
+        void RetryRequest(DalvoniaErrorCodes code)
+        {
+            if (_info != null && ++_nRetries <= 3)
+            {
                 _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                return;
+            }
+            _nRetries = 0;
+            _lastErrorCode = code;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
         }
 
         void oBririRo_CSStartSuccess(string sMetaActionResult)
@@ -283,8 +297,7 @@ namespace Dalvonia
                     DalvoniaErrorCodes iResult = (DalvoniaErrorCodes)Convert.ToInt32(xMetaNode.InnerText);
                     if (iResult != DalvoniaErrorCodes.Success)
                     {
-                        if(_info != null)
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                        RetryRequest(iResult);
                     }
                 }
             }
@@ -293,14 +306,13 @@ namespace Dalvonia
                 CoreStaticMembers.ologger.LogToFile("Exception while parsing result, possible xml malformation", JalteTra.LogActionStatus.Error, JalteTra.LogActionType.Both);
                 CoreStaticMembers.ologger.LogToFile("Resturned xml: " + sMetaActionResult, JalteTra.LogActionStatus.Error, JalteTra.LogActionType.Both);
                 CoreStaticMembers.ologger.LogToFile("Exception message: " + ex.Message);
-                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                RetryRequest(DalvoniaErrorCodes.XmlParsingError);
             }
         }
 
         void oBririRo_CSStrartError(DalvoniaErrorCodes errorcode, string errorMessage)
         {
-            if (_info != null)
-                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+            RetryRequest(errorcode);
         }
 
         private void AddToAbortList(string id)
@@ -338,8 +350,7 @@ namespace Dalvonia
                     DalvoniaErrorCodes iResult = (DalvoniaErrorCodes)Convert.ToInt32(xMetaNode.InnerText);
                     if (iResult != DalvoniaErrorCodes.Success)
                     {
-                        if(_info != null)
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                        RetryRequest(iResult);
                         return;
                     }
                 }
@@ -349,8 +360,7 @@ namespace Dalvonia
                     if (JobIDNode == null || String.IsNullOrEmpty(JobIDNode.InnerText))
                     {
                         CoreStaticMembers.ologger.LogError("Failed to get JobID for cold storage restore, the ID was not found in the response");
-                        if (_info != null)
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                        RetryRequest(DalvoniaErrorCodes.InvalidServerResponse);
                         return;
                     }
                     _RestoreWorker.sColdStorageJobID = JobIDNode.InnerText;
@@ -359,8 +369,7 @@ namespace Dalvonia
                 if (xFilesNode == null || xFilesNode.Attributes == null)
                 {
                     CoreStaticMembers.ologger.LogError("Malformed incomplete Files xml node in response");
-                    if (_info != null)
-                        _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                    RetryRequest(DalvoniaErrorCodes.InvalidServerResponse);
                     return;
                 }
                 
@@ -371,8 +380,7 @@ namespace Dalvonia
                 if (xDownloadFilesInfos == null)
                 {
                     CoreStaticMembers.ologger.LogError("Failed getting files node list, possible xml malformation");
-                    if (_info != null)
-                        _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                    RetryRequest(DalvoniaErrorCodes.InvalidServerResponse);
                     return;
                 }
 
@@ -568,6 +576,7 @@ namespace Dalvonia
                 }
                 _lastErrorCode = DalvoniaErrorCodes.Success;
                 _bLastResultSuccess = true;
+                _nRetries = 0;
                 _batchCompleteEvent.Set();
             }
             catch (Exception ex)
@@ -575,7 +584,7 @@ namespace Dalvonia
                 CoreStaticMembers.ologger.LogToFile("Exception while parsing result, possible xml malformation", JalteTra.LogActionStatus.Error, JalteTra.LogActionType.Both);
                 CoreStaticMembers.ologger.LogToFile("Resturned xml: " + sMetaActionResult, JalteTra.LogActionStatus.Error, JalteTra.LogActionType.Both);
                 CoreStaticMembers.ologger.LogToFile("Exception message: " + ex.Message);
-                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                RetryRequest(DalvoniaErrorCodes.XmlParsingError);
             }
         }
 

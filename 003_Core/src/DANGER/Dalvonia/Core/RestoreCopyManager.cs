@@ -150,16 +150,20 @@ namespace Dalvonia
                             {
                                 CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + TempLocation, JalteTra.LogActionStatus.Error, JalteTra.LogActionType.Ex);
                                 eventCopyComplete(fileSrcID, false, RestoreErrors.ERR_FILEPATHLONGERTHENMAX);
-                                continue;
+                                finalDestination = null;
+                                break;
                             }
 
                             ++fileCounter;
                             bFileItemChanged = true;
                         }
+                        if (finalDestination == null)
+                            continue;
                         // update the name in the restorable list
                         if (bFileItemChanged == true && string.IsNullOrEmpty(TempLocation) == false)
                         {
                             fileItem.RestoreLocation = TempLocation;
+                            finalDestination = TempLocation;
                             ulong id = CommonTypes.HashGenerator.uComputeHashForString(fileItem.FilePath);
                             // dont mark the files as changed for scheduled restore
                             _restoreWorker.AddOrUpdateItemInRestoreList(id, fileItem, true);
@@ -461,16 +465,20 @@ namespace Dalvonia
                             {
                                 CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + TempDest, JalteTra.LogActionStatus.Error, JalteTra.LogActionType.Ex);
                                 eventXDeltaComplete(fileSrcID, false, RestoreErrors.ERR_FILEPATHLONGERTHENMAX);
-                                continue;
+                                finalDestination = null;
+                                break;
                             }
                             ++fileCounter;
                             bFileItemChanged = true;
                         }
+                        if (finalDestination == null)
+                            continue;
 
                         // update the name in the restorable list
                         if (bFileItemChanged == true && String.IsNullOrEmpty(TempDest) == false)
                         {
                             fileBlockSourceItem.RestoreLocation = TempDest;
+                            finalDestination = TempDest;
                             ulong id = CommonTypes.HashGenerator.uComputeHashForString(fileBlockSourceItem.FilePath);
                             // dont mark the files as changed for scheduled restore
                             _restoreWorker.AddOrUpdateItemInRestoreList(id, fileBlockSourceItem, true);

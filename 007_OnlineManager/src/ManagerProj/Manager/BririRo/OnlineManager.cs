@@ -700,7 +700,7 @@ namespace BririRo
             }
             else if (enumCurrentAction == OnlineAction.Download)
             {
-                while (!bOperationAborted)
+                while (!bOperationAborted && lstFilesToBeDownloiadedFromLink.Count > 0)
                 {
                     try
                     {

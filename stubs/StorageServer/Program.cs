@@ -111,8 +111,9 @@ static class StorageServer
                     }
                     if (req.Headers["isLast"] == "True")
                     {
-                        File.Delete(dest);
+                        KeepVersion(dest);
                         File.Move(dest + ".part", dest);
+                        Described(dest, req.Headers["FileFlags"], req.Headers["FileAttributes"], req.Headers["fileUnCompressedSize"], req.Headers["ModificationDate"]);
                     }
                     Reply(ctx, 0, "", "");
                     return;
@@ -127,8 +128,10 @@ static class StorageServer
                     {
                         string dest = Stored(file["fileDestination"].InnerText);
                         Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                        KeepVersion(dest);
                         using (FileStream fs = new FileStream(dest, FileMode.Create))
                             fs.Write(body, xmlLength + int.Parse(file["offset"].InnerText), int.Parse(file["fileSize"].InnerText));
+                        Described(dest, file["nFileFlags"].InnerText, file["nFilesAttributes"].InnerText, file["fileUnCompressedSize"].InnerText, file["lModificationDate"].InnerText);
                         result.Append("<File>0</File>");
                     }
                     Reply(ctx, 0, "", result.Append("</Files>").ToString());
@@ -177,6 +180,29 @@ static class StorageServer
                 }
         }
         Meta(ctx, action, Encoding.UTF8.GetString(body));
+    }
+
+    // What an upload said of a stored file (flags, attributes, original size), and the older versions (kept path -> stored path).
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string[]> _meta = new System.Collections.Concurrent.ConcurrentDictionary<string, string[]>();
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _versions = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
+
+    static void Described(string dest, string flags, string attributes, string size, string mdate)
+    {
+        _meta[dest] = new[] { flags ?? "0", attributes ?? "0", string.IsNullOrEmpty(size) || size == "0" ? new FileInfo(dest).Length.ToString() : size };
+        if (long.Parse(mdate ?? "0") > 0)
+            File.SetLastWriteTimeUtc(dest, DateTime.FromFileTimeUtc(long.Parse(mdate)));
+    }
+
+    static void KeepVersion(string dest)
+    {
+        if (!File.Exists(dest))
+            return;
+        string kept = Path.Combine(_data, "versions", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.GetDirectoryName(kept));
+        File.Move(dest, kept);
+        _versions[kept] = dest;
+        if (_meta.ContainsKey(dest))
+            _meta[kept] = _meta[dest];
     }
 
     static IEnumerable<string> StoredFiles()
@@ -265,15 +291,19 @@ static class StorageServer
                 {
                     HashSet<string> hashes = new HashSet<string>(doc.SelectNodes("Root/Settings/Files/File").Cast<XmlNode>().Select(n => n.InnerText.Trim()));
                     StringBuilder sb = new StringBuilder("<Files IsThereMore=\"false\">");
-                    foreach (string f in StoredFiles())
+                    // the files (and for a date range their older versions too); paths without the storage slot "0/"
+                    foreach (string f in StoredFiles().Concat(action.Contains("Range") ? _versions.Keys : Enumerable.Empty<string>()))
                     {
-                        string rel = Rel(f.Substring(_store.Length));
+                        string stored = _versions.ContainsKey(f) ? _versions[f] : f, rel = Rel(stored.Substring(_store.Length));
+                        rel = rel.StartsWith("0/") ? rel.Substring(2) : rel;
                         string[] parts = rel.Split('/');
                         if (!Enumerable.Range(1, parts.Length).Any(n => hashes.Contains(PathHash(string.Join("/", parts, 0, n)))))
                             continue;
                         long size = new FileInfo(f).Length;
-                        sb.Append("<File Path=\"" + SecurityElement.Escape(rel) + "\" URL=\"" + SecurityElement.Escape(_baseUrl + "files/" + Uri.EscapeUriString(rel)) + "\" M_date=\""
-                            + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"0\" Att=\"0\" C_Size=\"" + size + "\" O_Size=\"" + size + "\"/>");
+                        string[] meta = _meta.ContainsKey(f) ? _meta[f] : new[] { "0", "0", size.ToString() };
+                        string url = f == stored ? "files/" + Uri.EscapeUriString(Rel(f.Substring(_store.Length))) : "versions/" + Path.GetFileName(f);
+                        sb.Append("<File Path=\"" + SecurityElement.Escape(rel) + "\" URL=\"" + SecurityElement.Escape(_baseUrl + url) + "\" M_date=\""
+                            + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"" + meta[0] + "\" Att=\"" + meta[1] + "\" C_Size=\"" + size + "\" O_Size=\"" + meta[2] + "\"/>");
                     }
                     body = sb.Append("</Files>").ToString();
                     break;
@@ -292,7 +322,7 @@ static class StorageServer
     static void ServeFile(HttpListenerContext ctx)
     {
         string rel = Uri.UnescapeDataString(ctx.Request.Url.AbsolutePath);
-        string path = rel.StartsWith("/files/") ? Stored(rel.Substring("/files/".Length)) : null;
+        string path = rel.StartsWith("/files/") ? Stored(rel.Substring("/files/".Length)) : rel.StartsWith("/versions/") ? Path.Combine(_data, "versions", Path.GetFileName(rel)) : null;
         if (path == null || !File.Exists(path))
         {
             ctx.Response.StatusCode = 404;

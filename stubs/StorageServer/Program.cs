@@ -188,6 +188,7 @@ static class StorageServer
 
     static void Described(string dest, string flags, string attributes, string size, string mdate)
     {
+        dest = Path.GetFullPath(dest);
         _meta[dest] = new[] { flags ?? "0", attributes ?? "0", string.IsNullOrEmpty(size) || size == "0" ? new FileInfo(dest).Length.ToString() : size };
         if (long.Parse(mdate ?? "0") > 0)
             File.SetLastWriteTimeUtc(dest, DateTime.FromFileTimeUtc(long.Parse(mdate)));
@@ -195,6 +196,7 @@ static class StorageServer
 
     static void KeepVersion(string dest)
     {
+        dest = Path.GetFullPath(dest);
         if (!File.Exists(dest))
             return;
         string kept = Path.Combine(_data, "versions", Guid.NewGuid().ToString("N"));

@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
+using Dalvonia.CommonTypes;
+using LanreNor;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    // The restore engine (003): files go to the storage stand-in the way the engine's upload sends them (a cache folder of
+    // .GSxml-described files, zipped on the way), then come back through the engine the way the restore program drives it.
+    public class RestoreTests : IClassFixture<StorageServerFixture>
+    {
+        const string Email = "user@example.com", Password = "secret", MachineGuid = "{11111111-2222-3333-4444-555555555555}";
+        static readonly DateTime Then = new DateTime(2020, 1, 2, 3, 4, 6, DateTimeKind.Utc);
+        private readonly StorageServerFixture _server;
+        private readonly Settings _settings = Settings.GetInstance();
+
+        public RestoreTests(StorageServerFixture server)
+        {
+            _server = server;
+            // the restore program's start: its log
+            if (CoreStaticMembers.ologger == null)
+                CoreStaticMembers.ologger = new JalteTra.Logger("QuavaNix", new JalteTra.LogSettings(true, JalteTra.LogActionType.Info, Path.Combine(_settings._DalvoniaPaths.LogsFolder, "RestoreLog.txt"), true, false, true));
+            _settings.LoadOnlineSettings(Email, Password, MachineGuid, "test-pc", "", "");
+            _settings._Configurations.OnlineServiceURL = server.Url;
+            _settings._OnlineSettings.ClientName = "XspHandler";
+        }
+
+        // The server's path of a local one, as the engine's FilesCopier names it (without its "0/" storage slot).
+        private static string Remote(string path) => path.Replace('\\', '/').Replace(":", "").TrimStart('/');
+
+        // Each file into a cache folder beside its .GSxml (compressed, and encrypted when a password is given), then the online
+        // manager uploads the folder, one file at a time: the upload zips each file on the way (with the password).
+        private void Backup(string encryptionPassword, params string[] files)
+        {
+            string cache = _server.Folder();
+            foreach (string file in files)
+            {
+                string copy = Path.Combine(cache, Guid.NewGuid().ToString("N"));
+                File.Copy(file, copy);
+                File.WriteAllText(copy + ".GSxml", "<?xml version='1.0' encoding='utf-8'?><OnlineApi><GSXml><SourcePath>" + copy + "</SourcePath><DestinationPath>0/" + Remote(file)
+                    + "</DestinationPath><UploadSize>" + new FileInfo(file).Length + "</UploadSize><UncompressedSize>" + new FileInfo(file).Length + "</UncompressedSize><FileModificationDate>"
+                    + File.GetLastWriteTimeUtc(file).ToFileTimeUtc() + "</FileModificationDate><Flags>" + (encryptionPassword == null ? 2 : 6) + "</Flags><FileAttributes>"
+                    + (int)File.GetAttributes(file) + "</FileAttributes><CSEPWD>" + encryptionPassword + "</CSEPWD><CallbackPath>" + copy + "</CallbackPath></GSXml></OnlineApi>");
+            }
+            var settings = new XmlDocument();
+            settings.LoadXml("<OnlineApi><GUID/><Action type='Settings' id='1'><Global><MaxTransfer>2</MaxTransfer><TempDir>" + _server.Folder() + "</TempDir><ChunkSize>1048576</ChunkSize><MaxDownloadFileSize>0</MaxDownloadFileSize>"
+                + "<MaxDownloadedFilesPerGroup>5</MaxDownloadedFilesPerGroup><MaxUploadFileSize>1</MaxUploadFileSize><MaxUploadedFilesPerGroup>5</MaxUploadedFilesPerGroup><MinUpdateRate>1</MinUpdateRate>"
+                + "<LongPathFolder/><MergeFolder/></Global><Client Name='XspHandler'><ServerPageName>" + _server.Url + "</ServerPageName><Username>" + Email + "</Username><Password>" + Password
+                + "</Password><GUID>" + MachineGuid + "</GUID><MachineName>test-pc</MachineName><MaxFilesToUpload>5</MaxFilesToUpload></Client></Action></OnlineApi>");
+            var upload = new XmlDocument();
+            upload.LoadXml("<OnlineApi><GUID/><Action type='Upload' id='1'><UploadDirectory>" + cache + "</UploadDirectory></Action></OnlineApi>");
+            new BririRo.DalvoniaOnlineManager().vPrepareActions(new[] { settings, upload }, false);
+            Assert.Empty(Directory.GetFiles(cache));
+        }
+
+        private static string NewFile(string folder, string name, string text, DateTime modified)
+        {
+            string path = Path.Combine(folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            File.SetLastWriteTimeUtc(path, modified);
+            return path;
+        }
+
+        // The restore program's steps: list the chosen items into a RestoreWorkers job (files or, for a date range, their
+        // versions), download each file that has to be restored by its URL, then copy (unzip) it to its destination.
+        private static DalvoniaErrorCodes List(RestoreWorkers worker, MachineInfo info, Dictionary<string, bool> items)
+        {
+            DalvoniaErrorCodes listed = DalvoniaErrorCodes.InternalError;
+            if (worker.EnableDateRange)
+            {
+                var versions = new ListVersionsForDownload();
+                versions.SetSettings(Settings.GetInstance());
+                versions.eventDownloadListFilesComplete += (code, w) => listed = code;
+                versions.eventDownloadListFilesProgress += n => { };
+                versions.eventDownloadListFilesError += code => listed = code;
+                versions.GetVersionsList(info, items, worker);
+            }
+            else
+            {
+                var files = new ListFilesForDownload();
+                files.SetSettings(Settings.GetInstance());
+                files.eventDownloadListFilesComplete += (code, w) => listed = code;
+                files.eventDownloadListFilesProgress += n => { };
+                files.eventDownloadListFilesError += code => listed = code;
+                files.GetFilesList(info, items, worker);
+            }
+            return listed;
+        }
+
+        private RestoreWorkers Restore(Dictionary<string, bool> items, Action<RestoreWorkers> setOptions)
+        {
+            var info = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = MachineGuid };
+            var worker = new RestoreWorkers();
+            worker.SetMachineInfo(info);
+            worker.Options.sDownloadCacheFolder = PathHelper.AddBS(Path.Combine(_settings._DalvoniaPaths.JobFolder, "DownloadCache"));
+            Directory.CreateDirectory(worker.Options.sDownloadCacheFolder);
+            setOptions(worker);
+            int pending = 0;
+            var copied = new ManualResetEvent(false);
+            worker.eventWorkerCopyComplete += (id, ok, err) => { if (Interlocked.Decrement(ref pending) == 0) copied.Set(); };
+            worker.eventWorkerCopyProgress += (id, total, done) => { };
+            worker.eventWorkerXDeltaComplete += (id, ok, err) => { };
+            worker.eventWorkerCopyChunkComplete += (id, ok, err) => { };
+            Assert.Equal(DalvoniaErrorCodes.Success, List(worker, info, items));
+
+            var downloads = new List<RestoreWorkers.DownloadFileInfo>();
+            foreach (ulong key in worker.GetRestoreListKeys())
+            {
+                RestoreFileInfoItem item = worker.GetItemInRestoreListByID(key);
+                if (worker.VerifyFileDownload(ref item) != RestoreWorkers.DownloadVerificationError.Success)
+                    continue;
+                item.TempCacheLocation = worker.Options.sDownloadCacheFolder + key;
+                worker.AddOrUpdateItemInRestoreList(key, item);
+                downloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = key, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
+            }
+            pending = downloads.Count;
+            if (downloads.Count > 0)
+            {
+                var handler = new DownloadHandler();
+                handler.SetSettings(_settings);
+                handler.eventDownloadComplete += (code, id, err, copy) => worker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = worker.GetItemInRestoreListByID(id) });
+                handler.eventDownloadProgress += (name, done, total, count, buffer, id) => { };
+                handler.eventDownloadError += code => { };
+                handler.DoDownload(info, downloads);
+                Assert.True(copied.WaitOne(60000));
+            }
+            worker.AbortWorker();
+            Directory.Delete(worker.Options.sDownloadCacheFolder, true);
+            return worker;
+        }
+
+        [Fact]
+        public void TwoFilesAndAFolderComeBackToTheirOriginalPlace()
+        {
+            string src = _server.Folder();
+            string[] files = { NewFile(src, "a.txt", "alpha", Then), NewFile(src, "b.txt", "beta", Then.AddDays(1)), NewFile(src, "dir/c.txt", "gamma", Then), NewFile(src, "dir/sub/d.txt", "delta", Then) };
+            Backup(null, files);
+            string[] texts = files.Select(File.ReadAllText).ToArray();
+            DateTime[] times = files.Select(File.GetLastWriteTimeUtc).ToArray();
+            foreach (string f in files) File.Delete(f);
+
+            Restore(new Dictionary<string, bool> { [Remote(files[0])] = false, [Remote(files[1])] = false, [Remote(Path.Combine(src, "dir"))] = true },
+                w => w.Options.RL = RestoreOptions.RestoreLocation.RL_ORIGINAL);
+
+            Assert.Equal(texts, files.Select(File.ReadAllText));
+            Assert.Equal(times, files.Select(File.GetLastWriteTimeUtc));
+        }
+
+        [Fact]
+        public void AnAlternateFolderKeepsOrReplacesWhatIsThereByTheReplaceOption()
+        {
+            string src = _server.Folder(), alt = _server.Folder();
+            string[] files = { NewFile(src, "a.txt", "alpha", Then), NewFile(src, "b.txt", "beta", Then), NewFile(src, "dir/c.txt", "gamma", Then) };
+            Backup(null, files);
+            string older = NewFile(alt, "a.txt", "old a", Then.AddDays(-1)), newer = NewFile(alt, "b.txt", "new b", Then.AddDays(1));
+            var items = new Dictionary<string, bool> { [Remote(files[0])] = false, [Remote(files[1])] = false, [Remote(Path.Combine(src, "dir"))] = true };
+            Action<RestoreWorkers> To(RestoreOptions.ReplaceOptions replace) => w =>
+            {
+                w.Options.RL = RestoreOptions.RestoreLocation.RL_ALTERNATIVE;
+                w.Options.sAlternativeLocation = alt;
+                w.Options.sCurrentViewParentPath = Remote(src);
+                w.Options.RO = replace;
+            };
+
+            Restore(items, To(RestoreOptions.ReplaceOptions.RO_DONT_REPLACE));
+            Assert.Equal(new[] { "old a", "new b", "gamma" }, new[] { older, newer, Path.Combine(alt, "dir", "c.txt") }.Select(File.ReadAllText));
+
+            Restore(items, To(RestoreOptions.ReplaceOptions.RO_REPLACE_NEWER));
+            Assert.Equal(new[] { "alpha", "new b" }, new[] { older, newer }.Select(File.ReadAllText));
+            Assert.Equal(Then, File.GetLastWriteTimeUtc(older));
+        }
+
+        [Fact]
+        public void ADateRangeBringsBackTheVersionOfThatTime()
+        {
+            string file = NewFile(_server.Folder(), "report.txt", "first draft", Then);
+            Backup(null, file);
+            NewFile(Path.GetDirectoryName(file), "report.txt", "final text", Then.AddDays(30));
+            Backup(null, file);
+            File.Delete(file);
+
+            Restore(new Dictionary<string, bool> { [Remote(file)] = false }, w =>
+            {
+                w.EnableDateRange = true;
+                w.DateRangeStart = Then.AddDays(-1).ToLocalTime();
+                w.DateRangeEnd = Then.AddDays(1).ToLocalTime();
+            });
+
+            Assert.Equal("first draft", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void AnEncryptedBackupRestoresWithItsPassword()
+        {
+            string file = NewFile(_server.Folder(), "plan.txt", "the plan", Then);
+            Backup("pass phrase", file);
+            File.Delete(file);
+
+            Restore(new Dictionary<string, bool> { [Remote(file)] = false }, w => w.EncryptionPassword = "pass phrase");
+
+            Assert.Equal("the plan", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void AListTheServerRefusesEndsWithItsError()
+        {
+            var worker = new RestoreWorkers();
+            var info = new MachineInfo { AccountEmail = Email, AccountPassWord = "wrong", MachineGUID = MachineGuid };
+
+            Assert.Equal(DalvoniaErrorCodes.InvalidPassword, List(worker, info, new Dictionary<string, bool> { ["tmp/x.txt"] = false }));
+            worker.AbortWorker();
+        }
+    }
+}

@@ -208,6 +208,26 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void ADestinationPastTheLongestPathGoesBesideWhatIsInTheLongPathFolder()
+        {
+            string src = _server.Folder(), alt = _server.Folder();
+            string file = NewFile(src, new string('d', 120) + "/" + new string('e', 120) + "/deep.txt", "deep", Then);
+            Backup(null, file);
+            string there = NewFile(alt, CoreStaticMembers.LONG_PATH_FOLDER_NAME + "/deep.txt", "there", Then);
+
+            Restore(new Dictionary<string, bool> { [Remote(file)] = false }, w =>
+            {
+                w.Options.RL = RestoreOptions.RestoreLocation.RL_ALTERNATIVE;
+                w.Options.sAlternativeLocation = alt;
+                w.Options.sCurrentViewParentPath = Remote(src);
+                w.Options.RO = RestoreOptions.ReplaceOptions.RO_ALWAYS_REPLACE;
+            });
+
+            Assert.Equal("there", File.ReadAllText(there));
+            Assert.Equal(new[] { "deep", "there" }, Directory.GetFiles(Path.GetDirectoryName(there)).Select(File.ReadAllText).OrderBy(t => t));
+        }
+
+        [Fact]
         public void AListTheServerRefusesEndsWithItsError()
         {
             var worker = new RestoreWorkers();

@@ -67,7 +67,7 @@ namespace BririRo
                 }
 
                 oDownloadFromLinkComplete.Set();
-                if (lstFilesToBeDownloiadedFromLink.Count == 0) // all files downloaded: signal the waiting thread
+                if (lstFilesToBeDownloiadedFromLink.Count == 0 || bDownloadAppended) // all files done: the scheduler goes on
                     DownloadOperationCompletedSignal.Set();
             }
         }

@@ -27,7 +27,6 @@ namespace Dalvonia.Tests
                 CoreStaticMembers.ologger = new JalteTra.Logger("QuavaNix", new JalteTra.LogSettings(true, JalteTra.LogActionType.Info, Path.Combine(_settings._DalvoniaPaths.LogsFolder, "RestoreLog.txt"), true, false, true));
             _settings.LoadOnlineSettings(Email, Password, MachineGuid, "test-pc", "", "");
             _settings._Configurations.OnlineServiceURL = server.Url;
-            _settings._OnlineSettings.ClientName = "XspHandler";
         }
 
         // The server's path of a local one, as the engine's FilesCopier names it (without its "0/" storage slot).

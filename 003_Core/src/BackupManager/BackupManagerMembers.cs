@@ -94,9 +94,14 @@ namespace Dalvonia.BackupManager
             }
         }
 
+        // The forced VSS and block-level extensions, before the rules handler exists (ReloadExtensionsList reloads them with it).
         private void vLoadBackupSettings()
         {
-            ReloadExtensionsList();
+            lock (extensionsLock)
+            {
+                aForcedVSSExtensions = oSettings.GetForcedVSSExts();
+                aBLExtensions = oSettings.GetForcedBlockLevelExts();
+            }
         }
 
         private void CheckCommitHybridTransactions()

@@ -542,7 +542,7 @@ namespace Dalvonia.BackupManager
                         _connection);
 
                     _fileIdParam = _insertCommand.CreateParameter();
-                    _fileIdParam.ParameterName = "@FileId";
+                    _fileIdParam.ParameterName = "@fileID";
                     _insertCommand.Parameters.Add(_fileIdParam);
 
                     _pathParam = _insertCommand.CreateParameter();
@@ -585,12 +585,12 @@ namespace Dalvonia.BackupManager
                 {
                     _deleteCommand = new SQLiteCommand("delete from files where fileID = @fileid;", _connection);
                     _delfileidParam = _deleteCommand.CreateParameter();
-                    _delfileidParam.ParameterName = "@FileId";
+                    _delfileidParam.ParameterName = "@fileid";
                     _deleteCommand.Parameters.Add(_delfileidParam);
 
                     _deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path;", _connection);
                     _delfilepathParam = _deletePathCommand.CreateParameter();
-                    _delfilepathParam.ParameterName = "@Path";
+                    _delfilepathParam.ParameterName = "@path";
                     _deletePathCommand.Parameters.Add(_delfilepathParam);
                 }
             }

@@ -94,7 +94,7 @@ namespace Dalvonia.HybridBackup
 													   _connection);
 
 					_fileIdParam = _insertCommand.CreateParameter();
-					_fileIdParam.ParameterName = "@FileId";
+					_fileIdParam.ParameterName = "@fileID";
 					_insertCommand.Parameters.Add(_fileIdParam);
 
 					_pathParam = _insertCommand.CreateParameter();
@@ -149,14 +149,14 @@ namespace Dalvonia.HybridBackup
 					// delete command;
 					_deleteCommand = new SQLiteCommand("delete from files where fileID = @fileid;", _connection);
 					_delfileidParam = _deleteCommand.CreateParameter();
-					_delfileidParam.ParameterName = "@FileId";
+					_delfileidParam.ParameterName = "@fileid";
 					_deleteCommand.Parameters.Add(_delfileidParam);
 
 					// delete path comand;
 					_deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path;", _connection);
 
 					_delfilepathParam = _deletePathCommand.CreateParameter();
-					_delfilepathParam.ParameterName = "@Path";
+					_delfilepathParam.ParameterName = "@path";
 					_deletePathCommand.Parameters.Add(_delfilepathParam);
 				}
 			}

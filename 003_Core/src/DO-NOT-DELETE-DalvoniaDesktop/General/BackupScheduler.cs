@@ -952,12 +952,13 @@ namespace Dalvonia.Scheduler
 
                         m_currentIncludeHandler.vReadExtenstionsFromDataXML();
 
-                        if (!File.Exists(CoreStaticMembers.oSettings.RulesXMLFilePath))
+                        if (!File.Exists(CoreStaticMembers.oSettings.RulesXMLFilePath) && File.Exists(Settings.GetInstance()._DalvoniaPaths.RootDirectory + "Rules.xml"))
                         {
                             File.Copy(Settings.GetInstance()._DalvoniaPaths.RootDirectory + "Rules.xml",
                                 Settings.GetInstance()._DalvoniaPaths.RulesXMLPath, true);
                         }
-                        m_currentIncludeHandler.vFillSpecialRulesExtensions(CoreStaticMembers.oSettings.RulesXMLFilePath);
+                        if (File.Exists(CoreStaticMembers.oSettings.RulesXMLFilePath))
+                            m_currentIncludeHandler.vFillSpecialRulesExtensions(CoreStaticMembers.oSettings.RulesXMLFilePath);
                         m_currentIncludeHandler.vLoadStreamRules();
 
                         XmlDocument oXmlDocument = new XmlDocument();

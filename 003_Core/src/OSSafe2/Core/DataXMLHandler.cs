@@ -106,6 +106,8 @@ namespace Dalvonia.DataXMlHandler
 
         public void LoadSharingViolationRules()
         {
+            if (!File.Exists(oSettings._DalvoniaPaths.RulesXMLPath))
+                return;
             XmlDocument rulesxml = new XmlDocument();
             rulesxml.XmlResolver = null;
             rulesxml.Load(oSettings._DalvoniaPaths.RulesXMLPath);

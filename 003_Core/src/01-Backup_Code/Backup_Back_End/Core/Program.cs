@@ -46,6 +46,8 @@ namespace Dalvonia
 
             string settingspath = args[1];
 
+            Settings.GetInstance().LoadFeaturesXML();
+            Settings.GetInstance().LoadConfigXML(null);
             oSettings = new GlobalSettings();
             if (oSettings.nLoadGlobalSettings("MainLog.txt") == -99)
             {

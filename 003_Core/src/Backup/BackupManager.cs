@@ -130,9 +130,9 @@ namespace Dalvonia.BackupManager
         {
             if (enumResultErrorCode == DalvoniaErrorCodes.InvalidResult)
             {
-                string sHashFile = Path.Combine(CoreStaticMembers.oSettings.DeDupTempFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + ".gsxml");
-                string sExists = Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + ".gsxml");
-                string _HashFile = Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + "._gsxml");
+                string sHashFile = Path.Combine(CoreStaticMembers.oSettings.DeDupTempFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + ".GSxml");
+                string sExists = Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + ".GSxml");
+                string _HashFile = Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(sFileName) + Path.GetExtension(sFileName) + "._GSxml");
 
                 bool bPathIsGenerated = false;
 
@@ -152,7 +152,7 @@ namespace Dalvonia.BackupManager
                     try
                     {
                         File.Delete(sExists);
-                        File.Delete(sExists.Replace(".gsxml", ""));
+                        File.Delete(sExists.Replace(".GSxml", ""));
                     }
                     catch (Exception)
                     {
@@ -167,7 +167,7 @@ namespace Dalvonia.BackupManager
                         try
                         {
                             File.Delete(_HashFile);
-                            File.Delete(_HashFile.Replace("._gsxml", ""));                            
+                            File.Delete(_HashFile.Replace("._GSxml", ""));                            
                         }
                         catch (Exception)
                         {
@@ -177,7 +177,7 @@ namespace Dalvonia.BackupManager
                     }
                     else
                     {
-                        File.Move(_HashFile, _HashFile.Replace("._gsxml", "") + ".gsxml");
+                        File.Move(_HashFile, _HashFile.Replace("._GSxml", "") + ".GSxml");
                     }
                 }
                 if (bPathIsGenerated)
@@ -271,7 +271,7 @@ namespace Dalvonia.BackupManager
             oGlobalDeDupTimer.Enabled = false;
 
             DirectoryInfo DeDubDir = new DirectoryInfo(CoreStaticMembers.oSettings.DeDupTempFolderPath);
-            int n_temp_discount_filecount = DeDubDir.GetFiles("*.gsxml").Length;
+            int n_temp_discount_filecount = DeDubDir.GetFiles("*.GSxml").Length;
 
             // When backup complete and for 15 miutes atleast no live event was raised then start this event
             if (bDedupQueCompleteRecieved || bBackupManagerCompleted)        // Only first time after BM Complte this will be true, oor after that when IDedup starts processing
@@ -436,12 +436,12 @@ namespace Dalvonia.BackupManager
                             string sOriginalFilePath = Upload.sDecodeFrom64(filesName[i]);
                             string sNewFileName = Upload.sDecodeFrom64(sArrFilesGUIDz[i]);
                             sGSXml = Upload.sDecodeFrom64(sArrFilesGUIDz[i]) + "._GSxml";
-                            string sFinalDest = Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, Path.GetFileNameWithoutExtension(sGSXml) + ".gsxml");
+                            string sFinalDest = Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, Path.GetFileNameWithoutExtension(sGSXml) + ".GSxml");
 
                             bIsFile = false;
                             if (Path.GetExtension(sNewFileName) != ".sgsthumb")
                             {
-                                if (!File.Exists(Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, bIsRecovery ? sOriginalFilePath : (HashGenerator.sComputeHashForString(sOriginalFilePath) + Path.GetExtension(sOriginalFilePath) + ".gsxml"))))
+                                if (!File.Exists(Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, bIsRecovery ? sOriginalFilePath : (HashGenerator.sComputeHashForString(sOriginalFilePath) + Path.GetExtension(sOriginalFilePath) + ".GSxml"))))
                                 {
                                     bool bVSSEnabled = false;
                                     FileInfo fi = new FileInfo(sOriginalFilePath);
@@ -596,7 +596,7 @@ namespace Dalvonia.BackupManager
                                     {
                                         CoreStaticMembers.oCSHandler.vUpdateFileIDFromServer(sArrFilesIDzFromServer[i], sOriginalFilePath);
                                         File.Delete(sGSXml);
-                                        File.Delete(sGSXml.Replace("._GSxml", ".gsxml"));
+                                        File.Delete(sGSXml.Replace("._GSxml", ".GSxml"));
                                     }
                                     catch (Exception)
                                     { }

@@ -726,9 +726,9 @@ namespace Dalvonia.BackupManager
                             }
                             else
                             {
-                                int nCachCount = new DirectoryInfo(CoreStaticMembers.oSettings.BackupCacheFolderPath).GetFiles("*.gsxml").Length;
-                                int nDeDupCount = new DirectoryInfo(CoreStaticMembers.oSettings.DeDupTempFolderPath).GetFiles("*.gsxml").Length;
-                                int nDeDupCount_gsml = new DirectoryInfo(CoreStaticMembers.oSettings.DeDupTempFolderPath).GetFiles("*._gsxml").Length;
+                                int nCachCount = new DirectoryInfo(CoreStaticMembers.oSettings.BackupCacheFolderPath).GetFiles("*.GSxml").Length;
+                                int nDeDupCount = new DirectoryInfo(CoreStaticMembers.oSettings.DeDupTempFolderPath).GetFiles("*.GSxml").Length;
+                                int nDeDupCount_gsml = new DirectoryInfo(CoreStaticMembers.oSettings.DeDupTempFolderPath).GetFiles("*._GSxml").Length;
 
                                 if (nCachCount == 0 && nDeDupCount == 0 && nDeDupCount_gsml == 0 &&
                                     ((this.m_backupList.GetCount() == 0 || DicSkippedFiles.Count > 0 || (isSkippedLast && this.m_backupList.GetCount() != 0)) && m_backupList.bBackupListLimitReached == false))

@@ -620,13 +620,13 @@ namespace Dalvonia.BackupManager
                     if (uniqueFile == null)
                         continue;
 
-                    string gsxmlinCache = Path.Combine(dirCacheFolder.FullName, uniqueFile) + ".gsxml";
-                    string _gsxmlinCache = Path.Combine(dirCacheFolder.FullName, uniqueFile) + "._gsxml";
-                    string gsxmlinTemp = Path.Combine(dirDeDupTempFolder.FullName, uniqueFile) + ".gsxml";
-                    string _gsxmlinTemp = Path.Combine(dirDeDupTempFolder.FullName, uniqueFile) + "._gsxml";
+                    string gsxmlinCache = Path.Combine(dirCacheFolder.FullName, uniqueFile) + ".GSxml";
+                    string _gsxmlinCache = Path.Combine(dirCacheFolder.FullName, uniqueFile) + "._GSxml";
+                    string gsxmlinTemp = Path.Combine(dirDeDupTempFolder.FullName, uniqueFile) + ".GSxml";
+                    string _gsxmlinTemp = Path.Combine(dirDeDupTempFolder.FullName, uniqueFile) + "._GSxml";
 
-                    string gsxmlinThumbCache = Path.Combine(dirThumbsCacheFolder.FullName, uniqueFile) + ".gsxml";
-                    string _gsxmlinThumbCache = Path.Combine(dirThumbsCacheFolder.FullName, uniqueFile) + "._gsxml";
+                    string gsxmlinThumbCache = Path.Combine(dirThumbsCacheFolder.FullName, uniqueFile) + ".GSxml";
+                    string _gsxmlinThumbCache = Path.Combine(dirThumbsCacheFolder.FullName, uniqueFile) + "._GSxml";
 
                     if (File.Exists(gsxmlinCache) ||
                         File.Exists(_gsxmlinCache) ||

@@ -379,7 +379,7 @@ namespace Dalvonia.BackupManager
                 DirectoryInfo M_Dir = new DirectoryInfo(Dalvonia.CommonTypes.CoreStaticMembers.oSettings.BackupCacheFolderPath);
                 foreach (FileInfo file in M_Dir.GetFiles())
                 {
-                    if (file.Extension != ".gsxml")
+                    if (file.Extension != ".GSxml")
                     {
                         Interlocked.Increment(ref nBackupCacheFilesCount);
                     }

@@ -161,7 +161,7 @@ namespace LanreNor
         COMMON_ERR_RESPONSE = 5006,
         CoreModule_ActivatedSuccess = 5007,
         CoreModule_MissingSetup = 5008,
-        DEDUPLICATION_FAILED = 5009,
+        DEDUPLICATION_FAILED = DedupNotExist,
         DownloadFromLinkFailed = 5010,
         ERR_ONLINE_ACCOUNT_CLOSED = 5011,
         ERR_ONLINE_ACCOUNT_INACTIVE = 5012,

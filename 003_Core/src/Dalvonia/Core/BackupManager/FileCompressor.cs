@@ -86,7 +86,7 @@ namespace Dalvonia.BackupManager
                 if (bGenerateMetaData)
                 {
                     bool bIsColdStorage = CSVal != null && Settings.ValidateColdStorageitem(CSVal.IsColdStorageFile(file.sOriginalFilePath));
-                    bGenerateMetaDataFile(sFilePath + ".gsxml", false, string.Empty, bIsColdStorage, file);
+                    bGenerateMetaDataFile(sFilePath + ".GSxml", false, string.Empty, bIsColdStorage, file);
                 }
                 vReportCompleted(file.sOriginalFilePath, DalvoniaErrorCodes.InvalidResult, file.bIsBlockLevel);
             }
@@ -106,7 +106,7 @@ namespace Dalvonia.BackupManager
             try
             {
                 int nFlags = (int)FileFlags.FlagsNumbers.Compressed | (bIsEncrypted ? (int)FileFlags.FlagsNumbers.Encrypted : 0) | (bIsColdStorage ? (int)FileFlags.FlagsNumbers.ColdStorage : 0);
-                long lUploadSize = new FileInfo(sMetaDataFilePath.Substring(0, sMetaDataFilePath.Length - ".gsxml".Length)).Length;
+                long lUploadSize = new FileInfo(sMetaDataFilePath.Substring(0, sMetaDataFilePath.Length - ".GSxml".Length)).Length;
                 if (ExtraFileInfo != null && ExtraFileInfo.bIsBlockLevel)
                 {
                     nFlags |= (int)FileFlags.FlagsNumbers.BlockLevel | (ExtraFileInfo.bIsBlockSource ? (int)FileFlags.FlagsNumbers.BlockSource : 0)

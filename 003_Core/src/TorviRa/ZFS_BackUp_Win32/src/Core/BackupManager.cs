@@ -725,7 +725,7 @@ namespace Dalvonia.BackupManager
                                 catch
                                 {};
 
-                                if (Path.GetExtension(str) == ".gsxml")
+                                if (Path.GetExtension(str) == ".GSxml")
                                 {
                                     string strFilePath = string.Empty;
                                     strFilePath = sGetFilePathFromGSXMl(str);

@@ -86,6 +86,13 @@ namespace Dalvonia
                     oFirstRunHandler.bGetGroupPolicy();
                     oFirstRunHandler.bGetUserInfo();
                 }
+                else
+                {
+                    // activated in an earlier run: the account this machine was activated with, for the online requests
+                    MachineInfo oMachineInfo = new MachineInfo();
+                    if (oMachineInfo.bloadMachineInfoFromDisk())
+                        Settings.GetInstance().LoadOnlineSettings(oMachineInfo.AccountEmail, oMachineInfo.AccountPassWord, oMachineInfo.MachineGUID, oMachineInfo.MachineName, oMachineInfo.SystemAccount, oMachineInfo.EncryptionPassWord);
+                }
 
             oScheduler = new BackupScheduler();
             oScheduler.SendMessageEvent += delegate(string sMessage)

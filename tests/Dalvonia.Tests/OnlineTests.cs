@@ -171,7 +171,7 @@ namespace Dalvonia.Tests
 
             Assert.Equal(new[] { "copy.txt" }, completed);
             Assert.True(queueComplete);
-            Assert.True(File.Exists(Path.Combine(dedup, "new.txt.GSxml")));
+            Assert.True(File.Exists(Path.Combine(dedup, "new.txt._GSxml")));
         }
 
         [Fact]

@@ -65,7 +65,7 @@ namespace Dalvonia.CommonTypes
             lastInPut.cbSize = Marshal.SizeOf(lastInPut);
             lastInPut.dwTime = 0;
 
-            if (GetLastInputInfo(out lastInPut))
+            if (!Platform.IsMacRunning() && GetLastInputInfo(out lastInPut)) // no user32 off Windows: never idle
             {
                 int lastInputTick = lastInPut.dwTime;
                 int envTickCount = Environment.TickCount;

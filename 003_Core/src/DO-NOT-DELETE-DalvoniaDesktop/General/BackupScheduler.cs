@@ -1084,6 +1084,8 @@ namespace Dalvonia.Scheduler
                         }
                         else
                         {
+                            // the Task Scheduler starts the engine when the backup is due: it runs now
+                            m_currentBM.eventRunBackupNow.Set();
                             try
                             {
                                 m_currentBM.dtiNextBackupTime = WindowsTaskScheduler.StartBackupInstance.dtiGetWindowsSchedulerNextRun();

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using Ionic.Zip;
+using Dalvonia.BackupManager;
 using Xunit;
 
 namespace Dalvonia.Tests
@@ -214,6 +215,45 @@ namespace Dalvonia.Tests
                 Assert.Equal("good", engine.StoredContent(good));
                 Assert.False(File.Exists(engine.Stored(unreadable)));
                 Assert.Equal(new[] { good }, engine.Query("Snapshots.db", "select ItemPath from BackupSnapshot"));
+            }
+        }
+    }
+    // The compressor plugin as the dedup-failed handler calls it: a file the server lacks goes into the cache folder.
+    public class BackupPluginTests
+    {
+        [Fact]
+        public void TheCompressorZipsWithTheEncryptionPasswordAndReportsTheSuccessCodeTheHandlersTest()
+        {
+            string folder = Programs.NewHome();
+            try
+            {
+                string source = Path.Combine(folder, "report.txt");
+                File.WriteAllText(source, "secret figures");
+                var settings = new XmlDocument();
+                settings.LoadXml("<Root><Settings><CopyBufferSize>65536</CopyBufferSize><DestinationFolderPath>" + folder + "</DestinationFolderPath><PreserveSourceFileName>False</PreserveSourceFileName>"
+                    + "<IsEncrypted>True</IsEncrypted><CompressionLevel>6</CompressionLevel><EncryptionPassWord>pw</EncryptionPassWord><DiskSpaceLimit>0</DiskSpaceLimit></Settings></Root>");
+                IBackupPlugin compressor = new BackupManager.FileCompressor();
+                Assert.True(compressor.bSetSettings(settings));
+                var codes = new List<LanreNor.DalvoniaErrorCodes>();
+                compressor.FileProcessingCompletedEvent += (name, code, bl) => codes.Add(code);
+
+                bool bAborted;
+                string cached = compressor.vProcessFile(new FileInfo(source), "1234", false, out bAborted);
+
+                Assert.Equal(Path.Combine(folder, "1234.txt"), cached);
+                Assert.Equal(new[] { LanreNor.DalvoniaErrorCodes.InvalidResult }, codes.ToArray());
+                using (var zip = ZipFile.Read(cached))
+                {
+                    ZipEntry entry = zip.Entries.Single();
+                    Assert.True(entry.UsesEncryption);
+                    Assert.Throws<BadPasswordException>(() => entry.OpenReader().ReadByte());
+                    using (var reader = new StreamReader(entry.OpenReader("pw")))
+                        Assert.Equal("secret figures", reader.ReadToEnd());
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
     }

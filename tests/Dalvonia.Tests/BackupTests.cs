@@ -246,7 +246,7 @@ namespace Dalvonia.Tests
                 {
                     ZipEntry entry = zip.Entries.Single();
                     Assert.True(entry.UsesEncryption);
-                    Assert.Throws<BadPasswordException>(() => entry.OpenReader().ReadByte());
+                    Assert.Throws<BadPasswordException>(() => entry.OpenReader("wrong"));
                     using (var reader = new StreamReader(entry.OpenReader("pw")))
                         Assert.Equal("secret figures", reader.ReadToEnd());
                 }

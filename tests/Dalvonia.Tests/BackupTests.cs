@@ -21,6 +21,9 @@ namespace Dalvonia.Tests
         public readonly string Install, Home, Data, JobFolder;
         private readonly StorageServerFixture _server;
         private Process _process;
+        // The watcher marks the drive it watches (here /) with a GUID file; removed again unless it was there before.
+        private readonly string _driveGuidFile = Path.Combine("/", ".Dalvonia_DONotDelete.GUID");
+        private readonly bool _driveGuidFileExisted = File.Exists(Path.Combine("/", ".Dalvonia_DONotDelete.GUID"));
 
         public Engine(StorageServerFixture server, params string[] selected)
         {
@@ -118,7 +121,15 @@ namespace Dalvonia.Tests
             return rows;
         }
 
-        public void Dispose() => Stop();
+        public void Dispose()
+        {
+            Stop();
+            if (!_driveGuidFileExisted && File.Exists(_driveGuidFile))
+            {
+                File.SetAttributes(_driveGuidFile, FileAttributes.Normal);
+                File.Delete(_driveGuidFile);
+            }
+        }
     }
 
     public class BackupTests : IClassFixture<StorageServerFixture>

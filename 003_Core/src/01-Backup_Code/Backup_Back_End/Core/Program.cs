@@ -46,6 +46,8 @@ namespace Dalvonia
 
             string settingspath = args[1];
 
+            Settings.GetInstance().LoadFeaturesXML();
+            Settings.GetInstance().LoadConfigXML(null);
             oSettings = new GlobalSettings();
             if (oSettings.nLoadGlobalSettings("MainLog.txt") == -99)
             {
@@ -83,6 +85,13 @@ namespace Dalvonia
                 {
                     oFirstRunHandler.bGetGroupPolicy();
                     oFirstRunHandler.bGetUserInfo();
+                }
+                else
+                {
+                    // activated in an earlier run: the account this machine was activated with, for the online requests
+                    MachineInfo oMachineInfo = new MachineInfo();
+                    if (oMachineInfo.bloadMachineInfoFromDisk())
+                        Settings.GetInstance().LoadOnlineSettings(oMachineInfo.AccountEmail, oMachineInfo.AccountPassWord, oMachineInfo.MachineGUID, oMachineInfo.MachineName, oMachineInfo.SystemAccount, oMachineInfo.EncryptionPassWord);
                 }
 
             oScheduler = new BackupScheduler();

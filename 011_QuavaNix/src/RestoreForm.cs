@@ -8,10 +8,8 @@ using System.Windows.Forms;
 
 using Dalvonia.CommonTypes;
 
-using InfoBatch = Dalvonia.RestoreWorkers.InfoBatch;
 using DownloadFileInfo = Dalvonia.RestoreWorkers.DownloadFileInfo;
 
-using CompletedFilesInfo = LanreNor.CompletedFilesInfo;
 using DalvoniaErrorCodes = LanreNor.DalvoniaErrorCodes;
 using RestoreErrors = LanreNor.RestoreErrors;
 
@@ -212,9 +210,7 @@ namespace Dalvonia
             return message;
         }
 
-        private delegate void DownloadErrorHandlerDelegate(object[] param);
 
-        private delegate void ShowNonBlockDel(String message, int LinkID, String LinkText);
         private void ShowNonBlockingErrorMessage(String message, int LinkID, String LinkText)
         {
             if (InvokeRequired)
@@ -269,7 +265,6 @@ namespace Dalvonia
             CheckStartRetryTimer();
         }
 
-        private delegate void HideNonBlock();
 
         private void HideNonBlockingErrorMessage()
         {

@@ -1,6 +1,5 @@
 namespace Dalvonia
 {
-    using GetFilesAndFolders;
     using GMessageBox;
     using System;
     using System.Collections.Generic;
@@ -10,6 +9,7 @@ namespace Dalvonia
     using System.Windows.Forms;
     using Dalvonia;
     using Dalvonia.CommonTypes;
+    using Dalvonia.RestoreManager;
     using DalvoniaListViewLib;
 
     public partial class RestoreForm : Form
@@ -263,7 +263,7 @@ namespace Dalvonia
                 }
             }
 
-            if (bFailInit)
+            if (!ContinueOldCSRestore || bFailInit)
             {
                 CoreStaticMembers.ologger.LogToFile("No or invalid previous CS job found... doing normal initialization");
                 if (_UserInfo == null)//fresh login

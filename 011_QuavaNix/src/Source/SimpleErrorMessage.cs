@@ -6,7 +6,6 @@ using System.IO;
 using System.Windows.Forms;
 
 using Dalvonia.Forms;
-using Dalvonia.Classes;
 
 namespace Dalvonia.Forms
 {

@@ -219,7 +219,9 @@ namespace LanreNor
         ZL_ERROR_CLIENT_WRITE_ACCESS_DENIED__IO = 5064,
         ZL_ERROR_SERVER_WRITE_ACCESS_DENIED__IO = 5065,
         ZL_EXCEPTION_UNDESRIABLE_ERROR = 5066,
-        eBackupAgent_Terminated = 5067
+        eBackupAgent_Terminated = 5067,
+        FileCorrupted = 5068,
+        FilePopertyNotAccessible = 5069
 
     }
 

@@ -6,7 +6,6 @@ using System.IO;
 using System.Text;
 using System.Timers;
 using System.Windows.Forms;
-using DevNetGlobalCache;
 using Dalvonia;
 using Dalvonia.CommonTypes;
 using QuavaNix;
@@ -729,7 +728,7 @@ namespace Dalvonia
 
         private delegate void DownloadErrorHandlerDelegate(object[] param);
 
-        private delegate void UpdateMachinesListDel(List<Restore.BrowserManage.MachineItem> Machines);
+        private delegate void UpdateMachinesListDel(List<BrowserManage.MachineItem> Machines);
 
         private delegate void UpdateFilesListDel(object[] args);
 

@@ -8,8 +8,6 @@ namespace Dalvonia
   using System.Threading;
   using System.Windows.Forms;
   using GMessageBox;
-  using SharedLib;
-  using transitions;
   using Dalvonia.CommonTypes;
   using LanreNor;
 

@@ -8,11 +8,8 @@ using System.Resources;
 using System.Threading;
 using System.Windows.Forms;
 
-using LogHelpers;
 
-using LogManager;
 
-using OnlineRestoreAuthentication;
 
 using System.Security;
 using System.Security.Principal;
@@ -21,7 +18,6 @@ using Transitions;
 
 using LanreNor;
 
-using QuavaNixProperties;
 using System.Timers;
 
 using Microsoft.Win32;
@@ -47,7 +43,7 @@ namespace Dalvonia
                         {
                             stubStatus = new StatusReport
                             {
-                                Type = StatusReport.ReportType.STARTSTUB,
+                                Type = StatusReport.ReportType.RestoreStarted,
                                 ReportDateUTC = DateTime.UtcNow
                             };
                         }
@@ -88,7 +84,7 @@ namespace Dalvonia
                         {
                             stopStatus = new StatusReport
                             {
-                                Type = StatusReport.ReportType.ENDSTUB,
+                                Type = StatusReport.ReportType.RestoreCompleted,
                                 ReportDateUTC = DateTime.UtcNow,
                                 JobRunCount = _stopReportCount,
                                 JobRunSize = _stopReportSize
@@ -217,7 +213,7 @@ namespace Dalvonia
                                     }
                                     else
                                     {
-                                        ulong originalLength = HashGenerator.uComputeHashForString(restoreItem.FilePath);
+                                        ulong originalLength = HashGenerator.sComputeHashForString(restoreItem.FilePath);
                                         var deltaItem = _restoreWorker.GetItemFromDeltaListByID(originalLength);
                                         if (deltaItem != null)
                                         {
@@ -552,7 +548,7 @@ namespace Dalvonia
             abortHandler.SetSettings(_settingsObj);
             abortHandler.SetFiles(files);
             abortHandler.vSendOnlineHandlerRequest(_restoreWorker.GetMachineInfo());
-            if (abortHandler.GetAbortResult() != AbortCSFilesHandler.AbortFilesResult.Success)
+            if (abortHandler.GetAbortResult() != AbortCSFilesHandler.AbortFilesResult.AbortSucess)
             {
                 lock (_abortFileLock)
                 {
@@ -654,7 +650,7 @@ namespace Dalvonia
                 Thread.Sleep(500);
             }
             PopulateFiles.ExitCode exitCode = populateForm.GetExitCode();
-            if (exitCode.ExitError != PopulateFiles.ExitCode.Error.Success)
+            if (exitCode.ExitError != PopulateFiles.PopulationError.ErrSuccess)
             {
                 if (ContinueOldCSRestore)
                 {

@@ -3,10 +3,9 @@ using System.Threading;
 using JalteTra;
 using System.Windows.Forms;
 using Dalvonia.CommonTypes;
+using Dalvonia.RestoreManager;
 using System.IO;
 using System.Collections.Generic;
-using Settings;
-using SharedLib;
 using LanreNor;
 
 namespace Dalvonia
@@ -424,7 +423,7 @@ namespace Dalvonia
             RestoreWorkers.DeltaItem rInfo = _restoreWorker.GetItemFromDeltaListByID(sourceFileID);
             if (rInfo != null && !this._bFormClosing)
             {
-                ulong ItemHash = HashGenerator.uComputeHashForString(rInfo.BlockSourceItem.FilePath);
+                ulong ItemHash = HashGenerator.sComputeHashForString(rInfo.BlockSourceItem.FilePath);
                 RestoreWorkers.FinishedItems finishedItem = new RestoreWorkers.FinishedItems()
                 {
                     IsSuccess = bSuccess,
@@ -443,7 +442,7 @@ namespace Dalvonia
                 item.ClearChunks();
                 _restoreWorker.AddOrUpdateItemInRestoreList(ItemHash, item, true);
 
-                ulong deltaHash = HashGenerator.uComputeHashForString(ItemHash.ToString());
+                ulong deltaHash = HashGenerator.sComputeHashForString(ItemHash.ToString());
                 item = _restoreWorker.GetItemInRestoreListByID(deltaHash);
                 if (!String.IsNullOrEmpty(item.FilePath))
                 {
@@ -526,7 +525,7 @@ namespace Dalvonia
                 // Add a FinishedItems object for UI use to the restore worker - the progress bar can get some //
                 // of its neccessary values only from the restore worker                                       //
                 //*******************************************************************************************//
-                ulong ItemHash = HashGenerator.uComputeHashForString(rInfo.FilePath);
+                ulong ItemHash = HashGenerator.sComputeHashForString(rInfo.FilePath);
                 ProgressInfo pInfo;
                 ComputeProgressDelegate calc;
                 object[] objToInvoke;

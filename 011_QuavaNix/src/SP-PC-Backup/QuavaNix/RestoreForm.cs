@@ -1,4 +1,3 @@
-extern alias SharedSettings;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -6,18 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using DalvoniaBlockMgr;
-using DalvoniaBlockMgrSharedLib;
-using Dalvonia.ExceptionReporter;
-using Dalvonia.UserMessage;
-using LanreNor = Dalvonia.CommonTypes.SharedLib;
+using LanreNor;
 using Dalvonia.CommonTypes;
-using Settings = SharedSettings::Dalvonia.Settings.DefaultSettings;
-using Dalvonia.WindowTransitions;
-using Dalvonia.LogManager;
-using Dalvonia.CommonTypes.ViewScanner;
-using Dalvonia.BLL;
-using XmlSchemaValidator;
 
 namespace Dalvonia
 {
@@ -149,7 +138,7 @@ namespace Dalvonia
                         }
                         else
                         {
-                            ulong nMainFileId = HashGenerator.uComputeHashForString(info.FilePath);
+                            ulong nMainFileId = HashGenerator.sComputeHashForString(info.FilePath);
 
                             RestoreWorkers.DeltaItem dlitm = _restoreWorker.GetItemFromDeltaListByID(nMainFileId);
                             if (dlitm != null)
@@ -411,7 +400,7 @@ namespace Dalvonia
                         }
                         else
                         {
-                            ulong nMainFileId = HashGenerator.uComputeHashForString(info.FilePath);
+                            ulong nMainFileId = HashGenerator.sComputeHashForString(info.FilePath);
                             
                             RestoreWorkers.DeltaItem dlitm = this._restoreWorker.GetItemFromDeltaListByID(nMainFileId);
                             if (dlitm != null)

@@ -275,11 +275,11 @@ namespace Dalvonia
                         bool bBackupSourceID = (flags & FileFlags.FlagsNumbers.BlockSource) == FileFlags.FlagsNumbers.BlockSource;
                         ulong uID = 0;
                         if(!bBlockIDgeneration || bBackupSourceID)//!blockid || not blockid but source
-                            uID = HashGenerator.uComputeHashForString(sFilePath);
+                            uID = HashGenerator.sComputeHashForString(sFilePath);
                         else//blockid and not source
                         {
                             string blockID = HashGenerator.sComputeHashForString(sFilePath).ToString();
-                            uID = HashGenerator.uComputeHashForString(blockID);
+                            uID = HashGenerator.sComputeHashForString(blockID);
                         }
                         
 
@@ -337,7 +337,7 @@ namespace Dalvonia
                                             chunk.DownloadURL = sStreamUrl;
 
                                             //create a chunkID for the item
-                                            ulong chunkID = HashGenerator.uComputeHashForString(string.Format("{0}{1}{2}", uID, uRangeStart, uRangeEnd));
+                                            ulong chunkID = HashGenerator.sComputeHashForString(string.Format("{0}{1}{2}", uID, uRangeStart, uRangeEnd));
 
                                             //store the chunk
                                             info.AddOrUpdateChunkInfo(chunkID, chunk);

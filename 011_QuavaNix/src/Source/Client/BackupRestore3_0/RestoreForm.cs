@@ -12,20 +12,13 @@ namespace Dalvonia
 	using System.IO;
 
 	using QuavaNix;
-	using Download;
-	using XDeltaWrapper;
-	using GetFilesAndFolders;
+	using GMessageBox;
 	using LanreNor;
 	using DalvoniaListViewLib;
-	using QuavaNix.Browser;
-	using SharedImages;
-	using ExceptionReport;
-	using DalvoniaScheduler;
 	using Dalvonia.CommonTypes;
+	using Dalvonia.RestoreManager;
 	using QuavaNix;
-	using QuavaNix.BrowserManage;
 
-	using NetworkDataService = Dalvonia.CommonTypes.NetworkDataService;
 	
 	public partial class RestoreForm : Form
 	{

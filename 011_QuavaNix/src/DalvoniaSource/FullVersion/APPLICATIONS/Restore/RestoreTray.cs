@@ -52,8 +52,8 @@ namespace QuavaNix
 
         #region Externals
 
-        [DllImport("user32.dll", SetLastError = false)]
-        public static extern bool SetForegroundWindow(IntPtr hWnd);
+        //user32 is Windows-only: the window brings itself to the front
+        public static bool SetForegroundWindow(IntPtr hWnd) { return GMessageBox.Win32.SetForegroundWindow(hWnd); }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern EXECUTION_STATE SetThreadExecutionState(EXECUTION_STATE esFlags);
@@ -977,7 +977,8 @@ namespace QuavaNix
             _trayIcon.Dispose();
             try
             {
-                Application.Exit();
+                if (e.CloseReason != CloseReason.ApplicationExitCall) //Application.Exit closes this form again
+                    Application.Exit();
             }
             catch (Exception)
             {
@@ -993,8 +994,7 @@ namespace QuavaNix
         /// </summary>
         public static class Win32
         {
-            [DllImport("user32.dll", SetLastError = true, ExactSpelling = true, CharSet = CharSet.Auto)]
-            public static extern bool SetForegroundWindow(HandleRef hWnd);
+            public static bool SetForegroundWindow(HandleRef hWnd) { return GMessageBox.Win32.SetForegroundWindow(hWnd.Handle); }
         }
 
         #region Designer Generated Code

@@ -244,12 +244,14 @@ static class StorageServer
                     string folder = Rel(Field(doc, "Path") ?? "");
                     string dir = Path.Combine(_store, folder);
                     StringBuilder sb = new StringBuilder("<Files IsThereMore=\"false\">");
+                    // files the machine has deleted (<data>/deleted.txt, one path a line) are listed with the Deleted flag (8)
+                    string[] deleted = DataFile("deleted.txt").Split('\n').Select(l => l.Trim()).ToArray();
                     if (Directory.Exists(dir))
                     {
                         foreach (string d in Directory.GetDirectories(dir))
                             sb.Append("<File Path=\"" + SecurityElement.Escape(Path.GetFileName(d)) + "\" Size=\"0\" M_Date=\"0\" Flag=\"1\"/>");
                         foreach (string f in Directory.GetFiles(dir).Where(f => !f.EndsWith(".part")))
-                            sb.Append("<File Path=\"" + SecurityElement.Escape(Path.GetFileName(f)) + "\" Size=\"" + new FileInfo(f).Length + "\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"0\"/>");
+                            sb.Append("<File Path=\"" + SecurityElement.Escape(Path.GetFileName(f)) + "\" Size=\"" + new FileInfo(f).Length + "\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"" + (deleted.Contains(Rel(f.Substring(_store.Length))) ? 8 : 0) + "\"/>");
                     }
                     body = sb.Append("</Files>").ToString();
                     break;

@@ -33,7 +33,7 @@ namespace QuavaNix
         {
             ListMachines handler = new ListMachines();
             _current = handler;
-            handler.SetSettings(Settings.GetInstance());
+            handler.SetSettings(OnlineSettings(user));
             handler.OnlineHandlerErrorEvent += (code, msg) => eventMachinesListError(code);
             handler.OnlineHandlerActionCompleteEvent += xml =>
             {
@@ -60,7 +60,7 @@ namespace QuavaNix
         {
             ListFilesForView handler = new ListFilesForView();
             _current = handler;
-            handler.SetSettings(Settings.GetInstance());
+            handler.SetSettings(OnlineSettings(user));
             handler.OnlineHandlerErrorEvent += (code, msg) => eventListFilesError(code);
             handler.eventViewFilesComplete += (code, sPath, items) =>
             {
@@ -73,6 +73,14 @@ namespace QuavaNix
             info.AccountPassWord = user.Password;
             info.MachineGUID = user.GUID;
             handler.GetFilesList(info, path, false);
+        }
+
+        //the online settings of the account (as the activation's ListMachines loads them)
+        private static Settings OnlineSettings(GetFilesAndFolders.UserInfo user)
+        {
+            Settings settings = Settings.GetInstance();
+            settings.LoadOnlineSettings(user.UserName, user.Password, user.GUID, null, null, null);
+            return settings;
         }
 
         public void Abort()

@@ -251,7 +251,7 @@ namespace Dalvonia
                 return;
             }
             CoreStaticMembers.ologger.LogToFile("List machines failed: " + code);
-            string msg = code == DalvoniaErrorCodes.AuthenticationError ? GHelper.GetResourceString("ERR_ONLINE_AUTHENTICATION") : GetRestoreErrorString(code);
+            string msg = code == DalvoniaErrorCodes.InvalidPassword ? GHelper.GetResourceString("ERR_INVALID_PASSWORD") : GetRestoreErrorString(code);
             btnAuthBack.Tag = btnAuthBack.Tag ?? 1;
             SetAuthIdleState();
             GotoPage(Pages.PageAuth);

@@ -1,0 +1,301 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Dalvonia.CommonTypes;
+using DalvoniaListViewLib;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    // The restore window driven in this process on a UI thread of its own, on an Xvfb display of its own, against the storage
+    // stand-in holding a backed-up machine: home/docs/{a.txt, b.txt, gone.txt (deleted), sub/c.txt}.
+    public class QuavaNixFixture : IDisposable
+    {
+        public readonly string Home = Programs.NewHome(), Data, Url;
+        private readonly Process _server;
+        private Thread _ui;
+        private Control _invoker;
+
+        public QuavaNixFixture()
+        {
+            Data = Path.Combine(Home, "server");
+            Directory.CreateDirectory(Path.Combine(Data, "store", "home", "docs", "sub"));
+            foreach (string f in Directory.GetFiles(Path.Combine(Programs.Dir, "StorageServerData")))
+                File.Copy(f, Path.Combine(Data, Path.GetFileName(f)));
+            Put("a.txt", "alpha file");
+            Put("b.txt", "bravo file content");
+            Put("gone.txt", "deleted one");
+            Put("sub/c.txt", "inner");
+            File.WriteAllText(Path.Combine(Data, "deleted.txt"), "home/docs/gone.txt\n");
+
+            int port = FreePort();
+            _server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Programs.Dir, "StorageServer.exe") + "\" " + port + " \"" + Data + "\"") { UseShellExecute = false });
+            Url = "http://127.0.0.1:" + port + "/";
+            int display = 100 + port % 400;
+            // WinForms keeps the display open until this process ends (it dies if the display goes first): a watcher ends it then
+            Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + display + " -screen 0 1280x800x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardError = true });
+            Process.Start(new ProcessStartInfo("sh", "-c \"while kill -0 " + Process.GetCurrentProcess().Id + " 2>/dev/null; do sleep 1; done; kill " + xvfb.Id + "\"") { UseShellExecute = false });
+            Environment.SetEnvironmentVariable("DISPLAY", ":" + display);
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Thread.Sleep(1000);
+
+            // what QuavaNixMain.Main does first: the engine's settings and logger, with the stand-in's address
+            Settings.GetInstance().LoadFeaturesXML();
+            Settings.GetInstance()._Configurations.OnlineServiceURL = Url;
+            CoreStaticMembers.oSettings = new GlobalSettings();
+            CoreStaticMembers.oSettings.nLoadGlobalSettings("RestoreLog.txt");
+            CoreStaticMembers.ologger = new JalteTra.Logger("QuavaNixTests", CoreStaticMembers.oSettings.logSettings);
+
+            StartUi();
+        }
+
+        // One UI thread with a message loop; the tray's Exit ends it (Application.Exit), so it is started again when needed.
+        private void StartUi()
+        {
+            var ready = new ManualResetEvent(false);
+            _ui = new Thread(() =>
+            {
+                _invoker = new Control();
+                _invoker.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            _ui.SetApartmentState(ApartmentState.STA);
+            _ui.Start();
+            ready.WaitOne();
+        }
+
+        private void Put(string rel, string text) => File.WriteAllText(Path.Combine(Data, "store", "home", "docs", rel), text);
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public T Ui<T>(Func<T> f)
+        {
+            if (!_ui.IsAlive)
+                StartUi();
+            return (T)_invoker.Invoke(f);
+        }
+        public void Ui(Action a) => Ui<object>(() => { a(); return null; });
+
+        // Clicks without waiting for the handler (it may open a modal message box).
+        public void Post(Action a) => _invoker.BeginInvoke(a);
+
+        public void Dispose()
+        {
+            try { Ui(() => Application.ExitThread()); } catch (Exception) { }
+            _server.Kill();
+            try { Directory.Delete(Home, true); } catch (IOException) { }
+        }
+    }
+
+    [Collection("Settings paths")]
+    public class QuavaNixTests : IClassFixture<QuavaNixFixture>
+    {
+        private readonly QuavaNixFixture _f;
+        public QuavaNixTests(QuavaNixFixture f) { _f = f; }
+
+        private static object Get(object o, string name) =>
+            o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(o);
+        private static T Ctl<T>(object o, string name) => (T)Get(o, name);
+        private static object Call(object o, string name, params object[] args) =>
+            o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
+
+        private static void Until(Func<bool> done, int seconds = 30)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (sw.Elapsed.TotalSeconds > seconds)
+                    throw new TimeoutException();
+                Thread.Sleep(100);
+            }
+        }
+
+        private RestoreForm.Pages Page(RestoreForm form) => _f.Ui(() => (RestoreForm.Pages)Get(form, "_CurrentPage"));
+
+        // The open message box's text, after it is closed; null when none opens.
+        private string CloseMessageBox()
+        {
+            string text = null;
+            Until(() => _f.Ui(() =>
+            {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name.Contains("MessageBox"));
+                if (box == null)
+                    return false;
+                text = string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text)) + " " + Get(box, "msgbox_text");
+                box.Close();
+                return true;
+            }), 10);
+            return text;
+        }
+
+        private RestoreForm SignedIn(RestoreForm form = null)
+        {
+            form = form ?? _f.Ui(() => { var r = new RestoreForm(); r.Show(); return r; });
+            _f.Ui(() =>
+            {
+                Ctl<TextBox>(form, "txtUserName").Text = "user@example.com";
+                Ctl<TextBox>(form, "txtPassword").Text = "secret";
+                Ctl<Button>(form, "btnLogin").PerformClick();
+            });
+            Until(() => Page(form) == RestoreForm.Pages.PageBrowse && _f.Ui(() => Ctl<MyListView>(form, "myListView1").Items.Count) > 0);
+            return form;
+        }
+
+        private string[] Names(RestoreForm form) =>
+            _f.Ui(() => Ctl<MyListView>(form, "myListView1").Items.Cast<MyListViewItem>().Select(i => i.Text).ToArray());
+
+        private void Open(RestoreForm form, string name, string expectFirst)
+        {
+            _f.Ui(() =>
+            {
+                MyListView list = Ctl<MyListView>(form, "myListView1");
+                list.Items.Cast<ListViewItem>().First(i => i.Text == name).Selected = true;
+                Call(form, "myListView1_DoubleClick", list, EventArgs.Empty);
+            });
+            Until(() => Names(form).Contains(expectFirst));
+        }
+
+        [Fact]
+        public void TheWindowOpensOnSignInRefusesAnEmptyOrWrongPasswordAndListsTheMachines()
+        {
+            RestoreForm form = _f.Ui(() => { var r = new RestoreForm(); r.Show(); return r; });
+            try
+            {
+                Assert.Equal(RestoreForm.Pages.PageAuth, Page(form));
+                Assert.True(_f.Ui(() => Ctl<Panel>(form, "panelAuth").Visible));
+
+                _f.Ui(() => Ctl<TextBox>(form, "txtUserName").Text = "user@example.com");
+                _f.Post(() => Ctl<Button>(form, "btnLogin").PerformClick());
+                Assert.Contains(GHelper.GetResourceString("ERR_INVALID_PASSWORD"), CloseMessageBox());
+
+                _f.Ui(() => Ctl<TextBox>(form, "txtPassword").Text = "wrong");
+                _f.Post(() => Ctl<Button>(form, "btnLogin").PerformClick());
+                Assert.Contains(GHelper.GetResourceString("ERR_INVALID_PASSWORD"), CloseMessageBox());
+                Assert.Equal(RestoreForm.Pages.PageAuth, Page(form));
+
+                _f.Ui(() => { Ctl<TextBox>(form, "txtPassword").Text = "secret"; Ctl<Button>(form, "btnLogin").PerformClick(); });
+                Until(() => Page(form) == RestoreForm.Pages.PageBrowse);
+                Until(() => _f.Ui(() => Ctl<ComboBox>(form, "MachinesCBox").Items.Count) == 1);
+                Assert.Equal("test-pc", _f.Ui(() => Ctl<ComboBox>(form, "MachinesCBox").Text));
+            }
+            finally
+            {
+                _f.Ui(() => form.Dispose());
+            }
+        }
+
+        [Fact]
+        public void BrowsingOpensFoldersGoesBackByTheBreadcrumbAndShowsDeletedFilesOnRequest()
+        {
+            RestoreForm form = SignedIn();
+            try
+            {
+                Assert.Equal(new[] { "home" }, Names(form));
+                Open(form, "home", "docs");
+                Open(form, "docs", "a.txt");
+                Assert.Equal(new[] { "sub", "a.txt", "b.txt" }, Names(form));
+                _f.Ui(() =>
+                {
+                    MyListViewItem b = Ctl<MyListView>(form, "myListView1").Items.Cast<MyListViewItem>().First(i => i.Text == "b.txt");
+                    Assert.Equal(GHelper.SizeFormat(18), b.SubItems[1].Text);
+                    Assert.Equal(File.GetLastWriteTime(Path.Combine(_f.Data, "store", "home", "docs", "b.txt")).ToString("g"), b.SubItems[2].Text);
+                });
+
+                _f.Ui(() => Ctl<CheckBox>(form, "ckbShowDeleted").Checked = true);
+                Assert.Contains("gone.txt", Names(form));
+
+                // back by the breadcrumb's "home"
+                _f.Ui(() => Call(form, "lnklbl_Click", Ctl<Panel>(form, "panelNavServer").Controls.Cast<Control>().First(c => c.Text == "home"), EventArgs.Empty));
+                Until(() => Names(form).SequenceEqual(new[] { "docs" }));
+            }
+            finally
+            {
+                _f.Ui(() => form.Dispose());
+            }
+        }
+
+        // Checks the named items of docs, restores them to target (always replace) and waits for the finish page.
+        private void Restore(RestoreForm form, string target, params string[] names)
+        {
+            Open(form, "home", "docs");
+            Open(form, "docs", "a.txt");
+            _f.Ui(() =>
+            {
+                foreach (ListViewItem i in Ctl<MyListView>(form, "myListView1").Items)
+                    i.Checked = names.Contains(i.Text);
+                Ctl<Button>(form, "btnRestoreViewNext").PerformClick();
+                Ctl<RadioButton>(form, "rbRestoreAlternateLocation").Checked = true;
+                Ctl<TextBox>(form, "txtBoxAlteranteLoc").Text = target;
+                Ctl<Button>(form, "btnRestoreOptionExpand").PerformClick();
+                Ctl<RadioButton>(form, "rbAlwaysReplace").Checked = true;
+                Ctl<Button>(form, "btnRestoreOptionsNext").PerformClick();
+            });
+            Assert.Equal(RestoreForm.Pages.PageProgress, Page(form));
+            Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+        }
+
+        [Fact]
+        public void TwoFilesAndAFolderRestoreToAnAlternateFolderReplacingWhatIsThere()
+        {
+            string target = Path.Combine(_f.Home, "restored");
+            Directory.CreateDirectory(target);
+            File.WriteAllText(Path.Combine(target, "a.txt"), "an older a");
+            RestoreForm form = SignedIn();
+            try
+            {
+                Restore(form, target, "a.txt", "b.txt", "sub");
+
+                // the checked items land in the alternate folder, the folder with its contents
+                Assert.Equal("alpha file", File.ReadAllText(Path.Combine(target, "a.txt")));
+                Assert.Equal("bravo file content", File.ReadAllText(Path.Combine(target, "b.txt")));
+                Assert.Equal("inner", File.ReadAllText(Path.Combine(target, "sub", "c.txt")));
+                Assert.Equal(string.Format(GHelper.GetResourceString("IDS_FILES_COUNT"), "3/3"), _f.Ui(() => Ctl<Label>(form, "lblRestoreFinishedRestored").Text));
+                Assert.Equal(string.Format(GHelper.GetResourceString("IDS_FILES_COUNT"), 0), _f.Ui(() => Ctl<Label>(form, "lblRestoreFinishedFailed").Text));
+
+                string log = Settings.GetInstance()._DalvoniaPaths.DataFolderPath + "RestoreLog.htm";
+                File.Delete(log);
+                _f.Ui(() => Ctl<Button>(form, "btnShowLog").PerformClick());
+                Assert.Contains("c.txt", File.ReadAllText(log));
+            }
+            finally
+            {
+                _f.Ui(() => form.Dispose());
+            }
+        }
+
+        [Fact]
+        public void TheTrayMenuShowsTheRestoresProgressAndExitClosesTheProgram()
+        {
+            QuavaNix.RestoreTray tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new string[0]); t.Show(); return t; });
+            RestoreForm form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
+            Restore(SignedIn(form), Path.Combine(_f.Home, "tray"), "b.txt");
+
+            string[] menu = _f.Ui(() =>
+            {
+                var strip = (ContextMenuStrip)Get(tray, "_trayMenu");
+                Call(tray, "InitMenuEntries", strip, new System.ComponentModel.CancelEventArgs());
+                return strip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray();
+            });
+            Assert.Contains(GHelper.GetResourceString("IDS_LBL_RESTORE_PROGRESS") + ": 100%", menu);
+            Assert.Contains(GHelper.GetResourceString("LBL_RESTORED_TITLE") + " 1/1", menu);
+            Assert.Contains(GHelper.GetResourceString("LBL_RESTORE_SIZE_TITLE") + " " + GHelper.SizeFormat(18) + "/" + GHelper.SizeFormat(18), menu);
+
+            _f.Post(() => ((ContextMenuStrip)Get(tray, "_trayMenu")).Items.Cast<ToolStripItem>().Last().PerformClick());
+            Until(() => tray.IsDisposed && form.IsDisposed, 20);
+        }
+    }
+}

@@ -552,7 +552,7 @@ namespace Dalvonia
                         StopColdStorageListTimer();
                         _ThisForm._downloadFeederThread = new Thread(() => ColdStorageDownloadFeeder(successKeys));
                         _ThisForm._downloadFeederThread.Start();
-                        while (!_ThisForm._downloadFeederThread.IsAlive) Thread.Sleep(500);
+                        while ((_ThisForm._downloadFeederThread.ThreadState & ThreadState.Unstarted) != 0) Thread.Sleep(500);
                     }
                     else if (IsThereMore == false)//the server read all files and there's nothing to download
                     {

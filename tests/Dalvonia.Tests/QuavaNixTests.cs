@@ -297,5 +297,19 @@ namespace Dalvonia.Tests
             _f.Post(() => ((ContextMenuStrip)Get(tray, "_trayMenu")).Items.Cast<ToolStripItem>().Last().PerformClick());
             Until(() => tray.IsDisposed && form.IsDisposed, 20);
         }
+
+        [Fact]
+        public void ARemoteRestoreWithoutItsJobFileEndsTheProgram()
+        {
+            string home = Programs.NewHome();
+            try
+            {
+                Assert.Equal(0, Programs.RunWithDisplay("QuavaNix.exe", home, "-RR"));
+            }
+            finally
+            {
+                Directory.Delete(home, true);
+            }
+        }
     }
 }

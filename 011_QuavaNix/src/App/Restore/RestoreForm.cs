@@ -236,7 +236,7 @@ namespace Dalvonia
                 CoreStaticMembers.ologger.LogToFile("Failed to get data folder path, unable to generate log", JalteTra.LogActionStatus.FAIL, JalteTra.LogActionType.INFO);
                 return;
             }
-            PathHelper.AddBS(filePath);
+            filePath = PathHelper.AddBS(filePath);
             filePath = filePath + "RestoreLog.htm";
 
             if (File.Exists(filePath))

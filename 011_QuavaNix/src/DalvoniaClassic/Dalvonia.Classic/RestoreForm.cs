@@ -64,7 +64,7 @@ namespace Dalvonia
                     xLocation += _breadCrumbSpeed;
                 }
                 //invokes main thread
-                panelNavServer.Invoke(new VoidIntDelegate(SetBreadCrumbLocation), xLocation);
+                panelNavServer.Invoke(new VoidIntDelegate(SetBreadCrumbLocation), xLocation, true);
                 System.Threading.Thread.Sleep(30);
             }
         }

@@ -215,7 +215,7 @@ namespace Dalvonia
             Failed = false;
             _threadPopulate = new Thread(() => StartPopulation(_RestoreWorker, bCacncelPreviousCSJobs));
             _threadPopulate.Start();
-            while (!_threadPopulate.IsAlive) System.Threading.Thread.Sleep(500);
+            while ((_threadPopulate.ThreadState & ThreadState.Unstarted) != 0) System.Threading.Thread.Sleep(500);
         }
         //-------------------------------------------------------------------------
 

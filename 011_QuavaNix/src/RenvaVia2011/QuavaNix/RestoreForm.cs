@@ -49,9 +49,9 @@ namespace Dalvonia
                         }
 
                         MachineInfo loginInfo = _restoreWorker.GetMachineInfo();
-                        if (loginInfo == null) continue;
+                        if (loginInfo == null) { Thread.Sleep(5000); continue; }
                         if (string.IsNullOrEmpty(loginInfo.AccountEmail) || string.IsNullOrEmpty(loginInfo.AccountPassWord) ||
-                            string.IsNullOrEmpty(loginInfo.MachineGUID)) continue;
+                            string.IsNullOrEmpty(loginInfo.MachineGUID)) { Thread.Sleep(5000); continue; }
                         var s = Settings.GetInstance();
                         s.LoadOnlineSettings(loginInfo.AccountEmail, loginInfo.AccountPassWord, loginInfo.MachineGUID, "", "", "");
 
@@ -92,9 +92,9 @@ namespace Dalvonia
                         }
 
                         MachineInfo loginInfo = _restoreWorker.GetMachineInfo();
-                        if (loginInfo == null) continue;
+                        if (loginInfo == null) { Thread.Sleep(5000); continue; }
                         if (string.IsNullOrEmpty(loginInfo.AccountEmail) || string.IsNullOrEmpty(loginInfo.AccountPassWord) ||
-                            string.IsNullOrEmpty(loginInfo.MachineGUID)) continue;
+                            string.IsNullOrEmpty(loginInfo.MachineGUID)) { Thread.Sleep(5000); continue; }
                         var s = Settings.GetInstance();
                         s.LoadOnlineSettings(loginInfo.AccountEmail, loginInfo.AccountPassWord, loginInfo.MachineGUID, "", "", "");
 
@@ -643,6 +643,8 @@ namespace Dalvonia
                             break;
                         }
                     }
+                    else //another failure is final: the restore ends with it
+                        break;
                     populateForm.StartPopulating(bIsForce);
                     populateForm.Failed = false;
                 }

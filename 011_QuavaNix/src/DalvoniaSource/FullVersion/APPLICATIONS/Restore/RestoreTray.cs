@@ -906,6 +906,7 @@ namespace QuavaNix
                         {
                             CoreStaticMembers.ologger.LogError("Remote restore command with no job file");
                             ExitApp(false);
+                            return;
                         }
                         if (_commandLine["RR"] != null)
                         {

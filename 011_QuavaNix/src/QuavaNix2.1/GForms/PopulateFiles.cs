@@ -8,8 +8,6 @@ namespace Dalvonia
   using System.Threading;
   using System.Windows.Forms;
   using GMessageBox;
-  using SharedLib;
-  using transitions;
   using Dalvonia.CommonTypes;
   using LanreNor;
 
@@ -217,7 +215,7 @@ namespace Dalvonia
             Failed = false;
             _threadPopulate = new Thread(() => StartPopulation(_RestoreWorker, bCacncelPreviousCSJobs));
             _threadPopulate.Start();
-            while (!_threadPopulate.IsAlive) System.Threading.Thread.Sleep(500);
+            while ((_threadPopulate.ThreadState & ThreadState.Unstarted) != 0) System.Threading.Thread.Sleep(500);
         }
         //-------------------------------------------------------------------------
 

@@ -8,11 +8,8 @@ using System.Resources;
 using System.Threading;
 using System.Windows.Forms;
 
-using LogHelpers;
 
-using LogManager;
 
-using OnlineRestoreAuthentication;
 
 using System.Security;
 using System.Security.Principal;
@@ -21,7 +18,6 @@ using Transitions;
 
 using LanreNor;
 
-using QuavaNixProperties;
 using System.Timers;
 
 using Microsoft.Win32;
@@ -47,15 +43,15 @@ namespace Dalvonia
                         {
                             stubStatus = new StatusReport
                             {
-                                Type = StatusReport.ReportType.STARTSTUB,
+                                Type = StatusReport.ReportType.RestoreStarted,
                                 ReportDateUTC = DateTime.UtcNow
                             };
                         }
 
                         MachineInfo loginInfo = _restoreWorker.GetMachineInfo();
-                        if (loginInfo == null) continue;
+                        if (loginInfo == null) { Thread.Sleep(5000); continue; }
                         if (string.IsNullOrEmpty(loginInfo.AccountEmail) || string.IsNullOrEmpty(loginInfo.AccountPassWord) ||
-                            string.IsNullOrEmpty(loginInfo.MachineGUID)) continue;
+                            string.IsNullOrEmpty(loginInfo.MachineGUID)) { Thread.Sleep(5000); continue; }
                         var s = Settings.GetInstance();
                         s.LoadOnlineSettings(loginInfo.AccountEmail, loginInfo.AccountPassWord, loginInfo.MachineGUID, "", "", "");
 
@@ -88,7 +84,7 @@ namespace Dalvonia
                         {
                             stopStatus = new StatusReport
                             {
-                                Type = StatusReport.ReportType.ENDSTUB,
+                                Type = StatusReport.ReportType.RestoreCompleted,
                                 ReportDateUTC = DateTime.UtcNow,
                                 JobRunCount = _stopReportCount,
                                 JobRunSize = _stopReportSize
@@ -96,9 +92,9 @@ namespace Dalvonia
                         }
 
                         MachineInfo loginInfo = _restoreWorker.GetMachineInfo();
-                        if (loginInfo == null) continue;
+                        if (loginInfo == null) { Thread.Sleep(5000); continue; }
                         if (string.IsNullOrEmpty(loginInfo.AccountEmail) || string.IsNullOrEmpty(loginInfo.AccountPassWord) ||
-                            string.IsNullOrEmpty(loginInfo.MachineGUID)) continue;
+                            string.IsNullOrEmpty(loginInfo.MachineGUID)) { Thread.Sleep(5000); continue; }
                         var s = Settings.GetInstance();
                         s.LoadOnlineSettings(loginInfo.AccountEmail, loginInfo.AccountPassWord, loginInfo.MachineGUID, "", "", "");
 
@@ -217,7 +213,7 @@ namespace Dalvonia
                                     }
                                     else
                                     {
-                                        ulong originalLength = HashGenerator.uComputeHashForString(restoreItem.FilePath);
+                                        ulong originalLength = HashGenerator.sComputeHashForString(restoreItem.FilePath);
                                         var deltaItem = _restoreWorker.GetItemFromDeltaListByID(originalLength);
                                         if (deltaItem != null)
                                         {
@@ -552,7 +548,7 @@ namespace Dalvonia
             abortHandler.SetSettings(_settingsObj);
             abortHandler.SetFiles(files);
             abortHandler.vSendOnlineHandlerRequest(_restoreWorker.GetMachineInfo());
-            if (abortHandler.GetAbortResult() != AbortCSFilesHandler.AbortFilesResult.Success)
+            if (abortHandler.GetAbortResult() != AbortCSFilesHandler.AbortFilesResult.AbortSucess)
             {
                 lock (_abortFileLock)
                 {
@@ -647,6 +643,8 @@ namespace Dalvonia
                             break;
                         }
                     }
+                    else //another failure is final: the restore ends with it
+                        break;
                     populateForm.StartPopulating(bIsForce);
                     populateForm.Failed = false;
                 }
@@ -654,7 +652,7 @@ namespace Dalvonia
                 Thread.Sleep(500);
             }
             PopulateFiles.ExitCode exitCode = populateForm.GetExitCode();
-            if (exitCode.ExitError != PopulateFiles.ExitCode.Error.Success)
+            if (exitCode.ExitError != PopulateFiles.PopulationError.ErrSuccess)
             {
                 if (ContinueOldCSRestore)
                 {

@@ -252,6 +252,8 @@ static class StorageServer
         switch (action)
         {
             case "Activate": case "SignupAndActivate": case "SignupAndActivateByToken": case "GetUserInfo":
+                if (action != "GetUserInfo")
+                    AddMachine(Field(doc, "GUID"), Field(doc, "ComputerName"));
                 body = "<root><User><UsedSpace>" + used + "</UsedSpace><Capacity>" + capacity + "</Capacity><ColdUsedSpace>0</ColdUsedSpace><ColdCapacity>-1</ColdCapacity>"
                     + "<IsAdmin>true</IsAdmin><AllowNonLocalDrives>true</AllowNonLocalDrives><AllowCustomEncryption>true</AllowCustomEncryption></User>"
                     + "<Plan><SubFreq>0</SubFreq><Type>0</Type><Capacity>" + capacity + "</Capacity><ColdCapacity>-1</ColdCapacity><IsPremium>false</IsPremium></Plan>"
@@ -314,6 +316,27 @@ static class StorageServer
                 }
         }
         Reply(ctx, 0, "", body);
+    }
+
+    // An activated machine joins <data>/machines.xml, which ListMachines answers.
+    static void AddMachine(string guid, string name)
+    {
+        lock (_data)
+        {
+            XmlDocument machines = new XmlDocument();
+            machines.LoadXml(DataFile("machines.xml") == "" ? "<Machines/>" : DataFile("machines.xml"));
+            if (string.IsNullOrEmpty(guid) || machines.SelectSingleNode("Machines/Machine[@GUID='" + guid + "']") != null)
+                return;
+            XmlElement machine = machines.CreateElement("Machine");
+            machine.SetAttribute("GUID", guid);
+            machine.SetAttribute("Status", "0");
+            machine.SetAttribute("ComputerName", name ?? "");
+            foreach (string zero in new[] { "UsedSpace", "ColdUsedSpace", "LastActivityDate", "MachineKey" })
+                machine.SetAttribute(zero, "0");
+            machine.SetAttribute("DataURL", "");
+            machines.DocumentElement.AppendChild(machine);
+            machines.Save(Path.Combine(_data, "machines.xml"));
+        }
     }
 
     static string DataFile(string name)

@@ -156,6 +156,8 @@ namespace Dalvonia.Tests
                 Assert.False(string.IsNullOrEmpty(guid));
                 Assert.Equal(Settings.ActivationState.FullyActivated, install.Client.State());
                 Assert.False(File.Exists(Path.Combine(install.JobFolder, "TempMachineInfo.xml")));
+                // the stand-in now lists the machine
+                Assert.Contains("GUID=\"" + guid + "\"", File.ReadAllText(Path.Combine(_server.Data, "machines.xml")));
 
                 var policy = new XmlDocument();
                 policy.Load(Path.Combine(install.JobFolder, "Policy.xml"));

@@ -29,6 +29,8 @@ namespace Dalvonia
 
         private static Queue<ActionType> qIncommingUIEvents;
 
+        private static SocketClient oSocketClient;
+
         #endregion
 
         public static JalteTra.Logger ologger;
@@ -66,6 +68,14 @@ namespace Dalvonia
 
             qIncommingUIEvents = new Queue<ActionType>();
             SocketMessageRecieved = new System.Threading.AutoResetEvent(false);
+            int nUIPort;
+            if (int.TryParse(args[0], out nUIPort)) // the UI's socket port; without one the engine runs without a UI
+            {
+                oSocketClient = new SocketClient();
+                oSocketClient.ServerMessageRecievedEvent += oSocketClient_ServerMessageRecievedEvent;
+                oSocketClient.ServerDisconectedEvent += oSocketClient_ServerDisconectedEvent;
+                oSocketClient.vConnect(nUIPort);
+            }
 
             string conFileonline = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "onlinesetup.xml");
             CPUModesHandler oCPUModesHandler = new CPUModesHandler();
@@ -77,6 +87,7 @@ namespace Dalvonia
                 oFirstRunHandler.SendMessageEvent += delegate(string sMessage)
                 {
                     ologger.LogToFile("DalvoniaMAC Main --- Trying to send Message to Socket Client ::: " + sMessage, LogActionStatus.Neutral);
+                    oSocketClient?.vSendMessage(sMessage);
                     ologger.LogToFile("DalvoniaMAC Main --- Success Sending Message to Socket Client ::: " + sMessage, LogActionStatus.OK);
                 };
 
@@ -90,8 +101,9 @@ namespace Dalvonia
             oScheduler = new BackupScheduler();
             oScheduler.SendMessageEvent += delegate(string sMessage)
             {
+                vSendUIMessage(sMessage);
             };
-            // The scheduler's events for the UI, handed on like the messages (the socket to the UI is not there yet).
+            // The scheduler's events for the UI, handed on like the messages.
             oScheduler._SendBackupProgress += delegate(LanreNor.BackupProgressInfo oInfo) { vSendUIMessage("Progress " + oInfo.enumProgressState + " " + oInfo.sFullFileName); };
             oScheduler._SendUIStatus += delegate(LanreNor.BackupStatus oStatus) { };
             oScheduler._actionProgress += delegate(LanreNor.DalvoniaErrorCodes code, Dictionary<string, string> param) { vSendUIMessage("ActionProgress " + code); };
@@ -136,6 +148,7 @@ namespace Dalvonia
         static void vSendUIMessage(string sMessage)
         {
             ologger.LogToFile("DalvoniaMAC Main --- Trying to send Message to Socket Client ::: " + sMessage, LogActionStatus.Neutral);
+            oSocketClient?.vSendMessage(sMessage);
         }
 
         /// <summary>

@@ -60,9 +60,9 @@ namespace Dalvonia.Tests
         private string LogPath => Path.Combine(JobFolder, "Logs", "MainLog.txt");
         public const string Finished = "DoBackup --- backup Finishes ... Waiting for Next Schedule to Run \n";
 
-        public void Start()
+        public void Start(string sFirstArg = "-core")
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Install, "DalvoniaCore.exe") + "\" -core \"" + Path.Combine(JobFolder, "Config.xml") + "\"")
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Install, "DalvoniaCore.exe") + "\" " + sFirstArg + " \"" + Path.Combine(JobFolder, "Config.xml") + "\"")
             { UseShellExecute = false, WorkingDirectory = Install };
             psi.EnvironmentVariables["HOME"] = Home;
             psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
@@ -81,6 +81,8 @@ namespace Dalvonia.Tests
             }
             return false;
         }
+
+        public bool WaitForExit(int nMilliseconds) => _process.WaitForExit(nMilliseconds);
 
         public void Stop()
         {

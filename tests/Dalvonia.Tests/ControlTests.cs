@@ -1,0 +1,138 @@
+using System;
+using System.Linq;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    // The UI's end of the engine's socket: a listener on a free loopback port that keeps what the engine sends.
+    public sealed class UIPeer : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly StringBuilder _received = new StringBuilder();
+        private TcpClient _client;
+
+        public UIPeer() { _listener.Start(); }
+
+        public string Port => ((IPEndPoint)_listener.LocalEndpoint).Port.ToString();
+
+        public string Received { get { lock (_received) return _received.ToString(); } }
+
+        public void Accept()
+        {
+            var accept = _listener.AcceptTcpClientAsync();
+            Assert.True(accept.Wait(60000), "the engine did not connect");
+            _client = accept.Result;
+            new Thread(() =>
+            {
+                byte[] buffer = new byte[65536];
+                try
+                {
+                    for (int n; (n = _client.GetStream().Read(buffer, 0, buffer.Length)) > 0; )
+                        lock (_received) _received.Append(Encoding.ASCII.GetString(buffer, 0, n));
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public bool WaitFor(string sText)
+        {
+            for (int i = 0; i < 360 && !Received.Contains(sText); i++)
+                Thread.Sleep(250);
+            return Received.Contains(sText);
+        }
+
+        public void Send(string sMessage)
+        {
+            byte[] data = Encoding.ASCII.GetBytes(sMessage);
+            _client.GetStream().Write(data, 0, data.Length);
+        }
+
+        public void Dispose()
+        {
+            _client?.Close();
+            _listener.Stop();
+        }
+    }
+
+    public class ControlTests : IClassFixture<StorageServerFixture>
+    {
+        private readonly StorageServerFixture _server;
+        public ControlTests(StorageServerFixture server) { _server = server; }
+
+        // Eight files of 2 MB that do not compress (the upload takes a few seconds); the engine started with the UI's port,
+        // back once every file is in the upload cache (a file the compressor holds at a pause may miss the resumed upload).
+        private static string[] StartWithFilesInTheCache(Engine engine, UIPeer ui)
+        {
+            var random = new Random(7);
+            string[] files = Enumerable.Range(1, 8).Select(i => engine.Put("docs/f" + i + ".bin",
+                new string(Enumerable.Range(0, 2000000).Select(n => (char)('!' + random.Next(90))).ToArray()))).ToArray();
+            engine.Start(ui.Port);
+            ui.Accept();
+            for (int i = 0; i < 360 && !files.All(f => engine.Log.Contains("Copy Succeded : " + f)); i++)
+                Thread.Sleep(250);
+            Assert.True(ui.WaitFor("Progress UploadFile"), ui.Received);
+            return files;
+        }
+
+        private static int StoredCount(Engine engine, string[] files) => files.Count(f => File.Exists(engine.Stored(f)));
+
+        // No file reaches the stand-in for a few seconds, and not all of them are there.
+        private static int AssertHeld(Engine engine, string[] files)
+        {
+            Thread.Sleep(1000);
+            int nHeld = StoredCount(engine, files);
+            Thread.Sleep(4000);
+            Assert.Equal(nHeld, StoredCount(engine, files));
+            Assert.True(nHeld < files.Length, engine.Log);
+            return nHeld;
+        }
+
+        [Fact]
+        public void PauseHoldsTheUploadAnUnknownWordChangesNothingResumeFinishesItAndClosingTheUIEndsTheEngine()
+        {
+            using (var engine = new Engine(_server, "docs"))
+            using (var ui = new UIPeer())
+            {
+                string[] files = StartWithFilesInTheCache(engine, ui);
+                Assert.StartsWith("Activated$PolicyApplied$UserInfoSaved$", ui.Received);
+
+                int nSkip = engine.Log.Length;
+                ui.Send("pause$");
+                Assert.True(engine.WaitFor("BackupShceduler :::  Pause.... END", nSkip), engine.Log);
+                AssertHeld(engine, files);
+                ui.Send("hello$");
+                AssertHeld(engine, files);
+
+                ui.Send("resume$");
+                Assert.True(engine.WaitFor(Engine.Finished, nSkip), engine.Log);
+                Assert.Equal(files.Length, StoredCount(engine, files));
+
+                ui.Dispose();
+                Assert.True(engine.WaitForExit(30000), engine.Log);
+                Assert.Contains("Socket Server is proberly Disconnected", engine.Log);
+            }
+        }
+
+        [Fact]
+        public void CancelStopsTheUploadAndTheEngineWaitsForTheUI()
+        {
+            using (var engine = new Engine(_server, "docs"))
+            using (var ui = new UIPeer())
+            {
+                string[] files = StartWithFilesInTheCache(engine, ui);
+
+                int nSkip = engine.Log.Length;
+                ui.Send("cancel$");
+                Assert.True(engine.WaitFor("Stop.... END", nSkip), engine.Log);
+                AssertHeld(engine, files);
+                Assert.DoesNotContain(Engine.Finished, engine.Log.Substring(nSkip));
+                Assert.False(engine.WaitForExit(0));
+            }
+        }
+    }
+}

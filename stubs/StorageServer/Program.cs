@@ -143,14 +143,16 @@ static class StorageServer
                     doc.LoadXml(Encoding.UTF8.GetString(body));
                     foreach (XmlElement file in doc.SelectNodes("Files/File"))
                     {
-                        if (action == "Rename")
+                        if (action == "Rename") // the engine renames by source path: its files are in slot 0
                         {
-                            string to = Stored(file.GetAttribute("NewPath"));
+                            string from = Path.GetFullPath(Stored("0/" + Rel(file.GetAttribute("Path")))), to = Path.GetFullPath(Stored("0/" + Rel(file.GetAttribute("NewPath"))));
                             Directory.CreateDirectory(Path.GetDirectoryName(to));
-                            File.Move(Stored(file.GetAttribute("Path")), to);
+                            File.Move(from, to);
+                            if (_meta.ContainsKey(from))
+                                _meta[to] = _meta[from];
                         }
                         else
-                            File.Delete(Stored(file.InnerText));
+                            File.Delete(ByPathHash(file.InnerText) ?? Stored(file.InnerText));
                     }
                     Reply(ctx, 0, "", "");
                     return;
@@ -205,6 +207,15 @@ static class StorageServer
         _versions[kept] = dest;
         if (_meta.ContainsKey(dest))
             _meta[kept] = _meta[dest];
+    }
+
+    // The engine purges a deleted file by the id of its source path ('\' as '/', no ':'; its destination is 0/ and that
+    // path without a leading '/'): PathHash, or the FNV-1a of the lowercased path that 003's Dalvonia.HashGenerator gives.
+    static string ByPathHash(string name)
+    {
+        string slot = Path.Combine(_store, "0") + "/";
+        return StoredFiles().FirstOrDefault(f => f.StartsWith(slot) && new[] { f.Substring(slot.Length), "/" + f.Substring(slot.Length) }.Any(p =>
+            PathHash(p) == name || Encoding.UTF8.GetBytes(p.ToLowerInvariant()).Aggregate(14695981039346656037UL, (h, b) => (h ^ b) * 1099511628211UL).ToString() == name));
     }
 
     static IEnumerable<string> StoredFiles()

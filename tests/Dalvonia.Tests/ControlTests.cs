@@ -137,6 +137,21 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void WithNoUIListeningOnItsPortTheEngineEnds()
+        {
+            using (var engine = new Engine(_server, "docs"))
+            {
+                string sPort;
+                using (var ui = new UIPeer())
+                    sPort = ui.Port;
+                engine.Start(sPort);
+                Assert.True(engine.WaitForExit(60000), engine.Log);
+                Assert.Contains("Socket Server is proberly Disconnected", engine.Log);
+                Assert.DoesNotContain("Activated", engine.Log);
+            }
+        }
+
+        [Fact]
         public void WhileTheEngineWaitsNewAndChangedFilesAreUploadedARenameAndADeleteReachTheServerAndAFileOutsideIsIgnored()
         {
             using (var engine = new Engine(_server, "docs"))

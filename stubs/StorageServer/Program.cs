@@ -210,12 +210,11 @@ static class StorageServer
     }
 
     // The engine purges a deleted file by the id of its source path ('\' as '/', no ':'; its destination is 0/ and that
-    // path without a leading '/'): PathHash, or the FNV-1a of the lowercased path that 003's Dalvonia.HashGenerator gives.
+    // path without a leading '/'): PathHash.
     static string ByPathHash(string name)
     {
         string slot = Path.Combine(_store, "0") + "/";
-        return StoredFiles().FirstOrDefault(f => f.StartsWith(slot) && new[] { f.Substring(slot.Length), "/" + f.Substring(slot.Length) }.Any(p =>
-            PathHash(p) == name || Encoding.UTF8.GetBytes(p.ToLowerInvariant()).Aggregate(14695981039346656037UL, (h, b) => (h ^ b) * 1099511628211UL).ToString() == name));
+        return StoredFiles().FirstOrDefault(f => f.StartsWith(slot) && new[] { f.Substring(slot.Length), "/" + f.Substring(slot.Length) }.Any(p => PathHash(p) == name));
     }
 
     static IEnumerable<string> StoredFiles()

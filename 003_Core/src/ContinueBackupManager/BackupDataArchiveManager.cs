@@ -235,7 +235,7 @@ namespace Dalvonia.ContinueBackupManager
             List<RestoreWorkers.DownloadFileInfo> files = new List<RestoreWorkers.DownloadFileInfo>();
             RestoreWorkers.DownloadFileInfo fileInfo = new RestoreWorkers.DownloadFileInfo();
 
-            fileInfo.fileID = HashGenerator.sComputeHashForString(sourceURL);
+            fileInfo.fileID = HashGenerator.uComputeHashForString(sourceURL);
             fileInfo.sDownloadDestination = destination;
             fileInfo.size = size;
             fileInfo.sURL = sourceURL;
@@ -490,7 +490,7 @@ namespace Dalvonia.ContinueBackupManager
 
             string MachineKey_Str = Environment.UserName + machineGUID + InstallDate + ProductId;
 
-            ulong MachineKey = HashGenerator.sComputeHashForString(MachineKey_Str);
+            ulong MachineKey = HashGenerator.uComputeHashForString(MachineKey_Str);
 
             return MachineKey;
         }

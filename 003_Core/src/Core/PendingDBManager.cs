@@ -371,7 +371,7 @@ namespace Dalvonia.BackupManager
                     _filesManager = new PendingFilesManager(_connection);
 
                 var key = path.ToLower();
-                var hashValue = HashGenerator.sComputeHashForString(key);
+                var hashValue = HashGenerator.uComputeHashForString(key);
 
                 bret = _filesManager.InsertFile(hashValue, path, reason);
             }
@@ -632,7 +632,7 @@ namespace Dalvonia.BackupManager
                     try
                     {
                         var key = path.ToLower();
-                        var hashValue = HashGenerator.sComputeHashForString(key);
+                        var hashValue = HashGenerator.uComputeHashForString(key);
 
                         _delfileidParam.Value = (long)hashValue;
                         _deleteCommand.ExecuteNonQuery();

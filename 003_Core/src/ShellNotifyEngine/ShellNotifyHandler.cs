@@ -5,6 +5,7 @@ using System.Timers;
 using System.IO;
 using System.Threading;
 using IconOverlyComm;
+using Dalvonia.CommonTypes;
 
 namespace Dalvonia
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using LanreNor;
 using Dalvonia.BackupManager;
+using Dalvonia.CommonTypes;
 
 namespace Dalvonia.Versioning
 {

@@ -1599,7 +1599,7 @@ namespace Dalvonia
                 ulong ndiff_comp = (ulong)(item.BLockItem.FileSizeCompressed > (item.BlockSourceItem.FileSizeCompressed) ?
                     item.BLockItem.FileSizeCompressed - item.BlockSourceItem.FileSizeCompressed : item.BlockSourceItem.FileSizeCompressed - item.BLockItem.FileSizeCompressed);
 
-                ulong deltaKey = CommonTypes.HashGenerator.uComputeHashForString(key.ToString());
+                ulong deltaKey = HashGenerator.uComputeHashForString(key.ToString());
                 RestoreFileInfoItem itemEx = GetItemInRestoreListByID(deltaKey);
                 if (itemEx != null && !String.IsNullOrEmpty(itemEx.FilePath))
                 {
@@ -1651,7 +1651,7 @@ namespace Dalvonia
                     }
                     catch { }
 
-                    ulong deltaKey = CommonTypes.HashGenerator.uComputeHashForString(key.ToString());
+                    ulong deltaKey = HashGenerator.uComputeHashForString(key.ToString());
                     try
                     {
                         _RestoreList.Remove(deltaKey);
@@ -1724,7 +1724,7 @@ namespace Dalvonia
                                 }
                                 catch { }
 
-                                ulong deltaKey = CommonTypes.HashGenerator.uComputeHashForString(key.ToString());
+                                ulong deltaKey = HashGenerator.uComputeHashForString(key.ToString());
                                 try
                                 {
                                     _RestoreList.Remove(deltaKey);

@@ -394,7 +394,7 @@ namespace Dalvonia
             item.FilePath = sFilePath;
             item.DownloadURL = sDownloadURL;
             // check if this item exists already in the list (if yes, replace)
-            ulong id = CommonTypes.HashGenerator.uComputeHashForString(item.FilePath);
+            ulong id = HashGenerator.uComputeHashForString(item.FilePath);
             long nFileDate = Convert.ToInt64(oFileInfo.Attributes.GetNamedItem("M_date").Value);
             if (nFileDate > 0) // most used filtering, thus done first
             {
@@ -447,7 +447,7 @@ namespace Dalvonia
                 }
                 else
                 {
-                  bTreeID = CommonTypes.HashGenerator.uComputeHashForString(bTreeID.ToString());
+                  bTreeID = HashGenerator.uComputeHashForString(bTreeID.ToString());
                   if (!string.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(bTreeID).FilePath))
                     continue; // the file already exists with a better flag and it would conflict to override it
 

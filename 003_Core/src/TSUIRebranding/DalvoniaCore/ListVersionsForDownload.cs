@@ -426,7 +426,7 @@ namespace Dalvonia
                         sFilePath = sFilePath.Replace("//", "/");
                         fileItem.FilePath = sFilePath;
                         fileItem.DownloadURL = sDownloadURL;
-                        UInt64 uFileId = CommonTypes.HashGenerator.uComputeHashForString(fileItem.FilePath);
+                        UInt64 uFileId = HashGenerator.uComputeHashForString(fileItem.FilePath);
                         long fileDate = Convert.ToInt64(xDownloadFileInfo.Attributes.GetNamedItem("M_date").Value);
 
                         if (fileDate > 0)
@@ -491,7 +491,7 @@ namespace Dalvonia
                                 }
                                 else
                                 {
-                                    UInt64 uBlockFileId = CommonTypes.HashGenerator.uComputeHashForString(uFileId.ToString());
+                                    UInt64 uBlockFileId = HashGenerator.uComputeHashForString(uFileId.ToString());
                                     RestoreFileInfoItem fileitm = _RestoreWorker.GetItemInRestoreListByID(uBlockFileId);
                                     if (!String.IsNullOrEmpty(fileitm.FilePath))
                                         continue;

@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Xml;
 using Dalvonia;
+using Dalvonia.CommonTypes;
 using LanreNor;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Tar;

@@ -125,12 +125,12 @@ namespace Dalvonia
                 string finalDestination = fileItem.RestoreLocation;
                 try
                 {
-                    ulong fileSrcID = CommonTypes.HashGenerator.uComputeHashForString(fileItem.FilePath);
+                    ulong fileSrcID = HashGenerator.uComputeHashForString(fileItem.FilePath);
                     if (fileItem.IsBlockFile || fileItem.IsBlockSource)
                     {
                         if (fileItem.IsBlockSource == false)
                         {
-                            fileSrcID = CommonTypes.HashGenerator.uComputeHashForString(fileSrcID.ToString());
+                            fileSrcID = HashGenerator.uComputeHashForString(fileSrcID.ToString());
                         }
                         finalDestination = fileItem.TempDeltaRepository;
                     }
@@ -164,7 +164,7 @@ namespace Dalvonia
                         {
                             fileItem.RestoreLocation = TempLocation;
                             finalDestination = TempLocation;
-                            ulong id = CommonTypes.HashGenerator.uComputeHashForString(fileItem.FilePath);
+                            ulong id = HashGenerator.uComputeHashForString(fileItem.FilePath);
                             // dont mark the files as changed for scheduled restore
                             _restoreWorker.AddOrUpdateItemInRestoreList(id, fileItem, true);
                         }
@@ -423,7 +423,7 @@ namespace Dalvonia
                 string fileBlockSource = fileBlockSourceItem.TempDeltaRepository;
                 string fileBlockChanged = fileBLockItem.TempDeltaRepository;
 
-                ulong fileSrcID = CommonTypes.HashGenerator.uComputeHashForString(fileBlockSourceItem.FilePath);
+                ulong fileSrcID = HashGenerator.uComputeHashForString(fileBlockSourceItem.FilePath);
                 if (String.IsNullOrEmpty(fileBlockSource))
                 {
                     fileBlockSource = _restoreWorker.Options.sDownloadCacheFolder;
@@ -479,7 +479,7 @@ namespace Dalvonia
                         {
                             fileBlockSourceItem.RestoreLocation = TempDest;
                             finalDestination = TempDest;
-                            ulong id = CommonTypes.HashGenerator.uComputeHashForString(fileBlockSourceItem.FilePath);
+                            ulong id = HashGenerator.uComputeHashForString(fileBlockSourceItem.FilePath);
                             // dont mark the files as changed for scheduled restore
                             _restoreWorker.AddOrUpdateItemInRestoreList(id, fileBlockSourceItem, true);
                         }

@@ -26,7 +26,7 @@ namespace Dalvonia.Tests
             foreach (string dll in Directory.GetFiles(Programs.Dir, "*.dll"))
                 File.Copy(dll, Path.Combine(Root, Path.GetFileName(dll)));
             // The engine's exe beside the dll: its file version is the BuildNumber the requests carry.
-            File.Copy(Path.Combine(Programs.Dir, "FreeCache.exe"), Path.Combine(Root, "Dalvonia.exe"));
+            File.Copy(Path.Combine(Programs.Dir, "DalvoniaCore.exe"), Path.Combine(Root, "DalvoniaCore.exe"));
             string guid = "{" + Guid.NewGuid() + "}";
             var features = new XmlDocument();
             features.Load(Path.Combine(Programs.Dir, "Features.xml"));

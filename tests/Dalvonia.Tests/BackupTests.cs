@@ -34,8 +34,6 @@ namespace Dalvonia.Tests
             JobFolder = Programs.JobFolder(Home);
             foreach (string file in Directory.GetFiles(Programs.Dir, "*.dll").Concat(new[] { Path.Combine(Programs.Dir, "DalvoniaCore.exe") }))
                 File.Copy(file, Path.Combine(Install, Path.GetFileName(file)));
-            // The installed main program: its file version is the BuildNumber the requests carry.
-            File.Copy(Path.Combine(Programs.Dir, "FreeCache.exe"), Path.Combine(Install, "Dalvonia.exe"));
             var features = new XmlDocument();
             features.Load(Path.Combine(Programs.Dir, "Features.xml"));
             features.SelectSingleNode("Features/Option/Item[@name='ServerPageName']/@value").Value = server.Url;

@@ -231,7 +231,7 @@ namespace Dalvonia
         {
             #region Init Variables
 
-            MainExecName = "Dalvonia.exe";
+            MainExecName = "DalvoniaCore.exe";
             QuavaNixAppName = "QuavaNix.exe";
             DalvoniaLauncherAppName = "DalvoniaLauncher.exe";
             DalvoniaPWCheckAppName = "ZPasswordCheck.exe";
@@ -1091,7 +1091,7 @@ namespace Dalvonia
                 }
                 catch (Exception eGen)
                 {
-                    MainExecName = "Dalvonia.exe";
+                    MainExecName = "DalvoniaCore.exe";
                 }
 
                 try

@@ -41,7 +41,6 @@ namespace Dalvonia.Tests
             Url = "http://127.0.0.1:" + port + "/";
             // The engine loads Features.xml (and so its job folder) at start; here under a HOME of the test's own.
             Environment.SetEnvironmentVariable("HOME", Folder());
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             Dalvonia.Settings.GetInstance().LoadFeaturesXML();
             for (int i = 0; i < 100; i++)
             {

@@ -55,6 +55,8 @@ static class StorageServer
     // Destinations arrive with / or \ and may carry a drive colon; stored relative to the store folder.
     static string Rel(string path) { return path.Replace('\\', '/').Replace(":", "").TrimStart('/'); }
     static string Stored(string path) { return Path.Combine(_store, Rel(path)); }
+    // A block-level delta (flag BlockLevel 64 without BlockSource 1024) is kept beside its base as <path>.zxd, listed under the path.
+    static string Stored(string path, string flags) { return Stored(path) + ((long.Parse(flags ?? "0") & 1088) == 64 ? ".zxd" : ""); }
 
     static XmlElement Account(string email)
     {
@@ -102,7 +104,7 @@ static class StorageServer
         {
             case "PutChunkedFile": case "PutCSEFile": case "PutData":
                 {
-                    string dest = Stored(Encoding.UTF8.GetString(Convert.FromBase64String(req.Headers["fileName"])));
+                    string dest = Stored(Encoding.UTF8.GetString(Convert.FromBase64String(req.Headers["fileName"])), req.Headers["FileFlags"]);
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     using (FileStream fs = new FileStream(dest + ".part", FileMode.OpenOrCreate, FileAccess.Write))
                     {
@@ -126,7 +128,7 @@ static class StorageServer
                     StringBuilder result = new StringBuilder("<Files>");
                     foreach (XmlNode file in doc.SelectNodes("Files/File"))
                     {
-                        string dest = Stored(file["fileDestination"].InnerText);
+                        string dest = Stored(file["fileDestination"].InnerText, file["nFileFlags"].InnerText);
                         Directory.CreateDirectory(Path.GetDirectoryName(dest));
                         KeepVersion(dest);
                         using (FileStream fs = new FileStream(dest, FileMode.Create))
@@ -238,6 +240,9 @@ static class StorageServer
     {
         XmlDocument doc = new XmlDocument();
         doc.LoadXml(xml);
+        // the reports are kept as they came, one request a line, in <data>/<action>.xml
+        if (action == "StatusReport" || action.StartsWith("FilesReport"))
+            lock (_meta) File.AppendAllText(Path.Combine(_data, action + ".xml"), xml.Replace("\n", "") + "\n");
         string email = Field(doc, "AccountEmail") ?? Field(doc, "Email");
         if (email != null)
         {
@@ -298,6 +303,7 @@ static class StorageServer
                     {
                         string stored = _versions.ContainsKey(f) ? _versions[f] : f, rel = Rel(stored.Substring(_store.Length));
                         rel = rel.StartsWith("0/") ? rel.Substring(2) : rel;
+                        rel = rel.EndsWith(".zxd") ? rel.Substring(0, rel.Length - 4) : rel;
                         string[] parts = rel.Split('/');
                         if (!Enumerable.Range(1, parts.Length).Any(n => hashes.Contains(PathHash(string.Join("/", parts, 0, n)))))
                             continue;

@@ -30,7 +30,7 @@ namespace Dalvonia.Tests
         }
 
         // The server's path of a local one, as the engine's FilesCopier names it (without its "0/" storage slot).
-        private static string Remote(string path) => path.Replace('\\', '/').Replace(":", "").TrimStart('/');
+        internal static string Remote(string path) => path.Replace('\\', '/').Replace(":", "").TrimStart('/');
 
         // Each file into a cache folder beside its .GSxml (compressed, and encrypted when a password is given), then the online
         // manager uploads the folder, one file at a time: the upload zips each file on the way (with the password).
@@ -92,7 +92,7 @@ namespace Dalvonia.Tests
             return listed;
         }
 
-        private RestoreWorkers Restore(Dictionary<string, bool> items, Action<RestoreWorkers> setOptions)
+        internal RestoreWorkers Restore(Dictionary<string, bool> items, Action<RestoreWorkers> setOptions)
         {
             var info = new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = MachineGuid };
             var worker = new RestoreWorkers();
@@ -102,23 +102,65 @@ namespace Dalvonia.Tests
             setOptions(worker);
             int pending = 0;
             var copied = new ManualResetEvent(false);
-            worker.eventWorkerCopyComplete += (id, ok, err) => { if (Interlocked.Decrement(ref pending) == 0) copied.Set(); };
+            worker.eventWorkerCopyComplete += (id, ok, err) =>
+            {
+                // as the program's copy-complete: the second of a block-level base and delta to be copied queues their merge
+                RestoreFileInfoItem piece = worker.GetItemInRestoreListByID(id);
+                RestoreWorkers.DeltaItem delta = piece.IsBlockFile || piece.IsBlockSource ? worker.GetItemFromDeltaListByID(Dalvonia.CommonTypes.HashGenerator.uComputeHashForString(piece.FilePath)) : null;
+                if (delta != null && delta.IsAnyItemFinished && delta.bIsLinkedItemRestoredSuccessfully && ok)
+                    worker.AddItemToDeltaQueue(delta);
+                else
+                {
+                    if (delta != null)
+                    {
+                        delta.IsAnyItemFinished = true;
+                        delta.bIsLinkedItemRestoredSuccessfully = ok;
+                    }
+                    if (Interlocked.Decrement(ref pending) == 0) copied.Set();
+                }
+            };
             worker.eventWorkerCopyProgress += (id, total, done) => { };
-            worker.eventWorkerXDeltaComplete += (id, ok, err) => { };
+            worker.eventWorkerXDeltaComplete += (id, ok, err) => { if (Interlocked.Decrement(ref pending) == 0) copied.Set(); };
             worker.eventWorkerCopyChunkComplete += (id, ok, err) => { };
             Assert.Equal(DalvoniaErrorCodes.Success, List(worker, info, items));
 
             var downloads = new List<RestoreWorkers.DownloadFileInfo>();
+            var hybrid = new List<ulong>();
             foreach (ulong key in worker.GetRestoreListKeys())
             {
                 RestoreFileInfoItem item = worker.GetItemInRestoreListByID(key);
                 if (worker.VerifyFileDownload(ref item) != RestoreWorkers.DownloadVerificationError.Success)
                     continue;
                 item.TempCacheLocation = worker.Options.sDownloadCacheFolder + key;
+                // as the restore program lists them: a block-level base or delta also goes to a delta cache of its own, where the merge reads it
+                if (item.IsBlockFile || item.IsBlockSource)
+                {
+                    item.TempDeltaRepository = worker.Options.sDownloadCacheFolder + "DeltaCache/" + key;
+                    ulong deltaKey = Dalvonia.CommonTypes.HashGenerator.uComputeHashForString(item.FilePath);
+                    RestoreWorkers.DeltaItem delta = worker.GetItemFromDeltaListByID(deltaKey);
+                    RestoreFileInfoItem piece = item.IsBlockSource ? delta.BlockSourceItem : delta.BLockItem;
+                    piece.TempDeltaRepository = item.TempDeltaRepository;
+                    piece.TempCacheLocation = item.TempCacheLocation;
+                    worker.AddOrUpdateItemInDeltaList(deltaKey, delta, true);
+                }
+                // and "restore from hybrid location": the hybrid copy of the same date is copied from where it is, not downloaded
+                string local = worker.Options.sRestoreHybrid ? worker.GetHybridPath(item) : "";
+                bool fromHybrid = File.Exists(local) && Math.Abs((new FileInfo(local).LastWriteTime - item.ModDate).TotalSeconds) <= 300;
+                if (fromHybrid)
+                {
+                    item.TempCacheLocation = local;
+                    item.DeleteAfterCopy = false;
+                    hybrid.Add(key);
+                }
                 worker.AddOrUpdateItemInRestoreList(key, item);
-                downloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = key, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
+                if (!fromHybrid)
+                    downloads.Add(new RestoreWorkers.DownloadFileInfo { sURL = item.DownloadURL, fileID = key, size = item.FileSizeCompressed, sDownloadDestination = item.TempCacheLocation });
             }
-            pending = downloads.Count;
+            pending = downloads.Count + hybrid.Count;
+            foreach (ulong key in hybrid)
+                worker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = worker.GetItemInRestoreListByID(key) });
+            if (hybrid.Count > 0 && downloads.Count == 0)
+                Assert.True(copied.WaitOne(60000));
             if (downloads.Count > 0)
             {
                 var handler = new DownloadHandler();

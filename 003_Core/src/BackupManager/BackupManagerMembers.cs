@@ -110,22 +110,40 @@ namespace Dalvonia.BackupManager
                 _hybridDB.ForceCommitTransactions(true);
         }
 
-        // The local (hybrid) copy of a backed-up file: copied under the hybrid folder and recorded in the hybrid DB.
+        // The local (hybrid) copy of a backed-up file, under the hybrid folder as the restore program looks for it (a compressed
+        // backup as a one-entry zip, ".zip" added), with the file's modification date, and recorded in the hybrid DB. The purge
+        // makes room only when the file would not fit: on the drive, or under the size limit when one is set.
         private void ApplyHybridBackup(UploadedFileInfo oFileInfo, string sSourcePath, bool bIsBlockLevel, bool bIsBlockSource, bool bPurge, string sCachePath)
         {
             if (!_hybridFiltersManager.IsFileIncludedInHybrid(sSourcePath))
                 return;
             FileInfo fi = new FileInfo(sSourcePath);
-            if (bPurge && !PurgeHybridBackup((ulong)fi.Length))
-                return;
-            int nFlags = (int)oFileInfo.nFileFlags & ~2;
-            string sHybridPath = GetHybridPath(sSourcePath, nFlags);
-            Directory.CreateDirectory(Path.GetDirectoryName(sHybridPath));
-            File.Copy(String.IsNullOrEmpty(sCachePath) ? sSourcePath : sCachePath, sHybridPath, true);
             if (_hybridDB == null)
+            {
                 _hybridDB = new HybridDBManager(oSettings._DalvoniaPaths.HybridDBPath);
+                _hybridDB.CreateDB();
+            }
             _hybridDB.ConnectDB();
             _hybridDB.CheckInitWriters();
+            ulong ulTotalSize;
+            _hybridDB.GetTotalSize(out ulTotalSize);
+            bool bFits = Win32.GetFreeSpaceFromPath(oSettings._Configurations.HybridBackupFolder) > (ulong)fi.Length && (!oSettings._Configurations.LimitHybridBackupSize
+                || ulTotalSize + (ulong)fi.Length <= (ulong)oSettings._Configurations.HybridSizeinGB * 1073741824ul);
+            if (bPurge && !bFits && !PurgeHybridBackup((ulong)fi.Length))
+                return;
+            int nFlags = (int)oFileInfo.nFileFlags;
+            string sHybridPath = GetHybridPath(sSourcePath, nFlags);
+            string sCopyFrom = String.IsNullOrEmpty(sCachePath) ? sSourcePath : sCachePath;
+            Directory.CreateDirectory(Path.GetDirectoryName(sHybridPath));
+            if ((nFlags & (int)FileFlags.FlagsNumbers.Compressed) != 0)
+                using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile())
+                {
+                    zip.AddFile(sCopyFrom, "").FileName = fi.Name;
+                    zip.Save(sHybridPath);
+                }
+            else
+                File.Copy(sCopyFrom, sHybridPath, true);
+            File.SetLastWriteTimeUtc(sHybridPath, fi.LastWriteTimeUtc);
             _hybridDB.InsertFile(HashGenerator.sComputeHashForString(sSourcePath), sSourcePath, (ulong)fi.Length, nFlags);
         }
 
@@ -145,7 +163,7 @@ namespace Dalvonia.BackupManager
                 {
                     if (IsHybridReindexingAborted())
                         break;
-                    if (File.Exists(oInfo.m_sItemFullPath) && !File.Exists(GetHybridPath(oInfo.m_sItemFullPath, (int)oInfo.m_flags & ~2)))
+                    if (File.Exists(oInfo.m_sItemFullPath) && !File.Exists(GetHybridPath(oInfo.m_sItemFullPath, (int)oInfo.m_flags)))
                         ApplyHybridBackup(new UploadedFileInfo { nFileFlags = oInfo.m_flags }, oInfo.m_sItemFullPath, false, false, false, "");
                     ++_totalReindexCountProcessed;
                     if (HybridReindexProgressEvent != null)

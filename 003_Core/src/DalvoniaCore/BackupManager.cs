@@ -44,7 +44,7 @@ namespace Dalvonia.BackupManager
         public void VerifyBlockLevelSingleFileStorage(VersioningInfo info, ColdStorageValidator coldVal)
         {
             bool binColdStorage = (info.m_flags & (long)FileFlags.FlagsNumbers.ColdStorage) == (long)FileFlags.FlagsNumbers.ColdStorage;
-            bool bcoldStorageNow = coldVal.IsColdStorageFile(info.m_sItemFullPath);
+            bool bcoldStorageNow = coldVal != null && coldVal.IsColdStorageFile(info.m_sItemFullPath);
             bool bshouldCold = Settings.ValidateColdStorageitem(bcoldStorageNow);
 
             if (binColdStorage != bshouldCold)

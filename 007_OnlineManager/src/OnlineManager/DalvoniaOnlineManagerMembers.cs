@@ -249,6 +249,7 @@ namespace BririRo
                 return;
             oFile.FileDestination = sText(gs, "DestinationPath");
             oFile.CallBackPath = sText(gs, "CallbackPath");
+            oFile.VSSPath = sText(gs, "VSSPath");
             oFile.IsSystemFile = sText(gs, "IsSystemFile") == bool.TrueString;
             oFile.IsThumbnailFile = sText(gs, "IsThumbnail") == bool.TrueString;
             oFile.FileSize = lNumber(gs, "UploadSize");

@@ -134,7 +134,7 @@ namespace Dalvonia.DeltaManagers
                 Directory.CreateDirectory(Settings.GetInstance()._DalvoniaPaths.RSyncTempFolder);
             }
             
-            string sArguments = string.Format("signature -c {0} \"{1}\" \"{2}\"", threadnumber, string.IsNullOrEmpty(VolumePath) ? source : VolumePath, signatureFullName);
+            string sArguments = string.Format(Platform.IsMacRunning() ? "signature \"{1}\" \"{2}\"" : "signature -c {0} \"{1}\" \"{2}\"", threadnumber, string.IsNullOrEmpty(VolumePath) ? source : VolumePath, signatureFullName);
             Settings oSetting = Settings.GetInstance();
 
 
@@ -273,7 +273,7 @@ namespace Dalvonia.DeltaManagers
 
             string outputfile = GetDeltaFilePath(source);
             string sArguments = string.Empty;
-            sArguments = string.Format("delta -c {0} \"{1}\" \"{2}\" \"{3}\"", threadnumber, SignatureFile, string.IsNullOrEmpty(VolumePath) ? source : VolumePath, outputfile);
+            sArguments = string.Format(Platform.IsMacRunning() ? "delta \"{1}\" \"{2}\" \"{3}\"" : "delta -c {0} \"{1}\" \"{2}\" \"{3}\"", threadnumber, SignatureFile, string.IsNullOrEmpty(VolumePath) ? source : VolumePath, outputfile);
             Settings oSetting = Settings.GetInstance();
             try
             {

@@ -103,6 +103,28 @@ namespace Dalvonia
 
         private void SendOnlineReport()
         {
+            try
+            {
+                lock (_backedupFiles)
+                    SendReport(_reportHandler, new List<FilesReportHelper.ReportFileInfo>(_tempBackedupList));
+            }
+            catch (Exception ex)
+            {
+                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Exception while sending files report: " + ex.Message);
+            }
+        }
+
+        // The report of these files goes to the server through its handler, with the account this machine was activated with.
+        private void SendReport(FilesReportOnlineHandler handler, List<FilesReportHelper.ReportFileInfo> files)
+        {
+            handler.SetSettings(Settings.GetInstance());
+            handler.SetFiles(files);
+            handler.SetPendingCount(GetPendingCount());
+
+            MachineInfo oMachineInfo = new MachineInfo();
+            oMachineInfo.bloadMachineInfoFromDisk();
+
+            handler.vSendOnlineHandlerRequest(oMachineInfo);
         }
 
         private void ClearSuccessFiles(bool resetCount = false)
@@ -308,14 +330,7 @@ namespace Dalvonia
                 List<FilesReportHelper.ReportFileInfo> _tempFailedList = new List<FilesReportHelper.ReportFileInfo>();
                 _tempFailedList.AddRange(_failedFiles);
 
-                _failedReportHandler.SetSettings(Settings.GetInstance());
-                _failedReportHandler.SetFiles(_tempFailedList);
-                _failedReportHandler.SetPendingCount(GetPendingCount());
-
-                MachineInfo oMachineInfo = new MachineInfo();
-                oMachineInfo.bloadMachineInfoFromDisk();
-
-                _failedReportHandler.vSendOnlineHandlerRequest(oMachineInfo);
+                SendReport(_failedReportHandler, _tempFailedList);
             }
             catch(Exception ex)
             {

@@ -112,7 +112,9 @@ namespace Dalvonia.BackupManager
                     nFlags |= (int)FileFlags.FlagsNumbers.BlockLevel | (ExtraFileInfo.bIsBlockSource ? (int)FileFlags.FlagsNumbers.BlockSource : 0)
                         | (ExtraFileInfo.bIsBlockLevelRSync ? (int)FileFlags.FlagsNumbers.RSyncDelta : 0);
                 }
-                FilesHashGenerator.vWriteGSXml(sMetaDataFilePath, sSourceFilePath, new FileInfo(sSourceFilePath), string.Empty, nFlags, bIsThumbnail, sSmallThumbnailHash, sLargeThumbnailHash, lUploadSize);
+                // a delta goes up from its delta file: the online manager reads a block-level delta from VSSPath
+                FilesHashGenerator.vWriteGSXml(sMetaDataFilePath, sSourceFilePath, new FileInfo(sSourceFilePath), string.Empty, nFlags, bIsThumbnail, sSmallThumbnailHash, sLargeThumbnailHash, lUploadSize,
+                    ExtraFileInfo != null && ExtraFileInfo.bIsBlockLevel && !ExtraFileInfo.bIsBlockSource ? ExtraFileInfo.SourceFileInfo.FullName : "");
                 return true;
             }
             catch (Exception ex)

@@ -99,7 +99,7 @@ namespace Dalvonia.BackupManager
         }
 
         // OnlineApi/GSXml as FilesCopier writes it, with the hash, flags and sizes the online manager reads.
-        internal static void vWriteGSXml(string sMetaDataFilePath, string sSourcePath, FileInfo fiSource, string sHash, int nFlags, bool bIsThumbnail, string sSmallThumbHash, string sLargeThumbHash, long lUploadSize)
+        internal static void vWriteGSXml(string sMetaDataFilePath, string sSourcePath, FileInfo fiSource, string sHash, int nFlags, bool bIsThumbnail, string sSmallThumbHash, string sLargeThumbHash, long lUploadSize, string sVSSPath = "")
         {
             XmlDocument oxdocGsxml = new XmlDocument();
             oxdocGsxml.AppendChild(oxdocGsxml.CreateXmlDeclaration("1.0", "utf-8", null));
@@ -123,6 +123,7 @@ namespace Dalvonia.BackupManager
                 { "SmallThumbHash", sSmallThumbHash },
                 { "LargeThumbHash", sLargeThumbHash },
                 { "CallbackPath", sSourcePath },
+                { "VSSPath", sVSSPath },
             };
             for (int i = 0; i < values.GetLength(0); i++)
             {

@@ -630,8 +630,8 @@ namespace Dalvonia
                 _DalvoniaPaths.CESSignTemp = _DalvoniaPaths.JobFolder + "Data" + OSSepChar + CESSignTempName + OSSepChar;
                 _DalvoniaPaths.xDeltaBlocksTemp = _DalvoniaPaths.xDeltaTempFolder + OSSepChar + DeltaBlocksTempName + OSSepChar;
                 _DalvoniaPaths.RSyncBlocksTemp = _DalvoniaPaths.RSyncTempFolder + OSSepChar + DeltaBlocksTempName + OSSepChar;
-                _DalvoniaPaths.xDeltaExecPath = _DalvoniaPaths.RootDirectory + "xdelta3.exe";
-                _DalvoniaPaths.RSyncExecPath = _DalvoniaPaths.RootDirectory + "rdiff.exe";
+                _DalvoniaPaths.xDeltaExecPath = Platform.IsMacRunning() ? "/usr/bin/xdelta3" : _DalvoniaPaths.RootDirectory + "xdelta3.exe";
+                _DalvoniaPaths.RSyncExecPath = Platform.IsMacRunning() ? "/usr/bin/rdiff" : _DalvoniaPaths.RootDirectory + "rdiff.exe";
                 _DalvoniaPaths.dcRawExePath = _DalvoniaPaths.RootDirectory + "dcraw.exe";
                 _DalvoniaPaths.OldMachineGUIDRef = _DalvoniaPaths.JobFolder + "OldGUID.xml";
                 _DalvoniaPaths.CSRestoreJobPath = _DalvoniaPaths.JobFolder + "Data" + OSSepChar + "CSRestore" + OSSepChar;

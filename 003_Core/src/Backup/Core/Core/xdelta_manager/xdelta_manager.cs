@@ -183,7 +183,7 @@ namespace Dalvonia.xDeltaManager
             RemoveDeltaResidues(sOriginalLocation,true);
 
             string strCommandLineCPUMode = "";
-            int icpu = CoreStaticMembers.oSettings.NumberofCPUCores;
+            int icpu = Platform.IsMacRunning() ? 0 : CoreStaticMembers.oSettings.NumberofCPUCores;
             switch (icpu)
             {
                 case 1:

@@ -12,6 +12,8 @@ namespace Dalvonia.Tests
 {
     // The restore engine (003): files go to the storage stand-in the way the engine's upload sends them (a cache folder of
     // .GSxml-described files, zipped on the way), then come back through the engine the way the restore program drives it.
+    // one at a time: the restore engine works in the test process, in one download cache
+    [Collection("Restore engine")]
     public class RestoreTests : IClassFixture<StorageServerFixture>
     {
         const string Email = "user@example.com", Password = "secret", MachineGuid = "{11111111-2222-3333-4444-555555555555}";
@@ -172,7 +174,8 @@ namespace Dalvonia.Tests
                 Assert.True(copied.WaitOne(60000));
             }
             worker.AbortWorker();
-            Directory.Delete(worker.Options.sDownloadCacheFolder, true);
+            if (Directory.Exists(worker.Options.sDownloadCacheFolder))
+                Directory.Delete(worker.Options.sDownloadCacheFolder, true);
             return worker;
         }
 

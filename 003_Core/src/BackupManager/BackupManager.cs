@@ -287,7 +287,7 @@ namespace Dalvonia.BackupManager
             
             string formattedPath = filePath.Replace(@":", "");
             formattedPath = formattedPath.Replace(@"\\", "\\");
-            formattedPath = formattedPath.TrimStart(new char[] {'\\'});	
+            formattedPath = formattedPath.TrimStart(new char[] {'\\', '/'});	
             string hybridPath = Path.Combine(Settings.GetInstance()._Configurations.HybridBackupFolder, formattedPath);
 
 			if((Flags & 64) == 64 &&

@@ -111,40 +111,60 @@ namespace Dalvonia.BackupManager
         }
 
         // The local (hybrid) copy of a backed-up file, under the hybrid folder as the restore program looks for it (a compressed
-        // backup as a one-entry zip, ".zip" added), with the file's modification date, and recorded in the hybrid DB. The purge
-        // makes room only when the file would not fit: on the drive, or under the size limit when one is set.
+        // backup as a one-entry zip, ".zip" added), with the file's modification date, and recorded in the hybrid DB. With hybrid
+        // backup on, the upload leaves its cache file (the zip it was made from, found by the source its .GSxml names): that is
+        // the copy, and it leaves the cache here.
+        // The purge makes room only when the file would not fit: on the drive, or under the size limit when one is set.
         private void ApplyHybridBackup(UploadedFileInfo oFileInfo, string sSourcePath, bool bIsBlockLevel, bool bIsBlockSource, bool bPurge, string sCachePath)
         {
-            if (!_hybridFiltersManager.IsFileIncludedInHybrid(sSourcePath))
-                return;
-            FileInfo fi = new FileInfo(sSourcePath);
-            if (_hybridDB == null)
+            string sCache = sCachePath;
+            foreach (string sGSXml in Directory.GetFiles(oSettings._DalvoniaPaths.BackupCacheDirectory, "*.GSxml"))
             {
-                _hybridDB = new HybridDBManager(oSettings._DalvoniaPaths.HybridDBPath);
-                _hybridDB.CreateDB();
+                if (String.IsNullOrEmpty(sCache) && sGetFilePathFromGSXMl(sGSXml) == sSourcePath)
+                    sCache = sGSXml.Substring(0, sGSXml.Length - ".GSxml".Length);
             }
-            _hybridDB.ConnectDB();
-            _hybridDB.CheckInitWriters();
-            ulong ulTotalSize;
-            _hybridDB.GetTotalSize(out ulTotalSize);
-            bool bFits = Win32.GetFreeSpaceFromPath(oSettings._Configurations.HybridBackupFolder) > (ulong)fi.Length && (!oSettings._Configurations.LimitHybridBackupSize
-                || ulTotalSize + (ulong)fi.Length <= (ulong)oSettings._Configurations.HybridSizeinGB * 1073741824ul);
-            if (bPurge && !bFits && !PurgeHybridBackup((ulong)fi.Length))
-                return;
-            int nFlags = (int)oFileInfo.nFileFlags;
-            string sHybridPath = GetHybridPath(sSourcePath, nFlags);
-            string sCopyFrom = String.IsNullOrEmpty(sCachePath) ? sSourcePath : sCachePath;
-            Directory.CreateDirectory(Path.GetDirectoryName(sHybridPath));
-            if ((nFlags & (int)FileFlags.FlagsNumbers.Compressed) != 0)
-                using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile())
+            try
+            {
+                if (!_hybridFiltersManager.IsFileIncludedInHybrid(sSourcePath))
+                    return;
+                FileInfo fi = new FileInfo(sSourcePath);
+                if (_hybridDB == null)
                 {
-                    zip.AddFile(sCopyFrom, "").FileName = fi.Name;
-                    zip.Save(sHybridPath);
+                    _hybridDB = new HybridDBManager(oSettings._DalvoniaPaths.HybridDBPath);
+                    _hybridDB.CreateDB();
                 }
-            else
-                File.Copy(sCopyFrom, sHybridPath, true);
-            File.SetLastWriteTimeUtc(sHybridPath, fi.LastWriteTimeUtc);
-            _hybridDB.InsertFile(HashGenerator.sComputeHashForString(sSourcePath), sSourcePath, (ulong)fi.Length, nFlags);
+                _hybridDB.ConnectDB();
+                _hybridDB.CheckInitWriters();
+                ulong ulTotalSize;
+                _hybridDB.GetTotalSize(out ulTotalSize);
+                bool bFits = Win32.GetFreeSpaceFromPath(oSettings._Configurations.HybridBackupFolder) > (ulong)fi.Length && (!oSettings._Configurations.LimitHybridBackupSize
+                    || ulTotalSize + (ulong)fi.Length <= (ulong)oSettings._Configurations.HybridSizeinGB * 1073741824ul);
+                if (bPurge && !bFits && !PurgeHybridBackup((ulong)fi.Length))
+                    return;
+                int nFlags = (int)oFileInfo.nFileFlags;
+                string sHybridPath = GetHybridPath(sSourcePath, nFlags);
+                Directory.CreateDirectory(Path.GetDirectoryName(sHybridPath));
+                if (File.Exists(sCache))
+                    File.Copy(sCache, sHybridPath, true);
+                else if ((nFlags & (int)FileFlags.FlagsNumbers.Compressed) != 0)
+                    using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile())
+                    {
+                        zip.AddFile(sSourcePath, "");
+                        zip.Save(sHybridPath);
+                    }
+                else
+                    File.Copy(sSourcePath, sHybridPath, true);
+                File.SetLastWriteTimeUtc(sHybridPath, fi.LastWriteTimeUtc);
+                _hybridDB.InsertFile(HashGenerator.sComputeHashForString(sSourcePath), sSourcePath, (ulong)fi.Length, nFlags);
+            }
+            finally
+            {
+                if (!String.IsNullOrEmpty(sCache))
+                {
+                    File.Delete(sCache);
+                    File.Delete(sCache + ".GSxml");
+                }
+            }
         }
 
         // Copies every backed-up file the hybrid folder lacks, reporting progress.

@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    // The engine's other backup jobs, the engine run as a program against the stand-in: block-level files (the policy names
+    // .pst a block-level extension), the hybrid local copy, the reports; what they back up comes back through the restore engine.
+    [Collection("Restore engine")]
+    public class BackupJobsTests : IClassFixture<StorageServerFixture>
+    {
+        private readonly StorageServerFixture _server;
+        public BackupJobsTests(StorageServerFixture server) { _server = server; }
+
+        // A large file goes up whole with its rdiff signature kept; a changed copy goes up as a small delta; the restore merges them.
+        [Fact]
+        public void AChangedLargeFileGoesUpAsASmallDeltaAndRestoresChanged()
+        {
+            using (var engine = new Engine(_server, "docs"))
+            {
+                string pst = Path.Combine(engine.Data, "docs", "mail.pst");
+                Directory.CreateDirectory(Path.GetDirectoryName(pst));
+                var bytes = new byte[6 * 1024 * 1024];
+                new Random(1).NextBytes(bytes);
+                File.WriteAllBytes(pst, bytes);
+                engine.Start();
+                Assert.True(engine.WaitFor(Engine.Finished), engine.Log);
+                engine.Stop();
+                Assert.True(new FileInfo(engine.Stored(pst)).Length > bytes.Length);
+
+                bytes[1000] ^= 0xff;
+                bytes[4000000] ^= 0xff;
+                File.WriteAllBytes(pst, bytes);
+                int nSkip = engine.Log.Length;
+                engine.Start();
+                Assert.True(engine.WaitFor(Engine.Finished, nSkip), engine.Log);
+                engine.Stop();
+                Assert.True(new FileInfo(engine.Stored(pst) + ".zxd").Length < 100000);
+
+                File.Delete(pst);
+                new RestoreTests(_server).Restore(new Dictionary<string, bool> { [RestoreTests.Remote(pst)] = false }, w => w.Options.RL = RestoreOptions.RestoreLocation.RL_ORIGINAL);
+                Assert.Equal(bytes, File.ReadAllBytes(pst));
+            }
+        }
+
+        // The stand-in's policy sets a hybrid folder: each uploaded file is also kept there (and in Hybrid.db), and the restore
+        // takes it from there.
+        [Fact]
+        public void UploadedFilesAreKeptInTheHybridFolderAndRestoredFromThere()
+        {
+            using (var engine = new Engine(_server, "docs"))
+            {
+                string policy = Path.Combine(_server.Data, "policy.xml"), hybridRoot = _server.Folder();
+                File.WriteAllText(policy, File.ReadAllText(policy).Replace("<Settings>", "<Settings><EnableHybrid>1</EnableHybrid><HybridPath>" + hybridRoot + "</HybridPath>"));
+                string[] files = { engine.Put("docs/a.txt", "alpha"), engine.Put("docs/sub/b.txt", "beta") };
+                engine.Start();
+                Assert.True(engine.WaitFor(Engine.Finished), engine.Log);
+                engine.Stop();
+
+                Assert.Equal(files.OrderBy(f => f), engine.Query("Hybrid.db", "select Path from Files").OrderBy(f => f));
+                string[] kept = files.Select(f => Directory.GetFiles(hybridRoot, Path.GetFileName(f) + ".zip", SearchOption.AllDirectories).Single()).ToArray();
+                string location = kept[0].Substring(0, kept[0].Length - (files[0].TrimStart('/') + ".zip").Length);
+
+                // what the stand-in holds can no longer be restored: the files come from the hybrid folder
+                foreach (string file in files)
+                {
+                    File.WriteAllText(engine.Stored(file), "not a zip");
+                    File.Delete(file);
+                }
+                new RestoreTests(_server).Restore(files.ToDictionary(f => RestoreTests.Remote(f), f => false), w =>
+                {
+                    w.Options.RL = RestoreOptions.RestoreLocation.RL_ORIGINAL;
+                    w.Options.sRestoreHybrid = true;
+                    w.Options.sHybridLocation = location;
+                });
+                Assert.Equal(new[] { "alpha", "beta" }, files.Select(File.ReadAllText));
+            }
+        }
+    }
+}

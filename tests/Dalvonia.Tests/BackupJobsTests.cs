@@ -78,5 +78,46 @@ namespace Dalvonia.Tests
                 Assert.Equal(new[] { "alpha", "beta" }, files.Select(File.ReadAllText));
             }
         }
+
+        // The files report goes out on its timer (here every minute) with the backed-up files; a restore sends its start and
+        // stop reports as the restore program does.
+        [Fact]
+        public void TheStandInGetsTheFilesReportAndARestoresStartAndStopReports()
+        {
+            using (var engine = new Engine(_server, "docs"))
+            {
+                var features = new System.Xml.XmlDocument();
+                features.Load(Path.Combine(engine.Install, "Features.xml"));
+                var interval = (System.Xml.XmlElement)features.SelectSingleNode("Features/Option[@name='AppConfig']").AppendChild(features.CreateElement("Item"));
+                interval.SetAttribute("name", "FilesReportInterval");
+                interval.SetAttribute("value", "1");
+                features.Save(Path.Combine(engine.Install, "Features.xml"));
+                string file = engine.Put("docs/a.txt", "alpha"), report = Path.Combine(_server.Data, "FilesReport.xml");
+                engine.Start();
+                Assert.True(engine.WaitFor(Engine.Finished), engine.Log);
+                for (int i = 0; i < 90 && !File.Exists(report); i++)
+                    System.Threading.Thread.Sleep(1000);
+                engine.Stop();
+                Assert.Contains("<![CDATA[" + file + "]]>", File.ReadAllText(report));
+
+                File.Delete(file);
+                var restore = new RestoreTests(_server);
+                Action<StatusReport.ReportType> send = type =>
+                {
+                    var sent = new System.Threading.ManualResetEvent(false);
+                    var handler = new StatusReportOnlineHandler(Settings.GetInstance());
+                    handler.SetStatus(new StatusReport { Type = type, ReportDateUTC = DateTime.UtcNow });
+                    handler.eventStatusReportComplete += code => sent.Set();
+                    handler.vSendOnlineHandlerRequest(new Dalvonia.CommonTypes.MachineInfo { AccountEmail = "user@example.com", AccountPassWord = "secret", MachineGUID = "{11111111-2222-3333-4444-555555555555}" });
+                    Assert.True(sent.WaitOne(30000));
+                };
+                send(StatusReport.ReportType.RestoreStarted);
+                restore.Restore(new Dictionary<string, bool> { [RestoreTests.Remote(file)] = false }, w => w.Options.RL = RestoreOptions.RestoreLocation.RL_ORIGINAL);
+                send(StatusReport.ReportType.RestoreCompleted);
+                Assert.Equal("alpha", File.ReadAllText(file));
+                Assert.Equal(new[] { "4", "5" }, File.ReadAllLines(Path.Combine(_server.Data, "StatusReport.xml"))
+                    .Select(l => System.Xml.Linq.XElement.Parse(l).Element("Settings").Element("StatusType").Value));
+            }
+        }
     }
 }

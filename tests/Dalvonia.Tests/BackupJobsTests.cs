@@ -119,5 +119,33 @@ namespace Dalvonia.Tests
                     .Select(l => System.Xml.Linq.XElement.Parse(l).Element("Settings").Element("StatusType").Value));
             }
         }
+
+        // With streaming on and pictures in the stream rules, a backed-up picture has its small and large thumbnails on the stand-in.
+        [Fact]
+        public void ABackedUpPictureHasItsThumbnailsOnTheStandIn()
+        {
+            using (var engine = new Engine(_server, "pics"))
+            {
+                var features = new System.Xml.XmlDocument();
+                features.Load(Path.Combine(engine.Install, "Features.xml"));
+                var stream = (System.Xml.XmlElement)features.SelectSingleNode("Features/Option[@name='AppConfig']").AppendChild(features.CreateElement("Item"));
+                stream.SetAttribute("name", "EnableStream");
+                stream.SetAttribute("value", "1");
+                features.Save(Path.Combine(engine.Install, "Features.xml"));
+                File.WriteAllText(Path.Combine(engine.Install, "Rules.xml"), "<Rulesxml><Root><StreamRules><Images>.png</Images></StreamRules></Root></Rulesxml>");
+                string picture = Path.Combine(engine.Data, "pics", "photo.png");
+                Directory.CreateDirectory(Path.GetDirectoryName(picture));
+                using (var bitmap = new System.Drawing.Bitmap(1600, 1200))
+                    bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
+                engine.Start();
+                Assert.True(engine.WaitFor(Engine.Finished), engine.Log);
+                engine.Stop();
+
+                string[] stored = Directory.GetFiles(Path.Combine(_server.Data, "store"), "*", SearchOption.AllDirectories);
+                Assert.True(File.Exists(engine.Stored(picture)));
+                Assert.Single(stored, f => f.EndsWith(".Sgsthumb"));
+                Assert.Single(stored, f => f.EndsWith(".Lgsthumb"));
+            }
+        }
     }
 }

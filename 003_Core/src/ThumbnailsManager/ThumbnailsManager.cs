@@ -41,6 +41,8 @@ namespace Dalvonia.BackupManager
                     File.Delete(sTemp);
                 else
                     File.Move(sTemp, sThumb);
+                // the thumbs upload sends what a .GSxml describes (IsThumbnail)
+                FilesHashGenerator.vWriteGSXml(sThumb + ".GSxml", sThumb, new FileInfo(sThumb), sHash, 0, true, string.Empty, string.Empty, -1);
                 return sHash;
             }
             catch (Exception ex)

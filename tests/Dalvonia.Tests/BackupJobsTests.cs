@@ -14,6 +14,17 @@ namespace Dalvonia.Tests
         private readonly StorageServerFixture _server;
         public BackupJobsTests(StorageServerFixture server) { _server = server; }
 
+        // An AppConfig item in the installed engine's Features.xml.
+        private static void AppConfig(Engine engine, string name, string value)
+        {
+            var features = new System.Xml.XmlDocument();
+            features.Load(Path.Combine(engine.Install, "Features.xml"));
+            var item = (System.Xml.XmlElement)features.SelectSingleNode("Features/Option[@name='AppConfig']").AppendChild(features.CreateElement("Item"));
+            item.SetAttribute("name", name);
+            item.SetAttribute("value", value);
+            features.Save(Path.Combine(engine.Install, "Features.xml"));
+        }
+
         // A large file goes up whole with its rdiff signature kept; a changed copy goes up as a small delta; the restore merges them.
         [Fact]
         public void AChangedLargeFileGoesUpAsASmallDeltaAndRestoresChanged()
@@ -86,12 +97,7 @@ namespace Dalvonia.Tests
         {
             using (var engine = new Engine(_server, "docs"))
             {
-                var features = new System.Xml.XmlDocument();
-                features.Load(Path.Combine(engine.Install, "Features.xml"));
-                var interval = (System.Xml.XmlElement)features.SelectSingleNode("Features/Option[@name='AppConfig']").AppendChild(features.CreateElement("Item"));
-                interval.SetAttribute("name", "FilesReportInterval");
-                interval.SetAttribute("value", "1");
-                features.Save(Path.Combine(engine.Install, "Features.xml"));
+                AppConfig(engine, "FilesReportInterval", "1");
                 string file = engine.Put("docs/a.txt", "alpha"), report = Path.Combine(_server.Data, "FilesReport.xml");
                 engine.Start();
                 Assert.True(engine.WaitFor(Engine.Finished), engine.Log);
@@ -126,12 +132,7 @@ namespace Dalvonia.Tests
         {
             using (var engine = new Engine(_server, "pics"))
             {
-                var features = new System.Xml.XmlDocument();
-                features.Load(Path.Combine(engine.Install, "Features.xml"));
-                var stream = (System.Xml.XmlElement)features.SelectSingleNode("Features/Option[@name='AppConfig']").AppendChild(features.CreateElement("Item"));
-                stream.SetAttribute("name", "EnableStream");
-                stream.SetAttribute("value", "1");
-                features.Save(Path.Combine(engine.Install, "Features.xml"));
+                AppConfig(engine, "EnableStream", "1");
                 File.WriteAllText(Path.Combine(engine.Install, "Rules.xml"), "<Rulesxml><Root><StreamRules><Images>.png</Images></StreamRules></Root></Rulesxml>");
                 string picture = Path.Combine(engine.Data, "pics", "photo.png");
                 Directory.CreateDirectory(Path.GetDirectoryName(picture));

@@ -8,7 +8,7 @@ namespace Dalvonia.Tests
 {
     // The engine's other backup jobs, the engine run as a program against the stand-in: block-level files (the policy names
     // .pst a block-level extension), the hybrid local copy, the reports; what they back up comes back through the restore engine.
-    [Collection("Restore engine")]
+    [Collection("Engine")]
     public class BackupJobsTests : IClassFixture<StorageServerFixture>
     {
         private readonly StorageServerFixture _server;

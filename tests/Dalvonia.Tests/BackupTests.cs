@@ -132,6 +132,7 @@ namespace Dalvonia.Tests
         }
     }
 
+    [Collection("Engine")]
     public class BackupTests : IClassFixture<StorageServerFixture>
     {
         private readonly StorageServerFixture _server;

@@ -12,8 +12,9 @@ namespace Dalvonia.Tests
 {
     // The restore engine (003): files go to the storage stand-in the way the engine's upload sends them (a cache folder of
     // .GSxml-described files, zipped on the way), then come back through the engine the way the restore program drives it.
-    // one at a time: the restore engine works in the test process, in one download cache
-    [Collection("Restore engine")]
+    // one at a time: the restore engine works in the test process (one settings instance, one download cache), and the engine
+    // run as a program marks the drive / it watches (BackupTests, BackupJobsTests): the engine tests share this collection
+    [Collection("Engine")]
     public class RestoreTests : IClassFixture<StorageServerFixture>
     {
         const string Email = "user@example.com", Password = "secret", MachineGuid = "{11111111-2222-3333-4444-555555555555}";

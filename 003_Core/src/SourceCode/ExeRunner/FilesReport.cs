@@ -197,25 +197,22 @@ namespace Dalvonia
                 if (hasFailedToSend)
                 {
                     //got some failed report left from previous trial
-                    FilesReportHelper.ReportFileInfo[] tempBAckedupArray = new FilesReportHelper.ReportFileInfo[QueueCount];
-                    _backedupFiles.CopyTo(tempBAckedupArray, 0);
+                    FilesReportHelper.ReportFileInfo[] tempBAckedupArray = _backedupFiles.ToArray();
 
                     bool exceedsQueueSize = false;
 
-                    if (tempBAckedupArray.Length < QueueCount)
+                    if (tempBAckedupArray.Length + _tempBackedupList.Count > QueueCount)
                     {
                         exceedsQueueSize = true;
-                        _tempBackedupList.CopyTo(0, tempBAckedupArray, tempBAckedupArray.Length, (QueueCount - tempBAckedupArray.Length));
                     }
 
-                    _tempBackedupList.Clear();
                     _tempBackedupList.AddRange(tempBAckedupArray);
 
                     //sort
                     if (exceedsQueueSize)
                     {
                         _tempBackedupList.Sort(new FilesReportHelper.ReportFileInfoDateDescendingComparer());
-                        _tempBackedupList.RemoveRange(999, _tempBackedupList.Count - QueueCount);
+                        _tempBackedupList.RemoveRange(QueueCount, _tempBackedupList.Count - QueueCount);
                     }
                 }
                 else

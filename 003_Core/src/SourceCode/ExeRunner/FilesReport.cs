@@ -103,6 +103,28 @@ namespace Dalvonia
 
         private void SendOnlineReport()
         {
+            try
+            {
+                lock (_backedupFiles)
+                    SendReport(_reportHandler, new List<FilesReportHelper.ReportFileInfo>(_tempBackedupList));
+            }
+            catch (Exception ex)
+            {
+                Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Exception while sending files report: " + ex.Message);
+            }
+        }
+
+        // The report of these files goes to the server through its handler, with the account this machine was activated with.
+        private void SendReport(FilesReportOnlineHandler handler, List<FilesReportHelper.ReportFileInfo> files)
+        {
+            handler.SetSettings(Settings.GetInstance());
+            handler.SetFiles(files);
+            handler.SetPendingCount(GetPendingCount());
+
+            MachineInfo oMachineInfo = new MachineInfo();
+            oMachineInfo.bloadMachineInfoFromDisk();
+
+            handler.vSendOnlineHandlerRequest(oMachineInfo);
         }
 
         private void ClearSuccessFiles(bool resetCount = false)
@@ -175,25 +197,22 @@ namespace Dalvonia
                 if (hasFailedToSend)
                 {
                     //got some failed report left from previous trial
-                    FilesReportHelper.ReportFileInfo[] tempBAckedupArray = new FilesReportHelper.ReportFileInfo[QueueCount];
-                    _backedupFiles.CopyTo(tempBAckedupArray, 0);
+                    FilesReportHelper.ReportFileInfo[] tempBAckedupArray = _backedupFiles.ToArray();
 
                     bool exceedsQueueSize = false;
 
-                    if (tempBAckedupArray.Length < QueueCount)
+                    if (tempBAckedupArray.Length + _tempBackedupList.Count > QueueCount)
                     {
                         exceedsQueueSize = true;
-                        _tempBackedupList.CopyTo(0, tempBAckedupArray, tempBAckedupArray.Length, (QueueCount - tempBAckedupArray.Length));
                     }
 
-                    _tempBackedupList.Clear();
                     _tempBackedupList.AddRange(tempBAckedupArray);
 
                     //sort
                     if (exceedsQueueSize)
                     {
                         _tempBackedupList.Sort(new FilesReportHelper.ReportFileInfoDateDescendingComparer());
-                        _tempBackedupList.RemoveRange(999, _tempBackedupList.Count - QueueCount);
+                        _tempBackedupList.RemoveRange(QueueCount, _tempBackedupList.Count - QueueCount);
                     }
                 }
                 else
@@ -308,14 +327,7 @@ namespace Dalvonia
                 List<FilesReportHelper.ReportFileInfo> _tempFailedList = new List<FilesReportHelper.ReportFileInfo>();
                 _tempFailedList.AddRange(_failedFiles);
 
-                _failedReportHandler.SetSettings(Settings.GetInstance());
-                _failedReportHandler.SetFiles(_tempFailedList);
-                _failedReportHandler.SetPendingCount(GetPendingCount());
-
-                MachineInfo oMachineInfo = new MachineInfo();
-                oMachineInfo.bloadMachineInfoFromDisk();
-
-                _failedReportHandler.vSendOnlineHandlerRequest(oMachineInfo);
+                SendReport(_failedReportHandler, _tempFailedList);
             }
             catch(Exception ex)
             {

@@ -1,7 +1,7 @@
 // Stand-in for the backup storage and account server that XspHandler/XSPManager (009) and the engine's meta functions talk to.
 // One URL, POST, the operation in the Action header; always HTTP 200 with errorCode and errorMessage headers.
 // Stored files live under <data>/store/<destination>; they are served as download links at /files/<destination>.
-// Accounts, machines and the policy come from <data>/accounts.xml, machines.xml and policy.xml.
+// Accounts, machines and the policy come from <data>/accounts.xml, machines.xml and policy.xml; a machine's encryption setting is kept in encryption.xml.
 //   mono StorageServer.exe <port> <data folder>
 using System;
 using System.Collections.Generic;
@@ -263,6 +263,15 @@ static class StorageServer
                 break;
             case "GetMachinePolicy":
                 body = DataFile("policy.xml");
+                break;
+            case "GetUserMachinesInfo":
+                body = DataFile("machines.xml");
+                break;
+            case "GetDeletedFiles":
+                body = "<Files/>";
+                break;
+            case "SetMachineEncryption":
+                File.WriteAllText(Path.Combine(_data, "encryption.xml"), xml);
                 break;
             case "GetUserFlags":
                 body = "<Flags>0</Flags><root><BuildNo/><URL/></root>";

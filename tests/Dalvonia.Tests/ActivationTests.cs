@@ -43,9 +43,19 @@ namespace Dalvonia.Tests
             Client = (Client)_domain.CreateInstanceAndUnwrap(typeof(Client).Assembly.FullName, typeof(Client).FullName);
         }
 
+        // Another program of this install (same folder, same job folder): an object of the tests in a domain of its own.
+        public T Create<T>()
+        {
+            AppDomain domain = AppDomain.CreateDomain("program", null, new AppDomainSetup { ApplicationBase = Root + Path.DirectorySeparatorChar });
+            _programs.Add(domain);
+            return (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+        }
+        private readonly List<AppDomain> _programs = new List<AppDomain>();
+
         public void Dispose()
         {
-            try { AppDomain.Unload(_domain); } catch (CannotUnloadAppDomainException) { }
+            foreach (AppDomain domain in _programs.Concat(new[] { _domain }))
+                try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
             Directory.Delete(Root, true);
             if (Directory.Exists(JobFolder))
                 Directory.Delete(JobFolder, true);

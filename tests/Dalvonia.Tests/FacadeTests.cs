@@ -47,6 +47,25 @@ namespace Dalvonia.Tests
             Print("stopped: " + backup.GetBackupManagerStatus());
             lock (Lines) return Lines.ToArray();
         }
+
+        // The engine's settings archive (BackupManager's archive check, once the days since the last upload passed), and
+        // its restore on a new install.
+        public string UploadArchive()
+        {
+            new ContinueBackupManager.BackupDataArchiveManager().ArchiveBackupData();
+            Settings.GetInstance().LoadArchiveConfig();
+            return Settings.GetInstance().archiveConfig.lastArchiveUploadDate.ToString("o");
+        }
+
+        public bool RestoreArchive(string url, string guid)
+        {
+            Settings.GetInstance().LoadFeaturesXML();
+            CoreStaticMembers.ologger = new JalteTra.Logger("DalvoniaCore", new JalteTra.LogSettings(true, JalteTra.LogActionType.Info, Path.Combine(Settings.GetInstance()._DalvoniaPaths.LogsFolder, "MainLog.txt"), true, true, true));
+            // After signing in on the new install: the account, and the machine whose archive it brings back.
+            Settings.GetInstance().LoadOnlineSettings("user@example.com", "secret", guid, "test-pc", "", "");
+            var info = new MachineInfo { AccountEmail = "user@example.com", AccountPassWord = "secret", MachineGUID = guid };
+            return new ContinueBackupManager.BackupDataArchiveManager { BackupDataURL = url, MachineInfo = info }.RestoreData();
+        }
     }
 
     public class FacadeTests : IClassFixture<StorageServerFixture>
@@ -89,6 +108,24 @@ namespace Dalvonia.Tests
                 Assert.Contains("status: Protected, pending 0, backed up 2", lines);
                 Assert.DoesNotContain(lines, l => l.StartsWith("pending: "));
                 Assert.Equal("stopped: Aborted", lines.Last());
+            }
+        }
+
+        [Fact]
+        public void TheSettingsArchiveIsUploadedAndRestoringItOnANewInstallBringsTheSettingsBack()
+        {
+            using (var install = new ClientInstall(_server.Url, "secret"))
+            using (var fresh = new ClientInstall(_server.Url, "secret"))
+            {
+                Assert.True(install.Client.FirstRun()[0]);
+                var dashboard = install.Create<Dashboard>();
+                dashboard.Run();
+                Assert.NotEqual(DateTime.MinValue.ToString("o"), dashboard.UploadArchive());
+
+                string stored = Directory.GetFiles(Path.Combine(_server.Data, "store"), "ZArchive.zip", SearchOption.AllDirectories).Single();
+                Assert.True(fresh.Create<Dashboard>().RestoreArchive(_server.Url + "files/" + stored.Substring(Path.Combine(_server.Data, "store").Length + 1), install.Client.MachineGUID()));
+                foreach (string file in new[] { "Config.xml", "MachineInfo.xml", "Data.xml", "Policy.xml", "Data/Snapshots.db" })
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(install.JobFolder, file)), File.ReadAllBytes(Path.Combine(fresh.JobFolder, file)));
             }
         }
     }

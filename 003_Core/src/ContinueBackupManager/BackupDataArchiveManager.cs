@@ -964,7 +964,7 @@ namespace Dalvonia.ContinueBackupManager
                 FlagsElement.InnerText = fileFlags.Flags.ToString();
                 SubRootE.AppendChild(FlagsElement);
 
-                Settings.SaveXml(doc, archivePath + ".gsxml");
+                Settings.SaveXml(doc, archivePath + ".GSxml");
                 return true;
             }
             catch (Exception e)

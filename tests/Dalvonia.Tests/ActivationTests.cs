@@ -47,15 +47,13 @@ namespace Dalvonia.Tests
         public T Create<T>()
         {
             AppDomain domain = AppDomain.CreateDomain("program", null, new AppDomainSetup { ApplicationBase = Root + Path.DirectorySeparatorChar });
-            _programs.Add(domain);
             return (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
         }
-        private readonly List<AppDomain> _programs = new List<AppDomain>();
 
         public void Dispose()
         {
-            foreach (AppDomain domain in _programs.Concat(new[] { _domain }))
-                try { AppDomain.Unload(domain); } catch (CannotUnloadAppDomainException) { }
+            // The programs' domains stay: their engine threads do not end, and unloading them under Mono ends the test host.
+            try { AppDomain.Unload(_domain); } catch (CannotUnloadAppDomainException) { }
             Directory.Delete(Root, true);
             if (Directory.Exists(JobFolder))
                 Directory.Delete(JobFolder, true);

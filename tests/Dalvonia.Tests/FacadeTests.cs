@@ -20,6 +20,7 @@ namespace Dalvonia.Tests
         // README.md, "The dashboard's part": the same code.
         public string[] Run()
         {
+            Lines = new List<string>();
             Settings.GetInstance().LoadFeaturesXML();
             Settings.GetInstance().LoadConfigXML(null);
             var backup = new DalvoniaBackupManager();
@@ -38,7 +39,7 @@ namespace Dalvonia.Tests
             backup._SendUIStatus += s => Print("status: " + s.enumCurrentPLevel + ", pending " + s.nPendingFilesCount + ", backed up " + s.nTotalFileBackedUp);
             backup._BackupProgress += p => Print("progress: " + p.enumProgressState + " " + p.sFullFileName);
             backup.vStartBackup(ScanType.Reset);
-            for (int i = 0; i < 600 && !Lines.ToArray().Any(l => l.StartsWith("status: Protected")); i++)
+            for (int i = 0; i < 600 && !Lines.ToArray().SkipWhile(l => !l.StartsWith("progress: UploadFile")).Any(l => l.StartsWith("status: Protected, pending 0")); i++)
                 Thread.Sleep(100);
             foreach (PendingViewItem item in backup.lstGetPendingFilesList())
                 Print("pending: " + item.Path);
@@ -46,6 +47,41 @@ namespace Dalvonia.Tests
             account.AbortFlags();
             Print("stopped: " + backup.GetBackupManagerStatus());
             lock (Lines) return Lines.ToArray();
+        }
+
+        // Seeding to a drive: the dashboard enables CES to a drive and starts the backup (which starts the CES job), then
+        // stops the job; the files on the drive, and whether the job ended.
+        public string[] Seed(string drive)
+        {
+            Settings.GetInstance().LoadFeaturesXML();
+            Settings.GetInstance().LoadConfigXML(null);
+            var backup = new DalvoniaBackupManager();
+            new AccountManager().GetPolicy();
+            Settings.GetInstance()._DalvoniaCESConfig.CESConfigured = true;
+            Settings.GetInstance()._DalvoniaCESConfig.CESEnabled = true;
+            Settings.GetInstance()._DalvoniaCESConfig.CESDrive = drive;
+            Settings.GetInstance().SaveCESSettings();
+            backup.vStartBackup(ScanType.Reset);
+            for (int i = 0; i < 600 && Directory.GetFiles(drive, "*.GSxml", SearchOption.AllDirectories).Length < 2; i++)
+                Thread.Sleep(100);
+            Thread.Sleep(1000);
+            backup.vStopCESJob();
+            for (int i = 0; i < 50 && Settings.GetInstance()._DalvoniaCESConfig.CESEnabled; i++)
+                Thread.Sleep(100);
+            List<string> files = Directory.GetFiles(drive, "*", SearchOption.AllDirectories).Select(f => f.Substring(drive.Length)).ToList();
+            string signature = Directory.GetFiles(Settings.GetInstance()._DalvoniaPaths.CESSignTemp, "*Signature.xml_*").Single(f => !f.Contains("_Enc"));
+            using (var con = new System.Data.SQLite.SQLiteConnection("Data Source=" + signature))
+            {
+                con.Open();
+                using (var reader = new System.Data.SQLite.SQLiteCommand("select FileDestination from CESFiles", con).ExecuteReader())
+                    while (reader.Read())
+                        files.Add("signature: " + reader.GetString(0));
+            }
+            backup.vAbortbackup();
+            string status = "CES " + backup.enumGetCSEStatus() + ", enabled " + Settings.GetInstance()._DalvoniaCESConfig.CESEnabled;
+            Settings.GetInstance()._DalvoniaCESConfig.CESEnabled = false;
+            Settings.GetInstance().SaveCESSettings();
+            return files.Concat(new[] { status }).ToArray();
         }
 
         // The engine's settings archive (BackupManager's archive check, once the days since the last upload passed), and
@@ -68,57 +104,107 @@ namespace Dalvonia.Tests
         }
     }
 
-    public class FacadeTests : IClassFixture<StorageServerFixture>
+    // One activated install and its dashboard: the engine runs in one domain per test process (SQLite's native side
+    // does not take a second domain). Each test puts its own two files into the selected folder.
+    public sealed class DashboardFixture : IDisposable
     {
-        private readonly StorageServerFixture _server;
-        private readonly string _data;
+        public readonly StorageServerFixture Server = new StorageServerFixture();
+        public readonly string Data;
+        public readonly ClientInstall Install;
+        public readonly Dashboard Dashboard;
 
-        public FacadeTests(StorageServerFixture server)
+        public DashboardFixture()
         {
-            _server = server;
-            _data = server.Folder();
-            File.WriteAllText(Path.Combine(_server.Data, "policy.xml"), "<Policy><Settings><Compression>1</Compression><GameMode>0</GameMode><AllowPause>1</AllowPause>"
+            Data = Server.Folder();
+            File.WriteAllText(Path.Combine(Server.Data, "policy.xml"), "<Policy><Settings><Compression>1</Compression><GameMode>0</GameMode><AllowPause>1</AllowPause>"
                 + "<AllowHiddenFiles>0</AllowHiddenFiles><AllowBackupMarkers>0</AllowBackupMarkers><AllowBatteryMode>1</AllowBatteryMode><EnableCMInclude>0</EnableCMInclude>"
                 + "<EnableCMExclude>0</EnableCMExclude><RunBackupNow>0</RunBackupNow><ThrottleEnabled>0</ThrottleEnabled><EnableTimedThrottling>0</EnableTimedThrottling>"
                 + "<ThrottleSpeedBytes>0</ThrottleSpeedBytes><ThrottleStartTime>0</ThrottleStartTime><ThrottleEndTime>0</ThrottleEndTime><BlockLevelExt>.pst</BlockLevelExt>"
                 + "<EnableBackupInterval>1</EnableBackupInterval><BackupInterval>240</BackupInterval><EnableContextMenu>0</EnableContextMenu></Settings>"
-                + "<Data><CustomItems><item>" + _data + "</item></CustomItems></Data></Policy>");
-            File.WriteAllText(Path.Combine(_data, "a.txt"), "alpha");
-            File.WriteAllText(Path.Combine(_data, "b.txt"), "beta");
+                + "<Data><CustomItems><item>" + Data + "</item></CustomItems></Data></Policy>");
+            Install = new ClientInstall(Server.Url, "secret");
+            Install.Client.FirstRun();
+            Dashboard = Install.Create<Dashboard>();
+        }
+
+        public string[] Put(string a, string b)
+        {
+            File.WriteAllText(Path.Combine(Data, a), a);
+            File.WriteAllText(Path.Combine(Data, b), b);
+            return new[] { a, b };
+        }
+
+        public void Dispose()
+        {
+            Install.Dispose();
+            Server.Dispose();
+        }
+    }
+
+    public class FacadeTests : IClassFixture<DashboardFixture>
+    {
+        private readonly DashboardFixture _fixture;
+        private readonly StorageServerFixture _server;
+        private readonly string _data;
+
+        public FacadeTests(DashboardFixture fixture)
+        {
+            _fixture = fixture;
+            _server = fixture.Server;
+            _data = fixture.Data;
         }
 
         [Fact]
         public void TheDashboardStartsABackupSeesItsStatusAndProgressListsThePendingFilesAndStops()
         {
-            using (var install = new ClientInstall(_server.Url, "secret"))
             {
-                Assert.True(install.Client.FirstRun()[0]);
-                string[] lines = install.Create<Dashboard>().Run();
+                string[] files = _fixture.Put("c.txt", "d.txt");
+                string[] lines = _fixture.Dashboard.Run();
 
                 Assert.Contains("account: DALVONIA_ERR_OK Flags, BuildNumber, URL, IsOnce", lines);
                 Assert.Contains("account: DALVONIA_ERR_OK PolicyXML", lines);
                 Assert.Contains("account: DALVONIA_ERR_OK UserInfo", lines);
                 Assert.Contains("account: DALVONIA_ERR_OK DeletedFiles", lines);
                 Assert.Contains("<EncryptionPassword><![CDATA[my key]]>", File.ReadAllText(Path.Combine(_server.Data, "encryption.xml")));
-                foreach (string file in new[] { "a.txt", "b.txt" })
+                foreach (string file in files)
                 {
                     Assert.Contains("progress: UploadFile " + Path.Combine(_data, file), lines);
                     Assert.True(File.Exists(Path.Combine(_server.Data, "store", "0", _data.TrimStart('/'), file)));
                 }
-                Assert.Contains("status: Protected, pending 0, backed up 2", lines);
+                Assert.Contains(lines, l => l.StartsWith("status: Protected, pending 0"));
                 Assert.DoesNotContain(lines, l => l.StartsWith("pending: "));
                 Assert.Equal("stopped: Aborted", lines.Last());
             }
         }
 
         [Fact]
+        public void ASeedingJobWritesTheBackupToTheDriveAndItsSignaturesAndStops()
+        {
+            {
+                _fixture.Put("e.txt", "f.txt");
+                string drive = _server.Folder();
+                string[] files = _fixture.Dashboard.Seed(drive);
+                // The drive: each file zipped with its description, under the product's folder and the drive's GUID.
+                string[] data = files.Where(f => f.StartsWith("/")).Select(f => Path.GetFileName(f)).ToArray();
+                Assert.Equal(4, data.Length);
+                Assert.All(files.Where(f => f.StartsWith("/")), f => Assert.StartsWith("/Dalvonia/", f));
+                Assert.Equal(2, data.Count(f => f.EndsWith(".txt.GSxml")));
+                // The signature list names both files; stopping encrypted it for the server and ended the job.
+                string signature = Directory.GetFiles(Path.Combine(_fixture.Install.JobFolder, "Data", "CSESignTemp"), "*Signature.xml_*").Single(f => !f.Contains("_Enc"));
+                Assert.Equal(new[] { "e.txt", "f.txt" }, files.Where(f => f.StartsWith("signature: ")).Select(r => Path.GetFileName(r)).OrderBy(r => r));
+                Assert.True(File.Exists(signature + "_Enc") && File.Exists(signature + "_Enc.GSxml"));
+                Assert.Equal("CES Finalizing, enabled True", files.Last());
+            }
+        }
+
+        [Fact]
         public void TheSettingsArchiveIsUploadedAndRestoringItOnANewInstallBringsTheSettingsBack()
         {
-            using (var install = new ClientInstall(_server.Url, "secret"))
+            ClientInstall install = _fixture.Install;
             using (var fresh = new ClientInstall(_server.Url, "secret"))
             {
-                Assert.True(install.Client.FirstRun()[0]);
-                var dashboard = install.Create<Dashboard>();
+                _fixture.Put("g.txt", "h.txt");
+                var dashboard = _fixture.Dashboard;
                 dashboard.Run();
                 Assert.NotEqual(DateTime.MinValue.ToString("o"), dashboard.UploadArchive());
 

@@ -289,7 +289,7 @@ namespace Dalvonia.BackupManager
             {
 				Settings oGlobalSettings = Settings.GetInstance();
                 string sProductName = oGlobalSettings._brandingVars.IsBranded ? oGlobalSettings._brandingVars.ProductName : "Dalvonia";
-                CESBackupPath = Path.Combine(string.Concat(this.oSettings._DalvoniaCESConfig.CESDrive,@"\",sProductName), CoreStaticMembers.oCSHandler.HDGUID);
+                CESBackupPath = Path.Combine(Path.Combine(this.oSettings._DalvoniaCESConfig.CESDrive, sProductName), CoreStaticMembers.oCSHandler.HDGUID);
                 CoreStaticMembers.ologger.LogToFile("BackupManager... vResetCompressorBackupDestination ... CESDrive : " + this.oSettings._DalvoniaCESConfig.CESDrive, LogActionStatus.Successful, LogActionType.Debug);
                 try
                 {

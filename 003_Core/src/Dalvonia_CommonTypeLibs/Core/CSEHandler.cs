@@ -277,7 +277,7 @@ namespace Dalvonia.BackupManager
 
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile(string.Format("Flags for file: {0} = {1}", sEncryptionedFileLocation, xmeFlags.InnerText));
 
-                Settings.SaveXml(xmlDoc, sXMLFilePath + "_Enc.gsxml");
+                Settings.SaveXml(xmlDoc, sXMLFilePath + "_Enc.GSxml");
 
                 return true;
             }
@@ -379,6 +379,7 @@ namespace Dalvonia.BackupManager
                     XmlDocument xmlFileInfo = new XmlDocument();
                     xmlFileInfo.Load(sMetaDataFilePath);
 
+                    oOnlineFile.FileName = sMetaDataFilePath.Substring(0, sMetaDataFilePath.Length - Path.GetExtension(sMetaDataFilePath).Length);
                     XmlNode xmlDestinationPath = xmlFileInfo.SelectSingleNode("OnlineApi/GSXml/DestinationPath");
                     string sDestinationPath = xmlDestinationPath.InnerText.Trim().Replace(":", string.Empty);
                     oOnlineFile.FileDestination = sDestinationPath;

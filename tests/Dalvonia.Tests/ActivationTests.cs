@@ -46,13 +46,16 @@ namespace Dalvonia.Tests
         // Another program of this install (same folder, same job folder): an object of the tests in a domain of its own.
         public T Create<T>()
         {
+            // SQLite's native library once per process (two copies of it, one per domain, end the test host): the one in the
+            // tests' folder, which the tests' own domain loads.
+            File.WriteAllText(Path.Combine(Root, "System.Data.SQLite.dll.config"), "<configuration><dllmap dll=\"SQLite.Interop.dll\" target=\"" + Path.Combine(Programs.Dir, "SQLite.Interop.dll") + "\"/></configuration>");
             AppDomain domain = AppDomain.CreateDomain("program", null, new AppDomainSetup { ApplicationBase = Root + Path.DirectorySeparatorChar });
             return (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
         }
 
         public void Dispose()
         {
-            // The programs' domains stay: their engine threads do not end, and unloading them under Mono ends the test host.
+            // The programs' domains stay: their engine threads do not end.
             try { AppDomain.Unload(_domain); } catch (CannotUnloadAppDomainException) { }
             Directory.Delete(Root, true);
             if (Directory.Exists(JobFolder))

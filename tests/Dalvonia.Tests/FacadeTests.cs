@@ -104,8 +104,8 @@ namespace Dalvonia.Tests
         }
     }
 
-    // One activated install and its dashboard: the engine runs in one domain per test process (SQLite's native side
-    // does not take a second domain). Each test puts its own two files into the selected folder.
+    // One activated install and its dashboard (one engine for the three tests). Each test puts its own two files into
+    // the selected folder.
     public sealed class DashboardFixture : IDisposable
     {
         public readonly StorageServerFixture Server = new StorageServerFixture();

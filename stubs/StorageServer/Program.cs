@@ -248,8 +248,8 @@ static class StorageServer
         long used = StoredFiles().Sum(f => new FileInfo(f).Length);
         XmlElement account = email == null ? null : Account(email);
         string capacity = account == null ? "0" : account.GetAttribute("Capacity");
-        string body = "";
-        switch (action)
+        string body = Cold(action, doc);
+        switch (body == null ? action : "")
         {
             case "Activate": case "SignupAndActivate": case "SignupAndActivateByToken": case "GetUserInfo":
                 body = "<root><User><UsedSpace>" + used + "</UsedSpace><Capacity>" + capacity + "</Capacity><ColdUsedSpace>0</ColdUsedSpace><ColdCapacity>-1</ColdCapacity>"
@@ -263,6 +263,9 @@ static class StorageServer
                 break;
             case "GetMachinePolicy":
                 body = DataFile("policy.xml");
+                break;
+            case "RemoteRestore": // the restore requested through the account: <data>/remoterestore.xml
+                body = DataFile("remoterestore.xml");
                 break;
             case "GetUserFlags":
                 body = "<Flags>0</Flags><root><BuildNo/><URL/></root>";
@@ -314,6 +317,74 @@ static class StorageServer
                 }
         }
         Reply(ctx, 0, "", body);
+    }
+
+    // Cold storage: a job lists the files under "Cold Storage/" (paths without it); StartRestoreCold makes them ready
+    // <data>/colddelay.txt seconds later (0 if absent); ListCompletedCold answers the ready ones until their ID is confirmed;
+    // AbortFiles/AbortJob drop them (an aborted job's ID is added to <data>/abortedjobs.txt). null: not a cold-storage action.
+    class ColdItem { public int ID; public string Rel, Stored; public DateTime Ready = DateTime.MaxValue; public bool Done; }
+    static readonly Dictionary<string, List<ColdItem>> _jobs = new Dictionary<string, List<ColdItem>>();
+
+    static string Cold(string action, XmlDocument doc)
+    {
+        string job = Field(doc, "JobID");
+        lock (_jobs)
+        {
+            List<ColdItem> items = job != null && _jobs.ContainsKey(job) ? _jobs[job] : new List<ColdItem>();
+            Func<string, IEnumerable<int>> ids = name => (Field(doc, name) ?? "").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse);
+            switch (action)
+            {
+                case "DownloadMultipleCold": case "DownloadMultipleColdRange":
+                    {
+                        if (!_jobs.ContainsKey(job ?? "-1"))
+                            _jobs[job = (_jobs.Count + 1).ToString()] = items;
+                        HashSet<string> hashes = new HashSet<string>(doc.SelectNodes("Root/Settings/Files/File").Cast<XmlNode>().Select(n => n.InnerText.Trim()));
+                        string cold = Path.Combine(_store, "Cold Storage");
+                        StringBuilder sb = new StringBuilder("<JobID>" + job + "</JobID><Files IsThereMore=\"false\">");
+                        foreach (string f in Directory.Exists(cold) ? Directory.GetFiles(cold, "*", SearchOption.AllDirectories) : new string[0])
+                        {
+                            string rel = Rel(f.Substring(cold.Length));
+                            string[] parts = rel.Split('/');
+                            if (!Enumerable.Range(1, parts.Length).Any(n => hashes.Contains(PathHash(string.Join("/", parts, 0, n)))))
+                                continue;
+                            ColdItem item = items.FirstOrDefault(i => i.Rel == rel);
+                            if (item == null)
+                                items.Add(item = new ColdItem { ID = items.Count + 1, Rel = rel, Stored = f });
+                            long size = new FileInfo(f).Length;
+                            sb.Append("<File Path=\"" + SecurityElement.Escape(rel) + "\" M_date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"262144\" Att=\"0\" C_Size=\""
+                                + size + "\" O_Size=\"" + size + "\" ID=\"" + item.ID + "\"/>");
+                        }
+                        return sb.Append("</Files>").ToString();
+                    }
+                case "StartRestoreCold":
+                    {
+                        string delay = DataFile("colddelay.txt").Trim();
+                        HashSet<int> skip = new HashSet<int>(ids("Skip"));
+                        foreach (ColdItem i in items)
+                            if (skip.Contains(i.ID)) i.Done = true;
+                            else i.Ready = DateTime.UtcNow.AddSeconds(delay.Length > 0 ? double.Parse(delay) : 0);
+                        return "";
+                    }
+                case "ListCompletedCold":
+                    {
+                        items.Where(i => ids("FileIDs").Contains(i.ID)).ToList().ForEach(i => i.Done = true);
+                        List<ColdItem> ready = items.Where(i => !i.Done && i.Ready <= DateTime.UtcNow).ToList();
+                        StringBuilder sb = new StringBuilder("<Files IsThereMore=\"" + items.Any(i => !i.Done && !ready.Contains(i)).ToString().ToLower() + "\">");
+                        foreach (ColdItem i in ready)
+                            sb.Append("<File Path=\"" + SecurityElement.Escape(i.Rel) + "\" Flag=\"262144\" Status=\"1\" URL=\"" + SecurityElement.Escape(_baseUrl + "files/" + Uri.EscapeUriString(Rel(i.Stored.Substring(_store.Length))))
+                                + "\" ID=\"" + i.ID + "\" Start=\"0\" End=\"0\"/>");
+                        return sb.Append("</Files>").ToString();
+                    }
+                case "AbortFiles":
+                    items.Where(i => ids("Files").Contains(i.ID)).ToList().ForEach(i => i.Done = true);
+                    return "";
+                case "AbortJob":
+                    _jobs.Remove(job ?? "");
+                    File.AppendAllText(Path.Combine(_data, "abortedjobs.txt"), job + "\n");
+                    return "";
+            }
+        }
+        return null;
     }
 
     static string DataFile(string name)

@@ -196,7 +196,7 @@ namespace Dalvonia
                     CoreStaticMembers.ologger.LogToFile("Info and DB were loaded successfully");
                     _restoreWorker.bIsColdStorageRestore = true;
                     bool bInitSuccess = true;
-                    if (_restoreWorker.Options.RL == RestoreOptions.RestoreLocation.Original)
+                    if (_restoreWorker.Options.RL != RestoreOptions.RestoreLocation.Original)
                     {
                         CoreStaticMembers.ologger.LogToFile("Verifying restore destination accessibility");
                         DialogResult userChoice = DialogResult.Retry;
@@ -242,6 +242,7 @@ namespace Dalvonia
                         }
 
                         CoreStaticMembers.ologger.LogToFile("Start populating files from DB");
+                        GotoPage(Pages.PageProgress);
                         Thread thPopulation = new Thread(() => StartPopulation(new Dictionary<string, bool>()));
                         thPopulation.Start();
                     }
@@ -263,7 +264,7 @@ namespace Dalvonia
                 }
             }
 
-            if (!ContinueOldCSRestore || bFailInit)
+            if ((!ContinueOldCSRestore || bFailInit) && !(IsRemoteRestoreInit && StartRemoteRestore()))
             {
                 CoreStaticMembers.ologger.LogToFile("No or invalid previous CS job found... doing normal initialization");
                 if (_UserInfo == null)//fresh login

@@ -5,12 +5,20 @@ using LanreNor;
 
 namespace Dalvonia
 {
-    // Issue 10 writes this window; here only what its callers use: it aborts the worker's cold-storage job on the server (AbortJob) and closes.
+    // The window shown while it aborts the worker's cold-storage job on the server (AbortJob) and closes.
     public class AbortCSJob : Form
     {
         private RestoreWorkers _worker;
 
         public bool IsHidden { get; set; }
+
+        public AbortCSJob()
+        {
+            Text = GHelper.GetResourceString("APP_TITLE");
+            ClientSize = new System.Drawing.Size(360, 80);
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            Controls.Add(new Label { Text = GHelper.GetResourceString("IDS_ABORTING"), Location = new System.Drawing.Point(20, 30), AutoSize = true });
+        }
 
         public void SetWorker(RestoreWorkers worker)
         {

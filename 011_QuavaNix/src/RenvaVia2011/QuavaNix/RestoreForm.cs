@@ -130,7 +130,8 @@ namespace Dalvonia
 
                 if (IsAbort())
                 {
-                    nonRestorableList.Clear();
+                    if (nonRestorableList.Count > 0)
+                        Invoke(new Action<Dictionary<ulong, RestoreWorkers.NonRestorableItems>>(PromptNonRestorableItems), nonRestorableList);
                     break;
                 }
 

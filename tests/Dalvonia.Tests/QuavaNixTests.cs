@@ -102,7 +102,7 @@ namespace Dalvonia.Tests
     }
 
     [Collection("Settings paths")]
-    public class QuavaNixTests : IClassFixture<QuavaNixFixture>
+    public partial class QuavaNixTests : IClassFixture<QuavaNixFixture>
     {
         private readonly QuavaNixFixture _f;
         public QuavaNixTests(QuavaNixFixture f) { _f = f; }

@@ -1,0 +1,151 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Dalvonia.CommonTypes;
+using DalvoniaListViewLib;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    // The restore program's other jobs, on QuavaNixTests' window, display and stand-in: cold storage, remote restore.
+    public partial class QuavaNixTests
+    {
+        private string ColdJob => Settings.GetInstance()._DalvoniaPaths.CSRestoreJobPath;
+
+        // Clicks the button of the open message box whose text contains the given text; returns the box's text.
+        private string Answer(string button)
+        {
+            string text = null;
+            Until(() => _f.Ui(() =>
+            {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name.Contains("MessageBox"));
+                Button b = box?.Controls.OfType<Button>().FirstOrDefault(c => c.Text.Replace("&", "") == button);
+                if (b == null)
+                    return false;
+                text = Get(box, "msgbox_text") as string;
+                b.PerformClick();
+                return true;
+            }), 10);
+            return text;
+        }
+
+        // A file kept in cold storage (home/docs/cold.txt) that the stand-in makes ready the given seconds after the job starts.
+        private void ColdFile(int seconds)
+        {
+            Directory.CreateDirectory(Path.Combine(_f.Data, "store", "Cold Storage", "home", "docs"));
+            File.WriteAllText(Path.Combine(_f.Data, "store", "Cold Storage", "home", "docs", "cold.txt"), "frozen");
+            File.WriteAllText(Path.Combine(_f.Data, "colddelay.txt"), seconds.ToString());
+        }
+
+        private void NoColdFiles()
+        {
+            Directory.Delete(Path.Combine(_f.Data, "store", "Cold Storage"), true);
+            File.Delete(Path.Combine(_f.Data, "colddelay.txt"));
+        }
+
+        // Restores Cold Storage/home/docs/cold.txt to target and waits until the job waits for the server (its list timer runs).
+        private void StartColdRestore(RestoreForm form, string target)
+        {
+            Open(form, "Cold Storage", "home");
+            Open(form, "home", "docs");
+            Open(form, "docs", "cold.txt");
+            _f.Ui(() =>
+            {
+                Ctl<MyListView>(form, "myListView1").Items[0].Checked = true;
+                Ctl<Button>(form, "btnRestoreViewNext").PerformClick();
+                Ctl<RadioButton>(form, "rbRestoreAlternateLocation").Checked = true;
+                Ctl<TextBox>(form, "txtBoxAlteranteLoc").Text = target;
+                Ctl<Button>(form, "btnRestoreOptionsNext").PerformClick();
+            });
+            Until(() => (bool)Call(form, "IsColdStorageListTimerRunning"));
+        }
+
+        [Fact]
+        public void AColdStorageRestoreContinuesWithCRAfterTheProgramClosedAndFinishesWhenTheItemsAreReady()
+        {
+            ColdFile(6);
+            string target = Path.Combine(_f.Home, "cold");
+            try
+            {
+                QuavaNix.RestoreTray tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new string[0]); t.Show(); return t; });
+                RestoreForm form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
+                StartColdRestore(SignedIn(form), target);
+                Assert.Equal(GHelper.GetResourceString("IDS_RESTORE_CS_WAIT"), _f.Ui(() => Ctl<Label>(form, "lblFileNameStatus").Text));
+
+                // the program ends (as when Windows shuts down): the job stays for the next start
+                _f.Post(() => tray.ExitApp(false));
+                Until(() => tray.IsDisposed && form.IsDisposed, 20);
+                Assert.True(File.Exists(Path.Combine(ColdJob, "RestoreInfo.xml")));
+                Assert.False(File.Exists(Path.Combine(target, "cold.txt")));
+
+                Thread.Sleep(6000);
+                tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-CR" }); t.Show(); return t; });
+                form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
+                Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+                Assert.Equal("frozen", File.ReadAllText(Path.Combine(target, "cold.txt")));
+                Assert.False(Directory.Exists(ColdJob));
+                _f.Ui(() => tray.ExitApp(false));
+            }
+            finally
+            {
+                NoColdFiles();
+            }
+        }
+
+        [Fact]
+        public void AbortingAColdStorageRestoreAsksFirstThenAbortsTheJobOnTheServer()
+        {
+            ColdFile(600);
+            RestoreForm form = SignedIn();
+            try
+            {
+                StartColdRestore(form, Path.Combine(_f.Home, "never"));
+                _f.Post(() => Ctl<Button>(form, "btnAbortRestore").PerformClick());
+                Assert.Equal(GHelper.GetResourceString("RESTORE_ABORT_WARNING", true), Answer("Yes"));
+                Until(() => File.Exists(Path.Combine(_f.Data, "abortedjobs.txt")) && !Directory.Exists(ColdJob));
+                Until(() => Page(form) == RestoreForm.Pages.PageFinish);
+            }
+            finally
+            {
+                _f.Ui(() => form.Dispose());
+                NoColdFiles();
+            }
+        }
+
+        [Fact]
+        public void ARemoteRestoreRequestedThroughTheAccountRunsWithRRWithoutTheWizard()
+        {
+            string target = Path.Combine(_f.Home, "remote");
+            File.WriteAllText(Path.Combine(_f.Data, "remoterestore.xml"), "<root><MachineInfo><GUID>remote-guid</GUID><Flags>0</Flags></MachineInfo>"
+                + "<Items><Item Path=\"home/docs/b.txt\" IsFolder=\"false\"/><Item Path=\"home/docs/sub\" IsFolder=\"true\"/></Items><ParentPath>home/docs</ParentPath>"
+                + "<RestoreLocation>1</RestoreLocation><AlternativePath>" + target + "</AlternativePath><ReplaceOption>1</ReplaceOption></root>");
+            var machine = new MachineInfo { AccountEmail = "user@example.com", AccountPassWord = "secret", MachineGUID = "remote-guid" };
+            machine.vSaveMachineInfo();
+
+            // the engine asks the account for the requested restore and writes its job file
+            var request = new GetRemoteRestoreParams();
+            var written = new ManualResetEvent(false);
+            Settings.GetInstance().LoadOnlineSettings(machine.AccountEmail, machine.AccountPassWord, machine.MachineGUID, "", "", "");
+            request.SetSettings(Settings.GetInstance());
+            string error = null;
+            request.RemoteRestoreComplete += () => written.Set();
+            request.RemoteRestoreError += code => { error = code.ToString(); written.Set(); };
+            request.OnlineHandlerErrorEvent += (code, message) => { error = code + " " + message; written.Set(); };
+            request.vSendOnlineHandlerRequest(machine);
+            Assert.True(written.WaitOne(20000));
+            Assert.Null(error);
+
+            QuavaNix.RestoreTray tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-RR" }); t.Show(); return t; });
+            RestoreForm form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
+            Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+            Assert.False(_f.Ui(() => form.Visible));
+            Assert.Equal("bravo file content", File.ReadAllText(Path.Combine(target, "b.txt")));
+            Assert.Equal("inner", File.ReadAllText(Path.Combine(target, "sub", "c.txt")));
+            Assert.False(File.Exists(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath));
+            File.Delete(Settings.GetInstance()._DalvoniaPaths.MachineInfoPath);
+            _f.Ui(() => tray.ExitApp(false));
+        }
+    }
+}

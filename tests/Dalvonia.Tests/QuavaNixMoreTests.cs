@@ -9,9 +9,22 @@ using Xunit;
 
 namespace Dalvonia.Tests
 {
-    // The restore program's other jobs, on QuavaNixTests' window, display and stand-in: cold storage, remote restore.
-    public partial class QuavaNixTests
+    // The restore program's other jobs (cold storage, remote restore), with QuavaNixTests' fixture and helpers.
+    [Collection("Settings paths")]
+    public class QuavaNixMoreTests : IClassFixture<QuavaNixFixture>
     {
+        private readonly QuavaNixFixture _f;
+        private readonly QuavaNixTests _t;
+        public QuavaNixMoreTests(QuavaNixFixture f) { _f = f; _t = new QuavaNixTests(f); }
+
+        private static object Get(object o, string name) => QuavaNixTests.Get(o, name);
+        private static T Ctl<T>(object o, string name) => QuavaNixTests.Ctl<T>(o, name);
+        private static object Call(object o, string name, params object[] args) => QuavaNixTests.Call(o, name, args);
+        private static void Until(Func<bool> done, int seconds = 30) => QuavaNixTests.Until(done, seconds);
+        private RestoreForm.Pages Page(RestoreForm form) => _t.Page(form);
+        private RestoreForm SignedIn(RestoreForm form = null) => _t.SignedIn(form);
+        private void Open(RestoreForm form, string name, string expectFirst) => _t.Open(form, name, expectFirst);
+
         private string ColdJob => Settings.GetInstance()._DalvoniaPaths.CSRestoreJobPath;
 
         // Clicks the button of the open message box whose text contains the given text; returns the box's text.
@@ -69,23 +82,27 @@ namespace Dalvonia.Tests
             string target = Path.Combine(_f.Home, "cold");
             try
             {
-                QuavaNix.RestoreTray tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new string[0]); t.Show(); return t; });
-                RestoreForm form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
-                StartColdRestore(SignedIn(form), target);
+                RestoreForm form = SignedIn();
+                StartColdRestore(form, target);
                 Assert.Equal(GHelper.GetResourceString("IDS_RESTORE_CS_WAIT"), _f.Ui(() => Ctl<Label>(form, "lblFileNameStatus").Text));
 
-                // the program ends (as when Windows shuts down): the job stays for the next start
-                _f.Post(() => tray.ExitApp(false));
-                Until(() => tray.IsDisposed && form.IsDisposed, 20);
+                // the program ends (as when Windows shuts down: the window's close at ApplicationExitCall): the job stays
+                _f.Ui(() => { form.ForceCloseUI(false); form.Dispose(); });
                 Assert.True(File.Exists(Path.Combine(ColdJob, "RestoreInfo.xml")));
                 Assert.False(File.Exists(Path.Combine(target, "cold.txt")));
 
                 Thread.Sleep(6000);
-                tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-CR" }); t.Show(); return t; });
+                // the cold-storage job's start reloads the configuration (Policy), whose server is Features.xml's: this stand-in's again
+                Settings.GetInstance()._Configurations.OnlineServiceURL = _f.Url;
+                // and a new process would not hold the connections the first run's ended threads left open
+                System.Net.ServicePointManager.FindServicePoint(new Uri(_f.Url)).ConnectionLimit = 64;
+                QuavaNix.RestoreTray tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-CR" }); t.Show(); return t; });
                 form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
                 Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
                 Assert.Equal("frozen", File.ReadAllText(Path.Combine(target, "cold.txt")));
-                Assert.False(Directory.Exists(ColdJob));
+                // Done ends the job on the server and removes it here
+                _f.Post(() => Ctl<Button>(form, "btnFinish").PerformClick());
+                Until(() => !Directory.Exists(ColdJob));
                 _f.Ui(() => tray.ExitApp(false));
             }
             finally

@@ -102,18 +102,18 @@ namespace Dalvonia.Tests
     }
 
     [Collection("Settings paths")]
-    public partial class QuavaNixTests : IClassFixture<QuavaNixFixture>
+    public class QuavaNixTests : IClassFixture<QuavaNixFixture>
     {
         private readonly QuavaNixFixture _f;
         public QuavaNixTests(QuavaNixFixture f) { _f = f; }
 
-        private static object Get(object o, string name) =>
+        internal static object Get(object o, string name) =>
             o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(o);
-        private static T Ctl<T>(object o, string name) => (T)Get(o, name);
-        private static object Call(object o, string name, params object[] args) =>
+        internal static T Ctl<T>(object o, string name) => (T)Get(o, name);
+        internal static object Call(object o, string name, params object[] args) =>
             o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
 
-        private static void Until(Func<bool> done, int seconds = 30)
+        internal static void Until(Func<bool> done, int seconds = 30)
         {
             var sw = Stopwatch.StartNew();
             while (!done())
@@ -124,7 +124,7 @@ namespace Dalvonia.Tests
             }
         }
 
-        private RestoreForm.Pages Page(RestoreForm form) => _f.Ui(() => (RestoreForm.Pages)Get(form, "_CurrentPage"));
+        internal RestoreForm.Pages Page(RestoreForm form) => _f.Ui(() => (RestoreForm.Pages)Get(form, "_CurrentPage"));
 
         // The open message box's text, after it is closed; null when none opens.
         private string CloseMessageBox()
@@ -142,7 +142,7 @@ namespace Dalvonia.Tests
             return text;
         }
 
-        private RestoreForm SignedIn(RestoreForm form = null)
+        internal RestoreForm SignedIn(RestoreForm form = null)
         {
             form = form ?? _f.Ui(() => { var r = new RestoreForm(); r.Show(); return r; });
             _f.Ui(() =>
@@ -158,7 +158,7 @@ namespace Dalvonia.Tests
         private string[] Names(RestoreForm form) =>
             _f.Ui(() => Ctl<MyListView>(form, "myListView1").Items.Cast<MyListViewItem>().Select(i => i.Text).ToArray());
 
-        private void Open(RestoreForm form, string name, string expectFirst)
+        internal void Open(RestoreForm form, string name, string expectFirst)
         {
             _f.Ui(() =>
             {

@@ -316,7 +316,7 @@ static class StorageServer
                     break;
                 }
         }
-        Reply(ctx, 0, "", body);
+        Reply(ctx, 0, "", body ?? "");
     }
 
     // Cold storage: a job lists the files under "Cold Storage/" (paths without it); StartRestoreCold makes them ready

@@ -164,5 +164,39 @@ namespace Dalvonia.Tests
             File.Delete(Settings.GetInstance()._DalvoniaPaths.MachineInfoPath);
             _f.Ui(() => tray.ExitApp(false));
         }
+
+        [Fact]
+        public void ARestoreByDateRangeBringsBackOnlyTheFilesInsideTheRange()
+        {
+            string old = Path.Combine(_f.Data, "store", "home", "docs", "a.txt"), target = Path.Combine(_f.Home, "range");
+            DateTime kept = File.GetLastWriteTime(old);
+            File.SetLastWriteTime(old, new DateTime(2020, 1, 1));
+            RestoreForm form = SignedIn();
+            try
+            {
+                Open(form, "home", "docs");
+                Open(form, "docs", "a.txt");
+                _f.Ui(() =>
+                {
+                    foreach (ListViewItem i in Ctl<MyListView>(form, "myListView1").Items)
+                        i.Checked = i.Text == "a.txt" || i.Text == "b.txt";
+                    Ctl<Button>(form, "btnRestoreViewNext").PerformClick();
+                    Ctl<RadioButton>(form, "rbRestoreAlternateLocation").Checked = true;
+                    Ctl<TextBox>(form, "txtBoxAlteranteLoc").Text = target;
+                    Ctl<CheckBox>(form, "ckbEnableDateRange").Checked = true;
+                    Ctl<CheckBox>(form, "ckbRangeFrom").Checked = true;
+                    Ctl<DateTimePicker>(form, "dateTimePickFrom").Value = new DateTime(2024, 1, 1);
+                    Ctl<Button>(form, "btnRestoreOptionsNext").PerformClick();
+                });
+                Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+                Assert.Equal("bravo file content", File.ReadAllText(Path.Combine(target, "b.txt")));
+                Assert.False(File.Exists(Path.Combine(target, "a.txt")));
+            }
+            finally
+            {
+                File.SetLastWriteTime(old, kept);
+                _f.Ui(() => form.Dispose());
+            }
+        }
     }
 }

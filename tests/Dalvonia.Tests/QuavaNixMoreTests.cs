@@ -1,0 +1,202 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Dalvonia.CommonTypes;
+using DalvoniaListViewLib;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    // The restore program's other jobs (cold storage, remote restore), with QuavaNixTests' fixture and helpers.
+    [Collection("Settings paths")]
+    public class QuavaNixMoreTests : IClassFixture<QuavaNixFixture>
+    {
+        private readonly QuavaNixFixture _f;
+        private readonly QuavaNixTests _t;
+        public QuavaNixMoreTests(QuavaNixFixture f) { _f = f; _t = new QuavaNixTests(f); }
+
+        private static object Get(object o, string name) => QuavaNixTests.Get(o, name);
+        private static T Ctl<T>(object o, string name) => QuavaNixTests.Ctl<T>(o, name);
+        private static object Call(object o, string name, params object[] args) => QuavaNixTests.Call(o, name, args);
+        private static void Until(Func<bool> done, int seconds = 30) => QuavaNixTests.Until(done, seconds);
+        private RestoreForm.Pages Page(RestoreForm form) => _t.Page(form);
+        private RestoreForm SignedIn(RestoreForm form = null) => _t.SignedIn(form);
+        private void Open(RestoreForm form, string name, string expectFirst) => _t.Open(form, name, expectFirst);
+
+        private string ColdJob => Settings.GetInstance()._DalvoniaPaths.CSRestoreJobPath;
+
+        // Clicks the button of the open message box whose text contains the given text; returns the box's text.
+        private string Answer(string button)
+        {
+            string text = null;
+            Until(() => _f.Ui(() =>
+            {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name.Contains("MessageBox"));
+                Button b = box?.Controls.OfType<Button>().FirstOrDefault(c => c.Text.Replace("&", "") == button);
+                if (b == null)
+                    return false;
+                text = Get(box, "msgbox_text") as string;
+                b.PerformClick();
+                return true;
+            }), 10);
+            return text;
+        }
+
+        // A file kept in cold storage (home/docs/cold.txt) that the stand-in makes ready the given seconds after the job starts.
+        private void ColdFile(int seconds)
+        {
+            Directory.CreateDirectory(Path.Combine(_f.Data, "store", "Cold Storage", "home", "docs"));
+            File.WriteAllText(Path.Combine(_f.Data, "store", "Cold Storage", "home", "docs", "cold.txt"), "frozen");
+            File.WriteAllText(Path.Combine(_f.Data, "colddelay.txt"), seconds.ToString());
+        }
+
+        private void NoColdFiles()
+        {
+            Directory.Delete(Path.Combine(_f.Data, "store", "Cold Storage"), true);
+            File.Delete(Path.Combine(_f.Data, "colddelay.txt"));
+        }
+
+        // Restores Cold Storage/home/docs/cold.txt to target and waits until the job waits for the server (its list timer runs).
+        private void StartColdRestore(RestoreForm form, string target)
+        {
+            Open(form, "Cold Storage", "home");
+            Open(form, "home", "docs");
+            Open(form, "docs", "cold.txt");
+            _f.Ui(() =>
+            {
+                Ctl<MyListView>(form, "myListView1").Items[0].Checked = true;
+                Ctl<Button>(form, "btnRestoreViewNext").PerformClick();
+                Ctl<RadioButton>(form, "rbRestoreAlternateLocation").Checked = true;
+                Ctl<TextBox>(form, "txtBoxAlteranteLoc").Text = target;
+                Ctl<Button>(form, "btnRestoreOptionsNext").PerformClick();
+            });
+            Until(() => (bool)Call(form, "IsColdStorageListTimerRunning"));
+        }
+
+        [Fact]
+        public void AColdStorageRestoreContinuesWithCRAfterTheProgramClosedAndFinishesWhenTheItemsAreReady()
+        {
+            ColdFile(6);
+            string target = Path.Combine(_f.Home, "cold");
+            try
+            {
+                RestoreForm form = SignedIn();
+                StartColdRestore(form, target);
+                Assert.Equal(GHelper.GetResourceString("IDS_RESTORE_CS_WAIT"), _f.Ui(() => Ctl<Label>(form, "lblFileNameStatus").Text));
+
+                // the program ends (as when Windows shuts down: the window's close at ApplicationExitCall): the job stays
+                _f.Ui(() => { form.ForceCloseUI(false); form.Dispose(); });
+                Assert.True(File.Exists(Path.Combine(ColdJob, "RestoreInfo.xml")));
+                Assert.False(File.Exists(Path.Combine(target, "cold.txt")));
+
+                Thread.Sleep(6000);
+                // the cold-storage job's start reloads the configuration (Policy), whose server is Features.xml's: this stand-in's again
+                Settings.GetInstance()._Configurations.OnlineServiceURL = _f.Url;
+                // and a new process would not hold the connections the first run's ended threads left open
+                System.Net.ServicePointManager.FindServicePoint(new Uri(_f.Url)).ConnectionLimit = 64;
+                QuavaNix.RestoreTray tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-CR" }); t.Show(); return t; });
+                form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
+                Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+                Assert.Equal("frozen", File.ReadAllText(Path.Combine(target, "cold.txt")));
+                // Done ends the job on the server and removes it here
+                _f.Post(() => Ctl<Button>(form, "btnFinish").PerformClick());
+                Until(() => !Directory.Exists(ColdJob));
+                _f.Ui(() => tray.ExitApp(false));
+            }
+            finally
+            {
+                NoColdFiles();
+            }
+        }
+
+        [Fact]
+        public void AbortingAColdStorageRestoreAsksFirstThenAbortsTheJobOnTheServer()
+        {
+            ColdFile(600);
+            RestoreForm form = SignedIn();
+            try
+            {
+                StartColdRestore(form, Path.Combine(_f.Home, "never"));
+                _f.Post(() => Ctl<Button>(form, "btnAbortRestore").PerformClick());
+                Assert.Equal(GHelper.GetResourceString("RESTORE_ABORT_WARNING", true), Answer("Yes"));
+                Until(() => File.Exists(Path.Combine(_f.Data, "abortedjobs.txt")) && !Directory.Exists(ColdJob));
+                Until(() => Page(form) == RestoreForm.Pages.PageFinish);
+            }
+            finally
+            {
+                _f.Ui(() => form.Dispose());
+                NoColdFiles();
+            }
+        }
+
+        [Fact]
+        public void ARemoteRestoreRequestedThroughTheAccountRunsWithRRWithoutTheWizard()
+        {
+            string target = Path.Combine(_f.Home, "remote");
+            File.WriteAllText(Path.Combine(_f.Data, "remoterestore.xml"), "<root><MachineInfo><GUID>remote-guid</GUID><Flags>0</Flags></MachineInfo>"
+                + "<Items><Item Path=\"home/docs/b.txt\" IsFolder=\"false\"/><Item Path=\"home/docs/sub\" IsFolder=\"true\"/></Items><ParentPath>home/docs</ParentPath>"
+                + "<RestoreLocation>1</RestoreLocation><AlternativePath>" + target + "</AlternativePath><ReplaceOption>1</ReplaceOption></root>");
+            var machine = new MachineInfo { AccountEmail = "user@example.com", AccountPassWord = "secret", MachineGUID = "remote-guid" };
+            machine.vSaveMachineInfo();
+
+            // the engine asks the account for the requested restore and writes its job file
+            var request = new GetRemoteRestoreParams();
+            var written = new ManualResetEvent(false);
+            Settings.GetInstance().LoadOnlineSettings(machine.AccountEmail, machine.AccountPassWord, machine.MachineGUID, "", "", "");
+            request.SetSettings(Settings.GetInstance());
+            string error = null;
+            request.RemoteRestoreComplete += () => written.Set();
+            request.RemoteRestoreError += code => { error = code.ToString(); written.Set(); };
+            request.OnlineHandlerErrorEvent += (code, message) => { error = code + " " + message; written.Set(); };
+            request.vSendOnlineHandlerRequest(machine);
+            Assert.True(written.WaitOne(20000));
+            Assert.Null(error);
+
+            QuavaNix.RestoreTray tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-RR" }); t.Show(); return t; });
+            RestoreForm form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
+            Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+            Assert.False(_f.Ui(() => form.Visible));
+            Assert.Equal("bravo file content", File.ReadAllText(Path.Combine(target, "b.txt")));
+            Assert.Equal("inner", File.ReadAllText(Path.Combine(target, "sub", "c.txt")));
+            Assert.False(File.Exists(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath));
+            File.Delete(Settings.GetInstance()._DalvoniaPaths.MachineInfoPath);
+            _f.Ui(() => tray.ExitApp(false));
+        }
+
+        [Fact]
+        public void ARestoreByDateRangeBringsBackOnlyTheFilesInsideTheRange()
+        {
+            string old = Path.Combine(_f.Data, "store", "home", "docs", "a.txt"), target = Path.Combine(_f.Home, "range");
+            DateTime kept = File.GetLastWriteTime(old);
+            File.SetLastWriteTime(old, new DateTime(2020, 1, 1));
+            RestoreForm form = SignedIn();
+            try
+            {
+                Open(form, "home", "docs");
+                Open(form, "docs", "a.txt");
+                _f.Ui(() =>
+                {
+                    foreach (ListViewItem i in Ctl<MyListView>(form, "myListView1").Items)
+                        i.Checked = i.Text == "a.txt" || i.Text == "b.txt";
+                    Ctl<Button>(form, "btnRestoreViewNext").PerformClick();
+                    Ctl<RadioButton>(form, "rbRestoreAlternateLocation").Checked = true;
+                    Ctl<TextBox>(form, "txtBoxAlteranteLoc").Text = target;
+                    Ctl<CheckBox>(form, "ckbEnableDateRange").Checked = true;
+                    Ctl<CheckBox>(form, "ckbRangeFrom").Checked = true;
+                    Ctl<DateTimePicker>(form, "dateTimePickFrom").Value = new DateTime(2024, 1, 1);
+                    Ctl<Button>(form, "btnRestoreOptionsNext").PerformClick();
+                });
+                Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+                Assert.Equal("bravo file content", File.ReadAllText(Path.Combine(target, "b.txt")));
+                Assert.False(File.Exists(Path.Combine(target, "a.txt")));
+            }
+            finally
+            {
+                File.SetLastWriteTime(old, kept);
+                _f.Ui(() => form.Dispose());
+            }
+        }
+    }
+}

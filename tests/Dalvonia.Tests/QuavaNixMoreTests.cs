@@ -10,8 +10,8 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     // The restore program's other jobs (cold storage, remote restore), with QuavaNixTests' fixture and helpers.
-    [Collection("Settings paths")]
-    public class QuavaNixMoreTests : IClassFixture<QuavaNixFixture>
+    [Collection("QuavaNix")]
+    public class QuavaNixMoreTests
     {
         private readonly QuavaNixFixture _f;
         private readonly QuavaNixTests _t;

@@ -101,8 +101,12 @@ namespace Dalvonia.Tests
         }
     }
 
-    [Collection("Settings paths")]
-    public class QuavaNixTests : IClassFixture<QuavaNixFixture>
+    // The restore window's tests share one fixture (one UI thread, display and stand-in) and run with no other test.
+    [CollectionDefinition("QuavaNix", DisableParallelization = true)]
+    public class QuavaNixCollection : ICollectionFixture<QuavaNixFixture> { }
+
+    [Collection("QuavaNix")]
+    public class QuavaNixTests
     {
         private readonly QuavaNixFixture _f;
         public QuavaNixTests(QuavaNixFixture f) { _f = f; }

@@ -60,6 +60,7 @@ namespace Dalvonia.Tests
     }
 
     // The running engine: controlled over the UI socket, and backing up live changes.
+    [Collection("Engine")]
     public class ControlTests : IClassFixture<StorageServerFixture>
     {
         private readonly StorageServerFixture _server;

@@ -82,6 +82,13 @@ static class StorageServer
     static void Handle(HttpListenerContext ctx)
     {
         HttpListenerRequest req = ctx.Request;
+        // while <data>/offline.txt exists the server is out of reach (an outage, keeping what it holds)
+        if (File.Exists(Path.Combine(_data, "offline.txt")))
+        {
+            ctx.Response.StatusCode = 503;
+            ctx.Response.Close();
+            return;
+        }
         if (req.HttpMethod == "GET" || req.HttpMethod == "HEAD")
         {
             ServeFile(ctx);

@@ -59,7 +59,7 @@ namespace Dalvonia.Tests
         }
 
         // Restores Cold Storage/home/docs/cold.txt to target and waits until the job waits for the server (its list timer runs).
-        private void StartColdRestore(RestoreForm form, string target)
+        private void StartColdRestore(RestoreForm form, string target, bool alwaysReplace = false, bool waitForServer = true)
         {
             Open(form, "Cold Storage", "home");
             Open(form, "home", "docs");
@@ -70,9 +70,115 @@ namespace Dalvonia.Tests
                 Ctl<Button>(form, "btnRestoreViewNext").PerformClick();
                 Ctl<RadioButton>(form, "rbRestoreAlternateLocation").Checked = true;
                 Ctl<TextBox>(form, "txtBoxAlteranteLoc").Text = target;
+                Ctl<RadioButton>(form, "rbAlwaysReplace").Checked = alwaysReplace;
                 Ctl<Button>(form, "btnRestoreOptionsNext").PerformClick();
             });
-            Until(() => (bool)Call(form, "IsColdStorageListTimerRunning"));
+            if (waitForServer)
+                Until(() => (bool)Call(form, "IsColdStorageListTimerRunning"));
+        }
+
+        // target/cold.txt, read-only: a file that can't be replaced.
+        private static void ReadOnlyFile(string target)
+        {
+            Directory.CreateDirectory(target);
+            File.WriteAllText(Path.Combine(target, "cold.txt"), "old");
+            File.SetAttributes(Path.Combine(target, "cold.txt"), FileAttributes.ReadOnly);
+        }
+
+        // The unrestorable-items dialog the job opens: it lists target/cold.txt with its reason.
+        private QuavaNix.NonRestorableItemsDialog Unrestorable(string target)
+        {
+            QuavaNix.NonRestorableItemsDialog dialog = null;
+            Until(() => (dialog = _f.Ui(() => Application.OpenForms.OfType<QuavaNix.NonRestorableItemsDialog>().FirstOrDefault())) != null);
+            Until(() => _f.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows.Count) == 1);
+            Assert.Equal(new object[] { Path.Combine(target, "cold.txt"), GHelper.GetResourceString("IDS_ERR_RESTORE_DEST_ACCS") },
+                _f.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray()));
+            return dialog;
+        }
+
+        // The program started again with -CR after the first run ended (its window's close at ApplicationExitCall, as when Windows shuts down).
+        private QuavaNix.RestoreTray ContinueWithCR()
+        {
+            // the cold-storage job's start reloads the configuration (Policy), whose server is Features.xml's: this stand-in's again
+            Settings.GetInstance()._Configurations.OnlineServiceURL = _f.Url;
+            // and a new process would not hold the connections the first run's ended threads left open
+            System.Net.ServicePointManager.FindServicePoint(new Uri(_f.Url)).ConnectionLimit = 64;
+            return _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-CR" }); t.Show(); return t; });
+        }
+
+        // The continued job ends with cold.txt restored; Done ends the job on the server and removes it here.
+        private void Finished(QuavaNix.RestoreTray tray, string target)
+        {
+            RestoreForm form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
+            Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+            Assert.Equal("frozen", File.ReadAllText(Path.Combine(target, "cold.txt")));
+            _f.Post(() => Ctl<Button>(form, "btnFinish").PerformClick());
+            Until(() => !Directory.Exists(ColdJob));
+            _f.Ui(() => tray.ExitApp(false));
+        }
+
+        [Fact]
+        public void SkipSelectionSkipsAnUnrestorableItemAndSkipAllAsksFirst()
+        {
+            ColdFile(0);
+            string target = Path.Combine(_f.Home, "skip");
+            ReadOnlyFile(target);
+            RestoreForm form = SignedIn();
+            try
+            {
+                StartColdRestore(form, target, true, false);
+                QuavaNix.NonRestorableItemsDialog dialog = Unrestorable(target);
+                _f.Post(() => Ctl<Button>(dialog, "btnSkipAll").PerformClick());
+                Assert.Equal(GHelper.GetResourceString("IDS_WAR_RESTORE_SKIP_ALL"), Answer("No"));
+                Assert.True(_f.Ui(() => dialog.Visible));
+
+                _f.Ui(() => { Ctl<DataGridView>(dialog, "NonRestorableList").Rows[0].Selected = true; Ctl<Button>(dialog, "btnSkipSelection").PerformClick(); });
+                Until(() => !_f.Ui(() => dialog.Visible));
+                Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+                Assert.Equal("old", File.ReadAllText(Path.Combine(target, "cold.txt")));
+            }
+            finally
+            {
+                File.SetAttributes(Path.Combine(target, "cold.txt"), FileAttributes.Normal);
+                _f.Ui(() => form.Dispose());
+                NoColdFiles();
+            }
+        }
+
+        // The population skips on the server what it can't restore; a job that continues checks its items again.
+        [Fact]
+        public void AnItemThatCannotBeRestoredWhenTheJobContinuesIsRestoredOnRetryOnceItsDestinationIsWritable()
+        {
+            ColdFile(2);
+            string target = Path.Combine(_f.Home, "retry");
+            try
+            {
+                RestoreForm form = SignedIn();
+                StartColdRestore(form, target, true);
+                _f.Ui(() => { form.ForceCloseUI(false); form.Dispose(); });
+                ReadOnlyFile(target);
+                Thread.Sleep(2500);
+                QuavaNix.RestoreTray tray = ContinueWithCR();
+                QuavaNix.NonRestorableItemsDialog dialog = Unrestorable(target);
+                Action retry = () =>
+                {
+                    _f.Ui(() => Ctl<Button>(dialog, "btnRetry").PerformClick());
+                    Until(() => !_f.Ui(() => ((Thread)Get(dialog, "_retryThread")).IsAlive));
+                };
+                retry();
+                Assert.Equal(1, _f.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows.Count));
+
+                File.SetAttributes(Path.Combine(target, "cold.txt"), FileAttributes.Normal);
+                retry();
+                Until(() => !_f.Ui(() => dialog.Visible));
+                Finished(tray, target);
+            }
+            finally
+            {
+                if (File.Exists(Path.Combine(target, "cold.txt")))
+                    File.SetAttributes(Path.Combine(target, "cold.txt"), FileAttributes.Normal);
+                NoColdFiles();
+            }
         }
 
         [Fact]
@@ -92,18 +198,8 @@ namespace Dalvonia.Tests
                 Assert.False(File.Exists(Path.Combine(target, "cold.txt")));
 
                 Thread.Sleep(6000);
-                // the cold-storage job's start reloads the configuration (Policy), whose server is Features.xml's: this stand-in's again
-                Settings.GetInstance()._Configurations.OnlineServiceURL = _f.Url;
-                // and a new process would not hold the connections the first run's ended threads left open
-                System.Net.ServicePointManager.FindServicePoint(new Uri(_f.Url)).ConnectionLimit = 64;
-                QuavaNix.RestoreTray tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-CR" }); t.Show(); return t; });
-                form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
-                Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
-                Assert.Equal("frozen", File.ReadAllText(Path.Combine(target, "cold.txt")));
-                // Done ends the job on the server and removes it here
-                _f.Post(() => Ctl<Button>(form, "btnFinish").PerformClick());
-                Until(() => !Directory.Exists(ColdJob));
-                _f.Ui(() => tray.ExitApp(false));
+                QuavaNix.RestoreTray tray = ContinueWithCR();
+                Finished(tray, target);
             }
             finally
             {
@@ -163,6 +259,40 @@ namespace Dalvonia.Tests
             Assert.False(File.Exists(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath));
             File.Delete(Settings.GetInstance()._DalvoniaPaths.MachineInfoPath);
             _f.Ui(() => tray.ExitApp(false));
+        }
+
+        // The cold-storage job's check for ready items fails while the stand-in is out of reach: the error message offers Retry.
+        [Fact]
+        public void AServerErrorShowsItsMessageAndRetryRestoresOnceTheServerIsBack()
+        {
+            ColdFile(4);
+            string offline = Path.Combine(_f.Data, "offline.txt"), target = Path.Combine(_f.Home, "error");
+            RestoreForm form = SignedIn();
+            try
+            {
+                StartColdRestore(form, target);
+                File.WriteAllText(offline, "");
+                // what the list timer does when it elapses
+                Call(form, "ColdStorageCheckListElapsed", null, null);
+                Dalvonia.Forms.SimpleErrorMessage message = null;
+                Until(() => (message = _f.Ui(() => Application.OpenForms.OfType<Dalvonia.Forms.SimpleErrorMessage>().FirstOrDefault(m => m.Visible))) != null, 90);
+                Assert.Equal(GHelper.GetResourceString("IDS_ERR_GENERAL", true), _f.Ui(() => message.GetLastData()));
+                Assert.False(File.Exists(Path.Combine(target, "cold.txt")));
+
+                // the server is back and has the item ready
+                File.Delete(offline);
+                Thread.Sleep(4500);
+                _f.Ui(() => Ctl<Button>(message, "btnRetry").PerformClick());
+                Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+                Assert.False(_f.Ui(() => message.Visible));
+                Assert.Equal("frozen", File.ReadAllText(Path.Combine(target, "cold.txt")));
+            }
+            finally
+            {
+                File.Delete(offline);
+                _f.Ui(() => form.Dispose());
+                NoColdFiles();
+            }
         }
 
         [Fact]

@@ -55,7 +55,7 @@ namespace Dalvonia.Tests
             StartUi();
         }
 
-        // One UI thread with a message loop; the tray's Exit ends it (Application.Exit), so it is started again when needed.
+        // One UI thread with a message loop; the tray's Exit ends the loop (Application.Exit), which then runs again on the same thread.
         private void StartUi()
         {
             var ready = new ManualResetEvent(false);
@@ -64,7 +64,8 @@ namespace Dalvonia.Tests
                 _invoker = new Control();
                 _invoker.CreateControl();
                 ready.Set();
-                Application.Run();
+                while (true)
+                    Application.Run();
             }) { IsBackground = true };
             _ui.SetApartmentState(ApartmentState.STA);
             _ui.Start();
@@ -82,12 +83,7 @@ namespace Dalvonia.Tests
             return port;
         }
 
-        public T Ui<T>(Func<T> f)
-        {
-            if (!_ui.IsAlive)
-                StartUi();
-            return (T)_invoker.Invoke(f);
-        }
+        public T Ui<T>(Func<T> f) => (T)_invoker.Invoke(f);
         public void Ui(Action a) => Ui<object>(() => { a(); return null; });
 
         // Clicks without waiting for the handler (it may open a modal message box).
@@ -95,7 +91,6 @@ namespace Dalvonia.Tests
 
         public void Dispose()
         {
-            try { Ui(() => Application.ExitThread()); } catch (Exception) { }
             _server.Kill();
             try { Directory.Delete(Home, true); } catch (IOException) { }
         }
@@ -148,6 +143,8 @@ namespace Dalvonia.Tests
 
         internal RestoreForm SignedIn(RestoreForm form = null)
         {
+            // a remote or cold-storage restore reloads the configuration, whose server is Features.xml's: this stand-in's again
+            Settings.GetInstance()._Configurations.OnlineServiceURL = _f.Url;
             form = form ?? _f.Ui(() => { var r = new RestoreForm(); r.Show(); return r; });
             _f.Ui(() =>
             {

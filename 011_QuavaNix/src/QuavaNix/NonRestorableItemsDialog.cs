@@ -680,7 +680,6 @@ namespace QuavaNix
             this.btnClose.FlatStyle = FlatStyle.Flat;
             this.btnClose.Font = new Font("Arial", 18F, FontStyle.Regular, GraphicsUnit.Pixel);
             this.btnClose.ForeColor = Color.White;
-            this.btnClose.Image = ((Image)(resources.GetObject("btnClose.Image")));
             this.btnClose.ImageAlign = ContentAlignment.MiddleRight;
             this.btnClose.Location = new Point(538, 0);
             this.btnClose.Name = "btnClose";
@@ -743,7 +742,6 @@ namespace QuavaNix
             // imgLoader
             // 
             this.imgLoader.BackgroundImageLayout = ImageLayout.Center;
-            this.imgLoader.Image = ((Image)(resources.GetObject("imgLoader.Image")));
             this.imgLoader.Location = new Point(56, 8);
             this.imgLoader.Name = "imgLoader";
             this.imgLoader.Size = new Size(80, 80);

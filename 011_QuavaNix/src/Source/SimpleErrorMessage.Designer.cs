@@ -88,7 +88,6 @@ namespace Dalvonia.Forms
             // ImgWarningSubscription
             // 
             this.ImgWarningSubscription.BackColor = System.Drawing.Color.Transparent;
-            this.ImgWarningSubscription.BackgroundImage = ((System.Drawing.Image)(resources.GetObject("ImgWarningSubscription.BackgroundImage")));
             this.ImgWarningSubscription.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
             this.ImgWarningSubscription.Location = new System.Drawing.Point(20, 20);
             this.ImgWarningSubscription.Name = "ImgWarningSubscription";

@@ -130,8 +130,7 @@ namespace Dalvonia
 
                 if (IsAbort())
                 {
-                    if (nonRestorableList.Count > 0)
-                        Invoke(new Action<Dictionary<ulong, RestoreWorkers.NonRestorableItems>>(PromptNonRestorableItems), nonRestorableList);
+                    nonRestorableList.Clear();
                     break;
                 }
 
@@ -411,6 +410,8 @@ namespace Dalvonia
                     }
                     
                     var nonRestorableList = GetNonRestorableItems();
+                    if (nonRestorableList.Count > 0)
+                        Invoke(new Action<Dictionary<ulong, RestoreWorkers.NonRestorableItems>>(PromptNonRestorableItems), nonRestorableList);
                     nonRestorableList.Clear();
                     if (!IsAbort())
                     {

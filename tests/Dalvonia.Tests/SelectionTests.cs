@@ -150,16 +150,17 @@ namespace Dalvonia.Tests
             File.AppendAllText(Path.Combine(m_dirA, "a.txt"), " changed");
             Put(Path.Combine(m_dirB, "new.txt"), "new file");
             File.Move(Path.Combine(m_dirA, "sub", "b.doc"), Path.Combine(m_dirA, "sub", "b2.doc"));
-            File.Delete(Path.Combine(m_dirB, "d.txt"));
+            // moved into another folder under another name: not a rename (two parts of its path changed)
+            File.Move(Path.Combine(m_dirB, "d.txt"), Path.Combine(m_dirA, "d2.txt"));
 
             oBackupList = Scan();
             VersioningManager oVersioning = CoreStaticMembers.oVersioningManager;
-            Assert.Equal(new[] { "docs/a.txt", "docs/sub/b2.doc", "photos/new.txt" }, Pending(oBackupList));
+            Assert.Equal(new[] { "docs/a.txt", "docs/d2.txt", "docs/sub/b2.doc", "photos/new.txt" }, Pending(oBackupList));
             Assert.Equal(1, oVersioning.nModifedFilesCount);
             List<RenamedPath> lstRenamed = new RenamedFilesDetector().lstGetRenamedFilesList(oVersioning.GetDeletedItems(), oBackupList);
             Assert.Equal(Path.Combine(m_dirA, "sub", "b.doc") + " -> " + Path.Combine(m_dirA, "sub", "b2.doc"),
                          string.Join(";", lstRenamed.Select(r => r.sOldFilePath + " -> " + r.sNewFilePath)));
-            Assert.Equal(new[] { "docs/a.txt", "photos/new.txt" }, Pending(oBackupList));
+            Assert.Equal(new[] { "docs/a.txt", "docs/d2.txt", "photos/new.txt" }, Pending(oBackupList));
             oVersioning.HandleRenamedItems(lstRenamed);
             Assert.Equal(new[] { Path.Combine(m_dirB, "d.txt") }, oVersioning.HandleDeletedItems().Select(d => d.sFilePath));
             oBackupList.Terminate();

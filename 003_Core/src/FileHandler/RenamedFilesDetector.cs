@@ -191,8 +191,8 @@ namespace Dalvonia.BackupManager
                 return false;
             }
 
-            string[] arrOldSubRoots = sOldPath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            string[] arrNewSubRoots = sNewPath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] arrOldSubRoots = sOldPath.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] arrNewSubRoots = sNewPath.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
 
             int nCounter = 0;
             for (int i = 0; i < arrOldSubRoots.Length; i++)

@@ -66,7 +66,7 @@ namespace Dalvonia.Tests
                 Thread.Sleep(100);
             Thread.Sleep(1000);
             backup.vStopCESJob();
-            for (int i = 0; i < 50 && Settings.GetInstance()._DalvoniaCESConfig.CESEnabled; i++)
+            for (int i = 0; i < 50 && backup.enumGetCSEStatus() == CSEStatus.Finalizing; i++)
                 Thread.Sleep(100);
             List<string> files = Directory.GetFiles(drive, "*", SearchOption.AllDirectories).Select(f => f.Substring(drive.Length)).ToList();
             string signature = Directory.GetFiles(Settings.GetInstance()._DalvoniaPaths.CESSignTemp, "*Signature.xml_*").Single(f => !f.Contains("_Enc"));
@@ -189,11 +189,12 @@ namespace Dalvonia.Tests
                 Assert.Equal(4, data.Length);
                 Assert.All(files.Where(f => f.StartsWith("/")), f => Assert.StartsWith("/Dalvonia/", f));
                 Assert.Equal(2, data.Count(f => f.EndsWith(".txt.GSxml")));
-                // The signature list names both files; stopping encrypted it for the server and ended the job.
+                // The signature list names both files; stopping encrypted it, sent it to the server (its encrypted copy then leaves the job folder) and ended the job.
                 string signature = Directory.GetFiles(Path.Combine(_fixture.Install.JobFolder, "Data", "CSESignTemp"), "*Signature.xml_*").Single(f => !f.Contains("_Enc"));
                 Assert.Equal(new[] { "e.txt", "f.txt" }, files.Where(f => f.StartsWith("signature: ")).Select(r => Path.GetFileName(r)).OrderBy(r => r));
-                Assert.True(File.Exists(signature + "_Enc") && File.Exists(signature + "_Enc.GSxml"));
-                Assert.Equal("CES Finalizing, enabled True", files.Last());
+                Assert.False(File.Exists(signature + "_Enc") || File.Exists(signature + "_Enc.GSxml"));
+                Assert.StartsWith("PK", File.ReadAllText(Directory.GetFiles(Path.Combine(_server.Data, "store"), Path.GetFileName(signature), SearchOption.AllDirectories).Single()));
+                Assert.Equal("CES Stopped, enabled False", files.Last());
             }
         }
 

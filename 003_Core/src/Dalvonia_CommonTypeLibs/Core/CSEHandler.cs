@@ -81,7 +81,7 @@ namespace Dalvonia.BackupManager
         {
             sHDGUID = Guid.NewGuid().ToString();
             lstCSFiles.Clear();
-            sSignutureDBFilePath = Settings.GetInstance()._DalvoniaPaths.CESSignTemp + "\\Signature.xml_" + CoreStaticMembers.oCSHandler.HDGUID;
+            sSignutureDBFilePath = Settings.GetInstance()._DalvoniaPaths.CESSignTemp + "Signature.xml_" + CoreStaticMembers.oCSHandler.HDGUID;
             vOpenConnection(sSignutureDBFilePath);
             
         }

@@ -114,7 +114,7 @@ namespace Dalvonia.Tests
             Assert.Equal("frozen", File.ReadAllText(Path.Combine(target, "cold.txt")));
             _f.Post(() => Ctl<Button>(form, "btnFinish").PerformClick());
             Until(() => !Directory.Exists(ColdJob));
-            _f.Ui(() => tray.ExitApp(false));
+            _f.Exit(() => tray.ExitApp(false));
         }
 
         [Fact]
@@ -258,7 +258,7 @@ namespace Dalvonia.Tests
             Assert.Equal("inner", File.ReadAllText(Path.Combine(target, "sub", "c.txt")));
             Assert.False(File.Exists(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath));
             File.Delete(Settings.GetInstance()._DalvoniaPaths.MachineInfoPath);
-            _f.Ui(() => tray.ExitApp(false));
+            _f.Exit(() => tray.ExitApp(false));
         }
 
         // The cold-storage job's check for ready items fails while the stand-in is out of reach: the error message offers Retry.

@@ -21,6 +21,7 @@ namespace Dalvonia.Tests
         private readonly Process _server;
         private Thread _ui;
         private Control _invoker;
+        private volatile int _runs;
 
         public QuavaNixFixture()
         {
@@ -55,7 +56,8 @@ namespace Dalvonia.Tests
             StartUi();
         }
 
-        // One UI thread with a message loop; the tray's Exit ends the loop (Application.Exit), which then runs again on the same thread.
+        // One UI thread with a message loop; the tray's Exit ends the loop (Application.Exit, closing the thread's forms as it
+        // ends), which then runs again on the same thread.
         private void StartUi()
         {
             var ready = new ManualResetEvent(false);
@@ -64,7 +66,7 @@ namespace Dalvonia.Tests
                 _invoker = new Control();
                 _invoker.CreateControl();
                 ready.Set();
-                while (true)
+                for (; ; _runs++)
                     Application.Run();
             }) { IsBackground = true };
             _ui.SetApartmentState(ApartmentState.STA);
@@ -85,6 +87,14 @@ namespace Dalvonia.Tests
 
         public T Ui<T>(Func<T> f) => (T)_invoker.Invoke(f);
         public void Ui(Action a) => Ui<object>(() => { a(); return null; });
+
+        // Ends the program as the given call does (the tray's Exit) and waits until the loop runs again.
+        public void Exit(Action exit)
+        {
+            int runs = _runs;
+            Post(exit);
+            QuavaNixTests.Until(() => _runs > runs, 20);
+        }
 
         // Clicks without waiting for the handler (it may open a modal message box).
         public void Post(Action a) => _invoker.BeginInvoke(a);
@@ -295,7 +305,7 @@ namespace Dalvonia.Tests
             Assert.Contains(GHelper.GetResourceString("LBL_RESTORED_TITLE") + " 1/1", menu);
             Assert.Contains(GHelper.GetResourceString("LBL_RESTORE_SIZE_TITLE") + " " + GHelper.SizeFormat(18) + "/" + GHelper.SizeFormat(18), menu);
 
-            _f.Post(() => ((ContextMenuStrip)Get(tray, "_trayMenu")).Items.Cast<ToolStripItem>().Last().PerformClick());
+            _f.Exit(() => ((ContextMenuStrip)Get(tray, "_trayMenu")).Items.Cast<ToolStripItem>().Last().PerformClick());
             Until(() => tray.IsDisposed && form.IsDisposed, 20);
         }
 

@@ -85,11 +85,18 @@ namespace Dalvonia.Tests
             File.SetAttributes(Path.Combine(target, "cold.txt"), FileAttributes.ReadOnly);
         }
 
+        // The program's window of the given type, once it shows.
+        private T Shown<T>(int seconds = 30) where T : Form
+        {
+            T window = null;
+            Until(() => (window = _f.Ui(() => Application.OpenForms.OfType<T>().FirstOrDefault(w => w.Visible))) != null, seconds);
+            return window;
+        }
+
         // The unrestorable-items dialog the job opens: it lists target/cold.txt with its reason.
         private QuavaNix.NonRestorableItemsDialog Unrestorable(string target)
         {
-            QuavaNix.NonRestorableItemsDialog dialog = null;
-            Until(() => (dialog = _f.Ui(() => Application.OpenForms.OfType<QuavaNix.NonRestorableItemsDialog>().FirstOrDefault())) != null);
+            var dialog = Shown<QuavaNix.NonRestorableItemsDialog>();
             Until(() => _f.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows.Count) == 1);
             Assert.Equal(new object[] { Path.Combine(target, "cold.txt"), GHelper.GetResourceString("IDS_ERR_RESTORE_DEST_ACCS") },
                 _f.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray()));
@@ -99,8 +106,7 @@ namespace Dalvonia.Tests
         // The program started again with -CR after the first run ended (its window's close at ApplicationExitCall, as when Windows shuts down).
         private QuavaNix.RestoreTray ContinueWithCR()
         {
-            // the cold-storage job's start reloads the configuration (Policy), whose server is Features.xml's: this stand-in's again
-            Settings.GetInstance()._Configurations.OnlineServiceURL = _f.Url;
+            _f.UseStandIn();
             // and a new process would not hold the connections the first run's ended threads left open
             System.Net.ServicePointManager.FindServicePoint(new Uri(_f.Url)).ConnectionLimit = 64;
             return _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-CR" }); t.Show(); return t; });
@@ -274,8 +280,7 @@ namespace Dalvonia.Tests
                 File.WriteAllText(offline, "");
                 // what the list timer does when it elapses
                 Call(form, "ColdStorageCheckListElapsed", null, null);
-                Dalvonia.Forms.SimpleErrorMessage message = null;
-                Until(() => (message = _f.Ui(() => Application.OpenForms.OfType<Dalvonia.Forms.SimpleErrorMessage>().FirstOrDefault(m => m.Visible))) != null, 90);
+                var message = Shown<Dalvonia.Forms.SimpleErrorMessage>(90);
                 Assert.Equal(GHelper.GetResourceString("IDS_ERR_GENERAL", true), _f.Ui(() => message.GetLastData()));
                 Assert.False(File.Exists(Path.Combine(target, "cold.txt")));
 

@@ -19,7 +19,6 @@ namespace Dalvonia.Tests
     {
         public readonly string Home = Programs.NewHome(), Data, Url;
         private readonly Process _server;
-        private Thread _ui;
         private Control _invoker;
         private volatile int _runs;
 
@@ -48,7 +47,7 @@ namespace Dalvonia.Tests
 
             // what QuavaNixMain.Main does first: the engine's settings and logger, with the stand-in's address
             Settings.GetInstance().LoadFeaturesXML();
-            Settings.GetInstance()._Configurations.OnlineServiceURL = Url;
+            UseStandIn();
             CoreStaticMembers.oSettings = new GlobalSettings();
             CoreStaticMembers.oSettings.nLoadGlobalSettings("RestoreLog.txt");
             CoreStaticMembers.ologger = new JalteTra.Logger("QuavaNixTests", CoreStaticMembers.oSettings.logSettings);
@@ -61,7 +60,7 @@ namespace Dalvonia.Tests
         private void StartUi()
         {
             var ready = new ManualResetEvent(false);
-            _ui = new Thread(() =>
+            var ui = new Thread(() =>
             {
                 _invoker = new Control();
                 _invoker.CreateControl();
@@ -69,8 +68,8 @@ namespace Dalvonia.Tests
                 for (; ; _runs++)
                     Application.Run();
             }) { IsBackground = true };
-            _ui.SetApartmentState(ApartmentState.STA);
-            _ui.Start();
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
             ready.WaitOne();
         }
 
@@ -84,6 +83,9 @@ namespace Dalvonia.Tests
             l.Stop();
             return port;
         }
+
+        // Settings' server is this stand-in (a remote or cold-storage restore reloads the configuration, whose server is Features.xml's).
+        public void UseStandIn() => Settings.GetInstance()._Configurations.OnlineServiceURL = Url;
 
         public T Ui<T>(Func<T> f) => (T)_invoker.Invoke(f);
         public void Ui(Action a) => Ui<object>(() => { a(); return null; });
@@ -153,8 +155,7 @@ namespace Dalvonia.Tests
 
         internal RestoreForm SignedIn(RestoreForm form = null)
         {
-            // a remote or cold-storage restore reloads the configuration, whose server is Features.xml's: this stand-in's again
-            Settings.GetInstance()._Configurations.OnlineServiceURL = _f.Url;
+            _f.UseStandIn();
             form = form ?? _f.Ui(() => { var r = new RestoreForm(); r.Show(); return r; });
             _f.Ui(() =>
             {

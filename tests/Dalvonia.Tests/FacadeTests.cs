@@ -36,6 +36,9 @@ namespace Dalvonia.Tests
             account.GetDeletedFiles();
             account.SendEncryptionPassword("my key");
 
+            backup._actionProgress += (code, values) => Print("backup progress: " + code);
+            backup._actionComplete += (code, values) => Print("backup: " + code + ", " + values["ErrorMessage"]);
+            backup._actionError += (code, values) => Print("backup error: " + code + ", " + values["ErrorMessage"]);
             backup._SendUIStatus += s => Print("status: " + s.enumCurrentPLevel + ", pending " + s.nPendingFilesCount + ", backed up " + s.nTotalFileBackedUp);
             backup._BackupProgress += p => Print("progress: " + p.enumProgressState + " " + p.sFullFileName);
             backup.vStartBackup(ScanType.Reset);

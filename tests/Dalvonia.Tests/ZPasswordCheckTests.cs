@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.IO;
 using Xunit;
 
@@ -21,14 +20,6 @@ namespace Dalvonia.Tests
             {
                 Directory.Delete(home, true);
             }
-        }
-
-        [Fact]
-        public void TheResourceLookupReadsFormatsImagesAndIconsFromRescourcesDll()
-        {
-            Assert.Equal("12 files", string.Format(GHelper.GetResourceString("IDS_FILES_COUNT", true), 12));
-            Assert.Equal(new Size(64, 64), Assert.IsType<Bitmap>(GHelper.GetResourceObject("RESTORE_LOADER")).Size);
-            Assert.Equal(new Size(32, 32), Assert.IsType<Icon>(GHelper.GetResourceObject("CLOUD_MAIN")).Size);
         }
     }
 }

@@ -152,7 +152,7 @@ static class StorageServer
                     doc.LoadXml(Encoding.UTF8.GetString(body));
                     foreach (XmlElement file in doc.SelectNodes("Files/File"))
                     {
-                        if (action == "Rename") // the engine renames by source path: its files are in slot 0
+                        if (action == "Rename") // the engine renames and removes by source path: its files are in slot 0
                         {
                             string from = Path.GetFullPath(Stored("0/" + Rel(file.GetAttribute("Path")))), to = Path.GetFullPath(Stored("0/" + Rel(file.GetAttribute("NewPath"))));
                             Directory.CreateDirectory(Path.GetDirectoryName(to));
@@ -161,7 +161,7 @@ static class StorageServer
                                 _meta[to] = _meta[from];
                         }
                         else
-                            File.Delete(ByPathHash(file.InnerText) ?? Stored(file.InnerText));
+                            File.Delete(ByPathHash(file.InnerText) ?? Stored("0/" + Rel(file.InnerText)));
                     }
                     Reply(ctx, 0, "", "");
                     return;
@@ -222,8 +222,15 @@ static class StorageServer
     // path without a leading '/'): PathHash.
     static string ByPathHash(string name)
     {
+        return StoredFiles().FirstOrDefault(f => Named(f) != null && new[] { Named(f), "/" + Named(f) }.Any(p => PathHash(p) == name));
+    }
+
+    // The machine's backed-up files are stored in the slot 0/ (the engine's DestinationPath "0/<path>"); the client names them
+    // without it (its source path without ':'), in what it lists, downloads, hashes, renames and removes. null: not in the slot.
+    static string Named(string stored)
+    {
         string slot = Path.Combine(_store, "0") + "/";
-        return StoredFiles().FirstOrDefault(f => f.StartsWith(slot) && new[] { f.Substring(slot.Length), "/" + f.Substring(slot.Length) }.Any(p => PathHash(p) == name));
+        return stored.StartsWith(slot) ? stored.Substring(slot.Length) : null;
     }
 
     static IEnumerable<string> StoredFiles()
@@ -305,17 +312,19 @@ static class StorageServer
                 break;
             case "ListFiles": case "LMF":
                 {
+                    // the machine's folders are in the slot 0/ (named without it), cold storage's under "Cold Storage/", listed at the root
                     string folder = Rel(Field(doc, "Path") ?? "");
-                    string dir = Path.Combine(_store, folder);
+                    string dir = Path.Combine(_store, folder.StartsWith("Cold Storage") ? folder : Path.Combine("0", folder));
                     StringBuilder sb = new StringBuilder("<Files IsThereMore=\"false\">");
-                    // files the machine has deleted (<data>/deleted.txt, one path a line) are listed with the Deleted flag (8)
-                    string[] deleted = DataFile("deleted.txt").Split('\n').Select(l => l.Trim()).ToArray();
+                    string[] deleted = Deleted();
+                    if (folder == "" && Directory.Exists(Path.Combine(_store, "Cold Storage")))
+                        sb.Append("<File Path=\"Cold Storage\" Size=\"0\" M_Date=\"0\" Flag=\"1\"/>");
                     if (Directory.Exists(dir))
                     {
                         foreach (string d in Directory.GetDirectories(dir))
                             sb.Append("<File Path=\"" + SecurityElement.Escape(Path.GetFileName(d)) + "\" Size=\"0\" M_Date=\"0\" Flag=\"1\"/>");
                         foreach (string f in Directory.GetFiles(dir).Where(f => !f.EndsWith(".part")))
-                            sb.Append("<File Path=\"" + SecurityElement.Escape(Path.GetFileName(f)) + "\" Size=\"" + new FileInfo(f).Length + "\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"" + (deleted.Contains(Rel(f.Substring(_store.Length))) ? 8 : 0) + "\"/>");
+                            sb.Append(Entry(Path.GetFileName(f), f, deleted.Contains(Named(f)) ? 8 : 0));
                     }
                     body = sb.Append("</Files>").ToString();
                     break;
@@ -331,11 +340,12 @@ static class StorageServer
                 {
                     HashSet<string> hashes = new HashSet<string>(doc.SelectNodes("Root/Settings/Files/File").Cast<XmlNode>().Select(n => n.InnerText.Trim()));
                     StringBuilder sb = new StringBuilder("<Files IsThereMore=\"false\">");
-                    // the files (and for a date range their older versions too); paths without the storage slot "0/"
+                    // the machine's files (and for a date range their older versions too), named without the slot
                     foreach (string f in StoredFiles().Concat(action.Contains("Range") ? _versions.Keys : Enumerable.Empty<string>()))
                     {
-                        string stored = _versions.ContainsKey(f) ? _versions[f] : f, rel = Rel(stored.Substring(_store.Length));
-                        rel = rel.StartsWith("0/") ? rel.Substring(2) : rel;
+                        string stored = _versions.ContainsKey(f) ? _versions[f] : f, rel = Named(stored);
+                        if (rel == null)
+                            continue;
                         rel = rel.EndsWith(".zxd") ? rel.Substring(0, rel.Length - 4) : rel;
                         string[] parts = rel.Split('/');
                         if (!Enumerable.Range(1, parts.Length).Any(n => hashes.Contains(PathHash(string.Join("/", parts, 0, n)))))
@@ -440,6 +450,23 @@ static class StorageServer
             machines.DocumentElement.AppendChild(machine);
             machines.Save(Path.Combine(_data, "machines.xml"));
         }
+    }
+
+    // files the machine has deleted (<data>/deleted.txt, one path a line, named without the slot) carry the Deleted flag (8)
+    static string[] Deleted()
+    {
+        return DataFile("deleted.txt").Split('\n').Select(l => l.Trim()).ToArray();
+    }
+
+    // A stored file's size as uploaded, and its entry in a listing under the given name.
+    static string Size(string f)
+    {
+        return _meta.ContainsKey(f) ? _meta[f][2] : new FileInfo(f).Length.ToString();
+    }
+
+    static string Entry(string name, string f, int flag)
+    {
+        return "<File Path=\"" + SecurityElement.Escape(name) + "\" Size=\"" + Size(f) + "\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"" + flag + "\"/>";
     }
 
     static string DataFile(string name)

@@ -303,7 +303,7 @@ namespace Dalvonia.Tests
         [Fact]
         public void ARestoreByDateRangeBringsBackOnlyTheFilesInsideTheRange()
         {
-            string old = Path.Combine(_f.Data, "store", "home", "docs", "a.txt"), target = Path.Combine(_f.Home, "range");
+            string old = Path.Combine(_f.Data, "store", "0", "home", "docs", "a.txt"), target = Path.Combine(_f.Home, "range");
             DateTime kept = File.GetLastWriteTime(old);
             File.SetLastWriteTime(old, new DateTime(2020, 1, 1));
             RestoreForm form = SignedIn();

@@ -14,7 +14,8 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     // The restore window driven in this process on a UI thread of its own, on an Xvfb display of its own, against the storage
-    // stand-in holding a backed-up machine: home/docs/{a.txt, b.txt, gone.txt (deleted), sub/c.txt}.
+    // stand-in holding a backed-up machine: home/docs/{a.txt, b.txt, gone.txt (deleted), sub/c.txt}, uploaded as the engine's
+    // upload stores them (zipped, in the slot 0/).
     public class QuavaNixFixture : IDisposable
     {
         public readonly string Home = Programs.NewHome(), Data, Url;
@@ -25,7 +26,8 @@ namespace Dalvonia.Tests
         public QuavaNixFixture()
         {
             Data = Path.Combine(Home, "server");
-            Directory.CreateDirectory(Path.Combine(Data, "store", "home", "docs", "sub"));
+            Directory.CreateDirectory(Path.Combine(Home, "src", "sub"));
+            Directory.CreateDirectory(Data);
             foreach (string f in Directory.GetFiles(Path.Combine(Programs.Dir, "StorageServerData")))
                 File.Copy(f, Path.Combine(Data, Path.GetFileName(f)));
             Put("a.txt", "alpha file");
@@ -51,6 +53,8 @@ namespace Dalvonia.Tests
             CoreStaticMembers.oSettings = new GlobalSettings();
             CoreStaticMembers.oSettings.nLoadGlobalSettings("RestoreLog.txt");
             CoreStaticMembers.ologger = new JalteTra.Logger("QuavaNixTests", CoreStaticMembers.oSettings.logSettings);
+            RestoreTests.Upload(Url, Directory.CreateDirectory(Path.Combine(Home, "cache")).FullName, Directory.CreateDirectory(Path.Combine(Home, "temp")).FullName, null,
+                new[] { "a.txt", "b.txt", "gone.txt", "sub/c.txt" }.ToDictionary(f => Path.Combine(Home, "src", f), f => "home/docs/" + f));
 
             StartUi();
         }
@@ -73,7 +77,7 @@ namespace Dalvonia.Tests
             ready.WaitOne();
         }
 
-        private void Put(string rel, string text) => File.WriteAllText(Path.Combine(Data, "store", "home", "docs", rel), text);
+        private void Put(string rel, string text) => File.WriteAllText(Path.Combine(Home, "src", rel), text);
 
         private static int FreePort()
         {
@@ -224,7 +228,7 @@ namespace Dalvonia.Tests
                 {
                     MyListViewItem b = Ctl<MyListView>(form, "myListView1").Items.Cast<MyListViewItem>().First(i => i.Text == "b.txt");
                     Assert.Equal(GHelper.SizeFormat(18), b.SubItems[1].Text);
-                    Assert.Equal(File.GetLastWriteTime(Path.Combine(_f.Data, "store", "home", "docs", "b.txt")).ToString("g"), b.SubItems[2].Text);
+                    Assert.Equal(File.GetLastWriteTime(Path.Combine(_f.Home, "src", "b.txt")).ToString("g"), b.SubItems[2].Text);
                 });
 
                 _f.Ui(() => Ctl<CheckBox>(form, "ckbShowDeleted").Checked = true);

@@ -35,24 +35,27 @@ namespace Dalvonia.Tests
         // The server's path of a local one, as the engine's FilesCopier names it (without its "0/" storage slot).
         internal static string Remote(string path) => path.Replace('\\', '/').Replace(":", "").TrimStart('/');
 
+        private void Backup(string encryptionPassword, params string[] files) =>
+            Upload(_server.Url, _server.Folder(), _server.Folder(), encryptionPassword, files.ToDictionary(f => f, Remote));
+
         // Each file into a cache folder beside its .GSxml (compressed, and encrypted when a password is given), then the online
-        // manager uploads the folder, one file at a time: the upload zips each file on the way (with the password).
-        private void Backup(string encryptionPassword, params string[] files)
+        // manager uploads the folder, one file at a time: the upload zips each file on the way (with the password), into the
+        // slot 0/ under its server path (file -> path).
+        internal static void Upload(string url, string cache, string temp, string encryptionPassword, Dictionary<string, string> files)
         {
-            string cache = _server.Folder();
-            foreach (string file in files)
+            foreach (string file in files.Keys)
             {
                 string copy = Path.Combine(cache, Guid.NewGuid().ToString("N"));
                 File.Copy(file, copy);
-                File.WriteAllText(copy + ".GSxml", "<?xml version='1.0' encoding='utf-8'?><OnlineApi><GSXml><SourcePath>" + copy + "</SourcePath><DestinationPath>0/" + Remote(file)
+                File.WriteAllText(copy + ".GSxml", "<?xml version='1.0' encoding='utf-8'?><OnlineApi><GSXml><SourcePath>" + copy + "</SourcePath><DestinationPath>0/" + files[file]
                     + "</DestinationPath><UploadSize>" + new FileInfo(file).Length + "</UploadSize><UncompressedSize>" + new FileInfo(file).Length + "</UncompressedSize><FileModificationDate>"
                     + File.GetLastWriteTimeUtc(file).ToFileTimeUtc() + "</FileModificationDate><Flags>" + (encryptionPassword == null ? 2 : 6) + "</Flags><FileAttributes>"
                     + (int)File.GetAttributes(file) + "</FileAttributes><CSEPWD>" + encryptionPassword + "</CSEPWD><CallbackPath>" + copy + "</CallbackPath></GSXml></OnlineApi>");
             }
             var settings = new XmlDocument();
-            settings.LoadXml("<OnlineApi><GUID/><Action type='Settings' id='1'><Global><MaxTransfer>2</MaxTransfer><TempDir>" + _server.Folder() + "</TempDir><ChunkSize>1048576</ChunkSize><MaxDownloadFileSize>0</MaxDownloadFileSize>"
+            settings.LoadXml("<OnlineApi><GUID/><Action type='Settings' id='1'><Global><MaxTransfer>2</MaxTransfer><TempDir>" + temp + "</TempDir><ChunkSize>1048576</ChunkSize><MaxDownloadFileSize>0</MaxDownloadFileSize>"
                 + "<MaxDownloadedFilesPerGroup>5</MaxDownloadedFilesPerGroup><MaxUploadFileSize>1</MaxUploadFileSize><MaxUploadedFilesPerGroup>5</MaxUploadedFilesPerGroup><MinUpdateRate>1</MinUpdateRate>"
-                + "<LongPathFolder/><MergeFolder/></Global><Client Name='XspHandler'><ServerPageName>" + _server.Url + "</ServerPageName><Username>" + Email + "</Username><Password>" + Password
+                + "<LongPathFolder/><MergeFolder/></Global><Client Name='XspHandler'><ServerPageName>" + url + "</ServerPageName><Username>" + Email + "</Username><Password>" + Password
                 + "</Password><GUID>" + MachineGuid + "</GUID><MachineName>test-pc</MachineName><MaxFilesToUpload>5</MaxFilesToUpload></Client></Action></OnlineApi>");
             var upload = new XmlDocument();
             upload.LoadXml("<OnlineApi><GUID/><Action type='Upload' id='1'><UploadDirectory>" + cache + "</UploadDirectory></Action></OnlineApi>");

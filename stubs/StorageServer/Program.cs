@@ -329,11 +329,12 @@ static class StorageServer
                     body = sb.Append("</Files>").ToString();
                     break;
                 }
-            case "ListFileVersions":
+            case "ListFileVersions": // the older versions the stand-in keeps, then the current one
                 {
                     string hash = Field(doc, "FILE_HASH");
-                    string f = StoredFiles().FirstOrDefault(s => PathHash(Rel(s.Substring(_store.Length))) == hash);
-                    body = "<Versions>" + (f == null ? "" : "<Version Size=\"" + new FileInfo(f).Length + "\" V_Number=\"1\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\"/>") + "</Versions>";
+                    string f = StoredFiles().FirstOrDefault(s => Named(s) != null && PathHash(Named(s)) == hash);
+                    IEnumerable<string> versions = f == null ? new string[0] : _versions.Where(v => v.Value == f).Select(v => v.Key).OrderBy(File.GetLastWriteTimeUtc).Concat(new[] { f });
+                    body = "<Versions>" + string.Concat(versions.Select((v, i) => "<Version Size=\"" + Size(v) + "\" V_Number=\"" + (i + 1) + "\" M_Date=\"" + File.GetLastWriteTime(v).ToFileTime() + "\"/>")) + "</Versions>";
                     break;
                 }
             case "Download": case "DownloadRange": case "DownloadCold": case "DownloadRangeCold":

@@ -233,6 +233,18 @@ namespace Dalvonia.Tests
             Backup(null, file);
             File.Delete(file);
 
+            // the file's versions, as the account lists them: the older one, then the current one
+            var list = new ListVersions { FilePath = Remote(file) };
+            var listed = new ManualResetEvent(false);
+            List<RestoreVersionInfo> versions = null;
+            list.SetSettings(_settings);
+            list.ListVersionsComplete += v => { versions = v; listed.Set(); };
+            list.OnlineHandlerErrorEvent += (code, message) => listed.Set();
+            list.vSendOnlineHandlerRequest(new MachineInfo { AccountEmail = Email, AccountPassWord = Password, MachineGUID = MachineGuid });
+            Assert.True(listed.WaitOne(20000));
+            Assert.Equal(new[] { Then, Then.AddDays(30) }, versions.Select(v => v.ModificationDate.ToUniversalTime()));
+            Assert.Equal(new[] { 1, 2 }, versions.Select(v => v.VersionNumber));
+
             Restore(new Dictionary<string, bool> { [Remote(file)] = false }, w =>
             {
                 w.EnableDateRange = true;

@@ -298,8 +298,8 @@ static class StorageServer
             case "GetUserMachinesInfo":
                 body = DataFile("machines.xml");
                 break;
-            case "GetDeletedFiles":
-                body = "<Files/>";
+            case "GetDeletedFiles": // the stored files that deleted.txt names
+                body = "<Files>" + string.Concat(Deleted().Where(n => n.Length > 0 && File.Exists(Stored("0/" + n))).Select(n => Entry(n, Stored("0/" + n), 8))) + "</Files>";
                 break;
             case "SetMachineEncryption":
                 File.WriteAllText(Path.Combine(_data, "encryption.xml"), xml);

@@ -29,6 +29,7 @@ namespace Dalvonia.Tests
             var account = new AccountManager();
             account._actionComplete += (code, values) => Print("account: " + code + (values == null ? "" : " " + string.Join(", ", values.Keys)));
             account._actionError += (code, values) => Print("account error: " + code);
+            account._actionComplete += (code, values) => { if (values != null && values.ContainsKey("DeletedFiles")) Print("deleted: " + values["DeletedFiles"]); };
             new Thread(account.IsAlive).Start();
             new Thread(() => account.GetUserFlags(false, false)).Start();
             account.GetPolicy();
@@ -159,12 +160,18 @@ namespace Dalvonia.Tests
         {
             {
                 string[] files = _fixture.Put("c.txt", "d.txt");
+                // a file the machine deleted, which the account still keeps
+                string gone = Path.Combine(_data.TrimStart('/'), "gone.txt");
+                Directory.CreateDirectory(Path.Combine(_server.Data, "store", "0", _data.TrimStart('/')));
+                File.WriteAllText(Path.Combine(_server.Data, "store", "0", gone), "gone");
+                File.WriteAllText(Path.Combine(_server.Data, "deleted.txt"), gone + "\n");
                 string[] lines = _fixture.Dashboard.Run();
 
                 Assert.Contains("account: DALVONIA_ERR_OK Flags, BuildNumber, URL, IsOnce", lines);
                 Assert.Contains("account: DALVONIA_ERR_OK PolicyXML", lines);
                 Assert.Contains("account: DALVONIA_ERR_OK UserInfo", lines);
                 Assert.Contains("account: DALVONIA_ERR_OK DeletedFiles", lines);
+                Assert.Contains(lines, l => l.StartsWith("deleted: <Files>") && l.Contains("Path=\"" + gone + "\""));
                 Assert.Contains("<EncryptionPassword><![CDATA[my key]]>", File.ReadAllText(Path.Combine(_server.Data, "encryption.xml")));
                 foreach (string file in files)
                 {

@@ -150,6 +150,7 @@ static class StorageServer
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(Encoding.UTF8.GetString(body));
+                    string[] meta;
                     foreach (XmlElement file in doc.SelectNodes("Files/File"))
                     {
                         if (action == "Rename") // the engine renames and removes by source path: its files are in slot 0
@@ -157,11 +158,15 @@ static class StorageServer
                             string from = Path.GetFullPath(Stored("0/" + Rel(file.GetAttribute("Path")))), to = Path.GetFullPath(Stored("0/" + Rel(file.GetAttribute("NewPath"))));
                             Directory.CreateDirectory(Path.GetDirectoryName(to));
                             File.Move(from, to);
-                            if (_meta.ContainsKey(from))
-                                _meta[to] = _meta[from];
+                            if (_meta.TryRemove(from, out meta))
+                                _meta[to] = meta;
                         }
                         else
-                            File.Delete(ByPathHash(file.InnerText) ?? Stored("0/" + Rel(file.InnerText)));
+                        {
+                            string stored = Path.GetFullPath(ByPathHash(file.InnerText) ?? Stored("0/" + Rel(file.InnerText)));
+                            File.Delete(stored);
+                            _meta.TryRemove(stored, out meta);
+                        }
                     }
                     Reply(ctx, 0, "", "");
                     return;
@@ -310,7 +315,7 @@ static class StorageServer
             case "GetUserFlags":
                 body = "<Flags>0</Flags><root><BuildNo/><URL/></root>";
                 break;
-            case "ListFiles": case "LMF":
+            case "ListFiles":
                 {
                     // the machine's folders are in the slot 0/ (named without it), cold storage's under "Cold Storage/", listed at the root
                     string folder = Rel(Field(doc, "Path") ?? "");
@@ -327,6 +332,21 @@ static class StorageServer
                             sb.Append(Entry(Path.GetFileName(f), f, deleted.Contains(Named(f)) ? 8 : 0));
                     }
                     body = sb.Append("</Files>").ToString();
+                    break;
+                }
+            case "LMF": // the machine's uploaded files that are missing from the store, paged by Index and Limit
+                {
+                    string[] lost = Lost();
+                    int index = int.Parse(Field(doc, "Index") ?? "0"), limit = int.Parse(Field(doc, "Limit") ?? "1000");
+                    body = "<Files IsThereMore=\"" + (lost.Length > (index + 1) * limit).ToString().ToLower() + "\">"
+                        + string.Concat(lost.Skip(index * limit).Take(limit).Select(f => "<File Path=\"" + SecurityElement.Escape(Named(f)) + "\"/>")) + "</Files>";
+                    break;
+                }
+            case "CMF": // the lost files are confirmed (to be uploaded again): LMF no longer lists them
+                {
+                    string[] meta;
+                    foreach (string f in Lost())
+                        _meta.TryRemove(f, out meta);
                     break;
                 }
             case "ListFileVersions": // the older versions the stand-in keeps, then the current one
@@ -468,6 +488,12 @@ static class StorageServer
     static string Entry(string name, string f, int flag)
     {
         return "<File Path=\"" + SecurityElement.Escape(name) + "\" Size=\"" + Size(f) + "\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"" + flag + "\"/>";
+    }
+
+    // The machine's files that were uploaded (described) and are gone from the store, not by Delete/Remove/Rename.
+    static string[] Lost()
+    {
+        return _meta.Keys.Where(f => Named(f) != null && !File.Exists(f)).OrderBy(f => f).ToArray();
     }
 
     static string DataFile(string name)

@@ -153,7 +153,7 @@ static class StorageServer
                     string[] meta;
                     foreach (XmlElement file in doc.SelectNodes("Files/File"))
                     {
-                        if (action == "Rename") // the engine renames and removes by source path: its files are in slot 0
+                        if (action == "Rename") // the engine renames by source path: its files are in slot 0
                         {
                             string from = Path.GetFullPath(Stored("0/" + Rel(file.GetAttribute("Path")))), to = Path.GetFullPath(Stored("0/" + Rel(file.GetAttribute("NewPath"))));
                             Directory.CreateDirectory(Path.GetDirectoryName(to));
@@ -163,7 +163,7 @@ static class StorageServer
                         }
                         else
                         {
-                            string stored = Path.GetFullPath(ByPathHash(file.InnerText) ?? Stored("0/" + Rel(file.InnerText)));
+                            string stored = Path.GetFullPath(ByPathHash(file.InnerText) ?? Stored(file.InnerText));
                             File.Delete(stored);
                             _meta.TryRemove(stored, out meta);
                         }
@@ -231,7 +231,7 @@ static class StorageServer
     }
 
     // The machine's backed-up files are stored in the slot 0/ (the engine's DestinationPath "0/<path>"); the client names them
-    // without it (its source path without ':'), in what it lists, downloads, hashes, renames and removes. null: not in the slot.
+    // without it (its source path without ':'), in what it lists, downloads, hashes and renames. null: not in the slot.
     static string Named(string stored)
     {
         string slot = Path.Combine(_store, "0") + "/";

@@ -150,6 +150,7 @@ static class StorageServer
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(Encoding.UTF8.GetString(body));
+                    string[] meta;
                     foreach (XmlElement file in doc.SelectNodes("Files/File"))
                     {
                         if (action == "Rename") // the engine renames by source path: its files are in slot 0
@@ -157,11 +158,15 @@ static class StorageServer
                             string from = Path.GetFullPath(Stored("0/" + Rel(file.GetAttribute("Path")))), to = Path.GetFullPath(Stored("0/" + Rel(file.GetAttribute("NewPath"))));
                             Directory.CreateDirectory(Path.GetDirectoryName(to));
                             File.Move(from, to);
-                            if (_meta.ContainsKey(from))
-                                _meta[to] = _meta[from];
+                            if (_meta.TryRemove(from, out meta))
+                                _meta[to] = meta;
                         }
                         else
-                            File.Delete(ByPathHash(file.InnerText) ?? Stored(file.InnerText));
+                        {
+                            string stored = Path.GetFullPath(ByPathHash(file.InnerText) ?? Stored(file.InnerText));
+                            File.Delete(stored);
+                            _meta.TryRemove(stored, out meta);
+                        }
                     }
                     Reply(ctx, 0, "", "");
                     return;
@@ -222,8 +227,15 @@ static class StorageServer
     // path without a leading '/'): PathHash.
     static string ByPathHash(string name)
     {
+        return StoredFiles().FirstOrDefault(f => Named(f) != null && new[] { Named(f), "/" + Named(f) }.Any(p => PathHash(p) == name));
+    }
+
+    // The machine's backed-up files are stored in the slot 0/ (the engine's DestinationPath "0/<path>"); the client names them
+    // without it (its source path without ':'), in what it lists, downloads, hashes and renames. null: not in the slot.
+    static string Named(string stored)
+    {
         string slot = Path.Combine(_store, "0") + "/";
-        return StoredFiles().FirstOrDefault(f => f.StartsWith(slot) && new[] { f.Substring(slot.Length), "/" + f.Substring(slot.Length) }.Any(p => PathHash(p) == name));
+        return stored.StartsWith(slot) ? stored.Substring(slot.Length) : null;
     }
 
     static IEnumerable<string> StoredFiles()
@@ -291,8 +303,8 @@ static class StorageServer
             case "GetUserMachinesInfo":
                 body = DataFile("machines.xml");
                 break;
-            case "GetDeletedFiles":
-                body = "<Files/>";
+            case "GetDeletedFiles": // the stored files that deleted.txt names
+                body = "<Files>" + string.Concat(Deleted().Where(n => n.Length > 0 && File.Exists(Stored("0/" + n))).Select(n => Entry(n, Stored("0/" + n), 8))) + "</Files>";
                 break;
             case "SetMachineEncryption":
                 File.WriteAllText(Path.Combine(_data, "encryption.xml"), xml);
@@ -303,39 +315,58 @@ static class StorageServer
             case "GetUserFlags":
                 body = "<Flags>0</Flags><root><BuildNo/><URL/></root>";
                 break;
-            case "ListFiles": case "LMF":
+            case "ListFiles":
                 {
+                    // the machine's folders are in the slot 0/ (named without it), cold storage's under "Cold Storage/", listed at the root
                     string folder = Rel(Field(doc, "Path") ?? "");
-                    string dir = Path.Combine(_store, folder);
+                    string dir = Path.Combine(_store, folder.StartsWith("Cold Storage") ? folder : Path.Combine("0", folder));
                     StringBuilder sb = new StringBuilder("<Files IsThereMore=\"false\">");
-                    // files the machine has deleted (<data>/deleted.txt, one path a line) are listed with the Deleted flag (8)
-                    string[] deleted = DataFile("deleted.txt").Split('\n').Select(l => l.Trim()).ToArray();
+                    string[] deleted = Deleted();
+                    if (folder == "" && Directory.Exists(Path.Combine(_store, "Cold Storage")))
+                        sb.Append("<File Path=\"Cold Storage\" Size=\"0\" M_Date=\"0\" Flag=\"1\"/>");
                     if (Directory.Exists(dir))
                     {
                         foreach (string d in Directory.GetDirectories(dir))
                             sb.Append("<File Path=\"" + SecurityElement.Escape(Path.GetFileName(d)) + "\" Size=\"0\" M_Date=\"0\" Flag=\"1\"/>");
                         foreach (string f in Directory.GetFiles(dir).Where(f => !f.EndsWith(".part")))
-                            sb.Append("<File Path=\"" + SecurityElement.Escape(Path.GetFileName(f)) + "\" Size=\"" + new FileInfo(f).Length + "\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"" + (deleted.Contains(Rel(f.Substring(_store.Length))) ? 8 : 0) + "\"/>");
+                            sb.Append(Entry(Path.GetFileName(f), f, deleted.Contains(Named(f)) ? 8 : 0));
                     }
                     body = sb.Append("</Files>").ToString();
                     break;
                 }
-            case "ListFileVersions":
+            case "LMF": // the machine's uploaded files that are missing from the store, paged by Index and Limit
+                {
+                    string[] lost = Lost();
+                    int index = int.Parse(Field(doc, "Index") ?? "0"), limit = int.Parse(Field(doc, "Limit") ?? "1000");
+                    body = "<Files IsThereMore=\"" + (lost.Length > (index + 1) * limit).ToString().ToLower() + "\">"
+                        + string.Concat(lost.Skip(index * limit).Take(limit).Select(f => "<File Path=\"" + SecurityElement.Escape(Named(f)) + "\"/>")) + "</Files>";
+                    break;
+                }
+            case "CMF": // the lost files are confirmed (to be uploaded again): LMF no longer lists them
+                {
+                    string[] meta;
+                    foreach (string f in Lost())
+                        _meta.TryRemove(f, out meta);
+                    break;
+                }
+            case "ListFileVersions": // the older versions the stand-in keeps, then the current one
                 {
                     string hash = Field(doc, "FILE_HASH");
-                    string f = StoredFiles().FirstOrDefault(s => PathHash(Rel(s.Substring(_store.Length))) == hash);
-                    body = "<Versions>" + (f == null ? "" : "<Version Size=\"" + new FileInfo(f).Length + "\" V_Number=\"1\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\"/>") + "</Versions>";
+                    string f = StoredFiles().FirstOrDefault(s => Named(s) != null && PathHash(Named(s)) == hash);
+                    IEnumerable<string> versions = f == null ? new string[0] : _versions.Where(v => v.Value == f).Select(v => v.Key).OrderBy(File.GetLastWriteTimeUtc).Concat(new[] { f });
+                    body = "<Versions>" + string.Concat(versions.Select((v, i) => "<Version Size=\"" + Size(v) + "\" V_Number=\"" + (i + 1) + "\" M_Date=\"" + File.GetLastWriteTime(v).ToFileTime() + "\"/>")) + "</Versions>";
                     break;
                 }
             case "Download": case "DownloadRange": case "DownloadCold": case "DownloadRangeCold":
                 {
                     HashSet<string> hashes = new HashSet<string>(doc.SelectNodes("Root/Settings/Files/File").Cast<XmlNode>().Select(n => n.InnerText.Trim()));
                     StringBuilder sb = new StringBuilder("<Files IsThereMore=\"false\">");
-                    // the files (and for a date range their older versions too); paths without the storage slot "0/"
+                    // the machine's files (and for a date range their older versions too), named without the slot
                     foreach (string f in StoredFiles().Concat(action.Contains("Range") ? _versions.Keys : Enumerable.Empty<string>()))
                     {
-                        string stored = _versions.ContainsKey(f) ? _versions[f] : f, rel = Rel(stored.Substring(_store.Length));
-                        rel = rel.StartsWith("0/") ? rel.Substring(2) : rel;
+                        string stored = _versions.ContainsKey(f) ? _versions[f] : f, rel = Named(stored);
+                        if (rel == null)
+                            continue;
                         rel = rel.EndsWith(".zxd") ? rel.Substring(0, rel.Length - 4) : rel;
                         string[] parts = rel.Split('/');
                         if (!Enumerable.Range(1, parts.Length).Any(n => hashes.Contains(PathHash(string.Join("/", parts, 0, n)))))
@@ -440,6 +471,29 @@ static class StorageServer
             machines.DocumentElement.AppendChild(machine);
             machines.Save(Path.Combine(_data, "machines.xml"));
         }
+    }
+
+    // files the machine has deleted (<data>/deleted.txt, one path a line, named without the slot) carry the Deleted flag (8)
+    static string[] Deleted()
+    {
+        return DataFile("deleted.txt").Split('\n').Select(l => l.Trim()).ToArray();
+    }
+
+    // A stored file's size as uploaded, and its entry in a listing under the given name.
+    static string Size(string f)
+    {
+        return _meta.ContainsKey(f) ? _meta[f][2] : new FileInfo(f).Length.ToString();
+    }
+
+    static string Entry(string name, string f, int flag)
+    {
+        return "<File Path=\"" + SecurityElement.Escape(name) + "\" Size=\"" + Size(f) + "\" M_Date=\"" + File.GetLastWriteTime(f).ToFileTime() + "\" Flag=\"" + flag + "\"/>";
+    }
+
+    // The machine's files that were uploaded (described) and are gone from the store, not by Delete/Remove/Rename.
+    static string[] Lost()
+    {
+        return _meta.Keys.Where(f => Named(f) != null && !File.Exists(f)).OrderBy(f => f).ToArray();
     }
 
     static string DataFile(string name)

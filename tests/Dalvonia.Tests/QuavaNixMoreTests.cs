@@ -282,6 +282,8 @@ namespace Dalvonia.Tests
                 Call(form, "ColdStorageCheckListElapsed", null, null);
                 var message = Shown<Dalvonia.Forms.SimpleErrorMessage>(90);
                 Assert.Equal(GHelper.GetResourceString("IDS_ERR_GENERAL", true), _f.Ui(() => message.GetLastData()));
+                // the check goes on past the message (with the shipped Features.xml: a setting it lacks ended the program here)
+                Until(() => (bool)Call(form, "IsColdStorageListTimerRunning"), 10);
                 Assert.False(File.Exists(Path.Combine(target, "cold.txt")));
 
                 // the server is back and has the item ready

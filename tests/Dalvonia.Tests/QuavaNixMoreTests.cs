@@ -322,7 +322,13 @@ namespace Dalvonia.Tests
                     Ctl<TextBox>(form, "txtBoxAlteranteLoc").Text = target;
                     Ctl<CheckBox>(form, "ckbEnableDateRange").Checked = true;
                     Ctl<CheckBox>(form, "ckbRangeFrom").Checked = true;
-                    Ctl<DateTimePicker>(form, "dateTimePickFrom").Value = new DateTime(2024, 1, 1);
+                    DateTimePicker from = Ctl<DateTimePicker>(form, "dateTimePickFrom");
+                    from.Value = new DateTime(2024, 9, 25);
+                    // the whole date shows (the longest day and month names): each part as Mono paints it ends inside the date area
+                    from.Refresh();
+                    Assert.All((object[])Get(from, "part_data"), part => Assert.InRange(((System.Drawing.RectangleF)Get(part, "drawing_rectangle")).Right, 0,
+                        ((System.Drawing.Rectangle)typeof(DateTimePicker).GetProperty("date_area_rect", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(from)).Right));
+                    from.Value = new DateTime(2024, 1, 1);
                     Ctl<Button>(form, "btnRestoreOptionsNext").PerformClick();
                 });
                 Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);

@@ -358,7 +358,7 @@ namespace Dalvonia
             this.ckbRangeFrom.CheckedChanged += new System.EventHandler(this.ckbRangeFrom_CheckedChanged);
             this.panelOptions.Controls.Add(this.ckbRangeFrom);
             this.dateTimePickFrom.Location = new System.Drawing.Point(115, 500);
-            this.dateTimePickFrom.Size = new System.Drawing.Size(160, 24);
+            this.dateTimePickFrom.Size = new System.Drawing.Size(250, 24);
             this.dateTimePickFrom.Name = "dateTimePickFrom";
             this.panelOptions.Controls.Add(this.dateTimePickFrom);
             this.ckbRangeTo.Location = new System.Drawing.Point(315, 500);
@@ -368,7 +368,7 @@ namespace Dalvonia
             this.ckbRangeTo.CheckedChanged += new System.EventHandler(this.ckbRangeTo_CheckedChanged);
             this.panelOptions.Controls.Add(this.ckbRangeTo);
             this.dateTimePickTo.Location = new System.Drawing.Point(370, 500);
-            this.dateTimePickTo.Size = new System.Drawing.Size(160, 24);
+            this.dateTimePickTo.Size = new System.Drawing.Size(250, 24);
             this.dateTimePickTo.Name = "dateTimePickTo";
             this.panelOptions.Controls.Add(this.dateTimePickTo);
             this.ckbMultiThread.Location = new System.Drawing.Point(20, 530);

@@ -306,6 +306,13 @@ namespace Dalvonia.Tests
             Assert.Contains(GHelper.GetResourceString("LBL_RESTORED_TITLE") + " 1/1", menu);
             Assert.Contains(GHelper.GetResourceString("LBL_RESTORE_SIZE_TITLE") + " " + GHelper.SizeFormat(18) + "/" + GHelper.SizeFormat(18), menu);
 
+            // an animation frame left on the tray icon goes back to the normal icon, set from the tray's thread only (two threads
+            // setting it free the same image twice): not while that thread is busy, once it is free
+            var trayIcon = (NotifyIcon)Get(tray, "_trayIcon");
+            var frame = ((System.Drawing.Icon[])Get(tray, "_aAnimateIcons"))[0];
+            Assert.Same(frame, _f.Ui(() => { trayIcon.Icon = frame; Thread.Sleep(1500); return trayIcon.Icon; }));
+            Until(() => _f.Ui(() => trayIcon.Icon) == Get(tray, "_NormalIcon"), 5);
+
             _f.Exit(() => ((ContextMenuStrip)Get(tray, "_trayMenu")).Items.Cast<ToolStripItem>().Last().PerformClick());
             Until(() => tray.IsDisposed && form.IsDisposed, 20);
         }

@@ -116,6 +116,11 @@ namespace QuavaNix
                 return;
             try
             {
+                if (InvokeRequired)
+                {
+                    BeginInvoke(new VoidDelegate(SetNormalState));
+                    return;
+                }
                 StopAnimation();
                 if (_trayIcon.Icon != _NormalIcon)
                 {
@@ -258,6 +263,7 @@ namespace QuavaNix
                 if (_AnimationTimer == null)
                 {
                     _AnimationTimer = new System.Timers.Timer(100);
+                    _AnimationTimer.SynchronizingObject = this;
                     _AnimationTimer.Elapsed += AnimationTimer;
                     _AnimationTimer.Enabled = true;
                 }

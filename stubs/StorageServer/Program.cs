@@ -261,9 +261,11 @@ static class StorageServer
         if (action == "StatusReport" || action.StartsWith("FilesReport"))
             lock (_meta) File.AppendAllText(Path.Combine(_data, action + ".xml"), xml.Replace("\n", "") + "\n");
         string email = Field(doc, "AccountEmail") ?? Field(doc, "Email");
+        string password = Field(doc, "AccountPassWord") ?? Field(doc, "Password");
+        int signup = action.StartsWith("SignupAndActivate") ? Signup(email, password, Field(doc, "AccountToken")) : 0;
+        if (signup != 0) { Reply(ctx, signup, "Signup refused", ""); return; }
         if (email != null)
         {
-            string password = Field(doc, "AccountPassWord") ?? Field(doc, "Password");
             int auth = Check(email, pw => pw == password);
             if (auth != 0) { Reply(ctx, auth, "Authentication failed", ""); return; }
         }
@@ -300,8 +302,9 @@ static class StorageServer
             case "RemoteRestore": // the restore requested through the account: <data>/remoterestore.xml
                 body = DataFile("remoterestore.xml");
                 break;
-            case "GetUserFlags":
-                body = "<Flags>0</Flags><root><BuildNo/><URL/></root>";
+            case "GetUserFlags": // the account's Flags, BuildNo and URL in accounts.xml
+                body = "<Flags>" + (account.GetAttribute("Flags") == "" ? "0" : account.GetAttribute("Flags")) + "</Flags><root><BuildNo>" + SecurityElement.Escape(account.GetAttribute("BuildNo"))
+                    + "</BuildNo><URL>" + SecurityElement.Escape(account.GetAttribute("URL")) + "</URL></root>";
                 break;
             case "ListFiles": case "LMF":
                 {
@@ -439,6 +442,31 @@ static class StorageServer
             machine.SetAttribute("DataURL", "");
             machines.DocumentElement.AppendChild(machine);
             machines.Save(Path.Combine(_data, "machines.xml"));
+        }
+    }
+
+    // SignupAndActivate adds a new account (2035 if the email is used); SignupAndActivateByToken takes only a token that an
+    // account in accounts.xml carries (its Token attribute; 2001 otherwise) and adds the account if missing. A new account
+    // gets the plan of the token's account, or of the first one.
+    static int Signup(string email, string password, string token)
+    {
+        lock (_data)
+        {
+            XmlDocument accounts = new XmlDocument();
+            accounts.Load(Path.Combine(_data, "accounts.xml"));
+            List<XmlElement> all = accounts.SelectNodes("Accounts/Account").Cast<XmlElement>().ToList();
+            XmlElement plan = token == null ? all.FirstOrDefault() : all.FirstOrDefault(a => a.GetAttribute("Token") != "" && a.GetAttribute("Token") == token);
+            bool exists = all.Any(a => a.GetAttribute("Email") == email);
+            if (token == null && exists) return 2035;
+            if (token != null && plan == null) return 2001;
+            if (exists) return 0;
+            XmlElement account = accounts.CreateElement("Account");
+            account.SetAttribute("Email", email);
+            account.SetAttribute("Password", password);
+            account.SetAttribute("Capacity", plan == null ? "0" : plan.GetAttribute("Capacity"));
+            accounts.DocumentElement.AppendChild(account);
+            accounts.Save(Path.Combine(_data, "accounts.xml"));
+            return 0;
         }
     }
 

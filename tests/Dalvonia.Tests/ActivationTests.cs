@@ -80,19 +80,37 @@ namespace Dalvonia.Tests
             return activated ? new[] { true, first.bGetGroupPolicy(), first.bGetUserInfo() } : new[] { false };
         }
 
-        // ActivationManager as the setup window drives it: the account's machines, then activation as a new machine.
-        public int[] ListMachinesThenActivate(string password)
+        // ActivationManager as the setup window makes it; the codes its events give (errors negative).
+        private ActivationManager Manager(List<int> codes)
         {
             Settings settings = Settings.GetInstance();
             settings.LoadFeaturesXML();
             settings.LoadConfigXML(null);
             CoreStaticMembers.ologger = _log = new Logger("DalvoniaCore", new LogSettings(true, LogActionType.Info, Path.Combine(settings._DalvoniaPaths.LogsFolder, "MainLog.txt"), true, true, true));
-            var codes = new List<int>();
             var manager = new ActivationManager();
             manager._actionComplete += (code, values) => codes.Add((int)code);
             manager._actionError += (code, values) => codes.Add(-(int)code);
+            return manager;
+        }
+
+        // ActivationManager as the setup window drives it: the account's machines, then activation as a new machine.
+        public int[] ListMachinesThenActivate(string password)
+        {
+            var codes = new List<int>();
+            var manager = Manager(codes);
             manager.ListMachines("user@example.com", password);
             manager.Activate(new Dictionary<string, string> { { "Email", "user@example.com" }, { "Password", password }, { "ActCode", "" } });
+            return codes.ToArray();
+        }
+
+        // Its sign-up of a new account (SignupAndActivate), or with an account token (SignupAndActivateByToken).
+        public int[] SignUp(string email, string password, string token)
+        {
+            var codes = new List<int>();
+            if (token == null)
+                Manager(codes).Signup(new Dictionary<string, string> { { "Email", email }, { "Password", password }, { "Name", "New" } });
+            else
+                Manager(codes).ActivateWithToken(email, password, token, "", 0, 0);
             return codes.ToArray();
         }
 
@@ -215,6 +233,44 @@ namespace Dalvonia.Tests
             }
         }
 
+        // Sets attributes of user@example.com's entry in the stand-in's accounts.xml.
+        private void Account(params string[] nameValues)
+        {
+            var accounts = new XmlDocument();
+            accounts.Load(Path.Combine(_server.Data, "accounts.xml"));
+            var account = (XmlElement)accounts.SelectSingleNode("Accounts/Account[@Email='user@example.com']");
+            for (int i = 0; i < nameValues.Length; i += 2)
+                account.SetAttribute(nameValues[i], nameValues[i + 1]);
+            accounts.Save(Path.Combine(_server.Data, "accounts.xml"));
+        }
+
+        [Fact]
+        public void ActivationManagerSignsUpANewAccountAndActivatesButNotAnEmailInUse()
+        {
+            using (var install = new ClientInstall(_server.Url, "secret"))
+            {
+                Assert.Equal(new[] { (int)DalvoniaErrorCodes.UsedEmail }, install.Client.SignUp("user@example.com", "other", null));
+
+                Assert.Equal(new[] { (int)DalvoniaErrorCodes.Online_PendingDataSelection }, install.Client.SignUp("new@example.com", "new-secret", null));
+                Assert.Contains("Email=\"new@example.com\" Password=\"new-secret\"", File.ReadAllText(Path.Combine(_server.Data, "accounts.xml")));
+                Assert.Contains("GUID=\"" + install.Client.MachineGUID() + "\"", File.ReadAllText(Path.Combine(_server.Data, "machines.xml")));
+            }
+        }
+
+        [Fact]
+        public void ActivationManagerSignsUpWithAKnownAccountTokenOnly()
+        {
+            Account("Token", "token-1");
+            using (var install = new ClientInstall(_server.Url, "secret"))
+            {
+                // no preset account (onlinesetup.xml): the token's sign-up takes the email and password given
+                File.Delete(Path.Combine(install.Root, "onlinesetup.xml"));
+                Assert.Equal(new[] { (int)DalvoniaErrorCodes.AuthenticationError }, install.Client.SignUp("token@example.com", "token-secret", "token-2"));
+                Assert.Equal(new[] { (int)DalvoniaErrorCodes.Online_PendingDataSelection }, install.Client.SignUp("token@example.com", "token-secret", "token-1"));
+                Assert.Contains("Email=\"token@example.com\" Password=\"token-secret\"", File.ReadAllText(Path.Combine(_server.Data, "accounts.xml")));
+            }
+        }
+
         [Fact]
         public void AccountManagerGetsTheUserFlagsAndTheIsAliveAnswerOfTheActivatedMachine()
         {
@@ -222,8 +278,10 @@ namespace Dalvonia.Tests
             {
                 Assert.True(install.Client.FirstRun()[0]);
 
+                // the account's entry gives the flags and the newer build's number and URL
+                Account("Flags", "33", "BuildNo", "2.1.0.7", "URL", _server.Url + "files/Setup.exe");
                 Dictionary<string, string> flags = install.Client.UserFlags();
-                Assert.Equal("0", flags["Flags"]);
+                Assert.Equal(new[] { "33", "2.1.0.7", _server.Url + "files/Setup.exe" }, new[] { flags["Flags"], flags["BuildNumber"], flags["URL"] });
                 Assert.Equal("True", flags["IsOnce"]);
                 Assert.True(install.Client.IsAlive());
             }

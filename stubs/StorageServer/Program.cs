@@ -123,6 +123,8 @@ static class StorageServer
                         KeepVersion(dest);
                         File.Move(dest + ".part", dest);
                         Described(dest, req.Headers["FileFlags"], req.Headers["FileAttributes"], req.Headers["fileUnCompressedSize"], req.Headers["ModificationDate"]);
+                        if (action == "PutData" && Path.GetFileName(dest) == "ZArchive.zip") // the settings archive: ListMachines gives its URL and key
+                            Machine(req.Headers["MachineGUID"], m => { m.SetAttribute("DataURL", _baseUrl + "files/" + Uri.EscapeUriString(Rel(dest.Substring(_store.Length)))); m.SetAttribute("MachineKey", req.Headers["MachineKey"] ?? "0"); });
                     }
                     Reply(ctx, 0, "", "");
                     return;
@@ -275,8 +277,13 @@ static class StorageServer
         string body = Cold(action, doc);
         switch (body == null ? action : "")
         {
-            case "Activate": case "SignupAndActivate": case "SignupAndActivateByToken": case "GetUserInfo":
-                if (action != "GetUserInfo")
+            case "Activate": case "SignupAndActivate": case "SignupAndActivateByToken": case "MigrateMachine": case "GetUserInfo":
+                // migrating moves the old machine's entry (GUID) to the new GUID, then answers as an activation
+                if (action == "MigrateMachine")
+                {
+                    if (!Machine(Field(doc, "GUID"), m => m.SetAttribute("GUID", Field(doc, "NewGUID")))) { Reply(ctx, 2027, "No such machine", ""); return; }
+                }
+                else if (action != "GetUserInfo")
                     AddMachine(Field(doc, "GUID"), Field(doc, "ComputerName"));
                 body = "<root><User><UsedSpace>" + used + "</UsedSpace><Capacity>" + capacity + "</Capacity><ColdUsedSpace>0</ColdUsedSpace><ColdCapacity>-1</ColdCapacity>"
                     + "<IsAdmin>true</IsAdmin><AllowNonLocalDrives>true</AllowNonLocalDrives><AllowCustomEncryption>true</AllowCustomEncryption></User>"
@@ -305,6 +312,10 @@ static class StorageServer
             case "GetUserFlags": // the account's Flags, BuildNo and URL in accounts.xml
                 body = "<Flags>" + (account.GetAttribute("Flags") == "" ? "0" : account.GetAttribute("Flags")) + "</Flags><root><BuildNo>" + SecurityElement.Escape(account.GetAttribute("BuildNo"))
                     + "</BuildNo><URL>" + SecurityElement.Escape(account.GetAttribute("URL")) + "</URL></root>";
+                break;
+            case "ArchiveMachine": // Status 2 (archived): ListMachines passes over it
+                if (!Machine(Field(doc, "GUID"), m => m.SetAttribute("Status", "2")))
+                { Reply(ctx, 2027, "No such machine", ""); return; }
                 break;
             case "ListFiles": case "LMF":
                 {
@@ -442,6 +453,22 @@ static class StorageServer
             machine.SetAttribute("DataURL", "");
             machines.DocumentElement.AppendChild(machine);
             machines.Save(Path.Combine(_data, "machines.xml"));
+        }
+    }
+
+    // Changes the machine of that GUID in <data>/machines.xml; false if there is none.
+    static bool Machine(string guid, Action<XmlElement> change)
+    {
+        lock (_data)
+        {
+            XmlDocument machines = new XmlDocument();
+            machines.LoadXml(DataFile("machines.xml") == "" ? "<Machines/>" : DataFile("machines.xml"));
+            XmlElement machine = machines.SelectNodes("Machines/Machine").Cast<XmlElement>().FirstOrDefault(m => m.GetAttribute("GUID") == guid);
+            if (machine == null)
+                return false;
+            change(machine);
+            machines.Save(Path.Combine(_data, "machines.xml"));
+            return true;
         }
     }
 

@@ -93,14 +93,19 @@ namespace Dalvonia.Tests
             return Settings.GetInstance().archiveConfig.lastArchiveUploadDate.ToString("o");
         }
 
-        public bool RestoreArchive(string url, string guid)
+        // The new install signs in: the account's machines list this one again (its key, its archive's URL); it brings the archive back.
+        public bool RestoreArchive()
         {
             Settings.GetInstance().LoadFeaturesXML();
+            Settings.GetInstance().LoadConfigXML(null);
             CoreStaticMembers.ologger = new JalteTra.Logger("DalvoniaCore", new JalteTra.LogSettings(true, JalteTra.LogActionType.Info, Path.Combine(Settings.GetInstance()._DalvoniaPaths.LogsFolder, "MainLog.txt"), true, true, true));
-            // After signing in on the new install: the account, and the machine whose archive it brings back.
-            Settings.GetInstance().LoadOnlineSettings("user@example.com", "secret", guid, "test-pc", "", "");
-            var info = new MachineInfo { AccountEmail = "user@example.com", AccountPassWord = "secret", MachineGUID = guid };
-            return new ContinueBackupManager.BackupDataArchiveManager { BackupDataURL = url, MachineInfo = info }.RestoreData();
+            var machine = new Dictionary<string, string>();
+            var activation = new ActivationManager();
+            activation._actionComplete += (code, values) => { if (code == DalvoniaErrorCodes.Online_MachineExists) machine = values; };
+            activation.ListMachines("user@example.com", "secret");
+            Settings.GetInstance().LoadOnlineSettings("user@example.com", "secret", machine["GUID"], "test-pc", "", "");
+            var info = new MachineInfo { AccountEmail = "user@example.com", AccountPassWord = "secret", MachineGUID = machine["GUID"] };
+            return new ContinueBackupManager.BackupDataArchiveManager { BackupDataURL = machine["DataURL"], MachineInfo = info }.RestoreData();
         }
     }
 
@@ -209,8 +214,7 @@ namespace Dalvonia.Tests
                 dashboard.Run();
                 Assert.NotEqual(DateTime.MinValue.ToString("o"), dashboard.UploadArchive());
 
-                string stored = Directory.GetFiles(Path.Combine(_server.Data, "store"), "ZArchive.zip", SearchOption.AllDirectories).Single();
-                Assert.True(fresh.Create<Dashboard>().RestoreArchive(_server.Url + "files/" + stored.Substring(Path.Combine(_server.Data, "store").Length + 1), install.Client.MachineGUID()));
+                Assert.True(fresh.Create<Dashboard>().RestoreArchive());
                 foreach (string file in new[] { "Config.xml", "MachineInfo.xml", "Data.xml", "Policy.xml", "Data/Snapshots.db" })
                     Assert.Equal(File.ReadAllBytes(Path.Combine(install.JobFolder, file)), File.ReadAllBytes(Path.Combine(fresh.JobFolder, file)));
             }

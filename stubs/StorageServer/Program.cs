@@ -266,7 +266,8 @@ static class StorageServer
         string password = Field(doc, "AccountPassWord") ?? Field(doc, "Password");
         int signup = action.StartsWith("SignupAndActivate") ? Signup(email, password, Field(doc, "AccountToken")) : 0;
         if (signup != 0) { Reply(ctx, signup, "Signup refused", ""); return; }
-        if (email != null)
+        // a request that names no account is refused (no such user), but the machine statistics (their account is a Username)
+        if (email != null || action != "SendMachineStatistics")
         {
             int auth = Check(email, pw => pw == password);
             if (auth != 0) { Reply(ctx, auth, "Authentication failed", ""); return; }

@@ -123,6 +123,8 @@ static class StorageServer
                         KeepVersion(dest);
                         File.Move(dest + ".part", dest);
                         Described(dest, req.Headers["FileFlags"], req.Headers["FileAttributes"], req.Headers["fileUnCompressedSize"], req.Headers["ModificationDate"]);
+                        if (action == "PutData" && Path.GetFileName(dest) == "ZArchive.zip") // the settings archive: ListMachines gives its URL and key
+                            Machine(req.Headers["MachineGUID"], m => { m.SetAttribute("DataURL", _baseUrl + "files/" + Uri.EscapeUriString(Rel(dest.Substring(_store.Length)))); m.SetAttribute("MachineKey", req.Headers["MachineKey"] ?? "0"); });
                     }
                     Reply(ctx, 0, "", "");
                     return;
@@ -273,9 +275,12 @@ static class StorageServer
         if (action == "StatusReport" || action.StartsWith("FilesReport"))
             lock (_meta) File.AppendAllText(Path.Combine(_data, action + ".xml"), xml.Replace("\n", "") + "\n");
         string email = Field(doc, "AccountEmail") ?? Field(doc, "Email");
-        if (email != null)
+        string password = Field(doc, "AccountPassWord") ?? Field(doc, "Password");
+        int signup = action.StartsWith("SignupAndActivate") ? Signup(email, password, Field(doc, "AccountToken")) : 0;
+        if (signup != 0) { Reply(ctx, signup, "Signup refused", ""); return; }
+        // a request that names no account is refused (no such user), but the machine statistics (their account is a Username)
+        if (email != null || action != "SendMachineStatistics")
         {
-            string password = Field(doc, "AccountPassWord") ?? Field(doc, "Password");
             int auth = Check(email, pw => pw == password);
             if (auth != 0) { Reply(ctx, auth, "Authentication failed", ""); return; }
         }
@@ -285,8 +290,13 @@ static class StorageServer
         string body = Cold(action, doc);
         switch (body == null ? action : "")
         {
-            case "Activate": case "SignupAndActivate": case "SignupAndActivateByToken": case "GetUserInfo":
-                if (action != "GetUserInfo")
+            case "Activate": case "SignupAndActivate": case "SignupAndActivateByToken": case "MigrateMachine": case "GetUserInfo":
+                // migrating moves the old machine's entry (GUID) to the new GUID, then answers as an activation
+                if (action == "MigrateMachine")
+                {
+                    if (!Machine(Field(doc, "GUID"), m => m.SetAttribute("GUID", Field(doc, "NewGUID")))) { Reply(ctx, 2027, "No such machine", ""); return; }
+                }
+                else if (action != "GetUserInfo")
                     AddMachine(Field(doc, "GUID"), Field(doc, "ComputerName"));
                 body = "<root><User><UsedSpace>" + used + "</UsedSpace><Capacity>" + capacity + "</Capacity><ColdUsedSpace>0</ColdUsedSpace><ColdCapacity>-1</ColdCapacity>"
                     + "<IsAdmin>true</IsAdmin><AllowNonLocalDrives>true</AllowNonLocalDrives><AllowCustomEncryption>true</AllowCustomEncryption></User>"
@@ -312,8 +322,13 @@ static class StorageServer
             case "RemoteRestore": // the restore requested through the account: <data>/remoterestore.xml
                 body = DataFile("remoterestore.xml");
                 break;
-            case "GetUserFlags":
-                body = "<Flags>0</Flags><root><BuildNo/><URL/></root>";
+            case "GetUserFlags": // the account's Flags, BuildNo and URL in accounts.xml
+                body = "<Flags>" + (account.GetAttribute("Flags") == "" ? "0" : account.GetAttribute("Flags")) + "</Flags><root><BuildNo>" + SecurityElement.Escape(account.GetAttribute("BuildNo"))
+                    + "</BuildNo><URL>" + SecurityElement.Escape(account.GetAttribute("URL")) + "</URL></root>";
+                break;
+            case "ArchiveMachine": // Status 2 (archived): ListMachines passes over it
+                if (!Machine(Field(doc, "GUID"), m => m.SetAttribute("Status", "2")))
+                { Reply(ctx, 2027, "No such machine", ""); return; }
                 break;
             case "ListFiles":
                 {
@@ -494,6 +509,47 @@ static class StorageServer
     static string[] Lost()
     {
         return _meta.Keys.Where(f => Named(f) != null && !File.Exists(f)).OrderBy(f => f).ToArray();
+    }
+
+    // Changes the machine of that GUID in <data>/machines.xml; false if there is none.
+    static bool Machine(string guid, Action<XmlElement> change)
+    {
+        lock (_data)
+        {
+            XmlDocument machines = new XmlDocument();
+            machines.LoadXml(DataFile("machines.xml") == "" ? "<Machines/>" : DataFile("machines.xml"));
+            XmlElement machine = machines.SelectNodes("Machines/Machine").Cast<XmlElement>().FirstOrDefault(m => m.GetAttribute("GUID") == guid);
+            if (machine == null)
+                return false;
+            change(machine);
+            machines.Save(Path.Combine(_data, "machines.xml"));
+            return true;
+        }
+    }
+
+    // SignupAndActivate adds a new account (2035 if the email is used); SignupAndActivateByToken takes only a token that an
+    // account in accounts.xml carries (its Token attribute; 2001 otherwise) and adds the account if missing. A new account
+    // gets the plan of the token's account, or of the first one.
+    static int Signup(string email, string password, string token)
+    {
+        lock (_data)
+        {
+            XmlDocument accounts = new XmlDocument();
+            accounts.Load(Path.Combine(_data, "accounts.xml"));
+            List<XmlElement> all = accounts.SelectNodes("Accounts/Account").Cast<XmlElement>().ToList();
+            XmlElement plan = token == null ? all.FirstOrDefault() : all.FirstOrDefault(a => a.GetAttribute("Token") != "" && a.GetAttribute("Token") == token);
+            bool exists = all.Any(a => a.GetAttribute("Email") == email);
+            if (token == null && exists) return 2035;
+            if (token != null && plan == null) return 2001;
+            if (exists) return 0;
+            XmlElement account = accounts.CreateElement("Account");
+            account.SetAttribute("Email", email);
+            account.SetAttribute("Password", password);
+            account.SetAttribute("Capacity", plan == null ? "0" : plan.GetAttribute("Capacity"));
+            accounts.DocumentElement.AppendChild(account);
+            accounts.Save(Path.Combine(_data, "accounts.xml"));
+            return 0;
+        }
     }
 
     static string DataFile(string name)

@@ -425,7 +425,8 @@ static class StorageServer
                         {
                             string rel = Rel(f.Substring(cold.Length));
                             string[] parts = rel.Split('/');
-                            if (!Enumerable.Range(1, parts.Length).Any(n => hashes.Contains(PathHash(string.Join("/", parts, 0, n)))))
+                            // the client asks for the whole cold storage (its top folder ticked) by the id 0
+                            if (!hashes.Contains("0") && !Enumerable.Range(1, parts.Length).Any(n => hashes.Contains(PathHash(string.Join("/", parts, 0, n)))))
                                 continue;
                             ColdItem item = items.FirstOrDefault(i => i.Rel == rel);
                             if (item == null)

@@ -35,9 +35,8 @@ namespace Dalvonia.Tests
             features.Save(Path.Combine(Root, "Features.xml"));
             File.WriteAllText(Path.Combine(Root, "onlinesetup.xml"), "<root><Email>user@example.com</Email><Password>" + password + "</Password><Name>Test</Name></root>");
             // The installed templates the activation copies into the job folder: those that ship beside the engine.
-            foreach (string file in new[] { "SmartSelection.xml", "AutoExclude.xml" })
+            foreach (string file in new[] { "SmartSelection.xml", "AutoExclude.xml", "Rules.xml" })
                 File.Copy(Path.Combine(Programs.Dir, file), Path.Combine(Root, file));
-            File.WriteAllText(Path.Combine(Root, "Rules.xml"), "<Rules/>");
             JobFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Zenmevio", "Dalvonia", "Jobs", guid);
             _domain = AppDomain.CreateDomain("client", null, new AppDomainSetup { ApplicationBase = Root + Path.DirectorySeparatorChar });
             Client = (Client)_domain.CreateInstanceAndUnwrap(typeof(Client).Assembly.FullName, typeof(Client).FullName);

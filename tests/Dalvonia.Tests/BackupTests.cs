@@ -32,14 +32,13 @@ namespace Dalvonia.Tests
             Home = server.Folder();
             Data = server.Folder();
             JobFolder = Programs.JobFolder(Home);
-            foreach (string file in Directory.GetFiles(Programs.Dir, "*.dll").Concat(new[] { "DalvoniaCore.exe", "SmartSelection.xml" }.Select(f => Path.Combine(Programs.Dir, f))))
+            foreach (string file in Directory.GetFiles(Programs.Dir, "*.dll").Concat(new[] { "DalvoniaCore.exe", "SmartSelection.xml", "Rules.xml" }.Select(f => Path.Combine(Programs.Dir, f))))
                 File.Copy(file, Path.Combine(Install, Path.GetFileName(file)));
             var features = new XmlDocument();
             features.Load(Path.Combine(Programs.Dir, "Features.xml"));
             features.SelectSingleNode("Features/Option/Item[@name='ServerPageName']/@value").Value = server.Url;
             features.Save(Path.Combine(Install, "Features.xml"));
             File.WriteAllText(Path.Combine(Install, "onlinesetup.xml"), "<root><Email>user@example.com</Email><Password>secret</Password><Name>Test</Name></root>");
-            File.WriteAllText(Path.Combine(Install, "Rules.xml"), "<Rules/>");
             File.WriteAllText(Path.Combine(server.Data, "policy.xml"), "<Policy><Settings><Compression>1</Compression><GameMode>0</GameMode><AllowPause>1</AllowPause>"
                 + "<AllowHiddenFiles>0</AllowHiddenFiles><AllowBackupMarkers>0</AllowBackupMarkers><AllowBatteryMode>1</AllowBatteryMode><EnableCMInclude>0</EnableCMInclude>"
                 + "<EnableCMExclude>0</EnableCMExclude><RunBackupNow>0</RunBackupNow><ThrottleEnabled>0</ThrottleEnabled><EnableTimedThrottling>0</EnableTimedThrottling>"

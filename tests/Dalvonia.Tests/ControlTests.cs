@@ -66,18 +66,18 @@ namespace Dalvonia.Tests
         private readonly StorageServerFixture _server;
         public ControlTests(StorageServerFixture server) { _server = server; }
 
-        // Eight files of 2 MB that do not compress (the upload takes a few seconds); the engine started with the UI's port,
-        // back once every file is in the upload cache (a file the compressor holds at a pause may miss the resumed upload).
-        private static string[] StartWithFilesInTheCache(Engine engine, UIPeer ui)
+        // Twelve files of 4 MB that do not compress (the upload takes a few seconds); the engine started with the UI's port,
+        // back once every file is in the upload cache, or (bWhileCompressing) as the compressor zips the first.
+        private static string[] StartWithFilesInTheCache(Engine engine, UIPeer ui, bool bWhileCompressing = false)
         {
             var random = new Random(7);
-            string[] files = Enumerable.Range(1, 8).Select(i => engine.Put("docs/f" + i + ".bin",
-                new string(Enumerable.Range(0, 2000000).Select(n => (char)('!' + random.Next(90))).ToArray()))).ToArray();
+            string[] files = Enumerable.Range(1, 12).Select(i => engine.Put("docs/f" + i + ".bin",
+                new string(Enumerable.Range(0, 4000000).Select(n => (char)('!' + random.Next(90))).ToArray()))).ToArray();
             engine.Start(ui.Port);
             ui.Accept();
-            for (int i = 0; i < 360 && !files.All(f => engine.Log.Contains("Copy Succeded : " + f)); i++)
+            for (int i = 0; i < 360 && !bWhileCompressing && !files.All(f => engine.Log.Contains("Copy Succeded : " + f)); i++)
                 Thread.Sleep(250);
-            Assert.True(ui.WaitFor("Progress UploadFile"), ui.Received);
+            Assert.True(ui.WaitFor(bWhileCompressing ? "Progress IN_PROGRESS" : "Progress UploadFile"), ui.Received);
             return files;
         }
 
@@ -100,7 +100,7 @@ namespace Dalvonia.Tests
             using (var engine = new Engine(_server, "docs"))
             using (var ui = new UIPeer())
             {
-                string[] files = StartWithFilesInTheCache(engine, ui);
+                string[] files = StartWithFilesInTheCache(engine, ui, true);
                 Assert.StartsWith("Activated$PolicyApplied$UserInfoSaved$", ui.Received);
 
                 int nSkip = engine.Log.Length;
@@ -110,6 +110,15 @@ namespace Dalvonia.Tests
                 ui.Send("hello$");
                 AssertHeld(engine, files);
 
+                // resumed and paused again as the compressor works: a zip it cancels at a pause is made again after the resume
+                for (int i = 0, nCycle; i < 8; i++)
+                {
+                    nCycle = engine.Log.Length;
+                    ui.Send("resume$");
+                    Assert.True(engine.WaitFor("ResumeCurrentBackup.... BEGIN", nCycle), engine.Log);
+                    ui.Send("pause$");
+                    Assert.True(engine.WaitFor("BackupShceduler :::  Pause.... END", nCycle), engine.Log);
+                }
                 ui.Send("resume$");
                 Assert.True(engine.WaitFor(Engine.Finished, nSkip), engine.Log);
                 Assert.Equal(files.Length, StoredCount(engine, files));

@@ -54,6 +54,7 @@ namespace Dalvonia.BackupManager
             string sReadPath = String.IsNullOrEmpty(file.sVolumeSource) ? file.SourceFileInfo.FullName : file.sVolumeSource;
             string sFilePath = Path.IsPathRooted(sDestinationPath) ? sDestinationPath
                 : Path.Combine(sDestinationFolderPath, bPreserveSourceFileName ? file.SourceFileInfo.Name : sDestinationPath + file.SourceFileInfo.Extension);
+            bool bCancelled = false;
             try
             {
                 if (bCopyOnly)
@@ -71,13 +72,13 @@ namespace Dalvonia.BackupManager
                     zip.SaveProgress += (sender, e) =>
                     {
                         if (bOperationPaused)
-                            e.Cancel = true;
+                            e.Cancel = bCancelled = true;
                         else if (e.EventType == ZipProgressEventType.Saving_EntryBytesRead && e.TotalBytesToTransfer > 0)
                             vReportProgress(file.sOriginalFilePath, e.BytesTransferred * 100.0 / e.TotalBytesToTransfer);
                     };
                     zip.Save(sFilePath);
                 }
-                if (bOperationPaused)
+                if (bCancelled)
                 {
                     bAborted = true;
                     File.Delete(sFilePath);

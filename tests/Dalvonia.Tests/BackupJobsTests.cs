@@ -25,7 +25,8 @@ namespace Dalvonia.Tests
             features.Save(Path.Combine(engine.Install, "Features.xml"));
         }
 
-        // A large file goes up whole with its rdiff signature kept; a changed copy goes up as a small delta; the restore merges them.
+        // A large file goes up whole with its rdiff signature kept; a changed copy goes up as a small delta, and then, left alone,
+        // not again; the restore merges them.
         [Fact]
         public void AChangedLargeFileGoesUpAsASmallDeltaAndRestoresChanged()
         {
@@ -49,6 +50,13 @@ namespace Dalvonia.Tests
                 Assert.True(engine.WaitFor(Engine.Finished, nSkip), engine.Log);
                 engine.Stop();
                 Assert.True(new FileInfo(engine.Stored(pst) + ".zxd").Length < 100000);
+
+                // left alone, it is not sent again
+                nSkip = engine.Log.Length;
+                engine.Start();
+                Assert.True(engine.WaitFor(Engine.Finished, nSkip), engine.Log);
+                engine.Stop();
+                Assert.DoesNotContain("Adding item to DB", engine.Log.Substring(nSkip));
 
                 File.Delete(pst);
                 new RestoreTests(_server).Restore(new Dictionary<string, bool> { [RestoreTests.Remote(pst)] = false }, w => w.Options.RL = RestoreOptions.RestoreLocation.RL_ORIGINAL);

@@ -567,7 +567,7 @@ namespace Dalvonia.BackupManager
                 else
                     if (CoreStaticMembers.oVersioningManager != null)
                     {
-                        CoreStaticMembers.oVersioningManager.AddItem(srcFilePath, DateTime.FromFileTimeUtc(filesName[i].lModificationDate), filesName[i].lFileSize, filesName[i].nFileFlags);
+                        CoreStaticMembers.oVersioningManager.AddItem(srcFilePath, DateTime.FromFileTimeUtc(filesName[i].lModificationDate), File.Exists(srcFilePath) ? new FileInfo(srcFilePath).Length : filesName[i].lFileSize, filesName[i].nFileFlags);
                         try
                         {
                             oDeDupTempLimitSemaphore.Release();

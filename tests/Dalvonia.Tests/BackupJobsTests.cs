@@ -134,26 +134,30 @@ namespace Dalvonia.Tests
             }
         }
 
-        // With streaming on and pictures in the stream rules, a backed-up picture has its small and large thumbnails on the stand-in.
+        // With streaming on and pictures in the stream rules, each backed-up picture has its small and large thumbnails on the
+        // stand-in, and they leave the thumbnails cache.
         [Fact]
         public void ABackedUpPictureHasItsThumbnailsOnTheStandIn()
         {
             using (var engine = new Engine(_server, "pics"))
             {
                 AppConfig(engine, "EnableStream", "1");
-                File.WriteAllText(Path.Combine(engine.Install, "Rules.xml"), "<Rulesxml><Root><StreamRules><Images>.png</Images></StreamRules></Root></Rulesxml>");
-                string picture = Path.Combine(engine.Data, "pics", "photo.png");
+                File.WriteAllText(Path.Combine(engine.Install, "Rules.xml"), "<Rulesxml><Root><StreamRules><Images>.png;.jpg</Images></StreamRules></Root></Rulesxml>");
+                string picture = Path.Combine(engine.Data, "pics", "photo.png"), second = Path.Combine(engine.Data, "pics", "second.jpg");
                 Directory.CreateDirectory(Path.GetDirectoryName(picture));
                 using (var bitmap = new System.Drawing.Bitmap(1600, 1200))
                     bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
+                using (var bitmap = new System.Drawing.Bitmap(1200, 1600))
+                    bitmap.Save(second, System.Drawing.Imaging.ImageFormat.Jpeg);
                 engine.Start();
                 Assert.True(engine.WaitFor(Engine.Finished), engine.Log);
                 engine.Stop();
 
                 string[] stored = Directory.GetFiles(Path.Combine(_server.Data, "store"), "*", SearchOption.AllDirectories);
                 Assert.True(File.Exists(engine.Stored(picture)));
-                Assert.Single(stored, f => f.EndsWith(".Sgsthumb"));
-                Assert.Single(stored, f => f.EndsWith(".Lgsthumb"));
+                Assert.Equal(2, stored.Count(f => f.EndsWith(".Sgsthumb")));
+                Assert.Equal(2, stored.Count(f => f.EndsWith(".Lgsthumb")));
+                Assert.Empty(Directory.GetFiles(Path.Combine(engine.JobFolder, "Data", "ThumbsCache")));
             }
         }
     }

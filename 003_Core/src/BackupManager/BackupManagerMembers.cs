@@ -63,8 +63,7 @@ namespace Dalvonia.BackupManager
 
         private void vUploadThumbs()
         {
-            if (oThumbsUploadOnlineHandler == null)
-                oThumbsUploadOnlineHandler = new Upload(true);
+            oThumbsUploadOnlineHandler = new Upload(true);
             oThumbsUploadOnlineHandler.vSendOnlineHandlerRequest(new MachineInfo());
         }
 

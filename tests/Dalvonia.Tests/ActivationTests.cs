@@ -111,6 +111,15 @@ namespace Dalvonia.Tests
             return saved._OnlineSettings.TotalSpaceMachine;
         }
 
+        // The account's registration (trial) end date as UserInfo.xml keeps it.
+        public DateTime SavedRegistrationEndDate()
+        {
+            Settings saved = Settings.CreateNewInstance();
+            saved.LoadFeaturesXML();
+            saved.LoadUserInfo();
+            return saved._OnlineSettings.registrationEndDate;
+        }
+
         public Settings.ActivationState State()
         {
             Settings.GetInstance().LoadState();
@@ -179,6 +188,8 @@ namespace Dalvonia.Tests
                 Assert.Contains("<BackupInterval>240</BackupInterval>", File.ReadAllText(Path.Combine(install.JobFolder, "Config.xml")));
 
                 Assert.Equal(5368709120UL, install.Client.SavedMachineCapacity());
+                // the stand-in's trial ends in 30 days
+                Assert.InRange(install.Client.SavedRegistrationEndDate(), DateTime.UtcNow.AddDays(29), DateTime.UtcNow.AddDays(31));
             }
         }
 

@@ -165,6 +165,8 @@ namespace Dalvonia.FirstRunHandler
             online.planType = (OnlineSettings.PlanType)int.Parse(root.SelectSingleNode("Plan/Type").InnerText);
             online.TotalSpaceAccount = UInt64.Parse(root.SelectSingleNode("Plan/Capacity").InnerText);
             online.UsedSpaceAccount = UInt64.Parse(root.SelectSingleNode("Account/UsedSpace").InnerText);
+            XmlNode regEndDateNode = root.SelectSingleNode("Account/RegEndDate");
+            online.registrationEndDate = (regEndDateNode != null) ? DateTime.FromFileTimeUtc(Convert.ToInt64(regEndDateNode.InnerText)) : DateTime.MaxValue;
             online.UsedSpaceMachine = UInt64.Parse(root.SelectSingleNode("Machines/Machine/UsedSpace").InnerText);
             online.TotalSpaceMachine = UInt64.Parse(root.SelectSingleNode("Machines/Machine/Capacity").InnerText);
             _settingsObj.SaveUserInfo();

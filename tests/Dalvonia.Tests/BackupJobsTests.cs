@@ -25,7 +25,8 @@ namespace Dalvonia.Tests
             features.Save(Path.Combine(engine.Install, "Features.xml"));
         }
 
-        // A large file goes up whole with its rdiff signature kept; a changed copy goes up as a small delta; the restore merges them.
+        // A large file goes up whole with its rdiff signature kept; a changed copy goes up as a small delta, and then, left alone,
+        // not again; the restore merges them.
         [Fact]
         public void AChangedLargeFileGoesUpAsASmallDeltaAndRestoresChanged()
         {
@@ -49,6 +50,13 @@ namespace Dalvonia.Tests
                 Assert.True(engine.WaitFor(Engine.Finished, nSkip), engine.Log);
                 engine.Stop();
                 Assert.True(new FileInfo(engine.Stored(pst) + ".zxd").Length < 100000);
+
+                // left alone, it is not sent again
+                nSkip = engine.Log.Length;
+                engine.Start();
+                Assert.True(engine.WaitFor(Engine.Finished, nSkip), engine.Log);
+                engine.Stop();
+                Assert.DoesNotContain("Adding item to DB", engine.Log.Substring(nSkip));
 
                 File.Delete(pst);
                 new RestoreTests(_server).Restore(new Dictionary<string, bool> { [RestoreTests.Remote(pst)] = false }, w => w.Options.RL = RestoreOptions.RestoreLocation.RL_ORIGINAL);
@@ -126,26 +134,30 @@ namespace Dalvonia.Tests
             }
         }
 
-        // With streaming on and pictures in the stream rules, a backed-up picture has its small and large thumbnails on the stand-in.
+        // With streaming on and pictures in the stream rules, each backed-up picture has its small and large thumbnails on the
+        // stand-in, and they leave the thumbnails cache.
         [Fact]
         public void ABackedUpPictureHasItsThumbnailsOnTheStandIn()
         {
             using (var engine = new Engine(_server, "pics"))
             {
                 AppConfig(engine, "EnableStream", "1");
-                File.WriteAllText(Path.Combine(engine.Install, "Rules.xml"), "<Rulesxml><Root><StreamRules><Images>.png</Images></StreamRules></Root></Rulesxml>");
-                string picture = Path.Combine(engine.Data, "pics", "photo.png");
+                File.WriteAllText(Path.Combine(engine.Install, "Rules.xml"), "<Rulesxml><Root><StreamRules><Images>.png;.jpg</Images></StreamRules></Root></Rulesxml>");
+                string picture = Path.Combine(engine.Data, "pics", "photo.png"), second = Path.Combine(engine.Data, "pics", "second.jpg");
                 Directory.CreateDirectory(Path.GetDirectoryName(picture));
                 using (var bitmap = new System.Drawing.Bitmap(1600, 1200))
                     bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
+                using (var bitmap = new System.Drawing.Bitmap(1200, 1600))
+                    bitmap.Save(second, System.Drawing.Imaging.ImageFormat.Jpeg);
                 engine.Start();
                 Assert.True(engine.WaitFor(Engine.Finished), engine.Log);
                 engine.Stop();
 
                 string[] stored = Directory.GetFiles(Path.Combine(_server.Data, "store"), "*", SearchOption.AllDirectories);
                 Assert.True(File.Exists(engine.Stored(picture)));
-                Assert.Single(stored, f => f.EndsWith(".Sgsthumb"));
-                Assert.Single(stored, f => f.EndsWith(".Lgsthumb"));
+                Assert.Equal(2, stored.Count(f => f.EndsWith(".Sgsthumb")));
+                Assert.Equal(2, stored.Count(f => f.EndsWith(".Lgsthumb")));
+                Assert.Empty(Directory.GetFiles(Path.Combine(engine.JobFolder, "Data", "ThumbsCache")));
             }
         }
     }

@@ -53,6 +53,25 @@ namespace Dalvonia.Tests
             lock (Lines) return Lines.ToArray();
         }
 
+        // "Remove from backup" of a file and a folder once a run found nothing new; back when the stand-in holds none of them.
+        public void Remove(string file, string folder, string[] stored)
+        {
+            Settings.GetInstance().LoadFeaturesXML();
+            Settings.GetInstance().LoadConfigXML(null);
+            var backup = new DalvoniaBackupManager();
+            new AccountManager().GetPolicy();
+            var done = new ManualResetEvent(false);
+            backup._actionComplete += (code, values) => done.Set();
+            backup._actionProgress += (code, values) => { };
+            backup._actionError += (code, values) => { };
+            backup.vStartBackup(ScanType.None);
+            done.WaitOne(TimeSpan.FromMinutes(2));
+            backup.RemoveItems(new Dictionary<string, Dalvonia.Scheduler.ItemType> { { file, Dalvonia.Scheduler.ItemType.TypeFile }, { folder, Dalvonia.Scheduler.ItemType.TypeFolder } });
+            for (int i = 0; i < 300 && stored.Any(File.Exists); i++)
+                Thread.Sleep(100);
+            backup.vAbortbackup();
+        }
+
         // Seeding to a drive: the dashboard enables CES to a drive and starts the backup (which starts the CES job), then
         // stops the job; the files on the drive, and whether the job ended.
         public string[] Seed(string drive)
@@ -189,6 +208,36 @@ namespace Dalvonia.Tests
                 Assert.Contains(lines, l => l.StartsWith("status: Protected, pending 0"));
                 Assert.DoesNotContain(lines, l => l.StartsWith("pending: "));
                 Assert.Equal("stopped: Aborted", lines.Last());
+            }
+        }
+
+        // On an install whose policy keeps hybrid copies, removing a file and a folder from the backup takes their hybrid copies
+        // and what the stand-in holds, not the files themselves.
+        [Fact]
+        public void RemovingItemsFromTheBackupRemovesTheirCopiesAndKeepsTheFiles()
+        {
+            string policy = Path.Combine(_server.Data, "policy.xml"), shared = File.ReadAllText(policy), data = _server.Folder(), hybrid = _server.Folder();
+            string[] files = { "keep/x.txt", "drop/y.txt", "drop/z.txt" };
+            foreach (string file in files)
+            {
+                Directory.CreateDirectory(Path.Combine(data, Path.GetDirectoryName(file)));
+                File.WriteAllText(Path.Combine(data, file), file);
+            }
+            File.WriteAllText(policy, shared.Replace("<Settings>", "<Settings><EnableHybrid>1</EnableHybrid><HybridPath>" + hybrid + "</HybridPath>").Replace(_data, data));
+            using (var install = new ClientInstall(_server.Url, "secret"))
+            {
+                install.Client.FirstRun();
+                File.WriteAllText(policy, shared);
+                var dashboard = install.Create<Dashboard>();
+                dashboard.Run();
+                string[] stored = files.Select(f => Path.Combine(_server.Data, "store", "0", data.TrimStart('/'), f)).ToArray();
+                Assert.All(stored, f => Assert.True(File.Exists(f)));
+                Assert.Equal(3, files.Sum(f => Directory.GetFiles(hybrid, Path.GetFileName(f) + ".zip", SearchOption.AllDirectories).Length));
+
+                dashboard.Remove(Path.Combine(data, files[0]), Path.Combine(data, "drop"), stored);
+                Assert.Equal(files, files.Select(f => File.ReadAllText(Path.Combine(data, f))));
+                Assert.Empty(files.SelectMany(f => Directory.GetFiles(hybrid, Path.GetFileName(f) + ".zip", SearchOption.AllDirectories)));
+                Assert.DoesNotContain(stored, File.Exists);
             }
         }
 

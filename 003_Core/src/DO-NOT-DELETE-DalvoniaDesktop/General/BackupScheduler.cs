@@ -388,7 +388,7 @@ namespace Dalvonia.Scheduler
                         {
                             string sDrivePathReplaced = sPath.Replace(":", "");
 
-                            string localFullLocation = Path.Combine(oSettings._Configurations.HybridBackupFolder, sDrivePathReplaced);
+                            string localFullLocation = Path.Combine(oSettings._Configurations.HybridBackupFolder, sDrivePathReplaced.TrimStart('\\', '/'));
                             if (!File.Exists(localFullLocation))
                             {
                                 localFullLocation += ".zip";
@@ -443,7 +443,7 @@ namespace Dalvonia.Scheduler
                         {
                             string sDrivePathReplaced = sPathPlusBS.Replace(":", "");
 
-                            string localFullLocation = Path.Combine(oSettings._Configurations.HybridBackupFolder, sDrivePathReplaced);
+                            string localFullLocation = Path.Combine(oSettings._Configurations.HybridBackupFolder, sDrivePathReplaced.TrimStart('\\', '/'));
 
                             try
                             {

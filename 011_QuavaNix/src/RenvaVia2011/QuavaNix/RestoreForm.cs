@@ -645,8 +645,6 @@ namespace Dalvonia
                             break;
                         }
                     }
-                    else //another failure is final: the restore ends with it
-                        break;
                     populateForm.StartPopulating(bIsForce);
                     populateForm.Failed = false;
                 }

@@ -2,6 +2,8 @@
 // One URL, POST, the operation in the Action header; always HTTP 200 with errorCode and errorMessage headers.
 // Stored files live under <data>/store/<destination>; they are served as download links at /files/<destination>.
 // Accounts, machines and the policy come from <data>/accounts.xml, machines.xml and policy.xml; a machine's encryption setting is kept in encryption.xml.
+// What each upload said of a stored file and the older versions kept in <data>/versions/ are listed in <data>/files.txt, read at start;
+// pictures' thumbnails are kept apart from the machine's files, in <data>/thumbs/.
 //   mono StorageServer.exe <port> <data folder>
 using System;
 using System.Collections.Generic;
@@ -22,6 +24,7 @@ static class StorageServer
         _data = Path.GetFullPath(args[1]);
         _store = Path.Combine(_data, "store");
         Directory.CreateDirectory(_store);
+        Load();
         _baseUrl = "http://127.0.0.1:" + args[0] + "/";
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add(_baseUrl);
@@ -55,6 +58,8 @@ static class StorageServer
     // Destinations arrive with / or \ and may carry a drive colon; stored relative to the store folder.
     static string Rel(string path) { return path.Replace('\\', '/').Replace(":", "").TrimStart('/'); }
     static string Stored(string path) { return Path.Combine(_store, Rel(path)); }
+    // A picture's thumbnail, kept apart from the machine's files.
+    static string Thumb(string path) { return Path.Combine(_data, "thumbs", Rel(path)); }
     // A block-level delta (flag BlockLevel 64 without BlockSource 1024) is kept beside its base as <path>.zxd, listed under the path.
     static string Stored(string path, string flags) { return Stored(path) + ((long.Parse(flags ?? "0") & 1088) == 64 ? ".zxd" : ""); }
 
@@ -111,7 +116,8 @@ static class StorageServer
         {
             case "PutChunkedFile": case "PutCSEFile": case "PutData":
                 {
-                    string dest = Stored(Encoding.UTF8.GetString(Convert.FromBase64String(req.Headers["fileName"])), req.Headers["FileFlags"]);
+                    string name = Encoding.UTF8.GetString(Convert.FromBase64String(req.Headers["fileName"]));
+                    string dest = req.Headers["IsThumbnail"] == "True" ? Thumb(name) : Stored(name, req.Headers["FileFlags"]);
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     using (FileStream fs = new FileStream(dest + ".part", FileMode.OpenOrCreate, FileAccess.Write))
                     {
@@ -137,7 +143,7 @@ static class StorageServer
                     StringBuilder result = new StringBuilder("<Files>");
                     foreach (XmlNode file in doc.SelectNodes("Files/File"))
                     {
-                        string dest = Stored(file["fileDestination"].InnerText, file["nFileFlags"].InnerText);
+                        string dest = action == "UploadThumbs" ? Thumb(file["fileDestination"].InnerText) : Stored(file["fileDestination"].InnerText, file["nFileFlags"].InnerText);
                         Directory.CreateDirectory(Path.GetDirectoryName(dest));
                         KeepVersion(dest);
                         using (FileStream fs = new FileStream(dest, FileMode.Create))
@@ -165,11 +171,18 @@ static class StorageServer
                         }
                         else
                         {
+                            // by the stored destination, or by the source path (the machine's file in slot 0, or every file of a folder)
                             string stored = Path.GetFullPath(ByPathHash(file.InnerText) ?? Stored(file.InnerText));
-                            File.Delete(stored);
-                            _meta.TryRemove(stored, out meta);
+                            if (!File.Exists(stored) && !Directory.Exists(stored))
+                                stored = Path.GetFullPath(Stored("0/" + Rel(file.InnerText)));
+                            foreach (string f in Directory.Exists(stored) ? Directory.GetFiles(stored, "*", SearchOption.AllDirectories) : new[] { stored })
+                            {
+                                File.Delete(f);
+                                _meta.TryRemove(f, out meta);
+                            }
                         }
                     }
+                    Save();
                     Reply(ctx, 0, "", "");
                     return;
                 }
@@ -210,6 +223,24 @@ static class StorageServer
         _meta[dest] = new[] { flags ?? "0", attributes ?? "0", string.IsNullOrEmpty(size) || size == "0" ? new FileInfo(dest).Length.ToString() : size };
         if (long.Parse(mdate ?? "0") > 0)
             File.SetLastWriteTimeUtc(dest, DateTime.FromFileTimeUtc(long.Parse(mdate)));
+        Save();
+    }
+
+    // <data>/files.txt, a line each: "M <path> <flags> <attributes> <size>" or "V <kept path> <path>", paths under the data folder, tab-separated.
+    static void Save()
+    {
+        lock (_versions)
+            File.WriteAllLines(Path.Combine(_data, "files.txt"), _meta.Select(m => "M\t" + m.Key.Substring(_data.Length + 1) + "\t" + string.Join("\t", m.Value))
+                .Concat(_versions.Select(v => "V\t" + v.Key.Substring(_data.Length + 1) + "\t" + v.Value.Substring(_data.Length + 1))));
+    }
+
+    static void Load()
+    {
+        foreach (string[] line in DataFile("files.txt").Split('\n').Select(l => l.Split('\t')))
+            if (line[0] == "M")
+                _meta[Path.Combine(_data, line[1])] = line.Skip(2).ToArray();
+            else if (line[0] == "V")
+                _versions[Path.Combine(_data, line[1])] = Path.Combine(_data, line[2]);
     }
 
     static void KeepVersion(string dest)
@@ -223,6 +254,12 @@ static class StorageServer
         _versions[kept] = dest;
         if (_meta.ContainsKey(dest))
             _meta[kept] = _meta[dest];
+    }
+
+    // A stored file's older versions by date, then the file itself.
+    static IEnumerable<string> Versions(string f)
+    {
+        return _versions.Where(v => v.Value == f).Select(v => v.Key).OrderBy(File.GetLastWriteTimeUtc).Concat(new[] { f });
     }
 
     // The engine purges a deleted file by the id of its source path ('\' as '/', no ':'; its destination is 0/ and that
@@ -362,25 +399,29 @@ static class StorageServer
                     string[] meta;
                     foreach (string f in Lost())
                         _meta.TryRemove(f, out meta);
+                    Save();
                     break;
                 }
             case "ListFileVersions": // the older versions the stand-in keeps, then the current one
                 {
                     string hash = Field(doc, "FILE_HASH");
                     string f = StoredFiles().FirstOrDefault(s => Named(s) != null && PathHash(Named(s)) == hash);
-                    IEnumerable<string> versions = f == null ? new string[0] : _versions.Where(v => v.Value == f).Select(v => v.Key).OrderBy(File.GetLastWriteTimeUtc).Concat(new[] { f });
+                    IEnumerable<string> versions = f == null ? new string[0] : Versions(f);
                     body = "<Versions>" + string.Concat(versions.Select((v, i) => "<Version Size=\"" + Size(v) + "\" V_Number=\"" + (i + 1) + "\" M_Date=\"" + File.GetLastWriteTime(v).ToFileTime() + "\"/>")) + "</Versions>";
                     break;
                 }
             case "Download": case "DownloadRange": case "DownloadCold": case "DownloadRangeCold":
                 {
                     HashSet<string> hashes = new HashSet<string>(doc.SelectNodes("Root/Settings/Files/File").Cast<XmlNode>().Select(n => n.InnerText.Trim()));
+                    string number = Field(doc, "V_Number");
                     StringBuilder sb = new StringBuilder("<Files IsThereMore=\"false\">");
                     // the machine's files (and for a date range their older versions too), named without the slot
-                    foreach (string f in StoredFiles().Concat(action.Contains("Range") ? _versions.Keys : Enumerable.Empty<string>()))
+                    foreach (string current in StoredFiles().Concat(action.Contains("Range") ? _versions.Keys : Enumerable.Empty<string>()))
                     {
-                        string stored = _versions.ContainsKey(f) ? _versions[f] : f, rel = Named(stored);
-                        if (rel == null)
+                        string stored = _versions.ContainsKey(current) ? _versions[current] : current, rel = Named(stored);
+                        // a version restore: the version V_Number names, numbered as ListFileVersions numbers them
+                        string f = number == null ? current : Versions(current).ElementAtOrDefault(int.Parse(number) - 1);
+                        if (rel == null || f == null)
                             continue;
                         rel = rel.EndsWith(".zxd") ? rel.Substring(0, rel.Length - 4) : rel;
                         string[] parts = rel.Split('/');

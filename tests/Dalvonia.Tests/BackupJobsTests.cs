@@ -153,7 +153,9 @@ namespace Dalvonia.Tests
                 Assert.True(engine.WaitFor(Engine.Finished), engine.Log);
                 engine.Stop();
 
-                string[] stored = Directory.GetFiles(Path.Combine(_server.Data, "store"), "*", SearchOption.AllDirectories);
+                // kept apart from the machine's files, which the restore program browses
+                string[] stored = Directory.GetFiles(Path.Combine(_server.Data, "thumbs"), "*", SearchOption.AllDirectories);
+                Assert.DoesNotContain(Directory.GetFiles(Path.Combine(_server.Data, "store"), "*", SearchOption.AllDirectories), f => f.Contains("ThumbsCache"));
                 Assert.True(File.Exists(engine.Stored(picture)));
                 Assert.Equal(2, stored.Count(f => f.EndsWith(".Sgsthumb")));
                 Assert.Equal(2, stored.Count(f => f.EndsWith(".Lgsthumb")));

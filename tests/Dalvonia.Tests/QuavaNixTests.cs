@@ -19,7 +19,7 @@ namespace Dalvonia.Tests
     public class QuavaNixFixture : IDisposable
     {
         public readonly string Home = Programs.NewHome(), Data, Url;
-        private readonly Process _server;
+        private Process _server;
         private Control _invoker;
         private volatile int _runs;
 
@@ -37,7 +37,7 @@ namespace Dalvonia.Tests
             File.WriteAllText(Path.Combine(Data, "deleted.txt"), "home/docs/gone.txt\n");
 
             int port = FreePort();
-            _server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Programs.Dir, "StorageServer.exe") + "\" " + port + " \"" + Data + "\"") { UseShellExecute = false });
+            StartServer(port);
             Url = "http://127.0.0.1:" + port + "/";
             int display = 100 + port % 400;
             // WinForms keeps the display open until this process ends (it dies if the display goes first): a watcher ends it then
@@ -55,6 +55,10 @@ namespace Dalvonia.Tests
             CoreStaticMembers.ologger = new JalteTra.Logger("QuavaNixTests", CoreStaticMembers.oSettings.logSettings);
             RestoreTests.Upload(Url, Directory.CreateDirectory(Path.Combine(Home, "cache")).FullName, Directory.CreateDirectory(Path.Combine(Home, "temp")).FullName, null,
                 new[] { "a.txt", "b.txt", "gone.txt", "sub/c.txt" }.ToDictionary(f => Path.Combine(Home, "src", f), f => "home/docs/" + f));
+            // the stand-in stops and starts again between the backup and its restores, as a user's does
+            _server.Kill();
+            _server.WaitForExit();
+            StartServer(port);
 
             StartUi();
         }
@@ -75,6 +79,12 @@ namespace Dalvonia.Tests
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             ready.WaitOne();
+        }
+
+        private void StartServer(int port)
+        {
+            _server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Programs.Dir, "StorageServer.exe") + "\" " + port + " \"" + Data + "\"") { UseShellExecute = false });
+            QuavaNixTests.Until(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 20);
         }
 
         private void Put(string rel, string text) => File.WriteAllText(Path.Combine(Home, "src", rel), text);
@@ -244,9 +254,11 @@ namespace Dalvonia.Tests
             }
         }
 
-        // Checks the named items of docs, restores them to target (always replace) and waits for the finish page.
-        private void Restore(RestoreForm form, string target, params string[] names)
+        // Checks the named items of docs, restores them to target (always replace) with the server out of reach for 5 s from
+        // Next, and waits for the finish page; true if the restore waited for the server meanwhile.
+        private bool Restore(RestoreForm form, string target, params string[] names)
         {
+            string offline = Path.Combine(_f.Data, "offline.txt");
             Open(form, "home", "docs");
             Open(form, "docs", "a.txt");
             _f.Ui(() =>
@@ -258,10 +270,14 @@ namespace Dalvonia.Tests
                 Ctl<TextBox>(form, "txtBoxAlteranteLoc").Text = target;
                 Ctl<Button>(form, "btnRestoreOptionExpand").PerformClick();
                 Ctl<RadioButton>(form, "rbAlwaysReplace").Checked = true;
+                File.WriteAllText(offline, "");
                 Ctl<Button>(form, "btnRestoreOptionsNext").PerformClick();
             });
-            Assert.Equal(RestoreForm.Pages.PageProgress, Page(form));
+            Thread.Sleep(5000);
+            bool waited = Page(form) == RestoreForm.Pages.PageProgress;
+            File.Delete(offline);
             Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
+            return waited;
         }
 
         [Fact]
@@ -273,7 +289,7 @@ namespace Dalvonia.Tests
             RestoreForm form = SignedIn();
             try
             {
-                Restore(form, target, "a.txt", "b.txt", "sub");
+                Assert.True(Restore(form, target, "a.txt", "b.txt", "sub"));
 
                 // the checked items land in the alternate folder, the folder with its contents
                 Assert.Equal("alpha file", File.ReadAllText(Path.Combine(target, "a.txt")));

@@ -253,6 +253,11 @@ namespace Dalvonia.Tests
             });
 
             Assert.Equal("first draft", File.ReadAllText(file));
+
+            // the account's version restore (V_Number): the version that ListVersions numbers 1
+            File.Delete(file);
+            Restore(new Dictionary<string, bool> { [Remote(file)] = false }, w => { w.IsVersionRestore = true; w.FileVersion = 1; });
+            Assert.Equal("first draft", File.ReadAllText(file));
         }
 
         [Fact]

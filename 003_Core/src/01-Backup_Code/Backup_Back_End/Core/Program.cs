@@ -129,7 +129,11 @@ namespace Dalvonia
                 ActionType enumActionType;
                 lock (qIncommingUIEvents)
                 {
+                    if (qIncommingUIEvents.Count == 0)
+                        continue;
                     enumActionType = qIncommingUIEvents.Dequeue();
+                    if (qIncommingUIEvents.Count > 0)
+                        SocketMessageRecieved.Set();
                 }
                 switch (enumActionType)
                 {

@@ -24,11 +24,11 @@ namespace Dalvonia.WifiManager
             {
                 return;
             }
-            strOriginalSSIDs = strOriginalSSIDs.Replace(" ", "");
+            strOriginalSSIDs = strOriginalSSIDs.Trim();
             strOriginalSSIDs = strOriginalSSIDs.Replace(",", ";");
             string[] strsplitSSIDs = strOriginalSSIDs.Split(new char[] { ';' });
 
-            _ssids.AddRange(strsplitSSIDs);
+            _ssids.AddRange(Array.ConvertAll(strsplitSSIDs, s => s.Trim()));
 
         }
 

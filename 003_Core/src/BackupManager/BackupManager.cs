@@ -140,6 +140,11 @@ namespace Dalvonia.BackupManager
                     if (oSettings._Configurations.LimitHybridBackupSize)
                     {
                         maxHybridSize = (UInt64)oSettings._Configurations.HybridSizeinGB * 1073741824ul;
+                        if (maxHybridSize < currentFileSize)
+                        {
+                            CoreStaticMembers.ologger.LogError(@"The file will not fit the hybrid size even if we deleted all files");
+                            return false;
+                        }
                     }
 
                     string usMinSizeToPurge = (string)oSettings.GetValue("Hybrid:MinimumSizeToPurgeGB", Settings.SettingsType.Default);
@@ -200,6 +205,7 @@ namespace Dalvonia.BackupManager
                                 {
                                     totalHybridSize -= fileData.FileSize;
                                     totalPurgedFilesSize += fileData.FileSize;
+                                    totalDriveSize += fileData.FileSize;
                                 }
 
                                 if (oSettings._Configurations.LimitHybridBackupSize)

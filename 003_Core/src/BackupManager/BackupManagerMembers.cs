@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Xml;
 using LanreNor;
 using Dalvonia.CommonTypes;
@@ -273,9 +274,17 @@ namespace Dalvonia.BackupManager
             return sPath.StartsWith(@"\\") || sPath.StartsWith("//");
         }
 
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool GetDiskFreeSpaceEx(string lpDirectoryName, out ulong lpFreeBytesAvailable, out ulong lpTotalNumberOfBytes, out ulong lpTotalNumberOfFreeBytes);
+
         public static UInt64 GetFreeSpaceFromPath(string sPath)
         {
-            return (UInt64)new DriveInfo(Path.GetPathRoot(Path.GetFullPath(sPath))).AvailableFreeSpace;
+            string sRoot = Path.GetPathRoot(Path.GetFullPath(sPath));
+            ulong ulFree, ulTotal, ulTotalFree;
+            if (PathIsUNC(sRoot) && GetDiskFreeSpaceEx(sRoot.TrimEnd('\\', '/') + "\\", out ulFree, out ulTotal, out ulTotalFree))
+                return ulFree;
+            return (UInt64)new DriveInfo(sRoot).AvailableFreeSpace;
         }
     }
 }

@@ -217,7 +217,7 @@ namespace Dalvonia
 
                     if (machineNodes != null)
                     {
-                        DateTime oldestActivity = DateTime.MinValue;
+                        DateTime oldestActivity = DateTime.MaxValue;
                         for (int i = machineNodes.Count - 1; i >= 0; i--)
                         {
                             XmlNode machineNode = machineNodes[i];
@@ -249,7 +249,7 @@ namespace Dalvonia
                             bool isOlder = false;
                             try
                             {
-                                DateTime lastActivity = DateTime.FromFileTime(Convert.ToInt64(lastActivityNode));
+                                DateTime lastActivity = DateTime.FromFileTime(Convert.ToInt64(lastActivityNode.InnerText));
                                 if (lastActivity < oldestActivity)
                                 {
                                     isOlder = true;
@@ -438,7 +438,7 @@ namespace Dalvonia
             ActivationgObj.OnlineHandlerActionProgressEvent += new OnlineHandlerBase.OnlineHandlerActionProgress(ActivationgObj_OnlineHandlerActionProgressEvent);
 
             machineInfo = new MachineInfo();
-            if (param != null || !machineInfo.bIsOnlineSetupLoaded)
+            if (param != null)
             {
 
                 Dictionary<string, string> paramsDic = (Dictionary<string, string>)param;
@@ -601,7 +601,7 @@ namespace Dalvonia
 
 
             machineInfo = new MachineInfo();
-            if (param != null || !machineInfo.bIsOnlineSetupLoaded)
+            if (param != null)
             {
                 Dictionary<string, string> paramsDic = (Dictionary<string, string>)param;
 

@@ -46,6 +46,11 @@ namespace ZenneFen
                     Console.WriteLine("From client - " + clNo + " : " + dataFromClient);
                     rCount = Convert.ToString(requestCount);
                 }
+                catch (System.IO.IOException ex)
+                {
+                    Console.WriteLine(ex.ToString());
+                    break;
+                }
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.ToString());

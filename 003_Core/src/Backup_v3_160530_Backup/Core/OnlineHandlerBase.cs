@@ -236,7 +236,7 @@ namespace Dalvonia
 
         public virtual void vCreateLockFile(string sLockFilePath)
         {
-            File.Create(sLockFilePath);
+            File.Create(sLockFilePath).Dispose();
         }
 
         #region MachineInfo_LockFile

@@ -182,6 +182,7 @@ namespace Dalvonia
             catch (Exception e)
             {
                 CoreStaticMembers.ologger.LogToFile("Activate --- sCreateActivateActionXML Exception ::: " + e.Message, JalteTra.LogActionStatus.ERROR, JalteTra.LogActionType.NETWORK_REQ);
+                throw;
             }
             return xDocMetaAction;
         }

@@ -1466,7 +1466,7 @@ namespace Dalvonia
                     //append -> settings
                     xdocActivationResult.GetElementsByTagName("Policy")[0].AppendChild(nodeSettings);
 
-                    _settingsObj.LoadConfigXML(xdocActivationResult.SelectSingleNode("OnlineApi/Response/Message/root/Machines/Machine/Policy/Settings").OuterXml,
+                    _settingsObj.LoadConfigXML(xdocActivationResult.SelectSingleNode("Policy/Settings").OuterXml,
                         false, false);
                 }
 
@@ -2792,6 +2792,11 @@ namespace Dalvonia
                 Settings.SettingsType.PolicySettings)).ToString();
             setnode.AppendChild(nodeSchdDays);
             //append -> settings
+            XmlNode oldSetnode = doc.SelectSingleNode("Policy/Settings");
+            if (oldSetnode != null)
+            {
+                oldSetnode.ParentNode.RemoveChild(oldSetnode);
+            }
             doc.GetElementsByTagName("Policy")[0].AppendChild(setnode);
 
             Settings.SaveXml(doc, _settingsObj._DalvoniaPaths.PolicyXMLPath);

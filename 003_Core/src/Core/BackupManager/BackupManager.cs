@@ -434,7 +434,7 @@ namespace Dalvonia.BackupManager
                     {
                         foreach (KeyValuePair<ulong, VersioningInfo> entry in CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords)
                         {
-                            if (String.Compare(oFileDeleteEventParam.Path.FullName.ToLower(), 0, entry.Value.m_sItemFullPath.ToLower(), 0, oFileDeleteEventParam.Path.FullName.Length, true) == 0)
+                            if (String.Compare(PathHelper.AddBS(oFileDeleteEventParam.Path.FullName).ToLower(), 0, entry.Value.m_sItemFullPath.ToLower(), 0, PathHelper.AddBS(oFileDeleteEventParam.Path.FullName).Length, true) == 0)
                             {
                                 lstDeletedFilesFolderEvent.Add(entry.Value.m_sItemFullPath);
                                 CoreStaticMembers.ologger.LogToFile("Add file to Deleted items  : " + entry.Value.m_sItemFullPath + "  because it child of the watcher folder Path :::  " + oFileDeleteEventParam.Path.FullName, LogActionStatus.Failed);

@@ -141,6 +141,7 @@ namespace Dalvonia.CommonTypes
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
         }

@@ -159,6 +159,9 @@ namespace Dalvonia
             bAccountUpdated = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.IsAccountUpdated);
             bSoftwareUpdated = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.IsSoftwareUpdated);
             bHashDeleted = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.IsHashDeleted);
+            bIsSendLogsStartBackup = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.SendLogsForceBackup);
+            bIsSendLogsNoBackup = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.SendLogsNoBackup);
+            bIsSendLogsAfterDay = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.SendLogsAfterDay);
 
             bRemoteRestore = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.IsRemoteRestore);
             bGlacierReauth = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.HasMissingFiles);

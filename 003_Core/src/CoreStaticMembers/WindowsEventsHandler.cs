@@ -83,6 +83,7 @@ namespace Dalvonia.CommonTypes
                     if(!bSessionLockedFired)
                     {
                         SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));                    
+                        bSessionUnLockedFired = false;
                     }
 
                     bResumeCalled = false;
@@ -116,7 +117,10 @@ namespace Dalvonia.CommonTypes
             switch (e.Reason)
             {
                 case SessionSwitchReason.SessionLock:
-                    SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
+                    if (!bIdleTimeEncountered)
+                    {
+                        SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
+                    }
                     bSessionLockedFired = true;
                     bSessionUnLockedFired = false;
 

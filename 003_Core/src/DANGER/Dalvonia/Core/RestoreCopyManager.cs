@@ -117,6 +117,7 @@ namespace Dalvonia
                 if (copyInformation.RestoreItem == null)
                 {
                     CoreStaticMembers.ologger.LogError("File info is corrupted...");
+                    continue;
                 }
 
                 RestoreFileInfoItem fileItem = copyInformation.RestoreItem;
@@ -141,7 +142,7 @@ namespace Dalvonia
                         string TempLocation = fileItem.RestoreLocation;
                         while (File.Exists(TempLocation) == true)
                         {
-                            string fileName = Path.GetFileName(fileItem.RestoreLocation);
+                            string fileName = Path.GetFileNameWithoutExtension(fileItem.RestoreLocation);
                             string extension = Path.GetExtension(fileItem.RestoreLocation);
                             string directory = Path.GetDirectoryName(fileItem.RestoreLocation);
                             TempLocation = PathHelper.AddBS(directory) + fileName + "(" + fileCounter + ")" + extension;
@@ -456,7 +457,7 @@ namespace Dalvonia
                         string TempDest = finalDestination;
                         while (File.Exists(TempDest) == true)
                         {
-                            string fileName = Path.GetFileName(finalDestination);
+                            string fileName = Path.GetFileNameWithoutExtension(finalDestination);
                             var extension = Path.GetExtension(finalDestination);
                             string directory = Path.GetDirectoryName(finalDestination);
                             TempDest = PathHelper.AddBS(directory) + fileName + "(" + fileCounter + ")" + extension;
@@ -954,7 +955,7 @@ namespace Dalvonia
                         }
                     }
                     catch (Exception)
-                    { }
+                    { throw; }
                 }
 
                 if (fileInfo.IsRangedFile == true)
@@ -983,6 +984,8 @@ namespace Dalvonia
                         if (File.Exists(fileInfo.FileDestination) == false)
                         {
                             CoreStaticMembers.ologger.LogError("Failed renaming file from: " + finalSource + "to: " + fileInfo.FileDestination);
+                            error = RestoreErrors.ERR_FAILEDWRITETOFILE;
+                            return false;
                         }
                     }
                 }

@@ -1105,6 +1105,7 @@ namespace Dalvonia.Scheduler
                     catch (Exception e)
                     {
                         CoreStaticMembers.ologger.LogException("Exception initializing Backup: ", e);
+                        bLoadingDBStarted = false;
                         bStart = false;
                     }
                 });
@@ -1450,7 +1451,7 @@ namespace Dalvonia.Scheduler
                     lock(m_currentBM.NextRunSync)
                     {
                         // 30 sec pre-interval check
-                        double dSecInterval = (DateTime.Now - m_currentBM.dtiNextBackupTime).TotalSeconds;
+                        double dSecInterval = (m_currentBM.dtiNextBackupTime - DateTime.Now).TotalSeconds;
 
                         if (m_currentBM.dtiNextBackupTime <= System.DateTime.Now || dSecInterval <= 30d)
                         {

@@ -264,6 +264,17 @@ namespace Dalvonia
                     }
                     #endregion   
 
+                    if (QueueFilters.Count == 0)
+                    {
+                        try
+                        {
+                            File.Delete(tmpFile);
+                        }
+                        catch
+                        {
+                            break;
+                        }
+                    }
                 } while (File.Exists(QueueFilePath));
             }
             catch (Exception ex)
@@ -573,7 +584,7 @@ namespace Dalvonia
                         }
                         #endregion
                     }
-                    else if (bRemoveFilter)
+                    else if (Filter.enumFilterMode != FilterMode.Include && bRemoveFilter)
                     {
                         if (xExcludeXml != null)
                         {

@@ -84,13 +84,14 @@ namespace Dalvonia.BackupManager
                     File.Delete(sFilePath);
                     return string.Empty;
                 }
+                bool bMetaDataWritten = false;
                 if (bGenerateMetaData)
                 {
                     bool bIsColdStorage = CSVal != null && Settings.ValidateColdStorageitem(CSVal.IsColdStorageFile(file.sOriginalFilePath));
-                    bGenerateMetaDataFile(sFilePath + ".GSxml", false, string.Empty, bIsColdStorage, file);
+                    bMetaDataWritten = bGenerateMetaDataFile(sFilePath + ".GSxml", false, string.Empty, bIsColdStorage, file);
                 }
                 // Seeding to a drive (CES): the file's description beside it, and its entry in the drive's signature list.
-                if (Settings.GetInstance()._DalvoniaCESConfig.CESEnabled && bGenerateMetaDataFile(sFilePath + ".GSxml", false, string.Empty, false, file))
+                if (Settings.GetInstance()._DalvoniaCESConfig.CESEnabled && (bGenerateMetaData ? bMetaDataWritten : bGenerateMetaDataFile(sFilePath + ".GSxml", false, string.Empty, false, file)))
                     CoreStaticMembers.oCSHandler.vGenerateMetaDataForFile(sFilePath + ".GSxml", sDestinationPath, CoreStaticMembers.oCSHandler.FileSequeceONHD, file.sOriginalFilePath, sFileIDFromServer);
                 vReportCompleted(file.sOriginalFilePath, DalvoniaErrorCodes.InvalidResult, file.bIsBlockLevel);
             }

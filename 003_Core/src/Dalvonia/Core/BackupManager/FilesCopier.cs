@@ -165,6 +165,10 @@ namespace Dalvonia.BackupManager
             }
             finally
             {
+                if (fsDestinationFile != null)
+                    fsDestinationFile.Close();
+                if (fsSourceFile != null)
+                    fsSourceFile.Close();
                 fsDestinationFile = null;
                 fsSourceFile = null;
             }

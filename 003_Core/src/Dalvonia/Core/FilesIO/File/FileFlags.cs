@@ -50,6 +50,7 @@ namespace Dalvonia.BackupManager
             IsCompressed = Convert.ToBoolean((flags & (int)FlagsNumbers.Compressed));
             isEncrypted = Convert.ToBoolean((flags & (int)FlagsNumbers.Encrypted));
             isWebHidden = Convert.ToBoolean((flags & (int)FlagsNumbers.WebHidden));
+            isDeleted = Convert.ToBoolean((flags & (int)FlagsNumbers.Deleted));
             
             isBlockLevel = Convert.ToBoolean((flags & (int)FlagsNumbers.BlockLevel));
             
@@ -64,6 +65,7 @@ namespace Dalvonia.BackupManager
             isRsync = Convert.ToBoolean((flags & (int)FlagsNumbers.RSyncDelta));
             isWebDeleted = Convert.ToBoolean((flags & (int)FlagsNumbers.WebDeleted));
             isColdStorage = Convert.ToBoolean((flags & (int)FlagsNumbers.ColdStorage));
+            isHybrid = Convert.ToBoolean((flags & (int)FlagsNumbers.HybridEnabled));
         }
         public FileFlags()
         {

@@ -148,7 +148,7 @@ namespace Dalvonia.DataXMlHandler
 
             if (bExist)
             {
-                if ((!IsExcluded(sCacheFile, false)) && (!IsExtensionExcluded(sCacheFile)) && (IsExtensionIncluded(sCacheFile)))
+                if ((!IsExcluded(sCacheFile, false)) && (!IsExtensionExcluded(Path.GetExtension(sCacheFile))) && (IsExtensionIncluded(Path.GetExtension(sCacheFile))))
                 {
                     if (bCancle)
                     {

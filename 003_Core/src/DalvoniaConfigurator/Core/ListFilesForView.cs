@@ -75,8 +75,11 @@ namespace Dalvonia
             this._Files.Clear();
             this._info = Info;
             this._Index = 0;
+            oBririRo.MetaFunctionCompleteEvent -= new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             oBririRo.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
+            oBririRo.ErrorOccurred -= new LanreNor.SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             oBririRo.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
+            this._delSendReq -= new SendRequestDel(this.vSendOnlineHandlerRequest);
             this._delSendReq += new SendRequestDel(this.vSendOnlineHandlerRequest);
             this.vSendOnlineHandlerRequest(Info);
             

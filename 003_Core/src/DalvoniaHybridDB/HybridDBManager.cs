@@ -153,7 +153,7 @@ namespace Dalvonia.HybridBackup
 					_deleteCommand.Parameters.Add(_delfileidParam);
 
 					// delete path comand;
-					_deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path;", _connection);
+					_deletePathCommand = new SQLiteCommand("delete from files where Path GLOB @path;", _connection);
 
 					_delfilepathParam = _deletePathCommand.CreateParameter();
 					_delfilepathParam.ParameterName = "@path";
@@ -219,7 +219,7 @@ namespace Dalvonia.HybridBackup
 				{
 					try
 					{
-						_delfilepathParam.Value = path + (isDirectory ? "%" : "");
+						_delfilepathParam.Value = (path ?? "").Replace("[", "[[]").Replace("*", "[*]").Replace("?", "[?]") + (isDirectory ? "*" : "");
 						_deletePathCommand.ExecuteNonQuery();
 						_queryCount++;
 						return true;
@@ -650,7 +650,12 @@ namespace Dalvonia.HybridBackup
 
 							totalFilesSize += info.FileSize;
 
-							filesList[info.InsertDate] = info;
+							DateTime listKey = info.InsertDate;
+							while (filesList.ContainsKey(listKey))
+							{
+								listKey = listKey.AddTicks(1);
+							}
+							filesList[listKey] = info;
 						}
 						catch (Exception exInReader)
 						{

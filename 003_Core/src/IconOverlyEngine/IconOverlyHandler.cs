@@ -162,6 +162,9 @@ namespace Dalvonia
                                 var actualDirPath = JunctionPoint.GetTarget(subdir.FullName, true);
                                 if (!string.IsNullOrEmpty(actualDirPath))
                                     subdirActual = new System.IO.DirectoryInfo(actualDirPath);
+                                string sTargetPath = subdirActual.FullName.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+                                string sCurrentPath = oCurrentDir.FullName.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+                                if (sCurrentPath.StartsWith(sTargetPath, StringComparison.OrdinalIgnoreCase)) continue;
                             }
                             catch (Exception ex)
                             {

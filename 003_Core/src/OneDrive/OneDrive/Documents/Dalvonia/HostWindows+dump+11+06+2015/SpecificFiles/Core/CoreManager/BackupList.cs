@@ -177,6 +177,7 @@ namespace Dalvonia.BackupManager
 					}
 				}
                 while(File.Exists(_pendingDBPath) && nTimeOut < 5);
+				_abortDBOperations.Reset();
 			}
             
 		}
@@ -727,17 +728,21 @@ namespace Dalvonia.BackupManager
 				reason = PendingReason.NotBackedUp;
 				try
 				{
-					if(n < 0 || n >= m_dicItemPathToInfo.Count)
+					int[] arrIndexes = new int[m_dicIndexToItemPath.Keys.Count];
+					m_dicIndexToItemPath.Keys.CopyTo(arrIndexes, 0);
+					Array.Sort(arrIndexes);
+					if(n < 0 || n >= arrIndexes.Length)
 						return null;
+					int nKey = arrIndexes[n];
 
 					lock(this)
 					{
-						string sLow = m_dicIndexToItemPath[n].lowPath;
+						string sLow = m_dicIndexToItemPath[nKey].lowPath;
 						if(m_dicItemPathToInfo[sLow] == null)
 						{
 							m_dicItemPathToInfo[sLow] = new BackupItem(new FileInfo(PathHelper.GetWindowsPhysicalPath(sLow)), BackupItemStatus.NotProcessed);
 						}
-						reason = m_dicIndexToItemPath[n].reason;
+						reason = m_dicIndexToItemPath[nKey].reason;
 						return (m_dicItemPathToInfo[sLow].enumFileStatus == BackupItemStatus.NotProcessed ? m_dicItemPathToInfo[sLow] : null);
 					}
 				}
@@ -771,9 +776,10 @@ namespace Dalvonia.BackupManager
 
 		public string[] lstGetCopyOfList()
 		{
-			string[] arrPathCopy = new string[m_dicItemPathToInfo.Keys.Count];
-			lock(m_dicItemPathToInfo)
+			string[] arrPathCopy;
+			lock(this)
 			{
+				arrPathCopy = new string[m_dicItemPathToInfo.Keys.Count];
 				int i = 0;
 				foreach(KeyValuePair<string, BackupItem> kvp in m_dicItemPathToInfo)
 				{

@@ -120,12 +120,21 @@ namespace Dalvonia
       }
       _Files.Clear();
       _info = Info;
+      _bLastResultSuccess = true;
+      _lastErrorCode = LanreNor.DalvoniaErrorCodes.NoError;
+      _nRetries = 0;
       _Index = 0;
       _nTotalFilesProcessed = 0;
       _LastSentProgressDate = DateTime.MinValue;
       _RestoreWorker = worker;
       _ListfilesRequest = new Dictionary<string, bool>();
 
+      oBririRo.MetaFunctionCompleteEvent -= new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
+      oBririRo.MetaFunctionCompleteEvent -= new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_CSStartSuccess);
+      oBririRo.ErrorOccurred -= new LanreNor.SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
+      oBririRo.ErrorOccurred -= new LanreNor.SharedEvents.ErrorDelegate(oBririRo_CSStrartError);
+      _delSendReq -= new SendRequestDel(vSendOnlineHandlerRequestWithType);
+      _delSendReq -= new SendRequestDel(vSendStartHandlerRequest);
       oBririRo.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
       oBririRo.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
       _delSendReq += new SendRequestDel(vSendOnlineHandlerRequestWithType);
@@ -233,6 +242,21 @@ namespace Dalvonia
           _delSendReq += new SendRequestDel(vSendStartHandlerRequest);
           _batchCompleteEvent.Reset();
           vSendStartHandlerRequest(Info, dictFiles.Count == 0);
+          while (!_batchCompleteEvent.WaitOne(0)) // wait for the result
+          {
+            if (_abortEvent.WaitOne(0))
+            {
+              CoreStaticMembers.ologger.LogToFile("Population Aborted");
+              return;
+            }
+            Thread.Sleep(500);
+          }
+
+          if (!_bLastResultSuccess)
+          {
+            eventDownloadListFilesError(_lastErrorCode);
+            return;
+          }
         }
       }
 
@@ -276,6 +300,11 @@ namespace Dalvonia
             return;
           }
         }
+
+        _lastErrorCode = LanreNor.DalvoniaErrorCodes.NoError;
+        _bLastResultSuccess = true;
+        _nRetries = 0;
+        _batchCompleteEvent.Set();
       }
       catch (Exception ex)
       {

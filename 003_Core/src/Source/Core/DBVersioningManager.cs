@@ -52,7 +52,7 @@ namespace Dalvonia.Versioning
         /// return immediately
         /// </summary>
         private System.Threading.ManualResetEvent m_evtStopRequested = new ManualResetEvent(false);
-        private System.Threading.ManualResetEvent m_evtProcessingCompleted = new ManualResetEvent(false);
+        private System.Threading.ManualResetEvent m_evtProcessingCompleted = new ManualResetEvent(true);
 
         /// <summary>
         /// the one and only connection the DB
@@ -393,6 +393,8 @@ namespace Dalvonia.Versioning
                 WorkerData wd;
                 wd.m_DBFileName = sFileName;
                 wd.m_type = ProcessingType.PROCESS_SERIALIZE;
+                m_evtStopRequested.Reset();
+                m_evtProcessingCompleted.Reset();
                 BackgroundSerializeDeserialize.RunWorkerAsync(wd);
             }
             catch (Exception ex)
@@ -412,6 +414,8 @@ namespace Dalvonia.Versioning
                 WorkerData wd;
                 wd.m_DBFileName = sFileName;
                 wd.m_type = ProcessingType.PROCESS_DESERIALIZE;
+                m_evtStopRequested.Reset();
+                m_evtProcessingCompleted.Reset();
                 BackgroundSerializeDeserialize.RunWorkerAsync(wd);
             }
             catch (Exception ex)
@@ -511,15 +515,17 @@ namespace Dalvonia.Versioning
                 {
                     case ProcessingType.PROCESS_SERIALIZE:
                         {
-                            using (SQLiteTransaction transaction = m_dbConn.BeginTransaction())
+                            con = new SQLiteConnection(builder.ConnectionString);
+                            con.Open();
+                            using (SQLiteTransaction transaction = con.BeginTransaction())
                             {
-                                using (SQLiteCommand command = new SQLiteCommand(m_dbConn))
+                                using (SQLiteCommand command = new SQLiteCommand(con))
                                 {
-                                    SQLiteParameter hash = new SQLiteParameter();
-                                    SQLiteParameter moddate = new SQLiteParameter();
-                                    SQLiteParameter size = new SQLiteParameter();
-                                    SQLiteParameter path = new SQLiteParameter();
-                                    SQLiteParameter flags = new SQLiteParameter();
+                                    SQLiteParameter hash = new SQLiteParameter("@hash");
+                                    SQLiteParameter moddate = new SQLiteParameter("@moddate");
+                                    SQLiteParameter size = new SQLiteParameter("@size");
+                                    SQLiteParameter path = new SQLiteParameter("@ItemPath");
+                                    SQLiteParameter flags = new SQLiteParameter("@flags");
 
                                     command.CommandText =
                                         String.Format("INSERT INTO {0} VALUES(@hash,@moddate,@size,@ItemPath,@flags)", DBVersioningManager.s_sSnapshotTableName);
@@ -531,11 +537,13 @@ namespace Dalvonia.Versioning
                                     command.Parameters.Add(flags);
 
                                     VersioningInfo vi;
+                                    lock (m_dicCachedDBRecords)
+                                    {
                                     foreach (ulong hashValue in m_dicCachedDBRecords.Keys)
                                     {
                                         vi = m_dicCachedDBRecords[hashValue];
-                                        hash.Value = hashValue;
-                                        moddate.Value = vi.m_ModDate;
+                                        hash.Value = hashValue.ToString();
+                                        moddate.Value = vi.m_ModDate.ToFileTimeUtc();
                                         size.Value = vi.m_llSize;
                                         path.Value = vi.m_sItemFullPath;
                                         flags.Value = vi.m_flags;
@@ -545,6 +553,7 @@ namespace Dalvonia.Versioning
                                             bCancelled = true;
                                             break;
                                         }
+                                    }
                                     }
                                 }
                                 if (bCancelled)
@@ -619,6 +628,8 @@ namespace Dalvonia.Versioning
                     reader.Close();
                     reader.Dispose();
                 }
+                if (con != null)
+                    con.Close();
             }
 
             return 1;
@@ -662,6 +673,8 @@ namespace Dalvonia.Versioning
             List<DeletedFile> p_lsDeletedItems = new List<DeletedFile>();
             VersioningInfo p_vi = new VersioningInfo();
 
+            lock (m_dicBackedUpSnapshotPrev)
+            {
             foreach (ulong p_hashValue in m_dicBackedUpSnapshotPrev.Keys)
             {
                 p_vi = m_dicBackedUpSnapshotPrev[p_hashValue];
@@ -675,6 +688,7 @@ namespace Dalvonia.Versioning
                                                     p_vi.m_ModDate.ToFileTimeUtc(),
                                                     p_vi.m_flags));
             }
+            }
             return p_lsDeletedItems;
         }
         public override List<DeletedFile> HandleDeletedItems()
@@ -686,6 +700,8 @@ namespace Dalvonia.Versioning
                 List<DeletedFile> lsDeletedItems = new List<DeletedFile>();
                 List<ulong> lsDeletedHashes = new List<ulong>();
                 VersioningInfo vi = new VersioningInfo();
+                lock (m_dicBackedUpSnapshotPrev)
+                {
                 foreach (ulong hashValue in m_dicBackedUpSnapshotPrev.Keys)
                 {
                     vi = m_dicBackedUpSnapshotPrev[hashValue];
@@ -723,6 +739,7 @@ namespace Dalvonia.Versioning
                             }
                         }
                     }
+                }
                 }
 
                 foreach (ulong ulDeletedHash in lsDeletedHashes)
@@ -810,10 +827,13 @@ namespace Dalvonia.Versioning
                 {
                     string sNewFullPath = String.Empty;
                     if (String.Compare(Directory.GetParent(ofi.m_sItemFullPath).FullName, 0,
-                                 sOldPath, 0, sOldPath.Length, true) == 0)
+                                 sOldPath, 0, sOldPath.Length, true) == 0 &&
+                        ofi.m_sItemFullPath.Length > sOldPath.Length &&
+                        (ofi.m_sItemFullPath[sOldPath.Length] == '\\' || ofi.m_sItemFullPath[sOldPath.Length] == Path.DirectorySeparatorChar ||
+                         sOldPath.EndsWith("\\") || sOldPath.EndsWith(Path.DirectorySeparatorChar.ToString())))
                     {
                         // rename path    
-                        string sRemainingPath = ofi.m_sItemFullPath.Remove(0, sOldPath.Length).TrimStart('\\');
+                        string sRemainingPath = ofi.m_sItemFullPath.Remove(0, sOldPath.Length).TrimStart('\\', Path.DirectorySeparatorChar);
                         sNewFullPath = Path.Combine(sNewPath, sRemainingPath);
 
                         ulong ulOldPathHashValue = HashGenerator.sComputeHashForString(ofi.m_sItemFullPath);

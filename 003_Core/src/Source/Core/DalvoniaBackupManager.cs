@@ -166,7 +166,11 @@ namespace Dalvonia
                         CoreStaticMembers.oSettings = new GlobalSettings();
                         int nKeystatus = CoreStaticMembers.oSettings.nLoadGlobalSettings(sLogFileName);
                         if (nKeystatus == -99)
-                            throw new Exception("Error While Reading Settings Ex Message ::: " + CoreStaticMembers.oSettings.ErrorMessage);
+                        {
+                            string sSettingsError = CoreStaticMembers.oSettings.ErrorMessage;
+                            CoreStaticMembers.oSettings = null;
+                            throw new Exception("Error While Reading Settings Ex Message ::: " + sSettingsError);
+                        }
 
                         CoreStaticMembers.ologger = new Logger("DalvoniaCore", CoreStaticMembers.oSettings.logSettings);
                         CoreStaticMembers.ologger.LogToFile("Log Init");
@@ -331,17 +335,20 @@ namespace Dalvonia
 
         void oScheduler__actionProgress(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
-            _actionProgress(errorCode, param);
+            if (_actionProgress != null)
+                _actionProgress(errorCode, param);
         }
 
         void oScheduler__actionComplete(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
-            _actionComplete(errorCode, param);
+            if (_actionComplete != null)
+                _actionComplete(errorCode, param);
         }
 
         void oScheduler__actionError(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
-            _actionError(errorCode, param);
+            if (_actionError != null)
+                _actionError(errorCode, param);
         }
 
         /// <summary>
@@ -619,7 +626,12 @@ namespace Dalvonia
                 CoreStaticMembers.ologger.LogToFile("Backup End Time: " + dtScheduleEndTime.ToLongTimeString());
 
                 if (dtScheduleStartTime > dtScheduleEndTime && dtScheduleEndTime != DateTime.MaxValue)
-                    dtScheduleEndTime = dtScheduleEndTime.AddDays(1);
+                {
+                    if (DateTime.Now < dtScheduleEndTime)
+                        dtScheduleStartTime = dtScheduleStartTime.AddDays(-1);
+                    else
+                        dtScheduleEndTime = dtScheduleEndTime.AddDays(1);
+                }
 
                 CoreStaticMembers.ologger.LogToFile("Backup End Time: " + dtScheduleEndTime.ToLongTimeString());
                 var dayOfWeek = (DaysOfWeek.enumDaysOfTheWeek)configs.ScheduleDays;

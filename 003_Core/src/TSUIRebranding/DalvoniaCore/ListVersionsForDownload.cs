@@ -152,14 +152,21 @@ namespace Dalvonia
             _Index = 0;
             _nTotalFilesProcessed = 0;
             _LastSentProgressDate = DateTime.MinValue;
+            _bLastResultSuccess = true;
+            _lastErrorCode = DalvoniaErrorCodes.Success;
+            _nRetries = 0;
 
             _RestoreWorker = worker;
 
             _ListfilesRequest = new Dictionary<string, bool>();
 
+            oBririRo.MetaFunctionCompleteEvent -= oBririRo_MetaFunctionCompleteEvent;
             oBririRo.MetaFunctionCompleteEvent += oBririRo_MetaFunctionCompleteEvent;
+            oBririRo.ErrorOccurred -= oBririRo_ErrorOccurred;
             oBririRo.ErrorOccurred += oBririRo_ErrorOccurred;
-            _delSendReq += vSendOnlineHandlerRequestWithType;
+            oBririRo.MetaFunctionCompleteEvent -= oBririRo_CSStartSuccess;
+            oBririRo.ErrorOccurred -= oBririRo_CSStrartError;
+            _delSendReq = vSendOnlineHandlerRequestWithType;
 
 
             if (_RestoreWorker.bIsColdStorageRestore)
@@ -259,6 +266,20 @@ namespace Dalvonia
                 _delSendReq += vSendStartHandlerRequest;
                 _batchCompleteEvent.Reset();
                 vSendStartHandlerRequest(Info, ((filesenu.Count == 0)));
+                while (!_batchCompleteEvent.WaitOne(0))
+                {
+                    if (_abortEvent.WaitOne(0))
+                    {
+                        CoreStaticMembers.ologger.LogToFile("Population Aborted");
+                        return;
+                    }
+                    Thread.Sleep(500);
+                }
+                if (!_bLastResultSuccess)
+                {
+                    eventDownloadListFilesError(_lastErrorCode);
+                    return;
+                }
             }
             #endregion
             eventDownloadListFilesComplete(_lastErrorCode, _RestoreWorker);
@@ -298,8 +319,13 @@ namespace Dalvonia
                     if (iResult != DalvoniaErrorCodes.Success)
                     {
                         RetryRequest(iResult);
+                        return;
                     }
                 }
+                _lastErrorCode = DalvoniaErrorCodes.Success;
+                _bLastResultSuccess = true;
+                _nRetries = 0;
+                _batchCompleteEvent.Set();
             }
             catch (Exception ex)
             {

@@ -45,8 +45,11 @@ namespace Dalvonia
             _Files.Clear();
             _info = Info;
             _Index = 0;
+            oBririRo.MetaFunctionCompleteEvent -= this.oBririRo_MetaFunctionCompleteEvent;
             oBririRo.MetaFunctionCompleteEvent += this.oBririRo_MetaFunctionCompleteEvent;
+            oBririRo.ErrorOccurred -= this.oBririRo_ErrorOccurred;
             oBririRo.ErrorOccurred += this.oBririRo_ErrorOccurred;
+            _delSendReq -= vSendOnlineHandlerRequest;
             _delSendReq += vSendOnlineHandlerRequest;
             vSendOnlineHandlerRequest(Info);
         }

@@ -188,54 +188,74 @@ namespace Dalvonia
         /// </summary>
         public void Stop(LanreNor.DataSelectionType DataType)
         {
-            this._counter = 0;
             if (othread != null && DataType == LanreNor.DataSelectionType.Desktop)
             {
-                othread.Abort();
+                AbortScan(othread);
             }
             if (othread1 != null && DataType == LanreNor.DataSelectionType.Photos)
             {
-                othread1.Abort();
+                AbortScan(othread1);
             }
             if (othread2 != null && DataType == LanreNor.DataSelectionType.Music)
             {
-                othread2.Abort();
+                AbortScan(othread2);
             }
             if (othread3 != null && DataType == LanreNor.DataSelectionType.Videos)
             {
-                othread3.Abort();
+                AbortScan(othread3);
             }
             if (othread4 != null && DataType == LanreNor.DataSelectionType.Financial)
             {
-                othread4.Abort();
+                AbortScan(othread4);
             }
             if (othread5 != null && DataType == LanreNor.DataSelectionType.Office)
             {
-                othread5.Abort();
+                AbortScan(othread5);
             }
             if (othread6 != null && DataType == LanreNor.DataSelectionType.Books)
             {
-                othread6.Abort();
+                AbortScan(othread6);
             }
             if (othread7 != null && DataType == LanreNor.DataSelectionType.Bookmarks)
             {
-                othread7.Abort();
+                AbortScan(othread7);
             }
             if (othread8 != null && DataType == LanreNor.DataSelectionType.Documents)
             {
-                othread8.Abort();
+                AbortScan(othread8);
             }
             if (othread9 != null && DataType == LanreNor.DataSelectionType.Mail)
             {
-                othread9.Abort();
+                AbortScan(othread9);
             }
             if (othread10 != null && DataType == LanreNor.DataSelectionType.FilesFolders)
             {
-                othread10.Abort();
+                AbortScan(othread10);
             }
             if (othread11 != null && DataType == LanreNor.DataSelectionType.ColdStorage)
             {
-                othread11.Abort();
+                AbortScan(othread11);
+            }
+            if (DataType == LanreNor.DataSelectionType.CSS_SS)
+            {
+                AbortScan(othreadCSSDesktop);
+                AbortScan(othreadCSSDocs);
+                AbortScan(othreadCSSMail);
+                AbortScan(othreadCSSOffice);
+                AbortScan(othreadCSSPictures);
+                AbortScan(othreadCSSMusic);
+                AbortScan(othreadCSSVideos);
+                AbortScan(othreadCSSBooks);
+                AbortScan(othreadCSSBookmarks);
+                AbortScan(othreadCSSFinc);
+            }
+        }
+        private void AbortScan(Thread scanThread)
+        {
+            if (scanThread != null && scanThread.IsAlive)
+            {
+                scanThread.Abort();
+                Interlocked.Decrement(ref this._counter);
             }
         }
         #endregion "Stop Scan Fiunctions"
@@ -256,6 +276,7 @@ namespace Dalvonia
         {
 
             Scanner.InitFilesList();
+            Interlocked.Add(ref this._counter, 10);
             Dictionary<string, string> _param1 = new Dictionary<string, string>();
             othread = new Thread(new ParameterizedThreadStart(DoScanDesktop));
             othread.Start(_param1);
@@ -282,7 +303,7 @@ namespace Dalvonia
 
         public void Start(LanreNor.DataSelectionType DataType, List<string> FilesFoldersList = null, DalvoniaDataManager.DalvoniaData CSSSdataType = DalvoniaDataManager.DalvoniaData.Null)
         {
-            this._counter++;
+            Interlocked.Increment(ref this._counter);
             Dictionary<string, object> _param1 = new Dictionary<string, object>();
             switch (DataType)
             {
@@ -335,82 +356,52 @@ namespace Dalvonia
                     switch (CSSSdataType)
                     {
                         case DalvoniaDataManager.DalvoniaData.Desktop:
-                            if (this.othreadCSSDesktop != null)
-                            {
-                                this.othreadCSSDesktop.Abort();
-                            }
+                            AbortScan(this.othreadCSSDesktop);
                             this.othreadCSSDesktop = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             this.othreadCSSDesktop.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Documents:
-                            if (this.othreadCSSDocs != null)
-                            {
-                                this.othreadCSSDocs.Abort();
-                            }
+                            AbortScan(this.othreadCSSDocs);
                             this.othreadCSSDocs = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             this.othreadCSSDocs.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Email:
-                            if (this.othreadCSSMail != null)
-                            {
-                                this.othreadCSSMail.Abort();
-                            }
+                            AbortScan(this.othreadCSSMail);
                             this.othreadCSSMail = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             this.othreadCSSMail.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Office:
-                            if (this.othreadCSSOffice != null)
-                            {
-                                this.othreadCSSOffice.Abort();
-                            }
+                            AbortScan(this.othreadCSSOffice);
                             this.othreadCSSOffice = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             this.othreadCSSOffice.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Music:
-                            if (this.othreadCSSMusic != null)
-                            {
-                                this.othreadCSSMusic.Abort();
-                            }
+                            AbortScan(this.othreadCSSMusic);
                             this.othreadCSSMusic = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             this.othreadCSSMusic.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Pictures:
-                            if (this.othreadCSSPictures != null)
-                            {
-                                this.othreadCSSPictures.Abort();
-                            }
+                            AbortScan(this.othreadCSSPictures);
                             this.othreadCSSPictures = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             this.othreadCSSPictures.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Videos:
-                            if (this.othreadCSSVideos != null)
-                            {
-                                this.othreadCSSVideos.Abort();
-                            }
+                            AbortScan(this.othreadCSSVideos);
                             this.othreadCSSVideos = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             this.othreadCSSVideos.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Books:
-                            if (this.othreadCSSBooks != null)
-                            {
-                                this.othreadCSSBooks.Abort();
-                            }
+                            AbortScan(this.othreadCSSBooks);
                             this.othreadCSSBooks = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             this.othreadCSSBooks.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Bookmarks:
-                            if (this.othreadCSSBookmarks != null)
-                            {
-                                this.othreadCSSBookmarks.Abort();
-                            }
+                            AbortScan(this.othreadCSSBookmarks);
                             this.othreadCSSBookmarks = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             this.othreadCSSBookmarks.Start();
                             break;
                         case DalvoniaDataManager.DalvoniaData.Financial:
-                            if (this.othreadCSSFinc != null)
-                            {
-                                this.othreadCSSFinc.Abort();
-                            }
+                            AbortScan(this.othreadCSSFinc);
                             this.othreadCSSFinc = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             this.othreadCSSFinc.Start();
                             break;
@@ -857,7 +848,7 @@ namespace Dalvonia
                 }
                 else
                 {
-                    this._counter--;
+                    Interlocked.Decrement(ref this._counter);
                     Dictionary<string, string> dictcollect = new Dictionary<string, string>();
                     dictcollect["DataType"] = LanreNor.DataSelectionType.FilesFolders.ToString();
                     _actionComplete(LanreNor.DalvoniaErrorCodes.Sucess, dictcollect);
@@ -913,7 +904,7 @@ namespace Dalvonia
                 }
                 else
                 {
-                    this._counter--;
+                    Interlocked.Decrement(ref this._counter);
                     Dictionary<string, string> dictcollect = new Dictionary<string, string>();
                     dictcollect["DataType"] = LanreNor.DataSelectionType.ColdStorage.ToString();
                     _actionComplete(LanreNor.DalvoniaErrorCodes.Sucess, dictcollect);
@@ -946,6 +937,7 @@ namespace Dalvonia
         private void SearchDataDirectory(List<DalvoniaDataManager.ZDataObj> zDataobjs, LanreNor.DataSelectionType DataType, ref long size, ref long realSize,
             LanreNor.DataSelectionType coldSSType = LanreNor.DataSelectionType.None)
         {
+            bool bCounted = false;
             try
             {
                 if (zDataobjs == null)
@@ -991,15 +983,26 @@ namespace Dalvonia
 
                 }
 
-                this._counter--;
+                Interlocked.Decrement(ref this._counter);
+                bCounted = true;
                 Dictionary<string, string> dictcollect = new Dictionary<string, string>();
                 dictcollect["DataType"] = DataType.ToString();
                 _actionComplete(LanreNor.DalvoniaErrorCodes.Sucess, dictcollect);
+            }
+            catch (ThreadAbortException)
+            {
             }
             catch (Exception ex)
             {
                 CoreStaticMembers.ologger.LogException("Exception while scanning data: " + DataType.ToString());
                 CoreStaticMembers.ologger.LogException("Message: ", ex);
+                if (!bCounted)
+                {
+                    Interlocked.Decrement(ref this._counter);
+                    Dictionary<string, string> dictcollect = new Dictionary<string, string>();
+                    dictcollect["DataType"] = DataType.ToString();
+                    _actionComplete(LanreNor.DalvoniaErrorCodes.Sucess, dictcollect);
+                }
             }
         }
 

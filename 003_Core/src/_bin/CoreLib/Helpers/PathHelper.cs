@@ -187,13 +187,17 @@ namespace Dalvonia
 
             ulong iSize = 0;
 
-            FileInfo[] fileInfos = di.GetFiles();
+            FileInfo[] fileInfos;
+            try { fileInfos = di.GetFiles(); }
+            catch (Exception) { return 0; }
             foreach (FileInfo fileInfo in fileInfos)
             {
                 iSize += (ulong)fileInfo.Length;
             }
 
-            DirectoryInfo[] dirInfos = di.GetDirectories();
+            DirectoryInfo[] dirInfos;
+            try { dirInfos = di.GetDirectories(); }
+            catch (Exception) { return iSize; }
             foreach (DirectoryInfo dirInfo in dirInfos)
             {
                 iSize += DirSize(dirInfo.FullName);

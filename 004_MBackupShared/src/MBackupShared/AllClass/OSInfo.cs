@@ -11,12 +11,12 @@ namespace LanreNor
 
         public static string Name
         {
-            get { return Registry.GetValue(CurrentVersionKey, "ProductName", null) as string ?? Environment.OSVersion.VersionString; }
+            get { return (Environment.OSVersion.Platform == PlatformID.Win32NT ? Registry.GetValue(CurrentVersionKey, "ProductName", null) as string : null) ?? Environment.OSVersion.VersionString; }
         }
 
         public static string Edition
         {
-            get { return Registry.GetValue(CurrentVersionKey, "EditionID", null) as string ?? Environment.OSVersion.Platform.ToString(); }
+            get { return (Environment.OSVersion.Platform == PlatformID.Win32NT ? Registry.GetValue(CurrentVersionKey, "EditionID", null) as string : null) ?? Environment.OSVersion.Platform.ToString(); }
         }
 
         public static int Bits

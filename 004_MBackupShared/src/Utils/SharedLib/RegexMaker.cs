@@ -53,7 +53,9 @@ namespace Dalvonia
             foreach (string stPat in stAToken)
             {
                 //process wildcard( support one extension )
-                string sPattern = stPat;
+                string sPattern = stPat.Trim();
+                if (sPattern.Length == 0)
+                    continue;
                 if (sPattern == "*.*")
                     sPattern = "*";
                 string x = Regex.Escape(sPattern).Replace("\\*", ".*").Replace("\\?", ".") + "$";

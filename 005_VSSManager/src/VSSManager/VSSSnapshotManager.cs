@@ -102,7 +102,7 @@ namespace VSSManager
 				return true;
 			}
 
-			if (snapshotCreationTries > 2 && _snapshotCreationTime + new TimeSpan(0, 0, snapshotValidationMins, 0) < DateTime.Now && _snapshotCreationTime != DateTime.MinValue)
+			if (snapshotCreationTries > 2 && _snapshotCreationTime + new TimeSpan(0, 0, snapshotValidationMins, 0) >= DateTime.Now && _snapshotCreationTime != DateTime.MinValue)
 			{
 				return false;
 			}
@@ -160,7 +160,7 @@ namespace VSSManager
 						}
 						catch (VssSnapshotSetInProgressException snapshotInProgressException)
 						{
-							if (tryCount < _retryCount)
+							if (tryCount + 1 < _retryCount)
 							{
 								// in case of VssSnapshotInProgressException exception we let it try again
 								// but after waiting 10 seconds

@@ -28,8 +28,12 @@ namespace DordeLix.Sub_Processes
                     continue;
                 lock (m_dicWatchers)
                 {
-                    if (m_dicWatchers.ContainsKey(sPath.ToLower()))
-                        continue;
+                    FileSystemWatcher oOldWatcher;
+                    if (m_dicWatchers.TryGetValue(sPath.ToLower(), out oOldWatcher))
+                    {
+                        oOldWatcher.Dispose();
+                        m_dicWatchers.Remove(sPath.ToLower());
+                    }
                     FileSystemWatcher oWatcher = new FileSystemWatcher(sWatchDir);
                     if (!bFolder)
                         oWatcher.Filter = Path.GetFileName(sPath);

@@ -406,7 +406,7 @@ namespace DordeLix.TormeVel
                 RegistryKey oNetworkKeys = Registry.CurrentUser.OpenSubKey("Network");
                 String sDriveLetter = string.Empty;
 
-                foreach (String sDriveSubKeyName in oNetworkKeys.GetSubKeyNames())
+                foreach (String sDriveSubKeyName in (oNetworkKeys != null ? oNetworkKeys.GetSubKeyNames() : new string[0]))
                 {
                     RegistryKey Key = oNetworkKeys.OpenSubKey(sDriveSubKeyName);
 
@@ -1163,7 +1163,7 @@ namespace DordeLix.TormeVel
             FileStream oTargetStream = null;
             try
             {
-                oTargetStream = new FileStream(Path.Combine(sDriveLetter,sNewGUIDFileName), FileMode.Create);
+                oTargetStream = new FileStream(Path.Combine(sDriveLetter, string.Format(sNewGUIDFileName, oSettings._brandingVars.IsBranded ? oSettings._brandingVars.ProductName : "Dalvonia")), FileMode.Create);
                 BinaryFormatter oTargetFormatter = new BinaryFormatter();
                 oTargetFormatter.Serialize(oTargetStream, sSerielizedGUID);
                 return true;
@@ -1186,7 +1186,7 @@ namespace DordeLix.TormeVel
 
                 try
                 {
-                    File.SetAttributes(Path.Combine(sDriveLetter, sNewGUIDFileName), FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System);
+                    File.SetAttributes(Path.Combine(sDriveLetter, string.Format(sNewGUIDFileName, oSettings._brandingVars.IsBranded ? oSettings._brandingVars.ProductName : "Dalvonia")), FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System);
                 }
                 catch { }
             }
@@ -1253,7 +1253,7 @@ namespace DordeLix.TormeVel
 
             vFixOldGUIDFileName(sDriveLetter);
 
-            if (File.Exists(Path.Combine(sDriveLetter, sNewGUIDFileName)))
+            if (File.Exists(Path.Combine(sDriveLetter, string.Format(sNewGUIDFileName, oSettings._brandingVars.IsBranded ? oSettings._brandingVars.ProductName : "Dalvonia"))))
             {
                 sNewVersionGUIDFormat = true;
             }
@@ -1401,7 +1401,7 @@ namespace DordeLix.TormeVel
             {
                 var hyrole = new Dalvonia.Scanner.GlobalRuleObj();
                 string cacheFol = oSettings._Configurations.CacheFolder;
-                cacheFol = cacheFol.Remove(cacheFol.LastIndexOf(@"\"));
+                cacheFol = cacheFol.LastIndexOfAny(new char[] { '\\', '/' }) >= 0 ? cacheFol.Remove(cacheFol.LastIndexOfAny(new char[] { '\\', '/' })) : cacheFol;
                 hyrole.Path = cacheFol;
                 hyrole.IncludeSubDir = true;
                 hyrole.RuleType = Dalvonia.Scanner.ExcludeRule.AUTO;

@@ -224,7 +224,7 @@ namespace BririRo
 
                     if (oFoundFile == null)
                     {
-                        return;
+                        continue;
                     }
                 }
                 sToSend = xmlDoc.OuterXml;

@@ -453,6 +453,7 @@ namespace BririRo
                                 }
                                 else
                                 {
+                                    i++;
                                     if (ologger != null)
                                     {
                                         ologger.LogToFile("onlineFile.FileStatus ELSE :::::   ::: " + onlineFile.FileStatus.ToString(), JalteTra.LogActionStatus.Information, JalteTra.LogActionType.Information);
@@ -577,9 +578,11 @@ namespace BririRo
                             {
                                 bUploadAppended = false;
 
+                                nMaxRecursiveCall++;
                                 if(nMaxRecursiveCall<=300)
                                 {
                                     vProcessActions(enumActionType);
+                                    return;
                                 }
                                 else
                                 {
@@ -920,7 +923,9 @@ namespace BririRo
 
                 if (sArrDirectoryListSettings != null && sArrDirectoryListSettings.Length > 0 && enumActionType == OnlineAction.ListFiles)
                 {
+                    onlineObject.ListFilesComplete -= new OnlineHandlerBase.ListFilesCompleteDelegate(onlineObject_PassListofFiles);
                     onlineObject.ListFilesComplete += new OnlineHandlerBase.ListFilesCompleteDelegate(onlineObject_PassListofFiles);
+                    onlineObject.GetMachineInfoEvent -= new OnlineHandlerBase.MachineStatusInfoDelegate(onlineObject_GetMachineInfoEvent);
                     onlineObject.GetMachineInfoEvent += new OnlineHandlerBase.MachineStatusInfoDelegate(onlineObject_GetMachineInfoEvent);
                     onlineObject.ListFiles(sArrDirectoryListSettings[0], sArrDirectoryListSettings[1] == "true" ? true : false);
                 }

@@ -192,6 +192,9 @@ namespace BririRo
                 {                  
                     if (ologger != null)
                         ologger.LogToFile("REMOTE SYNC ECXEPION " + ex.Message, LogActionStatus.Error, LogActionType.None);                    
+                    string[] arrStatsParts = (strRemoteSyncRequestStatistics + "|").Split('|');
+                    vSendPipeMessage(string.Format(XmlTemplates.RemoteSyncComplete, this.sGUID, this.nID, "False", arrStatsParts[0], arrStatsParts[1]), true);
+                    Interlocked.Decrement(ref iActionPending);
                 }
                 finally
                 {
@@ -199,10 +202,9 @@ namespace BririRo
                     xmlDocDumy = null;
                     DicRemoteSyncRequests.Clear();
                     System.GC.Collect();
+                    bIsRemoteSyncRunnig = false;
                 }
             }
-
-            bIsRemoteSyncRunnig = false;
         }
 
         
@@ -584,7 +586,8 @@ namespace BririRo
                             {
                                 bool AcceptsRanges = (string.Compare(response.Headers["Accept-Ranges"], "bytes", true) == 0) ? true : false;
 
-                                ologger.LogToFile("Stream Accepts Ranges: " + AcceptsRanges);
+                                if (ologger != null)
+                                    ologger.LogToFile("Stream Accepts Ranges: " + AcceptsRanges);
 
                                 isFileResumable = (isFileResumable) ? AcceptsRanges : false;
                                 try
@@ -611,7 +614,8 @@ namespace BririRo
                                                 file.Position = (long)(nOffset);
                                             }
 
-                                            ologger.LogToFile("Begin reading response");
+                                            if (ologger != null)
+                                                ologger.LogToFile("Begin reading response");
                                             while (((rSize = stream.Read(buffer, 0, buffer.Length)) > 0) || (File.Exists(sDestination) && ((nOffset < (ulong)fileSize) && (isFileResumable != false))))
                                             {
                                                 if (bwrote && rSize == 0)

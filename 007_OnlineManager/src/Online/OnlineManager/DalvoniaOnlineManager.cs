@@ -24,6 +24,7 @@ namespace BririRo
             //end logging
             StringBuilder sbResponse = new StringBuilder();
             OnlineFile oFile = null;
+            List<OnlineFile> lstProcessedFiles = new List<OnlineFile>();
             try
             {
                 if (sUploadProgressedFilePath.TrimEnd('|').Split('|')[0] == fileName)
@@ -127,11 +128,13 @@ namespace BririRo
                     string[] filesNames = fileName.TrimEnd('|').Split('|');
                     foreach (string singlefileName in filesNames)
                     {
+                        oFile = null;
                         if (lstActionFiles.ContainsKey(singlefileName))
                             oFile = lstActionFiles[singlefileName];
 
                         if (oFile != null)
                         {
+                            lstProcessedFiles.Add(oFile);
                             sQuery = oFile.SQLQuery;
 
                             if (!succeeded && errorCode != DalvoniaErrorCodes.E_UPLOAD_CANCELED && errorCode != DalvoniaErrorCodes.E_UPLOAD_ERRORS_IN_CONNECTION)
@@ -217,6 +220,9 @@ namespace BririRo
                 vSendPipeMessage(completeMessage, true);
 
                 ologger.LogToFile(" END SENDING COMPLETE USING PIPE", LogActionStatus.Failure, LogActionType.BeginSending);
+                foreach (OnlineFile oProcessedFile in lstProcessedFiles)
+                {
+                oFile = oProcessedFile;
                 if (oFile != null)
                 {
                     lock (oLockObject)
@@ -240,6 +246,7 @@ namespace BririRo
                                 , LogActionStatus.Failure, LogActionType.FileOnline);
                         }
                     }
+                }
                 }
 
                 bSemaphoreWaiting = false;
@@ -386,6 +393,7 @@ namespace BririRo
                 double valProgress = 0;
                 long nTransmittedTotal = 0, nFilesCount = 0;
                 string FileStreamingName = string.Empty;
+                lock (_uploadProgressTable)
                 if (oFile != null)
                 {
                     if (bIsStreaming)

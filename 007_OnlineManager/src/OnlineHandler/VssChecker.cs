@@ -63,6 +63,9 @@ namespace Timeline.Online
             dr.XmlResolver = null;
             dr.Load(Settings.GetInstance()._DalvoniaPaths.RulesXMLPath);
 
+            SharingViolationPaths.Clear();
+            DicSharingViolationExtensions.Clear();
+
             System.Xml.XmlNode root = dr.SelectSingleNode("Rulesxml/Root/SharingViolation");
 
             if (root == null)

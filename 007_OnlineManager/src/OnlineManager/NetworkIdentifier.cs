@@ -55,6 +55,10 @@ namespace BririRo
                         GatewayIPAddressInformationCollection addresses = adapter.GetIPProperties().GatewayAddresses;
                         foreach (GatewayIPAddressInformation address in addresses)
                         {
+                            if (address.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+                            {
+                                continue;
+                            }
                             result = address.Address;
                             break;
                         }

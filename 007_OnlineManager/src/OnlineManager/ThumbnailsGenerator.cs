@@ -129,7 +129,7 @@ namespace BririRo
                 {
                     newW = OriginalImage.Width * nHight / OriginalImage.Height;
 
-                    if (newW > OriginalImage.Width)
+                    if (newW > nWidth)
                     {
                         newW = nWidth;
                         newH = OriginalImage.Height * nWidth / OriginalImage.Width;
@@ -140,7 +140,7 @@ namespace BririRo
                 {
                     newH = OriginalImage.Height * nWidth / OriginalImage.Width;
 
-                    if (newH > OriginalImage.Height)
+                    if (newH > nHight)
                     {
                         newW = OriginalImage.Width * nHight / OriginalImage.Height;
                         newH = nHight;

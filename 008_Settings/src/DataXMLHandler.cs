@@ -909,8 +909,7 @@ namespace Dalvonia
                 }
                 catch { }
 
-                if (xStorageRule.Name == "itemCS")
-                    isColdStorage = true;
+                isColdStorage = xStorageRule.Name == "itemCS";
 
                 if (isFolder || Directory.Exists(xStorageRule.InnerText)) // <Class>\\ is folder,  <Class>\ is a file;
 				{

@@ -194,7 +194,7 @@ namespace Dalvonia
                     k_Outlook.Close();
                 }
             }
-            sresult = Environment.ExpandEnvironmentVariables(sresult);
+            sresult = Environment.ExpandEnvironmentVariables(sresult ?? string.Empty);
             return sresult;
         }
 

@@ -37,7 +37,8 @@ namespace Dalvonia
         public static string GetParentPath(string stPath)
         {
             if (string.IsNullOrEmpty(stPath)) return stPath;
-            string stResult = System.IO.Directory.GetParent(stPath).ToString();
+            DirectoryInfo parent = System.IO.Directory.GetParent(stPath);
+            string stResult = parent == null ? string.Empty : parent.ToString();
             if (string.IsNullOrEmpty(stResult))
             {
                 return stPath;

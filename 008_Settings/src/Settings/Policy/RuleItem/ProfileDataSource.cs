@@ -45,7 +45,7 @@ namespace Dalvonia
                 }
             }
 
-            string sProgramFiles = Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).FullName + Path.DirectorySeparatorChar + "Users" + Path.DirectorySeparatorChar + "Shared" + Path.DirectorySeparatorChar;
+            string sProgramFiles = Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).FullName + Path.DirectorySeparatorChar + "Shared" + Path.DirectorySeparatorChar;
 
             return sProgramFiles;
         }
@@ -62,7 +62,7 @@ namespace Dalvonia
             try
             {
                 m_mapLocAliasToActual["FOLDERID_Downloads"] =
-                    Path.Combine(Directory.GetParent(Environment.GetEnvironmentVariable("USERPROFILE")).FullName,
+                    Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE"),
                                  "Downloads");
             }
             catch (Exception)
@@ -76,6 +76,7 @@ namespace Dalvonia
 
                 StringBuilder sb = new StringBuilder(MAX_PATH);
                 int hr = Settings.SHGetFolderPath(IntPtr.Zero, CSIDL_VIDS, IntPtr.Zero, 0, sb);
+                sVideos = sb.ToString();
             }
             catch (Exception)
             {

@@ -548,8 +548,6 @@ namespace Dalvonia
             {
                 return Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.Personal)).FullName +
                             System.IO.Path.DirectorySeparatorChar +
-                            "Users" +
-                            System.IO.Path.DirectorySeparatorChar +
                             "Shared" +
                             System.IO.Path.DirectorySeparatorChar;
             }

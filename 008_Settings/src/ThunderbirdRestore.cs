@@ -147,7 +147,7 @@ namespace Dalvonia
                                     byte[] aData = (byte[])OpenKey.GetValue("001e6700", (object)null);
                                     if (aData != null)
                                     {
-                                        stPSTPath = Encoding.Unicode.GetString(aData);
+                                        stPSTPath = Encoding.Default.GetString(aData);
                                         if (!string.IsNullOrEmpty(stPSTPath))
                                         {
                                             int nIndexTerminatingCharacter = stPSTPath.IndexOf('\0');

@@ -486,12 +486,14 @@ namespace Dalvonia
                             byte[] buff = new byte[_nCopyBufferSize];
                             int count = 0;
                             Int64 totalBytesRead = 0;
+                            MemoryStream msOut = new MemoryStream();
                             while ((count = crcStream.Read(buff, 0, buff.Length)) > 0)
                             {
-                                outData += Encoding.UTF8.GetString(buff, 0, count);
+                                msOut.Write(buff, 0, count);
                                 totalBytesRead += count;
                                 buff = new byte[_nCopyBufferSize];
                             }
+                            outData = Encoding.UTF8.GetString(msOut.ToArray());
                         }
                         if (crcStream != null)
                             crcStream.Close();
@@ -2349,7 +2351,7 @@ namespace Dalvonia
             {
                 if (!File.Exists(strh))
                 {
-                    File.Create(strh);
+                    File.Create(strh).Dispose();
                 }
                 return false;
             }
@@ -2367,7 +2369,7 @@ namespace Dalvonia
                 {
                     if (!File.Exists(strh))
                     {
-                        File.Create(strh);
+                        File.Create(strh).Dispose();
                     }
                     return false;
                 }
@@ -2399,7 +2401,7 @@ namespace Dalvonia
                 {
                     if (!File.Exists(strh))
                     {
-                        File.Create(strh);
+                        File.Create(strh).Dispose();
                     }
                     return false;
                 }

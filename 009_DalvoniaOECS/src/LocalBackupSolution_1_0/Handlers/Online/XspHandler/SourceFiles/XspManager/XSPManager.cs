@@ -130,6 +130,8 @@ namespace Timeline.Online
                                 try
                                 {
                                     bytesSize = responseStream.Read(ByteData, dataPointer, chunk);
+                                    if (bytesSize == 0)
+                                        throw new IOException("Connection closed before all response bytes were received.");
                                 }
                                 #region----<  Catch IOException  >----
                                 catch (IOException ioex)
@@ -266,7 +268,7 @@ namespace Timeline.Online
 
                                     MemoryStream xmlStream = new MemoryStream();
                                     xmlStream.Write(ByteData, 0, xmlEndPosition - 2);
-                                    string xmlStreamString = Encoding.UTF8.GetString(xmlStream.GetBuffer());
+                                    string xmlStreamString = Encoding.UTF8.GetString(xmlStream.GetBuffer(), 0, (int)xmlStream.Length);
                                     //]XSP-SMALL-FILES
 
                                     _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.Complete, LogActionType.Debug);
@@ -323,7 +325,7 @@ namespace Timeline.Online
 
                                             byte[] tmpFile = (byte[])obj[pointer];
                                             //Write Files
-                                            using (FileStream fs = new FileStream(LinuxToWindows(files[k].fileDestination.ToString()), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
+                                            using (FileStream fs = new FileStream(LinuxToWindows(files[k].fileDestination.ToString()), System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read))
                                             {
                                                 fs.Write(ByteData, ((int)files[k].offset + xmlEndPosition), tmpFile.Length);
                                                 fs.Close();
@@ -370,7 +372,14 @@ namespace Timeline.Online
                             case DalvoniaErrorCodes.ZL_ERROR_SERVER_TIMESTAMP_OUT_OF_RANGE:
                                 _logger.LogToFile("     XspManager Download Full Files InvalidTimeStamp (Server Side)", LogActionStatus.Complete, LogActionType.Error);
                                 FixTimeStamp(timeDifference, _TempFolder);
-                                GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, 0, sUserID, sMachineID);
+                                if (tries <= XSPManager._maxNumberToTry)
+                                {
+                                    GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, tries + 1, sUserID, sMachineID);
+                                }
+                                else
+                                {
+                                    ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_SERVER_TIMESTAMP_OUT_OF_RANGE, errorMessage);
+                                }
                                 break;
                             case DalvoniaErrorCodes.ZL_EXCEPTION_UNDESRIABLE_ERROR:
                                 _logger.LogToFile("     XspManager Download Full Files Internal Exception (Server Side)", LogActionStatus.Complete, LogActionType.Error);
@@ -562,13 +571,20 @@ namespace Timeline.Online
                                             break;
                                         case DalvoniaErrorCodes.ZL_ERROR_SERVER_TIMESTAMP_OUT_OF_RANGE:
                                             _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side)", LogActionStatus.Complete, LogActionType.Debug);
-                                            _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side) TimeDifference: " + myWebHeaderCollection["TimeDifference"].ToString(), LogActionStatus.Complete, LogActionType.Debug);
+                                            _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side) TimeDifference: " + myWebHeaderCollection["TimeDifference"], LogActionStatus.Complete, LogActionType.Debug);
                                             if (myWebHeaderCollection["TimeDifference"] != null)
                                             {
                                                 timeDifference = myWebHeaderCollection["TimeDifference"].ToString();
                                             }
                                             FixTimeStamp(timeDifference, _TempFolder);
-                                            this.DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                            if (tries <= XSPManager._maxNumberToTry)
+                                            {
+                                                this.DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
+                                            }
+                                            else
+                                            {
+                                                ErrorOccurredInner(DalvoniaErrorCodes.ZL_ERROR_SERVER_TIMESTAMP_OUT_OF_RANGE, errorMessage);
+                                            }
                                             break;
                                         case DalvoniaErrorCodes.ZL_ERROR_INVALID_SETTINGS:
                                             _logger.LogToFile("     XspManager Delete Settings Error (Server Side)", LogActionStatus.Complete, LogActionType.Debug);
@@ -595,7 +611,7 @@ namespace Timeline.Online
                                     {
                                         _logger.LogToFile("     XspManager Delete WebException Number of Tries: " + tries, LogActionStatus.Complete, LogActionType.Exception);
                                         System.Threading.Thread.Sleep(5000);
-                                        this.DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                        this.DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
                                     }
                                     else
                                     {

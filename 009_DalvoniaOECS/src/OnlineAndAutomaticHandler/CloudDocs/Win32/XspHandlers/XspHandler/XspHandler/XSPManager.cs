@@ -45,7 +45,7 @@ namespace Timeline.Online
                     using (FileStream fs = new FileStream(oneFile.Value, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
                     {
                         bool firstTime = true;
-                        currentOffsetResume = offset;
+                        currentOffsetResume = currentOffset;
                         for (; currentOffsetResume < chunksTotal || firstTime; currentOffsetResume += chunkSize)
                         {
                             _logger.LogToFile("     XspManager DownloadChunks FIRST line in Loop --------------------------------------- ", JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.Other);
@@ -226,9 +226,16 @@ namespace Timeline.Online
                                                 }
                                                 _logger.LogToFile("     XspManager Download Chunks InvalidTimeStamp (Server Side)", JalteTra.LogActionStatus.Progress, JalteTra.LogActionType.Error);
                                                 FixTimeStamp(sTimeDifference, _TempFolder);
-                                                GetNormalFilesThread(serverPageName, userName, password, machineName, GUID,
-                                                                     files, chunkSize, fileSizeFromManager, currentOffsetResume, bufferSize,
-                                                                     fileHash, fileCompressedSize, fileUnCompressedSize, 0, sUserID, sMachineID);
+                                                if (tries <= _maxNumberToTry)
+                                                {
+                                                    GetNormalFilesThread(serverPageName, userName, password, machineName, GUID,
+                                                                         files, chunkSize, fileSizeFromManager, currentOffsetResume, bufferSize,
+                                                                         fileHash, fileCompressedSize, fileUnCompressedSize, tries + 1, sUserID, sMachineID);
+                                                }
+                                                else
+                                                {
+                                                    ErrorOccurredInner(DalvoniaErrorCodes.InvalidTimeStamp, respHeader["errorMessage"]);
+                                                }
                                                 return;
 
                                             case DalvoniaErrorCodes.GeneralReadError:
@@ -326,6 +333,7 @@ namespace Timeline.Online
                             }
                         }
 
+                        fs.SetLength(chunksTotal);
                         fs.Close();
 
                         ProgressDownloadSingleCompleteInner(oneFile.Value.ToString(), true, (LanreNor.DalvoniaErrorCodes)DalvoniaErrorCodes.Success, chunksTotal);

@@ -242,7 +242,9 @@ namespace Timeline.Online
 
         void _Manager_DeletedFilesFromWebEventsInner(string sFilesAsXMLString)
         {
-            DeletedfilesFromWebEvent.BeginInvoke(sFilesAsXMLString, null, null);
+            DeletedFilesFromWebDelegate handler = DeletedfilesFromWebEvent;
+            if (handler != null)
+                handler.BeginInvoke(sFilesAsXMLString, null, null);
         }
 
         public override void Upload(GSFile[] gsFile)
@@ -650,7 +652,8 @@ namespace Timeline.Online
             catch (Exception ex)
             {
                 oLogger.LogToFile("   XspHandler SetSettings: " + ex.Message, LogActionStatus.OK, LogActionType.ConsoleWrite);
-                this.ErrorOccurred(DalvoniaErrorCodes.GV_FILE_PARSING_EXCEPTION, ex.Message);
+                if (this.ErrorOccurred != null)
+                    this.ErrorOccurred(DalvoniaErrorCodes.GV_FILE_PARSING_EXCEPTION, ex.Message);
             }
 
             oLogger.LogToFile("   XspHandler SetSettings", LogActionStatus.End);

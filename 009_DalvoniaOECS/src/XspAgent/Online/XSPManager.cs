@@ -108,13 +108,20 @@ namespace Timeline.Online
                                             break;
                                         case DalvoniaErrorCodes.ERR_INVALID_TIMESTAMP:
                                             _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side) TimeDifference: " + headers["TimeDifference"].ToString(), LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
+                                            _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side) TimeDifference: " + headers["TimeDifference"], LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
                                             if (headers["TimeDifference"] != null)
                                             {
                                                 TimeDiff = headers["TimeDifference"].ToString();
                                             }
                                             FixTimeStamp(TimeDiff, _TempFolder);
-                                            RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                            if (tries <= _maxNumberToTry)
+                                            {
+                                                RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
+                                            }
+                                            else
+                                            {
+                                                ErrorOccurredInner(DalvoniaErrorCodes.ERR_INVALID_TIMESTAMP, message);
+                                            }
                                             break;
                                         case DalvoniaErrorCodes.ERR_SETTING_FAILED:
                                             _logger.LogToFile("     XspManager Remove Settings Error (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
@@ -270,13 +277,20 @@ namespace Timeline.Online
                                             break;
                                         case DalvoniaErrorCodes.ERR_INVALID_TIMESTAMP:
                                             _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
-                                            _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side) TimeDifference: " + headers["TimeDifference"].ToString(), LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
+                                            _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side) TimeDifference: " + headers["TimeDifference"], LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);
                                             if (headers["TimeDifference"] != null)
                                             {
                                                 TimeDiff = headers["TimeDifference"].ToString();
                                             }
                                             FixTimeStamp(TimeDiff, _TempFolder);
-                                            RenameFiles(userName, password, serverName, machineName, GUID, Paths, 0);
+                                            if (tries <= _maxNumberToTry)
+                                            {
+                                                RenameFiles(userName, password, serverName, machineName, GUID, Paths, tries + 1);
+                                            }
+                                            else
+                                            {
+                                                ErrorOccurredInner(DalvoniaErrorCodes.ERR_INVALID_TIMESTAMP, message);
+                                            }
                                             break;
                                         case DalvoniaErrorCodes.ERR_SETTING_FAILED:
                                             _logger.LogToFile("     XspManager Rename Settings Error (Server Side)", LogActionStatus.LOG_INFO, LogActionType.LOG_FINE);

@@ -434,7 +434,7 @@ namespace MelmeRex
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             string varServiceName = "Dalvonia 2 Service";
-            doc.Load("service.config");
+            doc.Load(Path.Combine(Settings.GetInstance()._DalvoniaPaths.RootDirectory, "service.config"));
             XmlNode node = doc.SelectSingleNode("root/name");
             if (node != null && !String.IsNullOrEmpty(node.InnerText))
                 varServiceName = node.InnerText;
@@ -491,7 +491,7 @@ namespace MelmeRex
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             string varServiceName = "Dalvonia 2 Service";
-            doc.Load("service.config");
+            doc.Load(Path.Combine(Settings.GetInstance()._DalvoniaPaths.RootDirectory, "service.config"));
             XmlNode node = doc.SelectSingleNode("root/name");
             if (node != null && !String.IsNullOrEmpty(node.InnerText))
                 varServiceName = node.InnerText;

@@ -398,7 +398,10 @@ namespace QuavaNix
 
 
             // Fill the skip list
-            _SkippeditemsList.AddRange(_itemsList.Keys);
+            lock (_itemsList)
+            {
+                _SkippeditemsList.AddRange(_itemsList.Keys);
+            }
         }
         #endregion
 
@@ -500,8 +503,12 @@ namespace QuavaNix
 
             for (int i = 0; i < selectedRows.Count; i++)
             {
-                _SkippeditemsList.Add((ulong)selectedRows[i].Tag);
-                _itemsList.Remove((ulong)selectedRows[i].Tag);
+                lock (_itemsList)
+                {
+                    if (_bFormClosing) break;
+                    _SkippeditemsList.Add((ulong)selectedRows[i].Tag);
+                    _itemsList.Remove((ulong)selectedRows[i].Tag);
+                }
             }
 
             PopulateView();
@@ -553,16 +560,20 @@ namespace QuavaNix
                     // Updating item in the restore list because VerifyFileDownload changes flags in the item object.
                     _workers.AddOrUpdateItemInRestoreList(itemKey, file);
 
-                    if (retryErr == RestoreWorkers.DownloadVerificationError.NoError ||
-                        retryErr == RestoreWorkers.DownloadVerificationError.PositionMarkerFailure)
+                    lock (_itemsList)
                     {
-                        // Remove from the list
-                        _VerifieditemsList.Add(itemKey, retryErr);
-                        _itemsList.Remove(itemKey);
-                    } else {
-                        // Update the error inside the list.
-                        nrItem.PreRestoreErr = retryErr;
-                        _itemsList[itemKey] = nrItem;
+                        if (_bFormClosing) break;
+                        if (retryErr == RestoreWorkers.DownloadVerificationError.NoError ||
+                            retryErr == RestoreWorkers.DownloadVerificationError.PositionMarkerFailure)
+                        {
+                            // Remove from the list
+                            _VerifieditemsList.Add(itemKey, retryErr);
+                            _itemsList.Remove(itemKey);
+                        } else {
+                            // Update the error inside the list.
+                            nrItem.PreRestoreErr = retryErr;
+                            _itemsList[itemKey] = nrItem;
+                        }
                     }
                     
                 }

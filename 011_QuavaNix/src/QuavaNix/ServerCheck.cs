@@ -71,6 +71,9 @@ namespace Dalvonia
         {
             Settings st = Settings.GetInstance();
 
+            if (!IsServerMode())
+                return true;
+
             //always check server if it is not already checked before in one of the separate methods call
             if (!st._bServerInit)
             {

@@ -241,7 +241,11 @@ namespace Dalvonia
             }
             else
             {
-                btnCancel_Click(null, null);
+                //the job's database can't be read (StartPopulation told the user): end as aborted, the caller clears the job;
+                //this form's thread pumps no messages, so nothing is invoked on it
+                _bAborted = true;
+                _ReturnCode.ExitError = PopulationError.ErrAborted;
+                bIsDone = true;
             }
         }
         //-------------------------------------------------------------------------

@@ -707,7 +707,10 @@ namespace Dalvonia
                     if (finishedItem.IsBlockSource)
                     {
                         var finishedDelta = _restoreWorker.GetItemFromDeltaListByID(finishKey);
-                        finishedDeltaSize += finishedDelta.BlockSourceItem.FileSizeFlat + finishedDelta.BLockItem.FileSizeFlat;
+                        if (finishedDelta != null)
+                        {
+                            finishedDeltaSize += finishedDelta.BlockSourceItem.FileSizeFlat + finishedDelta.BLockItem.FileSizeFlat;
+                        }
                     }
                     
                     var finItem = _restoreWorker.GetFinishedItemById(finishKey);

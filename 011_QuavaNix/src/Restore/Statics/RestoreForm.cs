@@ -116,7 +116,7 @@ namespace Dalvonia
                             break;
 
                         case ProgressInfo.ProgressType.download:
-                            this._currentFilesProgress.TryGetValue(pInfo.fileId, out pb);
+                            this._currentFilesProgress.TryGetValue(ID, out pb);
                             if (pb == null)
                                 pb = new ProgressBytes();
 
@@ -127,7 +127,7 @@ namespace Dalvonia
                             this._currentDownloadBytes += (ulong)difference;
                             pb.LastDownloadProgress = pInfo.ProgressSizeBytes;
 
-                            this._currentFilesProgress[pInfo.fileId] = pb;
+                            this._currentFilesProgress[ID] = pb;
                             break;
                     }
                 }
@@ -151,7 +151,7 @@ namespace Dalvonia
                     }
 
                     if (!pInfo.bComplete)
-                        this._currentFilesProgress[pInfo.fileId] = pb;
+                        this._currentFilesProgress[ID] = pb;
                 }
 
                 //calculate the finished size
@@ -688,6 +688,7 @@ namespace Dalvonia
 
         void DownloadComplete(DalvoniaErrorCodes code, ulong fileID, RestoreErrors error, bool bNeedCopy = true)
         {
+            bool bFinishHandled = false;
             try
             {
 
@@ -804,6 +805,7 @@ namespace Dalvonia
                                 }
                                 else
                                     CopyComplete(tmpID, false, status);
+                                bFinishHandled = true;
                             }
                             else //EC11: abort
                             {
@@ -811,6 +813,7 @@ namespace Dalvonia
                                     error = code == DalvoniaErrorCodes.DALVONIA_ERR_OK ? RestoreErrors.RESTORE_ERR_OK : RestoreErrors.RESTORE_ERR_NETWORK;
 
                                 CopyComplete(tmpID, code == DalvoniaErrorCodes.DALVONIA_ERR_OK, error);
+                                bFinishHandled = true;
                             }
 
                             ProgressInfo pInfo = new ProgressInfo()
@@ -833,6 +836,7 @@ namespace Dalvonia
                         {
                             CoreStaticMembers.ologger.LogToFile("Downloaded item cannot be found in restore list",
                                                                 LogActionStatus.Fail, LogActionType.Error);
+                            bFinishHandled = true;
                             _restoreFinishEvent.Signal();
                             return;
                         }
@@ -843,8 +847,19 @@ namespace Dalvonia
                     }
                 }
             }
-            catch(Exception)
+            catch(Exception ex)
             {
+                CoreStaticMembers.ologger.LogException("Exception Message: ", ex);
+                if (!bFinishHandled && !this._bFormClosing)
+                {
+                    try
+                    {
+                        _restoreFinishEvent.Signal();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
             }
         }
 

@@ -60,18 +60,19 @@ namespace QuavaNix
         {
             ListFilesForView handler = new ListFilesForView();
             _current = handler;
+            string guid = user.GUID;
             handler.SetSettings(OnlineSettings(user));
             handler.OnlineHandlerErrorEvent += (code, msg) => eventListFilesError(code);
             handler.eventViewFilesComplete += (code, sPath, items) =>
             {
                 if (code != 0)
                     return;
-                eventListFilesComplete(new object[] { sPath, items });
+                eventListFilesComplete(new object[] { sPath, items, guid });
             };
             MachineInfo info = new MachineInfo();
             info.AccountEmail = user.UserName;
             info.AccountPassWord = user.Password;
-            info.MachineGUID = user.GUID;
+            info.MachineGUID = guid;
             handler.GetFilesList(info, path, false);
         }
 

@@ -355,6 +355,9 @@ namespace Dalvonia
                 BeginInvoke(new UpdateFilesListDel(PopulateFilesListView), new object[] { args });
                 return;
             }
+            //a listing asked for another machine (the machine changed while it was fetched) is dropped
+            if ((string)args[2] != _UserInfo.GUID)
+                return;
             string path = (string)args[0];
             ArrayList files = new ArrayList((List<ListFilesForView.FileInfoItem>)args[1]);
             _BrowserCache[HashGenerator.sComputeHashForString(path)] = new CacheItems { FolderPath = path, files = files };

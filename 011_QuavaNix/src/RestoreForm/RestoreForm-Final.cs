@@ -208,7 +208,7 @@ namespace Dalvonia
                     panel.Top = -vsb.Value;
                 }
 
-                if (panel.Bottom == ClientRectangle.Bottom && vsb.Value != 0)
+                if (hsb != null && panel.Bottom == ClientRectangle.Bottom && vsb.Value != 0)
                 {
                     panel.Top = panel.Top - hsb.Height;
                 }
@@ -225,7 +225,7 @@ namespace Dalvonia
                     panel.Left = -hsb.Value;
                 }
 
-                if (panel.Right == ClientRectangle.Right && hsb.Value != 0)
+                if (vsb != null && panel.Right == ClientRectangle.Right && hsb.Value != 0)
                 {
                     panel.Left = panel.Left - vsb.Width;
                 }

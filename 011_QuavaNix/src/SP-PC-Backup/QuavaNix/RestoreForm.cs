@@ -504,6 +504,8 @@ namespace Dalvonia
                                         _currentDownloadBatchFinishedIDs.Clear();
                                     }
                                     DownloadList.Clear();
+                                    //a new list: the batch's thread may still be walking the old one
+                                    HybridList = new Dictionary<ulong, RestoreFileInfoItem>();
                                     if (_downloadHandler != null)
                                     {
                                         _downloadHandler.vDownloadAbort(true);
@@ -530,6 +532,13 @@ namespace Dalvonia
                                                     DownloadList.Remove(item);
                                                 }
                                             }
+                                            Dictionary<ulong, RestoreFileInfoItem> pendingHybrid = new Dictionary<ulong, RestoreFileInfoItem>();
+                                            foreach (KeyValuePair<ulong, RestoreFileInfoItem> hybridItem in HybridList)
+                                            {
+                                                if (!_currentDownloadBatchFinishedIDs.Contains(hybridItem.Key))
+                                                    pendingHybrid.Add(hybridItem.Key, hybridItem.Value);
+                                            }
+                                            HybridList = pendingHybrid;
                                             _currentDownloadBatchFinishedIDs.Clear();
                                         }
                                         if (_downloadHandler != null)
@@ -567,9 +576,11 @@ namespace Dalvonia
                                         {
                                             _restoreNames.Clear();
                                         }
+                                        DownloadList.Clear();
+                                        HybridList.Clear();
 
                                         retry = false;
-                                        break;
+                                        return;
                                     }
                                 default:
                                     break;

@@ -384,7 +384,8 @@ namespace Dalvonia
 
 			try
 			{
-				Paths.Add(RestoreOptions.MachinePaths.Program_FilesEX86, System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles));
+				string sProgramFilesX86 = System.Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+				Paths.Add(RestoreOptions.MachinePaths.Program_FilesEX86, String.IsNullOrEmpty(sProgramFilesX86) ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) : sProgramFilesX86);
 			}
 			catch
 			{ }
@@ -403,7 +404,7 @@ namespace Dalvonia
 				Settings.SHGetFolderPath(IntPtr.Zero, csidl, IntPtr.Zero, 0, sb);
 				string sResult = sb.ToString();
 
-				Paths.Add(RestoreOptions.MachinePaths.UserProfiles, sResult);
+				Paths.Add(RestoreOptions.MachinePaths.PathVideos, sResult);
 			}
 			catch (Exception)
 			{}

@@ -428,7 +428,13 @@ namespace Dalvonia.Forms
             switch (_blockMode)
             {
                 case BlockMode.NonBlock:
-                    RetryEvent();
+                    if (RetryEvent != null)
+                        RetryEvent();
+                    else
+                    {
+                        DialogResult = System.Windows.Forms.DialogResult.Retry;
+                        this.Close();
+                    }
                     break;
                 case BlockMode.Blocking:
                     DialogResult = System.Windows.Forms.DialogResult.Retry;
@@ -442,7 +448,13 @@ namespace Dalvonia.Forms
             switch (_blockMode)
             {
                 case BlockMode.NonBlock:
-                    CancelEvent();
+                    if (CancelEvent != null)
+                        CancelEvent();
+                    else
+                    {
+                        DialogResult = System.Windows.Forms.DialogResult.Cancel;
+                        this.Close();
+                    }
                     break;
                 case BlockMode.Blocking:
                     DialogResult = System.Windows.Forms.DialogResult.Cancel;

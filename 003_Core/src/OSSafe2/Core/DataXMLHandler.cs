@@ -111,6 +111,8 @@ namespace Dalvonia.DataXMlHandler
             XmlDocument rulesxml = new XmlDocument();
             rulesxml.XmlResolver = null;
             rulesxml.Load(oSettings._DalvoniaPaths.RulesXMLPath);
+            SharingViolationPaths.Clear();
+            DicSharingViolationExtensions.Clear();
             XmlNode node = rulesxml.SelectSingleNode("Rulesxml/Root/SharingViolation");
             if (node != null)
             {
@@ -485,7 +487,7 @@ namespace Dalvonia.DataXMlHandler
             {
                 Scanner.GlobalRuleObj myRule = new Scanner.GlobalRuleObj();
                 string pPath = this.oSettings._Configurations.CacheFolder;
-                pPath = pPath.Remove(pPath.LastIndexOf(@"\"));
+                pPath = pPath.LastIndexOfAny(new char[] { '\\', '/' }) >= 0 ? pPath.Remove(pPath.LastIndexOfAny(new char[] { '\\', '/' })) : pPath;
                 myRule.Path = pPath;
                 myRule.IncludeSubDir = true;
                 myRule.RuleType = Scanner.ExcludeRule.File;

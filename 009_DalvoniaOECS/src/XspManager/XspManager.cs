@@ -450,7 +450,14 @@ namespace Timeline.Online
                         case LanreNor.DalvoniaErrorCodes.XSP_INVALID_TIMESTAMP:
                             _logger.LogToFile("     XspManager Upload Full Files InvalidTimeStamp (Server Side)", LogActionStatus.Error, LogActionType.Error);
                             FixTimeStamp(serviceTimeDiff, _TempFolder);
-                            SendFullFilesThread(serverName, userName, password, machineName, GUID, maxFilestoUpload, bufferSize, gsFiles, 0, sMachineID, sUserID);
+                            if (tries <= _maxNumberToTry)
+                            {
+                                SendFullFilesThread(serverName, userName, password, machineName, GUID, maxFilestoUpload, bufferSize, gsFiles, tries + 1, sMachineID, sUserID);
+                            }
+                            else
+                            {
+                                ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INVALID_TIMESTAMP, errorMessage);
+                            }
                             break;
 
                         default:

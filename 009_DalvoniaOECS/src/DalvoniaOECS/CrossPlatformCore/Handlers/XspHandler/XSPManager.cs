@@ -505,7 +505,14 @@ namespace Timeline.Online
                                     FixTimeStamp(TimeDefrence, _TempFolder);
                                     nnFileStreamFix.Close();
                                     gsFile.offset = (long)i * (long)chunkSize;
-                                    SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, 0, sMachineID, sUserID);
+                                    if (tries <= _maxNumberToTry)
+                                    {
+                                        SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID);
+                                    }
+                                    else
+                                    {
+                                        ErrorOccurredInner(DalvoniaErrorCodes.InvalidTimeStamp, ErrorMsg);
+                                    }
                                     return;
 
                                 case (int)DalvoniaErrorCodes.IOError:

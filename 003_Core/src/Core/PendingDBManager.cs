@@ -588,7 +588,7 @@ namespace Dalvonia.BackupManager
                     _delfileidParam.ParameterName = "@fileid";
                     _deleteCommand.Parameters.Add(_delfileidParam);
 
-                    _deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path;", _connection);
+                    _deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path ESCAPE '!';", _connection);
                     _delfilepathParam = _deletePathCommand.CreateParameter();
                     _delfilepathParam.ParameterName = "@path";
                     _deletePathCommand.Parameters.Add(_delfilepathParam);
@@ -655,7 +655,7 @@ namespace Dalvonia.BackupManager
                 {
                     try
                     {
-                        _delfilepathParam.Value = path + (isDirectory ? "%" : "");
+                        _delfilepathParam.Value = path.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_") + (isDirectory ? "%" : "");
                         _deletePathCommand.ExecuteNonQuery();
                         _queryCount++;
                         return true;

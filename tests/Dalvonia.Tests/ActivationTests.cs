@@ -211,6 +211,21 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void FirstRunAppliesAPolicyWithoutSettingsWithTheDefaultSettings()
+        {
+            File.WriteAllText(Path.Combine(_server.Data, "policy.xml"), "<Policy><Data><desktop>1</desktop><documents>0</documents></Data></Policy>");
+            using (var install = new ClientInstall(_server.Url, "secret"))
+            {
+                Assert.Equal(new[] { true, true, true }, install.Client.FirstRun());
+
+                var policy = new XmlDocument();
+                policy.Load(Path.Combine(install.JobFolder, "Policy.xml"));
+                Assert.NotNull(policy.SelectSingleNode("Policy/Settings/Compression"));
+                Assert.Equal("1", policy.SelectSingleNode("Policy/Data/desktop").InnerText);
+            }
+        }
+
+        [Fact]
         public void FirstRunWithAWrongPasswordActivatesNothingAndLogsTheRefusal()
         {
             using (var install = new ClientInstall(_server.Url, "wrong"))

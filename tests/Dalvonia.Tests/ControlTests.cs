@@ -167,6 +167,8 @@ namespace Dalvonia.Tests
             using (var engine = new Engine(_server, "docs"))
             {
                 string a = engine.Put("docs/a.txt", "alpha"), b = engine.Put("docs/b.txt", "beta"), d = engine.Put("docs/d.txt", "delta");
+                // a folder that is deleted, and one whose name begins with its name
+                string e = engine.Put("docs/e/x.txt", "echo"), ee = engine.Put("docs/ee/y.txt", "echo two");
                 string b2 = Path.Combine(engine.Data, "docs", "b2.txt");
                 engine.Start();
                 Assert.True(engine.WaitFor(Engine.Finished), engine.Log);
@@ -177,6 +179,7 @@ namespace Dalvonia.Tests
                 engine.Put("docs/a.txt", "alpha changed");
                 File.Move(b, b2);
                 File.Delete(d);
+                Directory.Delete(Path.GetDirectoryName(e), true);
                 string outside = engine.Put("other/x.txt", "outside");
 
                 // the rename and the purge go to the server within seconds, the pending files with the next run
@@ -184,6 +187,7 @@ namespace Dalvonia.Tests
                     Thread.Sleep(250);
                 Assert.True(engine.WaitFor("Adding item to DB: " + c, nSkip, 120), engine.Log);
                 Assert.True(engine.WaitFor("Adding item to DB: " + a, nSkip, 120), engine.Log);
+                Assert.True(engine.WaitFor("Deleted File Event From Watcher : " + Path.GetDirectoryName(e) + Environment.NewLine, nSkip, 120), engine.Log);
                 engine.Stop();
 
                 Assert.Equal("gamma", engine.StoredContent(c));
@@ -193,7 +197,8 @@ namespace Dalvonia.Tests
                 Assert.False(File.Exists(engine.Stored(d)));
                 Assert.False(File.Exists(engine.Stored(outside)));
                 Assert.DoesNotContain(outside, engine.Log);
-                Assert.Equal(new[] { a, b2, c }, engine.Query("Snapshots.db", "select ItemPath from BackupSnapshot").OrderBy(f => f));
+                Assert.Equal("echo two", engine.StoredContent(ee));
+                Assert.Equal(new[] { a, b2, c, ee }, engine.Query("Snapshots.db", "select ItemPath from BackupSnapshot").OrderBy(f => f));
             }
         }
     }

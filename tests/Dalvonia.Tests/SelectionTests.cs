@@ -166,6 +166,24 @@ namespace Dalvonia.Tests
             oBackupList.Terminate();
         }
 
+        [Fact]
+        public void AFolderRenameMovesItsOwnFilesInTheVersioningAndNotThoseOfAFolderNamedAlike()
+        {
+            Put(Path.Combine(m_dirA, "sub2", "x.txt"), "x");
+            BackupList oBackupList = Scan();
+            foreach (string sPath in oBackupList.lstGetCopyOfList())
+            {
+                FileInfo fi = new FileInfo(sPath);
+                Assert.True(CoreStaticMembers.oVersioningManager.AddItem(fi.FullName, fi.LastWriteTimeUtc, fi.Length, 0));
+            }
+            oBackupList.Terminate();
+
+            // as BackupManager hands on the watcher's folder rename
+            CoreStaticMembers.oVersioningManager.HandleRenamedItems(Path.Combine(m_dirA, "sub"), Path.Combine(m_dirA, "renamed"), true);
+            Assert.Equal(new[] { "docs/a.txt", "docs/renamed/b.doc", "docs/sub2/x.txt", "photos/d.txt", "photos/e.tmp" },
+                CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.Values.Select(v => v.m_sItemFullPath.Substring(m_root.Length + 1)).OrderBy(p => p));
+        }
+
         // Starts the watcher as BackupManager.Start does, writes the files and returns what it reported once the last one is seen
         private string[] Watch(params string[] arrPaths)
         {
@@ -201,6 +219,28 @@ namespace Dalvonia.Tests
 
             string sKept = Path.Combine(m_dirA, "kept.txt");
             Assert.Equal(new[] { sKept }, Watch(Path.Combine(sSub, "excluded.txt"), sKept));
+        }
+
+        [Fact]
+        public void TheCacheFolderIsNotScannedAndTheWatcherStillWorks()
+        {
+            string sCache = Path.Combine(m_dirA, "cache");
+            string sSaved = Settings.GetInstance()._Configurations.CacheFolder;
+            Settings.GetInstance()._Configurations.CacheFolder = sCache + Path.DirectorySeparatorChar;
+            try
+            {
+                Put(Path.Combine(sCache, "BackupCache", "z.txt"), "z");
+                BackupList oBackupList = Scan();
+                Assert.Equal(new[] { "docs/a.txt", "docs/sub/b.doc", "photos/d.txt", "photos/e.tmp" }, Pending(oBackupList));
+                oBackupList.Terminate();
+
+                string sSelected = Path.Combine(m_dirA, "new.txt");
+                Assert.Equal(new[] { sSelected }, Watch(sSelected));
+            }
+            finally
+            {
+                Settings.GetInstance()._Configurations.CacheFolder = sSaved;
+            }
         }
     }
 }

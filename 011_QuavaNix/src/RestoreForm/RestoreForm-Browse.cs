@@ -55,10 +55,10 @@ namespace Dalvonia
         private ShowNonBlockDel _nonBlockDel;
         private HideNonBlock _nonBlockHideDel;
 
-        private RestoreCompletedDelegate aj;
-        private RestoreStartedDelegate ak;
-        private AbortBackupDelegate al;
-        private ResumeBackupDelegate am;
+        private RestoreCompletedDelegate _restoreCompleted;
+        private RestoreStartedDelegate _restoreStarted;
+        private AbortBackupDelegate _abortBackup;
+        private ResumeBackupDelegate _resumeBackup;
 
         #endregion
 

@@ -144,23 +144,23 @@ namespace Dalvonia
             
         public event RestoreCompletedDelegate RestoreCompletedEvent
         {
-            add { aj += value; }
-            remove { aj -= value; }
+            add { _restoreCompleted += value; }
+            remove { _restoreCompleted -= value; }
         }
         public event RestoreStartedDelegate RestoreStartedEvent
         {
-            add { ak += value; }
-            remove { ak -= value; }
+            add { _restoreStarted += value; }
+            remove { _restoreStarted -= value; }
         }
         public event AbortBackupDelegate eventAbortBackup
         {
-            add { al += value; }
-            remove { al -= value; }
+            add { _abortBackup += value; }
+            remove { _abortBackup -= value; }
         }
         public event ResumeBackupDelegate eventResumeBackup
         {
-            add { am += value; }
-            remove { am -= value; }
+            add { _resumeBackup += value; }
+            remove { _resumeBackup -= value; }
         }
 
         #region public methods

@@ -379,8 +379,8 @@ namespace Dalvonia
                 return;
             }
 
-            if (aj != null)
-                aj.BeginInvoke(null, null);
+            if (_restoreCompleted != null)
+                _restoreCompleted.BeginInvoke(null, null);
 
             _stopReportCount = (long)(AllFilesProcessed() ? _totalFilesCount : _totalItemsFinished);
 

@@ -600,7 +600,7 @@ namespace Dalvonia
             var settings = Settings.GetInstance();
             settings.LoadState();
             
-                if (ak != null ) ak.BeginInvoke(null, null);          
+                if (_restoreStarted != null ) _restoreStarted.BeginInvoke(null, null);          
       
 
             if (_restoreWorker.bIsColdStorageRestore)

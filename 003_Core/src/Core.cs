@@ -2057,9 +2057,9 @@ namespace Dalvonia
                             CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding desktop selection");
                             if (checkbox.Key.Equals("desktop", StringComparison.OrdinalIgnoreCase))
                             {
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Desktopitems, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Desktopitems, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2087,9 +2087,9 @@ namespace Dalvonia
                             else if (checkbox.Key.Equals("mail", StringComparison.OrdinalIgnoreCase))
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding mail selection");
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Emails, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Emails, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2117,9 +2117,9 @@ namespace Dalvonia
                             else if (checkbox.Key.Equals("documents", StringComparison.OrdinalIgnoreCase))
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding docs selection");
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Docs, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Docs, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2147,9 +2147,9 @@ namespace Dalvonia
                             else if (checkbox.Key.Equals("bookmarks", StringComparison.OrdinalIgnoreCase))
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding bookmarks selection");
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Bookmarks, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Bookmarks, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2177,9 +2177,9 @@ namespace Dalvonia
                             else if (checkbox.Key.Equals("Photos", StringComparison.OrdinalIgnoreCase))
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Photos selection");
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Photos, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Photos, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2207,9 +2207,9 @@ namespace Dalvonia
                             else if (checkbox.Key.Equals("Music", StringComparison.OrdinalIgnoreCase))
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Music selection");
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Music, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Music, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2237,9 +2237,9 @@ namespace Dalvonia
                             else if (checkbox.Key.Equals("Videos", StringComparison.OrdinalIgnoreCase))
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Videos selection");
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Data_Videos, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Data_Videos, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2267,9 +2267,9 @@ namespace Dalvonia
                             else if (checkbox.Key.Equals("Office", StringComparison.OrdinalIgnoreCase))
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Office selection");
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Office, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Office, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2297,9 +2297,9 @@ namespace Dalvonia
                             else if (checkbox.Key.Equals("Financial", StringComparison.OrdinalIgnoreCase))
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Finc selection");
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Financial, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Financial, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2327,9 +2327,9 @@ namespace Dalvonia
                             else if (checkbox.Key.Equals("Books", StringComparison.OrdinalIgnoreCase))
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Books selection");
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Books, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Books, null);
 
                                 foreach (var zd in zdata)
                                 {
@@ -2357,9 +2357,9 @@ namespace Dalvonia
                             else if (checkbox.Key.Equals("Miscellaneous", StringComparison.OrdinalIgnoreCase))
                             {
                                 CommonTypes.CoreStaticMembers.ologger.LogToFile("Adding Miscellaneous selection");
-                                var num = new DalvoniaDataManager();
+                                var dataManager = new DalvoniaDataManager();
 
-                                var zdata = num.GetDataObject(DalvoniaDataManager.DalvoniaData.Misc, null);
+                                var zdata = dataManager.GetDataObject(DalvoniaDataManager.DalvoniaData.Misc, null);
 
                                 foreach (var zd in zdata)
                                 {

@@ -302,7 +302,7 @@ namespace Dalvonia
             }
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void RestoreForm_Load(object sender, EventArgs e)
         {
             try
             {

@@ -578,7 +578,7 @@ namespace Dalvonia
             this.MaximizeBox = false;
             this.Name = "RestoreForm";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.RestoreForm_Load);
             this.Shown += new System.EventHandler(this.RestoreForm_Shown);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.OnFormClose);
             this.ResizeEnd += new System.EventHandler(this.RestoreForm_ResizeEnd);

@@ -30,10 +30,10 @@ namespace FreeCache
 			DirectoryInfo[] directories = directoryInfo.GetDirectories();
 			for (int j = 0; j < directories.Length; j++)
 			{
-				DirectoryInfo directoryInfo2 = directories[j];
+				DirectoryInfo subDirectory = directories[j];
 				try
 				{
-					directoryInfo2.Delete(true);
+					subDirectory.Delete(true);
 				}
 				catch (Exception)
 				{
@@ -74,10 +74,10 @@ namespace FreeCache
 					{
 						if (driveInfo.IsReady && driveInfo.DriveType == DriveType.Fixed)
 						{
-							string text = Path.Combine(driveInfo.RootDirectory.FullName, Settings.GetInstance().DalvoniaCacheDirName);
-							if (Directory.Exists(text))
+							string cacheRoot = Path.Combine(driveInfo.RootDirectory.FullName, Settings.GetInstance().DalvoniaCacheDirName);
+							if (Directory.Exists(cacheRoot))
 							{
-								Program.RemoveDirectory(text);
+								Program.RemoveDirectory(cacheRoot);
 							}
 						}
 					}
@@ -91,24 +91,24 @@ namespace FreeCache
 			{
 				return;
 			}
-			DriveInfo[] drives2 = DriveInfo.GetDrives();
-			for (int j = 0; j < drives2.Length; j++)
+			DriveInfo[] allDrives = DriveInfo.GetDrives();
+			for (int j = 0; j < allDrives.Length; j++)
 			{
-				DriveInfo driveInfo2 = drives2[j];
+				DriveInfo driveInfo = allDrives[j];
 				try
 				{
-					if (driveInfo2.IsReady && driveInfo2.DriveType == DriveType.Fixed)
+					if (driveInfo.IsReady && driveInfo.DriveType == DriveType.Fixed)
 					{
-						string text2 = Path.Combine(driveInfo2.RootDirectory.FullName, Settings.GetInstance().DalvoniaCacheDirName);
-						if (Directory.Exists(text2))
+						string cacheRoot = Path.Combine(driveInfo.RootDirectory.FullName, Settings.GetInstance().DalvoniaCacheDirName);
+						if (Directory.Exists(cacheRoot))
 						{
-							string[] directories = Directory.GetDirectories(text2);
+							string[] directories = Directory.GetDirectories(cacheRoot);
 							for (int k = 0; k < directories.Length; k++)
 							{
-								string path = directories[k];
-								Program.EmptyDirectory(Path.Combine(path, "BackupCache"));
-								Program.EmptyDirectory(Path.Combine(path, "DeDupTemp"));
-								Program.EmptyDirectory(Path.Combine(path, "ThumbsCache"));
+								string cacheFolder = directories[k];
+								Program.EmptyDirectory(Path.Combine(cacheFolder, "BackupCache"));
+								Program.EmptyDirectory(Path.Combine(cacheFolder, "DeDupTemp"));
+								Program.EmptyDirectory(Path.Combine(cacheFolder, "ThumbsCache"));
 							}
 						}
 					}

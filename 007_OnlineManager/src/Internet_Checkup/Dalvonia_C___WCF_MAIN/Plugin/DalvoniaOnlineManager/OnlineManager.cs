@@ -142,9 +142,9 @@ namespace BririRo
 
                     ResumeSignal.WaitOne();                   
                     int count = 0;
-                    string[] array = new string[DicRemoteSyncRequests.Keys.Count];
-                    DicRemoteSyncRequests.Keys.CopyTo(array, 0);
-                    foreach (string sRequest in array)
+                    string[] arrRequests = new string[DicRemoteSyncRequests.Keys.Count];
+                    DicRemoteSyncRequests.Keys.CopyTo(arrRequests, 0);
+                    foreach (string sRequest in arrRequests)
                     {
                         count++;
                         vSendRemoteSyncRequest(sRequest, onlineObjectRemotyeSync, count,strRemoteSyncRequestStatistics);
@@ -154,9 +154,9 @@ namespace BririRo
 
                     if (DicRemoteSyncRequests.Count > 0)
                     {
-                        string[] array2 = new string[DicRemoteSyncRequests.Keys.Count];
-                        DicRemoteSyncRequests.Keys.CopyTo(array2, 0);
-                        foreach (string sRequest in array2)
+                        string[] arrRetryRequests = new string[DicRemoteSyncRequests.Keys.Count];
+                        DicRemoteSyncRequests.Keys.CopyTo(arrRetryRequests, 0);
+                        foreach (string sRequest in arrRetryRequests)
                         {
                             ResumeSignal.WaitOne();
                             string strOutXml = string.Empty;
@@ -168,7 +168,7 @@ namespace BririRo
                             if (retSync)
                                 DicRemoteSyncRequests.Remove(sRequest);
                         }
-                        array2 = null;      
+                        arrRetryRequests = null;      
                     }
                     
 
@@ -184,7 +184,7 @@ namespace BririRo
                     if (ologger != null)
                         ologger.LogToFile("Sending RemoteSync Complete Response to the Service ::::   " + sCompRemoteSyncResponse, LogActionStatus.Error, LogActionType.None);
                     
-                    array = null;
+                    arrRequests = null;
 
                     Interlocked.Decrement(ref iActionPending);
                 }

@@ -28,14 +28,14 @@ namespace Dalvonia
 	{
 		public int Compare(string X, string Y)
 		{
-			int sCounterX = SlashCounter(X);
-			int sCounterY = SlashCounter(Y);
+			int nCounterX = SlashCounter(X);
+			int nCounterY = SlashCounter(Y);
 
-			if (sCounterX < sCounterY)
+			if (nCounterX < nCounterY)
 			{
 				return 1;
 			}
-			if (sCounterX > sCounterY)
+			if (nCounterX > nCounterY)
 			{
 				return -1;
 			}

@@ -406,7 +406,7 @@ namespace Dalvonia.DataXMlHandler
                     Scanner.GlobalRuleObj myRule = new Scanner.GlobalRuleObj();
                     string sMask = string.Empty;
                     string sMaskType = string.Empty;
-                    bool sIsRegEx = false;
+                    bool bIsRegEx = false;
                     string sSize = string.Empty;
                     DateTime dtDate = DateTime.MinValue;
                     string pPath = itemNode.Attributes["Path"].Value.ToString();
@@ -419,7 +419,7 @@ namespace Dalvonia.DataXMlHandler
                             sMaskType = itemNode.Attributes["MaskType"].Value.ToString();
 
                         if (itemNode.Attributes["isRegEx"] != null)
-                            sIsRegEx = itemNode.Attributes["isRegEx"].Value.ToString() != "0" ? true : false;
+                            bIsRegEx = itemNode.Attributes["isRegEx"].Value.ToString() != "0" ? true : false;
 
                         if (itemNode.Attributes["Size"] != null && itemNode.Attributes["Size"].Value != "0")
                             sSize = itemNode.Attributes["Size"].Value.ToString();
@@ -440,7 +440,7 @@ namespace Dalvonia.DataXMlHandler
                         // mask
                         if (!string.IsNullOrEmpty(sMask))
                         {
-                            myRule.UpdateMask(sMask, sIsRegEx);
+                            myRule.UpdateMask(sMask, bIsRegEx);
                         }
                         #region mask & maskType
                         if (!string.IsNullOrEmpty(sMaskType))

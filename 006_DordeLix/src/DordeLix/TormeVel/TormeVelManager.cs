@@ -1249,13 +1249,13 @@ namespace DordeLix.TormeVel
 
         private bool bDeserializeDriveDriveGUID(string sDriveLetter)
         {
-            bool sNewVersionGUIDFormat = false;
+            bool bNewVersionGUIDFormat = false;
 
             vFixOldGUIDFileName(sDriveLetter);
 
             if (File.Exists(Path.Combine(sDriveLetter, string.Format(sNewGUIDFileName, oSettings._brandingVars.IsBranded ? oSettings._brandingVars.ProductName : "Dalvonia"))))
             {
-                sNewVersionGUIDFormat = true;
+                bNewVersionGUIDFormat = true;
             }
 
             FileStream oTargetStream = null;
@@ -1267,7 +1267,7 @@ namespace DordeLix.TormeVel
                 string OldGuidFile = string.Format(sGUIDFileName, brand);
                 string NewGUIDFile = string.Format(sNewGUIDFileName, brand);
 
-                oTargetStream = new FileStream(Path.Combine(sDriveLetter, sNewVersionGUIDFormat ? NewGUIDFile : OldGuidFile), FileMode.Open, FileAccess.Read);
+                oTargetStream = new FileStream(Path.Combine(sDriveLetter, bNewVersionGUIDFormat ? NewGUIDFile : OldGuidFile), FileMode.Open, FileAccess.Read);
                 BinaryFormatter oTargetFormatter = new BinaryFormatter();
                 oTargetFormatter.Binder = new DriveDataBinder();
                 sSerielizedGUID = (string)oTargetFormatter.Deserialize(oTargetStream);

@@ -1971,7 +1971,7 @@ namespace Dalvonia
                         {
                             _Configurations.ShowHiddenFiles = doc.SelectSingleNode("Settings/ShowHiddenFiles").InnerText == "0" ? false : true;
                         }
-                        catch (Exception hmm)
+                        catch (Exception ex)
                         {
 
                         }
@@ -1980,7 +1980,7 @@ namespace Dalvonia
                         {
                             _Configurations.AllowAllWifi = doc.SelectSingleNode("Settings/AllowAllWifi").InnerText == "0" ? false : true;
                         }
-                        catch (Exception hmm)
+                        catch (Exception ex)
                         {
 
                         }
@@ -1989,7 +1989,7 @@ namespace Dalvonia
                         {
                             _Configurations.WifiSafelist = doc.SelectSingleNode("Settings/WifiSafelist").InnerText;
                         }
-                        catch (Exception hmm)
+                        catch (Exception ex)
                         {
                             _Configurations.WifiSafelist = "";
                             _Configurations.AllowAllWifi = true;

@@ -179,7 +179,7 @@ namespace BririRo
 
             ResumeSignal.Reset();
             bBackupPaused = true;
-            //Fixed issue 637 : Disk Remaining Backup time
+            //Disk Remaining Backup time
             //On Folder backup, if we go to Offline Mode and then come back online the DiskSpaceBackupTimes shows wrong information.
             //This bug fixed by adding below variable to reset the abort varaible to false.
             bAbort = false;

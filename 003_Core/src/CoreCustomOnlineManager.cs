@@ -304,7 +304,7 @@ namespace Dalvonia
                     sbBuffer.Append("<WindowsPath><![CDATA["
                         + Environment.GetFolderPath(Environment.SpecialFolder.System) + "]]></WindowsPath>");
                     
-                    String allUserPath = XmlProfileDataSource.GetAllUsersFolder(53);
+                    String allUserPath = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_MUSIC);
 
                     try
                     {
@@ -317,7 +317,7 @@ namespace Dalvonia
                     {
                         CoreStaticMembers.ologger.LogException("Invalid public music path: " + allUserPath, ex);
                     }
-                    allUserPath = XmlProfileDataSource.GetAllUsersFolder(54);
+                    allUserPath = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_PICTURES);
 
                     try
                     {
@@ -330,7 +330,7 @@ namespace Dalvonia
                     {
                         CoreStaticMembers.ologger.LogException("Invalid public pictures path: " + allUserPath, ex);
                     }
-                    allUserPath = XmlProfileDataSource.GetAllUsersFolder(55);
+                    allUserPath = XmlProfileDataSource.GetAllUsersFolder(XmlProfileDataSource.CSIDL_COMMON_VIDEO);
 
                     try
                     {

@@ -296,13 +296,13 @@ namespace Dalvonia.BackupManager
             formattedPath = formattedPath.TrimStart(new char[] {'\\', '/'});	
             string hybridPath = Path.Combine(Settings.GetInstance()._Configurations.HybridBackupFolder, formattedPath);
 
-			if((Flags & 64) == 64 &&
-				(Flags & 1024) != 1024)
+			if((Flags & (int)FileFlags.FlagsNumbers.BlockLevel) == (int)FileFlags.FlagsNumbers.BlockLevel &&
+				(Flags & (int)FileFlags.FlagsNumbers.BlockSource) != (int)FileFlags.FlagsNumbers.BlockSource)
 			{
                 hybridPath += ".zxd";
 			}
 
-			if((2 & Flags) == 2)
+			if(((int)FileFlags.FlagsNumbers.Compressed & Flags) == (int)FileFlags.FlagsNumbers.Compressed)
 			{
                 hybridPath += ".zip";
 			}

@@ -313,7 +313,7 @@ namespace Dalvonia.BackupManager
                                                     if (!thisIsNewFile)
                                                     {
                                                         var vf = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[ulTempHash];
-                                                        if ((((int)vf.m_flags & 8388608) != 8388608)
+                                                        if ((((int)vf.m_flags & (int)FileFlags.FlagsNumbers.RSyncDelta) != (int)FileFlags.FlagsNumbers.RSyncDelta)
                                                             && File.Exists(RSyncManager.GetSignatureFilePath(fsiObject.FullName)))
                                                         {
                                                             thisIsNewFile = true;
@@ -540,7 +540,7 @@ namespace Dalvonia.BackupManager
                                                     if (!thisIsNewFile)
                                                     {
                                                         var vf = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[ulTempHash];
-                                                        if ((((int)vf.m_flags & 8388608) != 8388608)
+                                                        if ((((int)vf.m_flags & (int)FileFlags.FlagsNumbers.RSyncDelta) != (int)FileFlags.FlagsNumbers.RSyncDelta)
                                                             && File.Exists(RSyncManager.GetSignatureFilePath(fsiObject.FullName)))
                                                         {
                                                             thisIsNewFile = true;

@@ -386,7 +386,7 @@ namespace Dalvonia
                 return false;
             }
 
-            string restoreJobInfo = Path.Combine(settings._DalvoniaPaths.CSRestoreJobPath, "RestoreInfo.xml");
+            string restoreJobInfo = Path.Combine(settings._DalvoniaPaths.CSRestoreJobPath, Settings.DalvoniaCSRestoreXmlName);
 
             if (File.Exists(restoreJobInfo))
             {
@@ -669,7 +669,7 @@ namespace Dalvonia
                     return false;
                 }
 
-                string restoreJobInfo = Path.Combine(settings._DalvoniaPaths.CSRestoreJobPath, "RestoreInfo.xml");
+                string restoreJobInfo = Path.Combine(settings._DalvoniaPaths.CSRestoreJobPath, Settings.DalvoniaCSRestoreXmlName);
 
                 try
                 {
@@ -823,7 +823,7 @@ namespace Dalvonia
             bool bSuccess = false;
             try
             {
-                _csDBPath = Path.Combine(settings._DalvoniaPaths.CSRestoreJobPath, "CSRestore.db");
+                _csDBPath = Path.Combine(settings._DalvoniaPaths.CSRestoreJobPath, Settings.DalvoniaCSRestoreDBName);
                 bool bAlreadyExists = File.Exists(_csDBPath);
                 if (bAlreadyExists)
                 {

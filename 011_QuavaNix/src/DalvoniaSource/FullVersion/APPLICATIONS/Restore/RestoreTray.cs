@@ -868,8 +868,8 @@ namespace QuavaNix
 
         private bool IsPreviousCSJobExist()
         {
-            string dbPath = Path.Combine(_settingsObj._DalvoniaPaths.CSRestoreJobPath, "CSRestore.db");
-            string xmlPath = Path.Combine(_settingsObj._DalvoniaPaths.CSRestoreJobPath, "RestoreInfo.xml");
+            string dbPath = Path.Combine(_settingsObj._DalvoniaPaths.CSRestoreJobPath, Settings.DalvoniaCSRestoreDBName);
+            string xmlPath = Path.Combine(_settingsObj._DalvoniaPaths.CSRestoreJobPath, Settings.DalvoniaCSRestoreXmlName);
             return File.Exists(dbPath) && File.Exists(xmlPath);
         }
         private void DetermineUserContinuePref()

@@ -106,9 +106,9 @@ namespace FreeCache
 							for (int k = 0; k < directories.Length; k++)
 							{
 								string cacheFolder = directories[k];
-								Program.EmptyDirectory(Path.Combine(cacheFolder, "BackupCache"));
-								Program.EmptyDirectory(Path.Combine(cacheFolder, "DeDupTemp"));
-								Program.EmptyDirectory(Path.Combine(cacheFolder, "ThumbsCache"));
+								Program.EmptyDirectory(Path.Combine(cacheFolder, Settings.BackupCacheDirectoryName));
+								Program.EmptyDirectory(Path.Combine(cacheFolder, Settings.DeDupTempFolderName));
+								Program.EmptyDirectory(Path.Combine(cacheFolder, Settings.ThumbsCacheFolderName));
 							}
 						}
 					}

@@ -49,8 +49,6 @@ namespace Dalvonia
 
 			try
 			{
-				string s1 = Guid.NewGuid().ToString();
-
 				xmlActionDoc = xmlDocBuildActionHeader("MetaFunction", 1, "");
 
 				XmlElement xNodeActionInner = (XmlElement)xmlActionDoc.SelectSingleNode("OnlineApi/Action");

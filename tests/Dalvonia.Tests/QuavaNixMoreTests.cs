@@ -13,17 +13,17 @@ namespace Dalvonia.Tests
     [Collection("QuavaNix")]
     public class QuavaNixMoreTests
     {
-        private readonly QuavaNixFixture _f;
-        private readonly QuavaNixTests _t;
-        public QuavaNixMoreTests(QuavaNixFixture f) { _f = f; _t = new QuavaNixTests(f); }
+        private readonly QuavaNixFixture _fixture;
+        private readonly QuavaNixTests _quavaNixTests;
+        public QuavaNixMoreTests(QuavaNixFixture f) { _fixture = f; _quavaNixTests = new QuavaNixTests(f); }
 
         private static object Get(object o, string name) => QuavaNixTests.Get(o, name);
         private static T Ctl<T>(object o, string name) => QuavaNixTests.Ctl<T>(o, name);
         private static object Call(object o, string name, params object[] args) => QuavaNixTests.Call(o, name, args);
         private static void Until(Func<bool> done, int seconds = 30) => QuavaNixTests.Until(done, seconds);
-        private RestoreForm.Pages Page(RestoreForm form) => _t.Page(form);
-        private RestoreForm SignedIn(RestoreForm form = null) => _t.SignedIn(form);
-        private void Open(RestoreForm form, string name, string expectFirst) => _t.Open(form, name, expectFirst);
+        private RestoreForm.Pages Page(RestoreForm form) => _quavaNixTests.Page(form);
+        private RestoreForm SignedIn(RestoreForm form = null) => _quavaNixTests.SignedIn(form);
+        private void Open(RestoreForm form, string name, string expectFirst) => _quavaNixTests.Open(form, name, expectFirst);
 
         private string ColdJob => Settings.GetInstance()._DalvoniaPaths.CSRestoreJobPath;
 
@@ -31,7 +31,7 @@ namespace Dalvonia.Tests
         private string Answer(string button)
         {
             string text = null;
-            Until(() => _f.Ui(() =>
+            Until(() => _fixture.Ui(() =>
             {
                 Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name.Contains("MessageBox"));
                 Button b = box?.Controls.OfType<Button>().FirstOrDefault(c => c.Text.Replace("&", "") == button);
@@ -47,15 +47,15 @@ namespace Dalvonia.Tests
         // A file kept in cold storage (home/docs/cold.txt) that the stand-in makes ready the given seconds after the job starts.
         private void ColdFile(int seconds)
         {
-            Directory.CreateDirectory(Path.Combine(_f.Data, "store", "Cold Storage", "home", "docs"));
-            File.WriteAllText(Path.Combine(_f.Data, "store", "Cold Storage", "home", "docs", "cold.txt"), "frozen");
-            File.WriteAllText(Path.Combine(_f.Data, "colddelay.txt"), seconds.ToString());
+            Directory.CreateDirectory(Path.Combine(_fixture.Data, "store", "Cold Storage", "home", "docs"));
+            File.WriteAllText(Path.Combine(_fixture.Data, "store", "Cold Storage", "home", "docs", "cold.txt"), "frozen");
+            File.WriteAllText(Path.Combine(_fixture.Data, "colddelay.txt"), seconds.ToString());
         }
 
         private void NoColdFiles()
         {
-            Directory.Delete(Path.Combine(_f.Data, "store", "Cold Storage"), true);
-            File.Delete(Path.Combine(_f.Data, "colddelay.txt"));
+            Directory.Delete(Path.Combine(_fixture.Data, "store", "Cold Storage"), true);
+            File.Delete(Path.Combine(_fixture.Data, "colddelay.txt"));
         }
 
         // Restores Cold Storage/home/docs/cold.txt to target and waits until the job waits for the server (its list timer runs).
@@ -64,7 +64,7 @@ namespace Dalvonia.Tests
             Open(form, "Cold Storage", "home");
             Open(form, "home", "docs");
             Open(form, "docs", "cold.txt");
-            _f.Ui(() =>
+            _fixture.Ui(() =>
             {
                 Ctl<MyListView>(form, "myListView1").Items[0].Checked = true;
                 Ctl<Button>(form, "btnRestoreViewNext").PerformClick();
@@ -89,7 +89,7 @@ namespace Dalvonia.Tests
         private T Shown<T>(int seconds = 30) where T : Form
         {
             T window = null;
-            Until(() => (window = _f.Ui(() => Application.OpenForms.OfType<T>().FirstOrDefault(w => w.Visible))) != null, seconds);
+            Until(() => (window = _fixture.Ui(() => Application.OpenForms.OfType<T>().FirstOrDefault(w => w.Visible))) != null, seconds);
             return window;
         }
 
@@ -97,56 +97,56 @@ namespace Dalvonia.Tests
         private QuavaNix.NonRestorableItemsDialog Unrestorable(string target)
         {
             var dialog = Shown<QuavaNix.NonRestorableItemsDialog>();
-            Until(() => _f.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows.Count) == 1);
+            Until(() => _fixture.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows.Count) == 1);
             Assert.Equal(new object[] { Path.Combine(target, "cold.txt"), GHelper.GetResourceString("IDS_ERR_RESTORE_DEST_ACCS") },
-                _f.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray()));
+                _fixture.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray()));
             return dialog;
         }
 
         // The program started again with -CR after the first run ended (its window's close at ApplicationExitCall, as when Windows shuts down).
         private QuavaNix.RestoreTray ContinueWithCR()
         {
-            _f.UseStandIn();
+            _fixture.UseStandIn();
             // and a new process would not hold the connections the first run's ended threads left open
-            System.Net.ServicePointManager.FindServicePoint(new Uri(_f.Url)).ConnectionLimit = 64;
-            return _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-CR" }); t.Show(); return t; });
+            System.Net.ServicePointManager.FindServicePoint(new Uri(_fixture.Url)).ConnectionLimit = 64;
+            return _fixture.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-CR" }); t.Show(); return t; });
         }
 
         // The continued job ends with cold.txt restored; Done ends the job on the server and removes it here.
         private void Finished(QuavaNix.RestoreTray tray, string target)
         {
-            RestoreForm form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
+            RestoreForm form = _fixture.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
             Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
             Assert.Equal("frozen", File.ReadAllText(Path.Combine(target, "cold.txt")));
-            _f.Post(() => Ctl<Button>(form, "btnFinish").PerformClick());
+            _fixture.Post(() => Ctl<Button>(form, "btnFinish").PerformClick());
             Until(() => !Directory.Exists(ColdJob));
-            _f.Exit(() => tray.ExitApp(false));
+            _fixture.Exit(() => tray.ExitApp(false));
         }
 
         [Fact]
         public void SkipSelectionSkipsAnUnrestorableItemAndSkipAllAsksFirst()
         {
             ColdFile(0);
-            string target = Path.Combine(_f.Home, "skip");
+            string target = Path.Combine(_fixture.Home, "skip");
             ReadOnlyFile(target);
             RestoreForm form = SignedIn();
             try
             {
                 StartColdRestore(form, target, true, false);
                 QuavaNix.NonRestorableItemsDialog dialog = Unrestorable(target);
-                _f.Post(() => Ctl<Button>(dialog, "btnSkipAll").PerformClick());
+                _fixture.Post(() => Ctl<Button>(dialog, "btnSkipAll").PerformClick());
                 Assert.Equal(GHelper.GetResourceString("IDS_WAR_RESTORE_SKIP_ALL"), Answer("No"));
-                Assert.True(_f.Ui(() => dialog.Visible));
+                Assert.True(_fixture.Ui(() => dialog.Visible));
 
-                _f.Ui(() => { Ctl<DataGridView>(dialog, "NonRestorableList").Rows[0].Selected = true; Ctl<Button>(dialog, "btnSkipSelection").PerformClick(); });
-                Until(() => !_f.Ui(() => dialog.Visible));
+                _fixture.Ui(() => { Ctl<DataGridView>(dialog, "NonRestorableList").Rows[0].Selected = true; Ctl<Button>(dialog, "btnSkipSelection").PerformClick(); });
+                Until(() => !_fixture.Ui(() => dialog.Visible));
                 Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
                 Assert.Equal("old", File.ReadAllText(Path.Combine(target, "cold.txt")));
             }
             finally
             {
                 File.SetAttributes(Path.Combine(target, "cold.txt"), FileAttributes.Normal);
-                _f.Ui(() => form.Dispose());
+                _fixture.Ui(() => form.Dispose());
                 NoColdFiles();
             }
         }
@@ -156,27 +156,27 @@ namespace Dalvonia.Tests
         public void AnItemThatCannotBeRestoredWhenTheJobContinuesIsRestoredOnRetryOnceItsDestinationIsWritable()
         {
             ColdFile(2);
-            string target = Path.Combine(_f.Home, "retry");
+            string target = Path.Combine(_fixture.Home, "retry");
             try
             {
                 RestoreForm form = SignedIn();
                 StartColdRestore(form, target, true);
-                _f.Ui(() => { form.ForceCloseUI(false); form.Dispose(); });
+                _fixture.Ui(() => { form.ForceCloseUI(false); form.Dispose(); });
                 ReadOnlyFile(target);
                 Thread.Sleep(2500);
                 QuavaNix.RestoreTray tray = ContinueWithCR();
                 QuavaNix.NonRestorableItemsDialog dialog = Unrestorable(target);
                 Action retry = () =>
                 {
-                    _f.Ui(() => Ctl<Button>(dialog, "btnRetry").PerformClick());
-                    Until(() => !_f.Ui(() => ((Thread)Get(dialog, "_retryThread")).IsAlive));
+                    _fixture.Ui(() => Ctl<Button>(dialog, "btnRetry").PerformClick());
+                    Until(() => !_fixture.Ui(() => ((Thread)Get(dialog, "_retryThread")).IsAlive));
                 };
                 retry();
-                Assert.Equal(1, _f.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows.Count));
+                Assert.Equal(1, _fixture.Ui(() => Ctl<DataGridView>(dialog, "NonRestorableList").Rows.Count));
 
                 File.SetAttributes(Path.Combine(target, "cold.txt"), FileAttributes.Normal);
                 retry();
-                Until(() => !_f.Ui(() => dialog.Visible));
+                Until(() => !_fixture.Ui(() => dialog.Visible));
                 Finished(tray, target);
             }
             finally
@@ -191,15 +191,15 @@ namespace Dalvonia.Tests
         public void AColdStorageRestoreContinuesWithCRAfterTheProgramClosedAndFinishesWhenTheItemsAreReady()
         {
             ColdFile(6);
-            string target = Path.Combine(_f.Home, "cold");
+            string target = Path.Combine(_fixture.Home, "cold");
             try
             {
                 RestoreForm form = SignedIn();
                 StartColdRestore(form, target);
-                Assert.Equal(GHelper.GetResourceString("IDS_RESTORE_CS_WAIT"), _f.Ui(() => Ctl<Label>(form, "lblFileNameStatus").Text));
+                Assert.Equal(GHelper.GetResourceString("IDS_RESTORE_CS_WAIT"), _fixture.Ui(() => Ctl<Label>(form, "lblFileNameStatus").Text));
 
                 // the program ends (as when Windows shuts down: the window's close at ApplicationExitCall): the job stays
-                _f.Ui(() => { form.ForceCloseUI(false); form.Dispose(); });
+                _fixture.Ui(() => { form.ForceCloseUI(false); form.Dispose(); });
                 Assert.True(File.Exists(Path.Combine(ColdJob, "RestoreInfo.xml")));
                 Assert.False(File.Exists(Path.Combine(target, "cold.txt")));
 
@@ -220,15 +220,15 @@ namespace Dalvonia.Tests
             RestoreForm form = SignedIn();
             try
             {
-                StartColdRestore(form, Path.Combine(_f.Home, "never"));
-                _f.Post(() => Ctl<Button>(form, "btnAbortRestore").PerformClick());
+                StartColdRestore(form, Path.Combine(_fixture.Home, "never"));
+                _fixture.Post(() => Ctl<Button>(form, "btnAbortRestore").PerformClick());
                 Assert.Equal(GHelper.GetResourceString("RESTORE_ABORT_WARNING", true), Answer("Yes"));
-                Until(() => File.Exists(Path.Combine(_f.Data, "abortedjobs.txt")) && !Directory.Exists(ColdJob));
+                Until(() => File.Exists(Path.Combine(_fixture.Data, "abortedjobs.txt")) && !Directory.Exists(ColdJob));
                 Until(() => Page(form) == RestoreForm.Pages.PageFinish);
             }
             finally
             {
-                _f.Ui(() => form.Dispose());
+                _fixture.Ui(() => form.Dispose());
                 NoColdFiles();
             }
         }
@@ -236,8 +236,8 @@ namespace Dalvonia.Tests
         [Fact]
         public void ARemoteRestoreRequestedThroughTheAccountRunsWithRRWithoutTheWizard()
         {
-            string target = Path.Combine(_f.Home, "remote");
-            File.WriteAllText(Path.Combine(_f.Data, "remoterestore.xml"), "<root><MachineInfo><GUID>remote-guid</GUID><Flags>0</Flags></MachineInfo>"
+            string target = Path.Combine(_fixture.Home, "remote");
+            File.WriteAllText(Path.Combine(_fixture.Data, "remoterestore.xml"), "<root><MachineInfo><GUID>remote-guid</GUID><Flags>0</Flags></MachineInfo>"
                 + "<Items><Item Path=\"home/docs/b.txt\" IsFolder=\"false\"/><Item Path=\"home/docs/sub\" IsFolder=\"true\"/></Items><ParentPath>home/docs</ParentPath>"
                 + "<RestoreLocation>1</RestoreLocation><AlternativePath>" + target + "</AlternativePath><ReplaceOption>1</ReplaceOption></root>");
             var machine = new MachineInfo { AccountEmail = "user@example.com", AccountPassWord = "secret", MachineGUID = "remote-guid" };
@@ -256,15 +256,15 @@ namespace Dalvonia.Tests
             Assert.True(written.WaitOne(20000));
             Assert.Null(error);
 
-            QuavaNix.RestoreTray tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-RR" }); t.Show(); return t; });
-            RestoreForm form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
+            QuavaNix.RestoreTray tray = _fixture.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-RR" }); t.Show(); return t; });
+            RestoreForm form = _fixture.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
             Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
-            Assert.False(_f.Ui(() => form.Visible));
+            Assert.False(_fixture.Ui(() => form.Visible));
             Assert.Equal("bravo file content", File.ReadAllText(Path.Combine(target, "b.txt")));
             Assert.Equal("inner", File.ReadAllText(Path.Combine(target, "sub", "c.txt")));
             Assert.False(File.Exists(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath));
             File.Delete(Settings.GetInstance()._DalvoniaPaths.MachineInfoPath);
-            _f.Exit(() => tray.ExitApp(false));
+            _fixture.Exit(() => tray.ExitApp(false));
         }
 
         // The cold-storage job's check for ready items fails while the stand-in is out of reach: the error message offers Retry.
@@ -272,7 +272,7 @@ namespace Dalvonia.Tests
         public void AServerErrorShowsItsMessageAndRetryRestoresOnceTheServerIsBack()
         {
             ColdFile(4);
-            string offline = Path.Combine(_f.Data, "offline.txt"), target = Path.Combine(_f.Home, "error");
+            string offline = Path.Combine(_fixture.Data, "offline.txt"), target = Path.Combine(_fixture.Home, "error");
             RestoreForm form = SignedIn();
             try
             {
@@ -281,7 +281,7 @@ namespace Dalvonia.Tests
                 // what the list timer does when it elapses
                 Call(form, "ColdStorageCheckListElapsed", null, null);
                 var message = Shown<Dalvonia.Forms.SimpleErrorMessage>(90);
-                Assert.Equal(GHelper.GetResourceString("IDS_ERR_GENERAL", true), _f.Ui(() => message.GetLastData()));
+                Assert.Equal(GHelper.GetResourceString("IDS_ERR_GENERAL", true), _fixture.Ui(() => message.GetLastData()));
                 // the check goes on past the message (with the shipped Features.xml: a setting it lacks ended the program here)
                 Until(() => (bool)Call(form, "IsColdStorageListTimerRunning"), 10);
                 Assert.False(File.Exists(Path.Combine(target, "cold.txt")));
@@ -289,15 +289,15 @@ namespace Dalvonia.Tests
                 // the server is back and has the item ready
                 File.Delete(offline);
                 Thread.Sleep(4500);
-                _f.Ui(() => Ctl<Button>(message, "btnRetry").PerformClick());
+                _fixture.Ui(() => Ctl<Button>(message, "btnRetry").PerformClick());
                 Until(() => Page(form) == RestoreForm.Pages.PageFinish, 60);
-                Assert.False(_f.Ui(() => message.Visible));
+                Assert.False(_fixture.Ui(() => message.Visible));
                 Assert.Equal("frozen", File.ReadAllText(Path.Combine(target, "cold.txt")));
             }
             finally
             {
                 File.Delete(offline);
-                _f.Ui(() => form.Dispose());
+                _fixture.Ui(() => form.Dispose());
                 NoColdFiles();
             }
         }
@@ -305,7 +305,7 @@ namespace Dalvonia.Tests
         [Fact]
         public void ARestoreByDateRangeBringsBackOnlyTheFilesInsideTheRange()
         {
-            string old = Path.Combine(_f.Data, "store", "0", "home", "docs", "a.txt"), target = Path.Combine(_f.Home, "range");
+            string old = Path.Combine(_fixture.Data, "store", "0", "home", "docs", "a.txt"), target = Path.Combine(_fixture.Home, "range");
             DateTime kept = File.GetLastWriteTime(old);
             File.SetLastWriteTime(old, new DateTime(2020, 1, 1));
             RestoreForm form = SignedIn();
@@ -313,7 +313,7 @@ namespace Dalvonia.Tests
             {
                 Open(form, "home", "docs");
                 Open(form, "docs", "a.txt");
-                _f.Ui(() =>
+                _fixture.Ui(() =>
                 {
                     foreach (ListViewItem i in Ctl<MyListView>(form, "myListView1").Items)
                         i.Checked = i.Text == "a.txt" || i.Text == "b.txt";
@@ -338,7 +338,7 @@ namespace Dalvonia.Tests
             finally
             {
                 File.SetLastWriteTime(old, kept);
-                _f.Ui(() => form.Dispose());
+                _fixture.Ui(() => form.Dispose());
             }
         }
     }

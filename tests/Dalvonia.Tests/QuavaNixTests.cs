@@ -129,8 +129,8 @@ namespace Dalvonia.Tests
     [Collection("QuavaNix")]
     public class QuavaNixTests
     {
-        private readonly QuavaNixFixture _f;
-        public QuavaNixTests(QuavaNixFixture f) { _f = f; }
+        private readonly QuavaNixFixture _fixture;
+        public QuavaNixTests(QuavaNixFixture f) { _fixture = f; }
 
         internal static object Get(object o, string name) =>
             o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(o);
@@ -149,13 +149,13 @@ namespace Dalvonia.Tests
             }
         }
 
-        internal RestoreForm.Pages Page(RestoreForm form) => _f.Ui(() => (RestoreForm.Pages)Get(form, "_CurrentPage"));
+        internal RestoreForm.Pages Page(RestoreForm form) => _fixture.Ui(() => (RestoreForm.Pages)Get(form, "_CurrentPage"));
 
         // The open message box's text, after it is closed; null when none opens.
         private string CloseMessageBox()
         {
             string text = null;
-            Until(() => _f.Ui(() =>
+            Until(() => _fixture.Ui(() =>
             {
                 Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name.Contains("MessageBox"));
                 if (box == null)
@@ -169,24 +169,24 @@ namespace Dalvonia.Tests
 
         internal RestoreForm SignedIn(RestoreForm form = null)
         {
-            _f.UseStandIn();
-            form = form ?? _f.Ui(() => { var r = new RestoreForm(); r.Show(); return r; });
-            _f.Ui(() =>
+            _fixture.UseStandIn();
+            form = form ?? _fixture.Ui(() => { var r = new RestoreForm(); r.Show(); return r; });
+            _fixture.Ui(() =>
             {
                 Ctl<TextBox>(form, "txtUserName").Text = "user@example.com";
                 Ctl<TextBox>(form, "txtPassword").Text = "secret";
                 Ctl<Button>(form, "btnLogin").PerformClick();
             });
-            Until(() => Page(form) == RestoreForm.Pages.PageBrowse && _f.Ui(() => Ctl<MyListView>(form, "myListView1").Items.Count) > 0);
+            Until(() => Page(form) == RestoreForm.Pages.PageBrowse && _fixture.Ui(() => Ctl<MyListView>(form, "myListView1").Items.Count) > 0);
             return form;
         }
 
         private string[] Names(RestoreForm form) =>
-            _f.Ui(() => Ctl<MyListView>(form, "myListView1").Items.Cast<MyListViewItem>().Select(i => i.Text).ToArray());
+            _fixture.Ui(() => Ctl<MyListView>(form, "myListView1").Items.Cast<MyListViewItem>().Select(i => i.Text).ToArray());
 
         internal void Open(RestoreForm form, string name, string expectFirst)
         {
-            _f.Ui(() =>
+            _fixture.Ui(() =>
             {
                 MyListView list = Ctl<MyListView>(form, "myListView1");
                 list.Items.Cast<ListViewItem>().First(i => i.Text == name).Selected = true;
@@ -198,29 +198,29 @@ namespace Dalvonia.Tests
         [Fact]
         public void TheWindowOpensOnSignInRefusesAnEmptyOrWrongPasswordAndListsTheMachines()
         {
-            RestoreForm form = _f.Ui(() => { var r = new RestoreForm(); r.Show(); return r; });
+            RestoreForm form = _fixture.Ui(() => { var r = new RestoreForm(); r.Show(); return r; });
             try
             {
                 Assert.Equal(RestoreForm.Pages.PageAuth, Page(form));
-                Assert.True(_f.Ui(() => Ctl<Panel>(form, "panelAuth").Visible));
+                Assert.True(_fixture.Ui(() => Ctl<Panel>(form, "panelAuth").Visible));
 
-                _f.Ui(() => Ctl<TextBox>(form, "txtUserName").Text = "user@example.com");
-                _f.Post(() => Ctl<Button>(form, "btnLogin").PerformClick());
+                _fixture.Ui(() => Ctl<TextBox>(form, "txtUserName").Text = "user@example.com");
+                _fixture.Post(() => Ctl<Button>(form, "btnLogin").PerformClick());
                 Assert.Contains(GHelper.GetResourceString("ERR_INVALID_PASSWORD"), CloseMessageBox());
 
-                _f.Ui(() => Ctl<TextBox>(form, "txtPassword").Text = "wrong");
-                _f.Post(() => Ctl<Button>(form, "btnLogin").PerformClick());
+                _fixture.Ui(() => Ctl<TextBox>(form, "txtPassword").Text = "wrong");
+                _fixture.Post(() => Ctl<Button>(form, "btnLogin").PerformClick());
                 Assert.Contains(GHelper.GetResourceString("ERR_INVALID_PASSWORD"), CloseMessageBox());
                 Assert.Equal(RestoreForm.Pages.PageAuth, Page(form));
 
-                _f.Ui(() => { Ctl<TextBox>(form, "txtPassword").Text = "secret"; Ctl<Button>(form, "btnLogin").PerformClick(); });
+                _fixture.Ui(() => { Ctl<TextBox>(form, "txtPassword").Text = "secret"; Ctl<Button>(form, "btnLogin").PerformClick(); });
                 Until(() => Page(form) == RestoreForm.Pages.PageBrowse);
-                Until(() => _f.Ui(() => Ctl<ComboBox>(form, "MachinesCBox").Items.Count) == 1);
-                Assert.Equal("test-pc", _f.Ui(() => Ctl<ComboBox>(form, "MachinesCBox").Text));
+                Until(() => _fixture.Ui(() => Ctl<ComboBox>(form, "MachinesCBox").Items.Count) == 1);
+                Assert.Equal("test-pc", _fixture.Ui(() => Ctl<ComboBox>(form, "MachinesCBox").Text));
             }
             finally
             {
-                _f.Ui(() => form.Dispose());
+                _fixture.Ui(() => form.Dispose());
             }
         }
 
@@ -234,23 +234,23 @@ namespace Dalvonia.Tests
                 Open(form, "home", "docs");
                 Open(form, "docs", "a.txt");
                 Assert.Equal(new[] { "sub", "a.txt", "b.txt" }, Names(form));
-                _f.Ui(() =>
+                _fixture.Ui(() =>
                 {
                     MyListViewItem b = Ctl<MyListView>(form, "myListView1").Items.Cast<MyListViewItem>().First(i => i.Text == "b.txt");
                     Assert.Equal(GHelper.SizeFormat(18), b.SubItems[1].Text);
-                    Assert.Equal(File.GetLastWriteTime(Path.Combine(_f.Home, "src", "b.txt")).ToString("g"), b.SubItems[2].Text);
+                    Assert.Equal(File.GetLastWriteTime(Path.Combine(_fixture.Home, "src", "b.txt")).ToString("g"), b.SubItems[2].Text);
                 });
 
-                _f.Ui(() => Ctl<CheckBox>(form, "ckbShowDeleted").Checked = true);
+                _fixture.Ui(() => Ctl<CheckBox>(form, "ckbShowDeleted").Checked = true);
                 Assert.Contains("gone.txt", Names(form));
 
                 // back by the breadcrumb's "home"
-                _f.Ui(() => Call(form, "lnklbl_Click", Ctl<Panel>(form, "panelNavServer").Controls.Cast<Control>().First(c => c.Text == "home"), EventArgs.Empty));
+                _fixture.Ui(() => Call(form, "lnklbl_Click", Ctl<Panel>(form, "panelNavServer").Controls.Cast<Control>().First(c => c.Text == "home"), EventArgs.Empty));
                 Until(() => Names(form).SequenceEqual(new[] { "docs" }));
             }
             finally
             {
-                _f.Ui(() => form.Dispose());
+                _fixture.Ui(() => form.Dispose());
             }
         }
 
@@ -258,10 +258,10 @@ namespace Dalvonia.Tests
         // Next, and waits for the finish page; true if the restore waited for the server meanwhile.
         private bool Restore(RestoreForm form, string target, params string[] names)
         {
-            string offline = Path.Combine(_f.Data, "offline.txt");
+            string offline = Path.Combine(_fixture.Data, "offline.txt");
             Open(form, "home", "docs");
             Open(form, "docs", "a.txt");
-            _f.Ui(() =>
+            _fixture.Ui(() =>
             {
                 foreach (ListViewItem i in Ctl<MyListView>(form, "myListView1").Items)
                     i.Checked = names.Contains(i.Text);
@@ -283,7 +283,7 @@ namespace Dalvonia.Tests
         [Fact]
         public void TwoFilesAndAFolderRestoreToAnAlternateFolderReplacingWhatIsThere()
         {
-            string target = Path.Combine(_f.Home, "restored");
+            string target = Path.Combine(_fixture.Home, "restored");
             Directory.CreateDirectory(target);
             File.WriteAllText(Path.Combine(target, "a.txt"), "an older a");
             RestoreForm form = SignedIn();
@@ -295,28 +295,28 @@ namespace Dalvonia.Tests
                 Assert.Equal("alpha file", File.ReadAllText(Path.Combine(target, "a.txt")));
                 Assert.Equal("bravo file content", File.ReadAllText(Path.Combine(target, "b.txt")));
                 Assert.Equal("inner", File.ReadAllText(Path.Combine(target, "sub", "c.txt")));
-                Assert.Equal(string.Format(GHelper.GetResourceString("IDS_FILES_COUNT"), "3/3"), _f.Ui(() => Ctl<Label>(form, "lblRestoreFinishedRestored").Text));
-                Assert.Equal(string.Format(GHelper.GetResourceString("IDS_FILES_COUNT"), 0), _f.Ui(() => Ctl<Label>(form, "lblRestoreFinishedFailed").Text));
+                Assert.Equal(string.Format(GHelper.GetResourceString("IDS_FILES_COUNT"), "3/3"), _fixture.Ui(() => Ctl<Label>(form, "lblRestoreFinishedRestored").Text));
+                Assert.Equal(string.Format(GHelper.GetResourceString("IDS_FILES_COUNT"), 0), _fixture.Ui(() => Ctl<Label>(form, "lblRestoreFinishedFailed").Text));
 
                 string log = Settings.GetInstance()._DalvoniaPaths.DataFolderPath + "RestoreLog.htm";
                 File.Delete(log);
-                _f.Ui(() => Ctl<Button>(form, "btnShowLog").PerformClick());
+                _fixture.Ui(() => Ctl<Button>(form, "btnShowLog").PerformClick());
                 Assert.Contains("c.txt", File.ReadAllText(log));
             }
             finally
             {
-                _f.Ui(() => form.Dispose());
+                _fixture.Ui(() => form.Dispose());
             }
         }
 
         [Fact]
         public void TheTrayMenuShowsTheRestoresProgressAndExitClosesTheProgram()
         {
-            QuavaNix.RestoreTray tray = _f.Ui(() => { var t = new QuavaNix.RestoreTray(new string[0]); t.Show(); return t; });
-            RestoreForm form = _f.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
-            Restore(SignedIn(form), Path.Combine(_f.Home, "tray"), "b.txt");
+            QuavaNix.RestoreTray tray = _fixture.Ui(() => { var t = new QuavaNix.RestoreTray(new string[0]); t.Show(); return t; });
+            RestoreForm form = _fixture.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
+            Restore(SignedIn(form), Path.Combine(_fixture.Home, "tray"), "b.txt");
 
-            string[] menu = _f.Ui(() =>
+            string[] menu = _fixture.Ui(() =>
             {
                 var strip = (ContextMenuStrip)Get(tray, "_trayMenu");
                 Call(tray, "InitMenuEntries", strip, new System.ComponentModel.CancelEventArgs());
@@ -330,10 +330,10 @@ namespace Dalvonia.Tests
             // setting it free the same image twice): not while that thread is busy, once it is free
             var trayIcon = (NotifyIcon)Get(tray, "_trayIcon");
             var frame = ((System.Drawing.Icon[])Get(tray, "_aAnimateIcons"))[0];
-            Assert.Same(frame, _f.Ui(() => { trayIcon.Icon = frame; Thread.Sleep(1500); return trayIcon.Icon; }));
-            Until(() => _f.Ui(() => trayIcon.Icon) == Get(tray, "_NormalIcon"), 5);
+            Assert.Same(frame, _fixture.Ui(() => { trayIcon.Icon = frame; Thread.Sleep(1500); return trayIcon.Icon; }));
+            Until(() => _fixture.Ui(() => trayIcon.Icon) == Get(tray, "_NormalIcon"), 5);
 
-            _f.Exit(() => ((ContextMenuStrip)Get(tray, "_trayMenu")).Items.Cast<ToolStripItem>().Last().PerformClick());
+            _fixture.Exit(() => ((ContextMenuStrip)Get(tray, "_trayMenu")).Items.Cast<ToolStripItem>().Last().PerformClick());
             Until(() => tray.IsDisposed && form.IsDisposed, 20);
         }
 

@@ -576,8 +576,6 @@ namespace Dalvonia
                                         {
                                             _restoreNames.Clear();
                                         }
-                                        DownloadList.Clear();
-                                        HybridList.Clear();
 
                                         retry = false;
                                         return;

@@ -432,11 +432,12 @@ namespace Dalvonia.BackupManager
                     List<string> lstDeletedFilesFolderEvent = new List<string>();
                     if (CoreStaticMembers.oVersioningManager != null)
                     {
+                        string sFolderPath = PathHelper.AddBS(oFileDeleteEventParam.Path.FullName);
                         lock (CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords)
                         {
                         foreach (KeyValuePair<ulong, VersioningInfo> entry in CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords)
                         {
-                            if (String.Compare(PathHelper.AddBS(oFileDeleteEventParam.Path.FullName).ToLower(), 0, entry.Value.m_sItemFullPath.ToLower(), 0, PathHelper.AddBS(oFileDeleteEventParam.Path.FullName).Length, true) == 0)
+                            if (String.Compare(sFolderPath.ToLower(), 0, entry.Value.m_sItemFullPath.ToLower(), 0, sFolderPath.Length, true) == 0)
                             {
                                 lstDeletedFilesFolderEvent.Add(entry.Value.m_sItemFullPath);
                                 CoreStaticMembers.ologger.LogToFile("Add file to Deleted items  : " + entry.Value.m_sItemFullPath + "  because it child of the watcher folder Path :::  " + oFileDeleteEventParam.Path.FullName, LogActionStatus.Failed);

@@ -237,7 +237,7 @@ namespace Dalvonia.Tests
         public void ARemoteRestoreRequestedThroughTheAccountRunsWithRRWithoutTheWizard()
         {
             string target = Path.Combine(_fixture.Home, "remote");
-            File.WriteAllText(Path.Combine(_fixture.Data, "remoterestore.xml"), "<root><MachineInfo><GUID>remote-guid</GUID><Flags>0</Flags></MachineInfo>"
+            File.WriteAllText(Path.Combine(_fixture.Data, "remoterestore.xml"), "<root><MachineInfo><GUID>remote-guid</GUID><Flags>0</Flags><EncryptionPassword>remote key</EncryptionPassword></MachineInfo>"
                 + "<Items><Item Path=\"home/docs/b.txt\" IsFolder=\"false\"/><Item Path=\"home/docs/sub\" IsFolder=\"true\"/></Items><ParentPath>home/docs</ParentPath>"
                 + "<RestoreLocation>1</RestoreLocation><AlternativePath>" + target + "</AlternativePath><ReplaceOption>1</ReplaceOption></root>");
             var machine = new MachineInfo { AccountEmail = "user@example.com", AccountPassWord = "secret", MachineGUID = "remote-guid" };
@@ -255,6 +255,8 @@ namespace Dalvonia.Tests
             request.vSendOnlineHandlerRequest(machine);
             Assert.True(written.WaitOne(20000));
             Assert.Null(error);
+            // the job file keeps the encryption password, but not as plain text
+            Assert.DoesNotContain("remote key", File.ReadAllText(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath));
 
             QuavaNix.RestoreTray tray = _fixture.Ui(() => { var t = new QuavaNix.RestoreTray(new[] { "-RR" }); t.Show(); return t; });
             RestoreForm form = _fixture.Ui(() => (RestoreForm)Get(tray, "_mainUi"));
@@ -262,6 +264,7 @@ namespace Dalvonia.Tests
             Assert.False(_fixture.Ui(() => form.Visible));
             Assert.Equal("bravo file content", File.ReadAllText(Path.Combine(target, "b.txt")));
             Assert.Equal("inner", File.ReadAllText(Path.Combine(target, "sub", "c.txt")));
+            Assert.Equal("remote key", Get(Get(form, "_restoreWorker"), "EncryptionPassword"));
             Assert.False(File.Exists(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath));
             File.Delete(Settings.GetInstance()._DalvoniaPaths.MachineInfoPath);
             _fixture.Exit(() => tray.ExitApp(false));

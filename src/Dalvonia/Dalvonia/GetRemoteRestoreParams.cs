@@ -588,7 +588,7 @@ namespace Dalvonia
 
             doc.AppendChild(restoreInfo);
 
-            doc.Save(settings._DalvoniaPaths.RemoteRestoreInfoPath);
+            Settings.SaveSecureFile(settings._DalvoniaPaths.RemoteRestoreInfoPath, settings._MK, doc.InnerXml);
         }
 
         private XmlDocument xDocCreateGetUserInfoActionXML(MachineInfo oMachineInfo)

@@ -17,8 +17,10 @@ namespace Dalvonia
             string path = _settingsObj._DalvoniaPaths.RemoteRestoreInfoPath;
             if (_UserInfo == null || !File.Exists(path))
                 return false;
+            string xml = string.Empty;
+            Settings.LoadSecureFile(path, _settingsObj._MK, ref xml);
             XmlDocument doc = new XmlDocument();
-            doc.Load(path);
+            doc.LoadXml(xml);
             XmlNode job = doc.SelectSingleNode("RemoteRestore");
             Func<string, string> value = name => job[name] == null ? "" : job[name].InnerText;
             CoreStaticMembers.ologger.LogToFile("Starting the remote restore of machine " + value("GUID"));

@@ -9,6 +9,7 @@ using System.Collections;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography.X509Certificates;
 using Timeline.Online;
@@ -808,6 +809,7 @@ namespace BririRo
                         ologger.LogToFile(" Trying to Deserialize State From the Path :: " + sStatePath, LogActionStatus.Opening, LogActionType.Application);
                         FStream = new FileStream(sStatePath, FileMode.Open);
                         BinaryFormatter BFormatter = new BinaryFormatter();
+                        BFormatter.Binder = new StateFileBinder();
                         lstActionFiles = (Dictionary<String, OnlineFile>)BFormatter.Deserialize(FStream);
                         ologger.LogToFile(" Deserilze Action file list Performed Successfully :: list Action File Count :: " + lstActionFiles.Count, LogActionStatus.Opening, LogActionType.Application);
                     }
@@ -820,6 +822,7 @@ namespace BririRo
                         ologger.LogToFile(" Trying to Deserialize State From the Path :: " + sRemoteSyncStatePath, LogActionStatus.Opening, LogActionType.Application);
                         FRStream = new FileStream(sRemoteSyncStatePath, FileMode.Open);
                         BinaryFormatter BFormatter = new BinaryFormatter();
+                        BFormatter.Binder = new StateFileBinder();
                         DicRemoteSyncRequests = (Dictionary<String, string>)BFormatter.Deserialize(FRStream);
                         ologger.LogToFile(" Deserilze Action file list Performed Successfully :: list Action File Count :: " + DicRemoteSyncRequests.Count, LogActionStatus.Opening, LogActionType.Application);
                     }
@@ -883,6 +886,21 @@ namespace BririRo
                 Monitor.Exit(oSerialzerLock);
             }
             ologger.LogToFile("Exit  vDeserilzeData Method  ", LogActionStatus.Completed, LogActionType.Manager);
+        }
+
+        // The state files hold the action files and the remote sync requests: no other type is read from them.
+        private sealed class StateFileBinder : SerializationBinder
+        {
+            private static readonly Type[] _allowedTypes = { typeof(Dictionary<String, OnlineFile>), typeof(Dictionary<String, string>), typeof(KeyValuePair<String, OnlineFile>),
+                typeof(KeyValuePair<String, string>), typeof(OnlineFile), typeof(OnlineAction), typeof(OnlineFileStatus), EqualityComparer<String>.Default.GetType() };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (Array.IndexOf(_allowedTypes, type) < 0)
+                    throw new SerializationException("Type not allowed in a state file: " + typeName);
+                return type;
+            }
         }
 
         private bool bCheckIfSettingsFileExists(String sSettingsPath)

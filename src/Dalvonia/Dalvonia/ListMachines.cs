@@ -74,7 +74,7 @@ namespace Dalvonia
             }
             catch (Exception)
             {
-
+                OnlineHandlerErrorEvent(DalvoniaErrorCodes.XmlParsingError, "");
             }
             
         }

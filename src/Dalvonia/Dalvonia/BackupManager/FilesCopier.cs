@@ -226,7 +226,7 @@ namespace Dalvonia.BackupManager
                 
                 XmlElement oXmlFlagsValue = oxdocGsxml.CreateElement("Flags");
 
-                oXmlFlagsValue.InnerText = "0";
+                oXmlFlagsValue.InnerText = bIsColdStorage ? ((int)FileFlags.FlagsNumbers.ColdStorage).ToString() : "0";
                 oxdocGsxmlinfo.AppendChild(oXmlFlagsValue);
 
                 XmlElement oXmlCallbackPath = oxdocGsxml.CreateElement("CallbackPath");

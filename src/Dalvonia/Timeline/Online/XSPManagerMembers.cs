@@ -33,7 +33,7 @@ namespace Timeline.Online
 
         private string GetTimeStamp()
         {
-            return DateTime.UtcNow.AddSeconds(_timeDifference).ToString("yyyyMMddHHmmss");
+            return DateTime.UtcNow.AddSeconds(_timeDifference).ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // The password travels as SHA1(user + password + time stamp), hex.
@@ -292,7 +292,10 @@ namespace Timeline.Online
             using (ZipFile zip = new ZipFile())
             {
                 if (!string.IsNullOrEmpty(gsFile.sCSEEncPWD))
+                {
                     zip.Password = gsFile.sCSEEncPWD;
+                    zip.Encryption = EncryptionAlgorithm.WinZipAes256;
+                }
                 zip.AddFile(gsFile.sBackupFileSource, "").FileName = Path.GetFileName(gsFile.fileDestination);
                 zip.Save(sZipPath);
             }

@@ -56,9 +56,9 @@ namespace Dalvonia.Tests
         {
             // The programs' domains stay: their engine threads do not end.
             try { AppDomain.Unload(_domain); } catch (CannotUnloadAppDomainException) { }
-            Directory.Delete(Root, true);
-            if (Directory.Exists(JobFolder))
-                Directory.Delete(JobFolder, true);
+            // and may still write there while it is deleted
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+            try { Directory.Delete(JobFolder, true); } catch (IOException) { }
         }
     }
 

@@ -362,7 +362,8 @@ namespace BririRo
             foreach (string sGSXml in Directory.GetFiles(sDirectory, "*.GSxml", SearchOption.AllDirectories))
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(sGSXml);
+                try { doc.Load(sGSXml); }
+                catch (XmlException) { continue; } // still being written: the next check reads it
                 XmlNode gs = doc.SelectSingleNode("OnlineApi/GSXml");
                 OnlineFile oFile = new OnlineFile();
                 oFile.FileName = sGSXml.Substring(0, sGSXml.Length - ".GSxml".Length);

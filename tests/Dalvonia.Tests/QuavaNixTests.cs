@@ -73,8 +73,11 @@ namespace Dalvonia.Tests
                 _invoker = new Control();
                 _invoker.CreateControl();
                 ready.Set();
-                for (; ; _runs++)
-                    Application.Run();
+                for (; ; )
+                    try { Application.Run(); _runs++; }
+                    // Mono: an X event that reaches a window the last run disposed throws out of the loop, which a program's
+                    // own process never runs again; left alone, the thread ends and every later call here waits for it forever
+                    catch (ObjectDisposedException e) { Console.WriteLine(e); }
             }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
@@ -101,7 +104,16 @@ namespace Dalvonia.Tests
         // Settings' server is this stand-in (a remote or cold-storage restore reloads the configuration, whose server is Features.xml's).
         public void UseStandIn() => Settings.GetInstance()._Configurations.OnlineServiceURL = Url;
 
-        public T Ui<T>(Func<T> f) => (T)_invoker.Invoke(f);
+        // The call on the UI thread; one that does not return within a minute fails, where Invoke would wait forever.
+        public T Ui<T>(Func<T> f)
+        {
+            if (!_invoker.InvokeRequired)
+                return f();
+            IAsyncResult call = _invoker.BeginInvoke(f);
+            if (!call.AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(1)))
+                throw new TimeoutException("the UI thread did not run the call");
+            return (T)_invoker.EndInvoke(call);
+        }
         public void Ui(Action a) => Ui<object>(() => { a(); return null; });
 
         // Ends the program as the given call does (the tray's Exit) and waits until the loop runs again.
